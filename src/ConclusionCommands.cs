@@ -511,7 +511,7 @@ namespace zenroZo
             var c = new OllamaClient(d.OllamaUrl);
             // The continuation may resume off the AutoCAD thread. Nothing after this await touches
             // drawing objects.
-            string resp = await c.ChatAsync(d.Model, SystemPrompt, sb.ToString(), jsonFormat: true).ConfigureAwait(false);
+            string resp = await c.ChatAsync(d.Model, SystemPrompt, sb.ToString(), json: true).ConfigureAwait(false);
             string vyvod = MiniJson.Str(OllamaClient.ExtractObject(resp), "vyvod");
             // An answer without a "vyvod" key throws. The message includes only the first 300
             // characters of the reply.

@@ -372,7 +372,7 @@ namespace zenroZo
             // apply after the queued Save commands have created the styles.
             var code =
                 "_.-DIMSTYLE\n_Restore\n" + dimStyleName + "\n" +
-                "_.SETVAR\nCMLEADERSTYLE\n" + zenroZoStyles.LeaderStyleName + "\n";
+                "_.SETVAR\nCMLEADERSTYLE\n" + zenroZoStyles.MLeaderStyleName + "\n";
 
             doc.SendStringToExecute(code, true, false, false);
         }

@@ -4,7 +4,7 @@ using Autodesk.AutoCAD.Geometry;
 
 namespace Autodesk.AutoCAD.DatabaseServices
 {
-    public class DBPoint : Entity
+    public partial class DBPoint : Entity
     {
         public DBPoint() { }
         public DBPoint(Point3d p) { Position = p; }
@@ -26,7 +26,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         MiddleFit = 19, TopFit = 20, BaseMid = 21, BottomMid = 22, MiddleMid = 23, TopMid = 24
     }
 
-    public class DBText : Entity
+    public partial class DBText : Entity
     {
         public DBText() { }
         public Point3d Position { get; set; }
@@ -93,7 +93,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal override string DxfName => "TEXT";
     }
 
-    public class MText : Entity
+    public partial class MText : Entity
     {
         public MText() { }
         public Point3d Location { get; set; }
@@ -163,7 +163,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public enum FlowDirection { LeftToRight = 1, RightToLeft = 2, TopToBottom = 3, BottomToTop = 4, ByStyle = 5, NotSet = 0 }
     public enum LineSpacingStyle { AtLeast = 1, Exactly = 2 }
 
-    public struct Scale3d
+    public partial struct Scale3d
     {
         public Scale3d(double s) : this(s, s, s) { }
         public Scale3d(double x, double y, double z) { X = x; Y = y; Z = z; }
@@ -174,7 +174,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public override string ToString() => $"({X},{Y},{Z})";
     }
 
-    public class AttributeCollection : IEnumerable<ObjectId>, IEnumerable
+    public partial class AttributeCollection : IEnumerable<ObjectId>, IEnumerable
     {
         private readonly BlockReference _owner;
         internal AttributeCollection(BlockReference owner) { _owner = owner; }
@@ -194,7 +194,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    public class BlockReference : Entity
+    public partial class BlockReference : Entity
     {
         internal ObjectId BlockTableRecordValue;
         internal List<AttributeReference> Atts = new();
@@ -267,15 +267,15 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal override string DxfName => "INSERT";
     }
 
-    public class DynamicBlockReferencePropertyCollection : List<DynamicBlockReferenceProperty> { }
-    public class DynamicBlockReferenceProperty
+    public partial class DynamicBlockReferencePropertyCollection : List<DynamicBlockReferenceProperty> { }
+    public partial class DynamicBlockReferenceProperty
     {
         public string PropertyName { get; set; } = "";
         public object Value { get; set; }
         public bool ReadOnly { get; set; }
     }
 
-    public class AttributeDefinition : DBText
+    public partial class AttributeDefinition : DBText
     {
         public AttributeDefinition() { }
         public AttributeDefinition(Point3d position, string text, string tag, string prompt, ObjectId style)
@@ -291,7 +291,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal override string DxfName => "ATTDEF";
     }
 
-    public class AttributeReference : DBText
+    public partial class AttributeReference : DBText
     {
         public AttributeReference() { }
         public AttributeReference(Point3d position, string text, string tag, ObjectId style) { Position = position; TextString = text; Tag = tag; TextStyleId = style; }
@@ -312,7 +312,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal override string DxfName => "ATTRIB";
     }
 
-    public class Face : Entity
+    public partial class Face : Entity
     {
         internal Point3d[] P = new Point3d[4];
         internal bool[] Vis = { true, true, true, true };
@@ -339,7 +339,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal override string DxfName => "3DFACE";
     }
 
-    public class Solid : Entity
+    public partial class Solid : Entity
     {
         internal Point3d[] P = new Point3d[4];
         public Solid() { }

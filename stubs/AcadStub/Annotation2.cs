@@ -3,7 +3,7 @@ using Autodesk.AutoCAD.Geometry;
 
 namespace Autodesk.AutoCAD.DatabaseServices
 {
-    public class MLeader : Entity
+    public partial class MLeader : Entity
     {
         internal List<List<Point3d>> LeaderLines = new();
         internal Dictionary<int, Vector3d> Doglegs = new();
@@ -86,7 +86,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal override string DxfName => "MULTILEADER";
     }
 
-    public class Leader : Curve
+    public partial class Leader : Curve
     {
         internal List<Point3d> Pts = new();
         public Leader() { }
@@ -110,7 +110,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public enum HatchPatternType { UserDefined = 0, PreDefined = 1, CustomDefined = 2 }
     [Flags] public enum HatchLoopTypes { Default = 0, External = 1, Polyline = 2, Derived = 4, Textbox = 8, Outermost = 16 }
 
-    public class Hatch : Entity
+    public partial class Hatch : Entity
     {
         internal List<ObjectId> Boundaries = new();
         public Hatch() { }
@@ -131,7 +131,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal override string DxfName => "HATCH";
     }
 
-    public abstract class Dimension : Entity
+    public abstract partial class Dimension : Entity
     {
         public ObjectId DimensionStyle { get; set; }
         public string DimensionStyleName => (DimensionStyle.Obj as DimStyleTableRecord)?.Name ?? "";
@@ -151,7 +151,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal override string DxfName => "DIMENSION";
     }
 
-    public class AlignedDimension : Dimension
+    public partial class AlignedDimension : Dimension
     {
         public AlignedDimension() { }
         public AlignedDimension(Point3d xLine1Point, Point3d xLine2Point, Point3d dimLinePoint, string dimText, ObjectId dimStyle)
@@ -165,7 +165,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public override void TransformBy(Matrix3d m) { XLine1Point = XLine1Point.TransformBy(m); XLine2Point = XLine2Point.TransformBy(m); DimLinePoint = DimLinePoint.TransformBy(m); TextPosition = TextPosition.TransformBy(m); }
     }
 
-    public class RotatedDimension : Dimension
+    public partial class RotatedDimension : Dimension
     {
         public RotatedDimension() { }
         public RotatedDimension(double rotation, Point3d xLine1Point, Point3d xLine2Point, Point3d dimLinePoint, string dimText, ObjectId dimStyle)

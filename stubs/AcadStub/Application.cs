@@ -6,7 +6,7 @@ using Autodesk.AutoCAD.EditorInput;
 
 namespace Autodesk.AutoCAD.ApplicationServices.Core
 {
-    public static class Application
+    public static partial class Application
     {
         public static DocumentCollection DocumentManager => ApplicationServices.Application.DocumentManager;
         public static object GetSystemVariable(string name) => ApplicationServices.Application.GetSystemVariable(name);
@@ -25,7 +25,7 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
 
 namespace Autodesk.AutoCAD.ApplicationServices
 {
-    public class SystemVariableChangedEventArgs : EventArgs
+    public partial class SystemVariableChangedEventArgs : EventArgs
     {
         public SystemVariableChangedEventArgs(string name, bool changed) { Name = name; Changed = changed; }
         public string Name { get; }
@@ -33,7 +33,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
     }
     public delegate void SystemVariableChangedEventHandler(object sender, SystemVariableChangedEventArgs e);
 
-    public static class Application
+    public static partial class Application
     {
         // Application-wide variables; the drawing's own ones live in its Database.
         private static readonly Dictionary<string, object> AppVars = new(StringComparer.OrdinalIgnoreCase)
@@ -150,16 +150,16 @@ namespace Autodesk.AutoCAD.ApplicationServices
         public static UserConfigurationManager UserConfigurationManager { get; } = new UserConfigurationManager();
     }
 
-    public class UserConfigurationManager { }
+    public partial class UserConfigurationManager { }
 
-    public class DocumentCollectionEventArgs : EventArgs
+    public partial class DocumentCollectionEventArgs : EventArgs
     {
         public DocumentCollectionEventArgs(Document doc) { Document = doc; }
         public Document Document { get; }
     }
     public delegate void DocumentCollectionEventHandler(object sender, DocumentCollectionEventArgs e);
 
-    public class DocumentCollection : IEnumerable
+    public partial class DocumentCollection : IEnumerable
     {
         private readonly List<Document> _docs = new();
         public Document MdiActiveDocument { get; set; }
@@ -200,19 +200,19 @@ namespace Autodesk.AutoCAD.ApplicationServices
 
     public enum DocumentLockMode { NotLocked = 0, Write = 4, ProtectedAutoWrite = 20, Read = 32, ExclusiveWrite = 64, AutoWrite = 8 }
 
-    public class DocumentLock : IDisposable
+    public partial class DocumentLock : IDisposable
     {
         public void Dispose() { }
     }
 
-    public class CommandEventArgs : EventArgs
+    public partial class CommandEventArgs : EventArgs
     {
         public CommandEventArgs(string name) { GlobalCommandName = name; }
         public string GlobalCommandName { get; }
     }
     public delegate void CommandEventHandler(object sender, CommandEventArgs e);
 
-    public class Document
+    public partial class Document
     {
         internal Document(Database db, string name)
         {
@@ -251,7 +251,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
 
 namespace Autodesk.AutoCAD.DatabaseServices
 {
-    public static class HostApplicationServices
+    public static partial class HostApplicationServices
     {
         public static Database WorkingDatabase
         {
@@ -260,7 +260,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
         public static HostApplicationServicesImpl Current { get; } = new HostApplicationServicesImpl();
     }
-    public class HostApplicationServicesImpl
+    public partial class HostApplicationServicesImpl
     {
         public string FindFile(string fileName, Database db, FindFileHint hint)
         {

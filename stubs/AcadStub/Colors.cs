@@ -3,7 +3,7 @@ namespace Autodesk.AutoCAD.Colors
 {
     public enum ColorMethod { ByLayer = 192, ByBlock = 193, ByColor = 194, ByAci = 195, ByPen = 196, Foreground = 197, LayerOff = 198, LayerFrozen = 199, None = 200 }
 
-    public sealed class Color : IEquatable<Color>
+    public sealed partial class Color : IEquatable<Color>
     {
         // The ACI palette's first nine entries; other indices map to grey levels.
         private static readonly (byte r, byte g, byte b)[] Aci =
@@ -42,7 +42,7 @@ namespace Autodesk.AutoCAD.Colors
         public override string ToString() => ColorNameForDisplay;
     }
 
-    public struct EntityColor
+    public partial struct EntityColor
     {
         public EntityColor(ColorMethod m, short index) { ColorMethod = m; ColorIndex = index; }
         public EntityColor(byte r, byte g, byte b) { ColorMethod = ColorMethod.ByColor; ColorIndex = 7; }
@@ -52,7 +52,7 @@ namespace Autodesk.AutoCAD.Colors
 
     public enum TransparencyMethod { ByLayer = 0, ByBlock = 1, ByAlpha = 2, ErrorValue = 3 }
 
-    public struct Transparency
+    public partial struct Transparency
     {
         public Transparency(byte alpha) { Alpha = alpha; TransparencyMethod = TransparencyMethod.ByAlpha; }
         public Transparency(TransparencyMethod m) { Alpha = 255; TransparencyMethod = m; }

@@ -59,7 +59,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
     }
 
-    public abstract class Curve : Entity
+    public abstract partial class Curve : Entity
     {
         internal abstract List<Seg> Segs();
         /// <summary>Parameter at a fraction f of segment i; polylines use i + f.</summary>
@@ -194,7 +194,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Plane GetPlane() => new Plane(StartPoint, Vector3d.ZAxis);
     }
 
-    internal static class EntityCopy
+    internal static partial class EntityCopy
     {
         public static T CopyPropsFrom<T>(this T e, Entity src) where T : Entity
         {
@@ -204,7 +204,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
     }
 
-    public class Line : Curve
+    public partial class Line : Curve
     {
         public Line() { }
         public Line(Point3d a, Point3d b) { P0 = a; P1 = b; }
@@ -224,7 +224,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal override string DxfName => "LINE";
     }
 
-    public class Circle : Curve
+    public partial class Circle : Curve
     {
         public Circle() { }
         public Circle(Point3d center, Vector3d normal, double radius) { Center = center; Normal = normal; Radius = radius; }
@@ -247,7 +247,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal override string DxfName => "CIRCLE";
     }
 
-    public class Arc : Curve
+    public partial class Arc : Curve
     {
         public Arc() { }
         public Arc(Point3d center, double radius, double startAngle, double endAngle) { Center = center; Radius = radius; StartAngle = startAngle; EndAngle = endAngle; }

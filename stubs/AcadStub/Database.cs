@@ -9,7 +9,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 {
     public enum OpenMode { ForRead = 0, ForWrite = 1, ForNotify = 2 }
 
-    public struct Handle : IEquatable<Handle>
+    public partial struct Handle : IEquatable<Handle>
     {
         public Handle(long value) { Value = value; }
         public long Value { get; }
@@ -22,7 +22,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public static bool operator !=(Handle a, Handle b) => a.Value != b.Value;
     }
 
-    public struct ObjectId : IEquatable<ObjectId>, IComparable<ObjectId>
+    public partial struct ObjectId : IEquatable<ObjectId>, IComparable<ObjectId>
     {
         internal readonly DBObject Obj;
         internal ObjectId(DBObject o) { Obj = o; }
@@ -57,32 +57,32 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public override string ToString() => Obj == null ? "(0)" : $"({Obj.Handle})";
     }
 
-    public class ObjectIdCollection : System.Collections.ObjectModel.Collection<ObjectId>
+    public partial class ObjectIdCollection : System.Collections.ObjectModel.Collection<ObjectId>
     {
         public ObjectIdCollection() { }
         public ObjectIdCollection(ObjectId[] ids) { foreach (var i in ids) Add(i); }
         public void CopyTo(ObjectId[] arr, int index) { for (int i = 0; i < Count; i++) arr[index + i] = this[i]; }
     }
 
-    public class DBObjectCollection : System.Collections.ObjectModel.Collection<DBObject>, IDisposable
+    public partial class DBObjectCollection : System.Collections.ObjectModel.Collection<DBObject>, IDisposable
     {
         public void Dispose() { }
     }
 
-    public class DisposableWrapper : IDisposable
+    public partial class DisposableWrapper : IDisposable
     {
         public bool IsDisposed { get; private set; }
         public virtual void Dispose() { IsDisposed = true; }
         public IntPtr UnmanagedObject => IntPtr.Zero;
     }
 
-    public class ObjectEventArgs : EventArgs
+    public partial class ObjectEventArgs : EventArgs
     {
         public ObjectEventArgs(DBObject o) { DBObject = o; }
         public DBObject DBObject { get; }
     }
 
-    public class ObjectErasedEventArgs : EventArgs
+    public partial class ObjectErasedEventArgs : EventArgs
     {
         public ObjectErasedEventArgs(DBObject o, bool erased) { DBObject = o; Erased = erased; }
         public DBObject DBObject { get; }
@@ -92,7 +92,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public delegate void ObjectEventHandler(object sender, ObjectEventArgs e);
     public delegate void ObjectErasedEventHandler(object sender, ObjectErasedEventArgs e);
 
-    public abstract class DBObject : Runtime.RXObject
+    public abstract partial class DBObject : Runtime.RXObject
     {
         internal Database Db;
         internal long HandleValue;
@@ -224,9 +224,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal virtual void OnAppended() { }
     }
 
-    public class IdMapping : DisposableWrapper { }
+    public partial class IdMapping : DisposableWrapper { }
 
-    public abstract class TransactionManager
+    public abstract partial class TransactionManager
     {
         internal readonly Database Db;
         internal readonly List<Transaction> Stack = new();
@@ -247,12 +247,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public void EnableGraphicsFlush(bool doIt) { }
     }
 
-    internal sealed class DbTransactionManager : TransactionManager
+    internal sealed partial class DbTransactionManager : TransactionManager
     {
         internal DbTransactionManager(Database db) : base(db) { }
     }
 
-    public class Transaction : Runtime.RXObject
+    public partial class Transaction : Runtime.RXObject
     {
         internal readonly TransactionManager Manager;
         private readonly Dictionary<DBObject, DBObject> _snaps = new(ReferenceEqualityComparer.Instance);
@@ -336,7 +336,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
     }
 
-    public class OpenCloseTransaction : Transaction
+    public partial class OpenCloseTransaction : Transaction
     {
         // Objects are written straight through: this transaction keeps no undo record.
         internal OpenCloseTransaction(TransactionManager tm) : base(tm) { }

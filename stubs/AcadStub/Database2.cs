@@ -6,7 +6,7 @@ using Autodesk.AutoCAD.Geometry;
 
 namespace Autodesk.AutoCAD.DatabaseServices
 {
-    public class Database : DisposableWrapper
+    public partial class Database : DisposableWrapper
     {
         private long _nextHandle = 0x20;
         private readonly Dictionary<long, DBObject> _objects = new();

@@ -11,7 +11,7 @@ namespace Autodesk.AutoCAD.EditorInput
 {
     public enum PromptStatus { None = 5000, Modeless = 5027, Other = 5028, OK = 5100, Keyword = -5005, Cancel = -5002, Error = -5001 }
 
-    public class Keyword
+    public partial class Keyword
     {
         internal Keyword(string global, string local, string display) { GlobalName = global; LocalName = local; DisplayName = display; }
         public string GlobalName { get; set; }
@@ -22,7 +22,7 @@ namespace Autodesk.AutoCAD.EditorInput
         public bool IsReadOnly => false;
     }
 
-    public class KeywordCollection : IEnumerable<Keyword>, IEnumerable
+    public partial class KeywordCollection : IEnumerable<Keyword>, IEnumerable
     {
         private readonly List<Keyword> _k = new();
         public void Add(string globalName) => Add(globalName, globalName, globalName);
@@ -57,7 +57,7 @@ namespace Autodesk.AutoCAD.EditorInput
         }
     }
 
-    public abstract class PromptOptions
+    public abstract partial class PromptOptions
     {
         protected PromptOptions(string message) { Message = message; }
         protected PromptOptions(string messageAndKeywords, string globalKeywords) { SetMessageAndKeywords(messageAndKeywords, globalKeywords); }
@@ -78,7 +78,7 @@ namespace Autodesk.AutoCAD.EditorInput
         internal string FullMessage => AppendKeywordsToMessage && Keywords.Count > 0 ? Message.TrimEnd(' ', ':') + " " + Keywords.GetDisplayString(true) + ": " : Message;
     }
 
-    public class PromptPointOptions : PromptOptions
+    public partial class PromptPointOptions : PromptOptions
     {
         public PromptPointOptions(string message) : base(message) { }
         public PromptPointOptions(string messageAndKeywords, string globalKeywords) : base(messageAndKeywords, globalKeywords) { }
@@ -90,14 +90,14 @@ namespace Autodesk.AutoCAD.EditorInput
         public bool LimitsChecked { get; set; }
     }
 
-    public class PromptCornerOptions : PromptOptions
+    public partial class PromptCornerOptions : PromptOptions
     {
         public PromptCornerOptions(string message, Point3d basePoint) : base(message) { BasePoint = basePoint; }
         public Point3d BasePoint { get; set; }
         public bool UseDashedLine { get; set; }
     }
 
-    public class PromptNumericalOptions : PromptOptions
+    public partial class PromptNumericalOptions : PromptOptions
     {
         protected PromptNumericalOptions(string message) : base(message) { }
         protected PromptNumericalOptions(string m, string g) : base(m, g) { }
@@ -108,7 +108,7 @@ namespace Autodesk.AutoCAD.EditorInput
         public bool UseDefaultValue { get; set; }
     }
 
-    public class PromptDoubleOptions : PromptNumericalOptions
+    public partial class PromptDoubleOptions : PromptNumericalOptions
     {
         public PromptDoubleOptions(string message) : base(message) { }
         public PromptDoubleOptions(string m, string g) : base(m, g) { }
@@ -116,7 +116,7 @@ namespace Autodesk.AutoCAD.EditorInput
         public double DefaultValue { get => _def; set { _def = value; UseDefaultValue = true; } }
     }
 
-    public class PromptDistanceOptions : PromptDoubleOptions
+    public partial class PromptDistanceOptions : PromptDoubleOptions
     {
         public PromptDistanceOptions(string message) : base(message) { }
         public PromptDistanceOptions(string m, string g) : base(m, g) { }
@@ -126,7 +126,7 @@ namespace Autodesk.AutoCAD.EditorInput
         public bool Only2d { get; set; }
     }
 
-    public class PromptAngleOptions : PromptDoubleOptions
+    public partial class PromptAngleOptions : PromptDoubleOptions
     {
         public PromptAngleOptions(string message) : base(message) { }
         public PromptAngleOptions(string m, string g) : base(m, g) { }
@@ -135,7 +135,7 @@ namespace Autodesk.AutoCAD.EditorInput
         public bool UseDashedLine { get; set; }
     }
 
-    public class PromptIntegerOptions : PromptNumericalOptions
+    public partial class PromptIntegerOptions : PromptNumericalOptions
     {
         public PromptIntegerOptions(string message) : base(message) { }
         public PromptIntegerOptions(string m, string g) : base(m, g) { }
@@ -146,7 +146,7 @@ namespace Autodesk.AutoCAD.EditorInput
         public int UpperLimit { get; set; } = int.MaxValue;
     }
 
-    public class PromptStringOptions : PromptOptions
+    public partial class PromptStringOptions : PromptOptions
     {
         public PromptStringOptions(string message) : base(message) { }
         public bool AllowSpaces { get; set; }
@@ -154,7 +154,7 @@ namespace Autodesk.AutoCAD.EditorInput
         public bool UseDefaultValue { get; set; }
     }
 
-    public class PromptKeywordOptions : PromptOptions
+    public partial class PromptKeywordOptions : PromptOptions
     {
         public PromptKeywordOptions(string message) : base(message) { }
         public PromptKeywordOptions(string messageAndKeywords, string globalKeywords) : base(messageAndKeywords, globalKeywords) { }
@@ -162,7 +162,7 @@ namespace Autodesk.AutoCAD.EditorInput
         public bool AllowArbitraryInput { get; set; }
     }
 
-    public class PromptEntityOptions : PromptOptions
+    public partial class PromptEntityOptions : PromptOptions
     {
         internal readonly List<(Type t, bool exact)> Allowed = new();
         internal string Reject;
@@ -176,7 +176,7 @@ namespace Autodesk.AutoCAD.EditorInput
         internal bool Accepts(Entity e) => Allowed.Count == 0 || Allowed.Any(a => a.exact ? e.GetType() == a.t : a.t.IsInstanceOfType(e));
     }
 
-    public class PromptNestedEntityOptions : PromptOptions
+    public partial class PromptNestedEntityOptions : PromptOptions
     {
         public PromptNestedEntityOptions(string message) : base(message) { }
         public bool AllowNone { get; set; }
@@ -184,7 +184,7 @@ namespace Autodesk.AutoCAD.EditorInput
         public Point3d NonInteractivePickPoint { get; set; }
     }
 
-    public class PromptSelectionOptions
+    public partial class PromptSelectionOptions
     {
         public string MessageForAdding { get; set; } = "Выберите объекты: ";
         public string MessageForRemoval { get; set; } = "Удалите объекты: ";
@@ -214,7 +214,7 @@ namespace Autodesk.AutoCAD.EditorInput
         }
     }
 
-    public class SelectionTextInputEventArgs : EventArgs
+    public partial class SelectionTextInputEventArgs : EventArgs
     {
         internal SelectionTextInputEventArgs(string input) { Input = input; }
         public string Input { get; }
@@ -223,36 +223,36 @@ namespace Autodesk.AutoCAD.EditorInput
     }
     public delegate void SelectionTextInputEventHandler(object sender, SelectionTextInputEventArgs e);
 
-    public class PromptResult
+    public partial class PromptResult
     {
         internal PromptResult(PromptStatus s, string str) { Status = s; StringResult = str ?? ""; }
         public PromptStatus Status { get; }
         public string StringResult { get; }
         public override string ToString() => $"({Status},{StringResult})";
     }
-    public class PromptPointResult : PromptResult { internal PromptPointResult(PromptStatus s, string str, Point3d v) : base(s, str) { Value = v; } public Point3d Value { get; } }
-    public class PromptDoubleResult : PromptResult { internal PromptDoubleResult(PromptStatus s, string str, double v) : base(s, str) { Value = v; } public double Value { get; } }
-    public class PromptIntegerResult : PromptResult { internal PromptIntegerResult(PromptStatus s, string str, int v) : base(s, str) { Value = v; } public int Value { get; } }
-    public class PromptEntityResult : PromptResult
+    public partial class PromptPointResult : PromptResult { internal PromptPointResult(PromptStatus s, string str, Point3d v) : base(s, str) { Value = v; } public Point3d Value { get; } }
+    public partial class PromptDoubleResult : PromptResult { internal PromptDoubleResult(PromptStatus s, string str, double v) : base(s, str) { Value = v; } public double Value { get; } }
+    public partial class PromptIntegerResult : PromptResult { internal PromptIntegerResult(PromptStatus s, string str, int v) : base(s, str) { Value = v; } public int Value { get; } }
+    public partial class PromptEntityResult : PromptResult
     {
         internal PromptEntityResult(PromptStatus s, string str, ObjectId id, Point3d p) : base(s, str) { ObjectId = id; PickedPoint = p; }
         public ObjectId ObjectId { get; }
         public Point3d PickedPoint { get; }
     }
-    public class PromptNestedEntityResult : PromptEntityResult
+    public partial class PromptNestedEntityResult : PromptEntityResult
     {
         internal PromptNestedEntityResult(PromptStatus s, string str, ObjectId id, Point3d p, ObjectId[] containers, Matrix3d xf) : base(s, str, id, p) { _c = containers; Transform = xf; }
         private readonly ObjectId[] _c;
         public ObjectId[] GetContainers() => _c;
         public Matrix3d Transform { get; }
     }
-    public class PromptSelectionResult : PromptResult
+    public partial class PromptSelectionResult : PromptResult
     {
         internal PromptSelectionResult(PromptStatus s, SelectionSet v) : base(s, "") { Value = v; }
         public SelectionSet Value { get; }
     }
 
-    public class SelectedObject
+    public partial class SelectedObject
     {
         internal SelectedObject(ObjectId id) { ObjectId = id; }
         public ObjectId ObjectId { get; }
@@ -260,7 +260,7 @@ namespace Autodesk.AutoCAD.EditorInput
     }
     public enum SelectionMethod { NonGraphical = 0, PickPoint = 1, Window = 2, Crossing = 3, Fence = 4, SubEntity = 5, Unavailable = -1 }
 
-    public class SelectionSet : IEnumerable
+    public partial class SelectionSet : IEnumerable
     {
         private readonly List<ObjectId> _ids;
         internal SelectionSet(IEnumerable<ObjectId> ids) { _ids = ids.Distinct().ToList(); }
@@ -271,7 +271,7 @@ namespace Autodesk.AutoCAD.EditorInput
         public IEnumerator GetEnumerator() => _ids.Select(i => new SelectedObject(i)).ToList().GetEnumerator();
     }
 
-    public class SelectionFilter
+    public partial class SelectionFilter
     {
         public SelectionFilter(TypedValue[] value) { Value = value ?? Array.Empty<TypedValue>(); }
         internal TypedValue[] Value { get; }

@@ -2,7 +2,7 @@
 // the small set of geometric helpers the plug-in calls, with real arithmetic.
 namespace Autodesk.AutoCAD.Geometry
 {
-    public struct Tolerance
+    public partial struct Tolerance
     {
         public Tolerance(double equalVector, double equalPoint) { EqualVector = equalVector; EqualPoint = equalPoint; }
         public double EqualVector { get; }
@@ -10,7 +10,7 @@ namespace Autodesk.AutoCAD.Geometry
         public static Tolerance Global => new Tolerance(1e-12, 1e-10);
     }
 
-    public struct Point2d : IEquatable<Point2d>
+    public partial struct Point2d : IEquatable<Point2d>
     {
         public Point2d(double x, double y) { X = x; Y = y; }
         public double X { get; }
@@ -39,7 +39,7 @@ namespace Autodesk.AutoCAD.Geometry
         public double[] ToArray() => new[] { X, Y };
     }
 
-    public struct Vector2d : IEquatable<Vector2d>
+    public partial struct Vector2d : IEquatable<Vector2d>
     {
         public Vector2d(double x, double y) { X = x; Y = y; }
         public double X { get; }
@@ -76,7 +76,7 @@ namespace Autodesk.AutoCAD.Geometry
         public override string ToString() => $"({X},{Y})";
     }
 
-    public struct Point3d : IEquatable<Point3d>
+    public partial struct Point3d : IEquatable<Point3d>
     {
         public Point3d(double x, double y, double z) { X = x; Y = y; Z = z; }
         public Point3d(double[] xyz) { X = xyz[0]; Y = xyz[1]; Z = xyz.Length > 2 ? xyz[2] : 0; }
@@ -113,7 +113,7 @@ namespace Autodesk.AutoCAD.Geometry
         public override string ToString() => $"({X},{Y},{Z})";
     }
 
-    public struct Vector3d : IEquatable<Vector3d>
+    public partial struct Vector3d : IEquatable<Vector3d>
     {
         public Vector3d(double x, double y, double z) { X = x; Y = y; Z = z; }
         public double X { get; }
@@ -164,7 +164,7 @@ namespace Autodesk.AutoCAD.Geometry
     }
 
     /// <summary>4x4 affine matrix, row-major; points are column vectors.</summary>
-    public struct Matrix3d
+    public partial struct Matrix3d
     {
         private readonly double[] _m;
         private Matrix3d(double[] m) { _m = m; }
@@ -256,7 +256,7 @@ namespace Autodesk.AutoCAD.Geometry
         public double[] ToArray() => (double[])M.Clone();
     }
 
-    public struct Matrix2d
+    public partial struct Matrix2d
     {
         private readonly double a, b, c, d, tx, ty;
         private Matrix2d(double a, double b, double c, double d, double tx, double ty) { this.a = a; this.b = b; this.c = c; this.d = d; this.tx = tx; this.ty = ty; }
@@ -270,7 +270,7 @@ namespace Autodesk.AutoCAD.Geometry
         internal Point2d Apply(Point2d p) => new Point2d(a * p.X + b * p.Y + tx, c * p.X + d * p.Y + ty);
     }
 
-    public struct CoordinateSystem3d
+    public partial struct CoordinateSystem3d
     {
         public CoordinateSystem3d(Point3d origin, Vector3d xAxis, Vector3d yAxis) { Origin = origin; Xaxis = xAxis; Yaxis = yAxis; }
         public Point3d Origin { get; }
@@ -279,9 +279,9 @@ namespace Autodesk.AutoCAD.Geometry
         public Vector3d Zaxis => Xaxis.CrossProduct(Yaxis);
     }
 
-    public class Entity3d { }
+    public partial class Entity3d { }
 
-    public class Plane : Entity3d
+    public partial class Plane : Entity3d
     {
         public Plane() : this(Point3d.Origin, Vector3d.ZAxis) { }
         public Plane(Point3d origin, Vector3d normal)
@@ -312,7 +312,7 @@ namespace Autodesk.AutoCAD.Geometry
         }
     }
 
-    public class LinearEntity3d : Entity3d
+    public partial class LinearEntity3d : Entity3d
     {
         protected LinearEntity3d(Point3d a, Point3d b) { StartPoint = a; EndPoint = b; }
         public Point3d StartPoint { get; }
@@ -321,20 +321,20 @@ namespace Autodesk.AutoCAD.Geometry
         public Point3d PointOnLine => StartPoint;
     }
 
-    public class Line3d : LinearEntity3d
+    public partial class Line3d : LinearEntity3d
     {
         public Line3d(Point3d a, Point3d b) : base(a, b) { }
         public Line3d(Point3d a, Vector3d dir) : base(a, a + dir) { }
     }
 
-    public class LineSegment3d : LinearEntity3d
+    public partial class LineSegment3d : LinearEntity3d
     {
         public LineSegment3d(Point3d a, Point3d b) : base(a, b) { }
         public double Length => StartPoint.GetDistanceTo(EndPoint);
         public Point3d MidPoint => StartPoint + (EndPoint - StartPoint) * 0.5;
     }
 
-    public class LineSegment2d
+    public partial class LineSegment2d
     {
         public LineSegment2d(Point2d a, Point2d b) { StartPoint = a; EndPoint = b; }
         public Point2d StartPoint { get; }
@@ -353,31 +353,31 @@ namespace Autodesk.AutoCAD.Geometry
         }
     }
 
-    public class CircularArc2d
+    public partial class CircularArc2d
     {
         public CircularArc2d(Point2d center, double radius) { Center = center; Radius = radius; }
         public Point2d Center { get; }
         public double Radius { get; }
     }
 
-    public class Point3dCollection : System.Collections.ObjectModel.Collection<Point3d>
+    public partial class Point3dCollection : System.Collections.ObjectModel.Collection<Point3d>
     {
         public Point3dCollection() { }
         public Point3dCollection(Point3d[] pts) { foreach (var p in pts) Add(p); }
         public Point3d[] ToArray() => this.ToList().ToArray();
     }
 
-    public class Point2dCollection : System.Collections.ObjectModel.Collection<Point2d>
+    public partial class Point2dCollection : System.Collections.ObjectModel.Collection<Point2d>
     {
         public Point2dCollection() { }
         public Point2dCollection(Point2d[] pts) { foreach (var p in pts) Add(p); }
     }
 
-    public class DoubleCollection : System.Collections.ObjectModel.Collection<double>
+    public partial class DoubleCollection : System.Collections.ObjectModel.Collection<double>
     {
         public DoubleCollection() { }
         public DoubleCollection(double[] v) { foreach (var d in v) Add(d); }
     }
 
-    public class IntegerCollection : System.Collections.ObjectModel.Collection<int> { }
+    public partial class IntegerCollection : System.Collections.ObjectModel.Collection<int> { }
 }

@@ -319,7 +319,7 @@ namespace Autodesk.AutoCAD.Hosting
 
 namespace Autodesk.AutoCAD.DatabaseServices
 {
-    internal static class DescribeExt
+    internal static partial class DescribeExt
     {
         /// <summary>Extra text that LIST prints for entity types it has no case for.</summary>
         public static string DescribeExtra(this Entity e) => e switch

@@ -7,9 +7,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
 {
     public enum SegmentType { Line = 0, Arc = 1, Coincident = 2, Point = 3, Empty = 4 }
 
-    public class Polyline : Curve
+    public partial class Polyline : Curve
     {
-        internal struct V { public Point2d P; public double Bulge, Sw, Ew; }
+        internal partial struct V { public Point2d P; public double Bulge, Sw, Ew; }
         internal List<V> Vs = new();
         private bool _closed;
 
@@ -100,7 +100,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public enum Poly2dType { SimplePoly = 0, FitCurvePoly = 1, QuadSplinePoly = 2, CubicSplinePoly = 3 }
     public enum Vertex3dType { SimpleVertex = 0, ControlVertex = 1, FitVertex = 2 }
 
-    public class PolylineVertex3d : Entity
+    public partial class PolylineVertex3d : Entity
     {
         public PolylineVertex3d() { }
         public PolylineVertex3d(Point3d p) { Position = p; }
@@ -111,7 +111,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal override string DxfName => "VERTEX";
     }
 
-    public class Vertex2d : Entity
+    public partial class Vertex2d : Entity
     {
         public Vertex2d() { }
         public Vertex2d(Point3d p, double bulge, double startWidth, double endWidth, double tangent) { Position = p; Bulge = bulge; StartWidth = startWidth; EndWidth = endWidth; }
@@ -125,7 +125,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     }
 
     /// <summary>Common part of the heavy polylines: the vertices are objects owned by the polyline.</summary>
-    public abstract class VertexPolyline<TV> : Curve, IEnumerable<ObjectId>, IEnumerable where TV : Entity
+    public abstract partial class VertexPolyline<TV> : Curve, IEnumerable<ObjectId>, IEnumerable where TV : Entity
     {
         internal List<TV> Vx = new();
         private bool _closed;
@@ -169,7 +169,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
     }
 
-    public class Polyline3d : VertexPolyline<PolylineVertex3d>
+    public partial class Polyline3d : VertexPolyline<PolylineVertex3d>
     {
         public Polyline3d() { }
         public Polyline3d(Poly3dType type, Point3dCollection vertices, bool closed)
@@ -186,7 +186,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public void Straighten() => PolyType = Poly3dType.SimplePoly;
     }
 
-    public class Polyline2d : VertexPolyline<Vertex2d>
+    public partial class Polyline2d : VertexPolyline<Vertex2d>
     {
         public Polyline2d() { }
         public Polyline2d(Poly2dType type, Point3dCollection vertices, double elevation, bool closed, double startWidth, double endWidth, DoubleCollection bulges)
@@ -204,7 +204,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Point3d VertexPosition(Vertex2d v) => PosOf(v);
     }
 
-    public class Spline : Curve
+    public partial class Spline : Curve
     {
         internal List<Point3d> Fit = new();
         public Spline() { }

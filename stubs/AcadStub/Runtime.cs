@@ -14,7 +14,7 @@ namespace Autodesk.AutoCAD.Runtime
     }
 
     [AttributeUsage(AttributeTargets.Method, AllowMultiple = true)]
-    public sealed class CommandMethodAttribute : Attribute
+    public sealed partial class CommandMethodAttribute : Attribute
     {
         public CommandMethodAttribute(string globalName) { GlobalName = globalName; }
         public CommandMethodAttribute(string globalName, CommandFlags flags) { GlobalName = globalName; Flags = flags; }
@@ -28,21 +28,21 @@ namespace Autodesk.AutoCAD.Runtime
     }
 
     [AttributeUsage(AttributeTargets.Method, AllowMultiple = true)]
-    public sealed class LispFunctionAttribute : Attribute
+    public sealed partial class LispFunctionAttribute : Attribute
     {
         public LispFunctionAttribute(string globalName) { GlobalName = globalName; }
         public string GlobalName { get; }
     }
 
     [AttributeUsage(AttributeTargets.Assembly)]
-    public sealed class ExtensionApplicationAttribute : Attribute
+    public sealed partial class ExtensionApplicationAttribute : Attribute
     {
         public ExtensionApplicationAttribute(Type type) { Type = type; }
         public Type Type { get; }
     }
 
     [AttributeUsage(AttributeTargets.Assembly, AllowMultiple = true)]
-    public sealed class CommandClassAttribute : Attribute
+    public sealed partial class CommandClassAttribute : Attribute
     {
         public CommandClassAttribute(Type type) { Type = type; }
         public Type Type { get; }
@@ -54,9 +54,9 @@ namespace Autodesk.AutoCAD.Runtime
         void Terminate();
     }
 
-    public class RXObject : DatabaseServices.DisposableWrapper { }
+    public partial class RXObject : DatabaseServices.DisposableWrapper { }
 
-    public sealed class RXClass
+    public sealed partial class RXClass
     {
         private static readonly Dictionary<Type, RXClass> Cache = new();
         private readonly Type _t;
@@ -90,7 +90,7 @@ namespace Autodesk.AutoCAD.Runtime
         GeneralModelingFailure = 154, InvalidExtents = 138, BadDxfSequence = 46, NullEntityPointer = 67
     }
 
-    public class Exception : System.Exception
+    public partial class Exception : System.Exception
     {
         public Exception(ErrorStatus status) : base(status.ToString()) { ErrorStatus = status; }
         public Exception(ErrorStatus status, string message) : base(message) { ErrorStatus = status; }
@@ -100,7 +100,7 @@ namespace Autodesk.AutoCAD.Runtime
     }
 
     /// <summary>AutoCAD wildcards: comma lists, *, ?, #, @, ., ~ negation, [..] classes, ` escape.</summary>
-    public static class Wildcard
+    public static partial class Wildcard
     {
         public static bool Match(string value, string pattern)
         {

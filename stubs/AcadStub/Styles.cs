@@ -4,7 +4,7 @@ using System.Globalization;
 
 namespace Autodesk.AutoCAD.DatabaseServices
 {
-    internal static class DimVars
+    internal static partial class DimVars
     {
         public static readonly Dictionary<string, object> Defaults = new(StringComparer.OrdinalIgnoreCase)
         {
@@ -29,7 +29,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
     }
 
-    public class DimStyleTableRecord : SymbolTableRecord
+    public partial class DimStyleTableRecord : SymbolTableRecord
     {
         internal Dictionary<string, object> Vars = new(DimVars.Defaults, StringComparer.OrdinalIgnoreCase);
         private T V<T>(string n) => (T)Convert.ChangeType(Vars[n], typeof(T), CultureInfo.InvariantCulture);
@@ -51,7 +51,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId Dimtxsty { get; set; }
     }
 
-    public class MLeaderStyle : DBObject
+    public partial class MLeaderStyle : DBObject
     {
         public MLeaderStyle() { }
         private string _name = "";

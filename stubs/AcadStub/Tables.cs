@@ -6,7 +6,7 @@ using Autodesk.AutoCAD.GraphicsInterface;
 
 namespace Autodesk.AutoCAD.DatabaseServices
 {
-    public abstract class SymbolTable : DBObject, IEnumerable<ObjectId>
+    public abstract partial class SymbolTable : DBObject, IEnumerable<ObjectId>
     {
         internal Dictionary<string, ObjectId> Items = new(StringComparer.OrdinalIgnoreCase);
 
@@ -32,7 +32,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public SymbolTable IncludingErased => this;
     }
 
-    public abstract class SymbolTableRecord : DBObject
+    public abstract partial class SymbolTableRecord : DBObject
     {
         private string _name = "";
         public string Name
@@ -48,17 +48,17 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool IsResolved => true;
     }
 
-    public sealed class BlockTable : SymbolTable { }
-    public sealed class LayerTable : SymbolTable { }
-    public sealed class TextStyleTable : SymbolTable { }
-    public sealed class LinetypeTable : SymbolTable { }
-    public sealed class DimStyleTable : SymbolTable { }
-    public sealed class RegAppTable : SymbolTable { }
-    public sealed class UcsTable : SymbolTable { }
-    public sealed class ViewTable : SymbolTable { }
-    public sealed class ViewportTable : SymbolTable { }
+    public sealed partial class BlockTable : SymbolTable { }
+    public sealed partial class LayerTable : SymbolTable { }
+    public sealed partial class TextStyleTable : SymbolTable { }
+    public sealed partial class LinetypeTable : SymbolTable { }
+    public sealed partial class DimStyleTable : SymbolTable { }
+    public sealed partial class RegAppTable : SymbolTable { }
+    public sealed partial class UcsTable : SymbolTable { }
+    public sealed partial class ViewTable : SymbolTable { }
+    public sealed partial class ViewportTable : SymbolTable { }
 
-    public class BlockTableRecord : SymbolTableRecord, IEnumerable<ObjectId>
+    public partial class BlockTableRecord : SymbolTableRecord, IEnumerable<ObjectId>
     {
         public const string ModelSpace = "*Model_Space";
         public const string PaperSpace = "*Paper_Space";
@@ -109,7 +109,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public enum BlockScaling { Any = 0, Uniform = 1 }
 
-    public class LayerTableRecord : SymbolTableRecord
+    public partial class LayerTableRecord : SymbolTableRecord
     {
         public Color Color { get; set; } = Color.FromColorIndex(ColorMethod.ByAci, 7);
         public bool IsOff { get; set; }
@@ -128,7 +128,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public void GenerateUsageData() { }
     }
 
-    public class TextStyleTableRecord : SymbolTableRecord
+    public partial class TextStyleTableRecord : SymbolTableRecord
     {
         public string FileName { get; set; } = "";
         public string BigFontFileName { get; set; } = "";
@@ -143,7 +143,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public int FlagBits { get; set; }
     }
 
-    public class LinetypeTableRecord : SymbolTableRecord
+    public partial class LinetypeTableRecord : SymbolTableRecord
     {
         internal List<double> Dashes = new();
         public string AsciiDescription { get; set; } = "";
@@ -155,16 +155,16 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool IsScaledToFit { get; set; }
     }
 
-    public class RegAppTableRecord : SymbolTableRecord { }
+    public partial class RegAppTableRecord : SymbolTableRecord { }
 
-    public class UcsTableRecord : SymbolTableRecord
+    public partial class UcsTableRecord : SymbolTableRecord
     {
         public Point3d Origin { get; set; }
         public Vector3d XAxis { get; set; } = Vector3d.XAxis;
         public Vector3d YAxis { get; set; } = Vector3d.YAxis;
     }
 
-    public class AbstractViewTableRecord : SymbolTableRecord
+    public partial class AbstractViewTableRecord : SymbolTableRecord
     {
         public Point2d CenterPoint { get; set; }
         public double Height { get; set; } = 10;
@@ -173,10 +173,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Vector3d ViewDirection { get; set; } = Vector3d.ZAxis;
         public double ViewTwist { get; set; }
     }
-    public class ViewTableRecord : AbstractViewTableRecord { }
-    public class ViewportTableRecord : AbstractViewTableRecord { }
+    public partial class ViewTableRecord : AbstractViewTableRecord { }
+    public partial class ViewportTableRecord : AbstractViewTableRecord { }
 
-    public class DBDictionaryEntry
+    public partial class DBDictionaryEntry
     {
         public DBDictionaryEntry(string key, ObjectId value) { Key = key; Value = value; }
         public string Key { get; }
@@ -184,7 +184,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId m_value => Value;
     }
 
-    public class DBDictionary : DBObject, IEnumerable<DBDictionaryEntry>
+    public partial class DBDictionary : DBObject, IEnumerable<DBDictionaryEntry>
     {
         internal Dictionary<string, ObjectId> Items = new(StringComparer.OrdinalIgnoreCase);
         public bool Contains(string key) => key != null && Items.TryGetValue(key, out var id) && !id.IsErased;
@@ -232,7 +232,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public DBDictionary IncludingErased => this;
     }
 
-    public class Xrecord : DBObject
+    public partial class Xrecord : DBObject
     {
         private ResultBuffer _data;
         public ResultBuffer Data
@@ -244,7 +244,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Xrecord() { }
     }
 
-    public class Layout : DBObject
+    public partial class Layout : DBObject
     {
         public string LayoutName { get; set; } = "";
         public int TabOrder { get; set; }
@@ -260,7 +260,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public enum PlotRotation { Degrees000 = 0, Degrees090 = 1, Degrees180 = 2, Degrees270 = 3 }
 
-    public struct Extents2d
+    public partial struct Extents2d
     {
         public Extents2d(Point2d min, Point2d max) { MinPoint = min; MaxPoint = max; }
         public Extents2d(double x0, double y0, double x1, double y1) : this(new Point2d(x0, y0), new Point2d(x1, y1)) { }
@@ -268,12 +268,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Point2d MaxPoint { get; }
     }
 
-    public class TableStyle : DBObject
+    public partial class TableStyle : DBObject
     {
         public string Name { get; set; } = "";
     }
 
-    public class Group : DBObject
+    public partial class Group : DBObject
     {
         internal List<ObjectId> Members = new();
         public Group() { }
@@ -310,7 +310,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         Subclass = 100, Comment = 999, Int8 = 280, Bool = 290, ExtendedDataXDisp = 1012
     }
 
-    public struct TypedValue : IEquatable<TypedValue>
+    public partial struct TypedValue : IEquatable<TypedValue>
     {
         public TypedValue(int typeCode, object value) { TypeCode = (short)typeCode; Value = value; }
         public TypedValue(int typeCode) { TypeCode = (short)typeCode; Value = null; }
@@ -322,7 +322,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public override string ToString() => $"({TypeCode},{Value})";
     }
 
-    public class ResultBuffer : DisposableWrapper, IEnumerable<TypedValue>, IEnumerable
+    public partial class ResultBuffer : DisposableWrapper, IEnumerable<TypedValue>, IEnumerable
     {
         private readonly List<TypedValue> _items = new();
         public ResultBuffer() { }
@@ -335,7 +335,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ResultBufferEnumerator GetEnumeratorRb() => new ResultBufferEnumerator(_items);
     }
 
-    public class ResultBufferEnumerator : IEnumerator<TypedValue>
+    public partial class ResultBufferEnumerator : IEnumerator<TypedValue>
     {
         private readonly List<TypedValue> _l; private int _i = -1;
         internal ResultBufferEnumerator(List<TypedValue> l) { _l = l; }
@@ -349,7 +349,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
 namespace Autodesk.AutoCAD.GraphicsInterface
 {
-    public class FontDescriptor
+    public partial class FontDescriptor
     {
         public FontDescriptor(string typeFace, bool bold, bool italic, int characterSet, int pitchAndFamily)
         { TypeFace = typeFace; Bold = bold; Italic = italic; CharacterSet = characterSet; PitchAndFamily = pitchAndFamily; }

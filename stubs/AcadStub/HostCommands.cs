@@ -19,6 +19,18 @@ namespace Autodesk.AutoCAD.Hosting
             ["UCS"] = UcsCmd, ["PLAN"] = PlanCmd, ["ERASE"] = EraseCmd,
         };
 
+        /// <summary>Host commands written in other files: static methods marked [HostCommand].</summary>
+        private static Dictionary<string, Action> Natives()
+        {
+            if (_extraDone) return Native;
+            foreach (var m in typeof(Host).Assembly.GetTypes().SelectMany(t => t.GetMethods(System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic)))
+                foreach (HostCommandAttribute a in m.GetCustomAttributes(typeof(HostCommandAttribute), false))
+                    Native[a.Name] = () => m.Invoke(null, null);
+            _extraDone = true;
+            return Native;
+        }
+        private static bool _extraDone;
+
         private static Editor Ed => Doc.Editor;
         private static string F(double d) => Math.Round(d, 4).ToString("0.####", Inv);
         private static string P(Point3d p) => $"({F(p.X)},{F(p.Y)},{F(p.Z)})";
@@ -314,6 +326,17 @@ namespace Autodesk.AutoCAD.Hosting
                 }
             }
         }
+    }
+}
+
+namespace Autodesk.AutoCAD.Hosting
+{
+    /// <summary>Marks a static method of the stand-in as a host command with this name.</summary>
+    [AttributeUsage(AttributeTargets.Method, AllowMultiple = true)]
+    internal sealed class HostCommandAttribute : Attribute
+    {
+        public HostCommandAttribute(string name) { Name = name; }
+        public string Name { get; }
     }
 }
 

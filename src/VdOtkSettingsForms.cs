@@ -38,13 +38,13 @@ public class VdOtkSettingsForm : GeoWindow
 
         // Both buttons share the group "vdfmt". Any format other than "ЧерезСлеш", unknown ones
         // included, selects two lines, so exactly one starts checked.
-        _rbTwoLines = GeoUi.Radio("В две строки (мм над стрелкой, отметка под стрелкой)", "vdfmt", checkedInit: currentFormat != "ЧерезСлеш");
-        _rbSlash = GeoUi.Radio("Одной строкой через слеш, у торца стрелки (\"25/145.67м\")", "vdfmt", checkedInit: currentFormat == "ЧерезСлеш");
+        _rbTwoLines = GeoUi.Radio("В две строки (мм над стрелкой, отметка под стрелкой)", "vdfmt", isChecked: currentFormat != "ЧерезСлеш");
+        _rbSlash = GeoUi.Radio("Одной строкой через слеш, у торца стрелки (\"25/145.67м\")", "vdfmt", isChecked: currentFormat == "ЧерезСлеш");
 
         // The margin below is set on child index 2, the group, so the order of these items must
         // not change.
         Body = GeoUi.Stack(
-            GeoUi.Label("Слой меток:", muted: false),
+            GeoUi.Label("Слой меток:", secondary: false),
             _layerCombo,
             GeoUi.Group("Формат подписи метки",
                 GeoUi.Stack(_rbTwoLines, _rbSlash)));
@@ -84,8 +84,8 @@ public class VdOtkMarkEditForm : GeoWindow
         _mmBox = form.Add<TextBox>("Текст \"мм\":", GeoUi.TextBox(currentMmText));
         _elevBox = form.Add<TextBox>("Текст отметки:", GeoUi.TextBox(currentElevText));
 
-        _rbTwoLines = GeoUi.Radio("В две строки (мм над стрелкой, отметка под стрелкой)", "vdfmt", checkedInit: currentFormat != "ЧерезСлеш");
-        _rbSlash = GeoUi.Radio("Одной строкой через слеш, у торца стрелки", "vdfmt", checkedInit: currentFormat == "ЧерезСлеш");
+        _rbTwoLines = GeoUi.Radio("В две строки (мм над стрелкой, отметка под стрелкой)", "vdfmt", isChecked: currentFormat != "ЧерезСлеш");
+        _rbSlash = GeoUi.Radio("Одной строкой через слеш, у торца стрелки", "vdfmt", isChecked: currentFormat == "ЧерезСлеш");
         form.Add<StackPanel>("Формат подписи:", GeoUi.Stack(_rbTwoLines, _rbSlash));
 
         _layerCombo = form.Add<ComboBox>("Слой:", GeoUi.Combo(

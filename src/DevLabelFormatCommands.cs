@@ -51,7 +51,7 @@ namespace zenroZo
             var resMode = ed.GetKeywords(kwMode);
             if (resMode.Status == PromptStatus.Cancel) { ed.WriteMessage("\nОтменено."); return; }
             int mode = DeviationSettings.ArrowLabelMode;
-            if (resMode.Status == PromptStatus.Keyword)
+            if (resMode.Status == PromptStatus.OK)
             {
                 // Two maps to 0, Axis to 2 and Near to 3; One or any other keyword maps to 1.
                 // Enter keeps the saved mode.
@@ -83,7 +83,7 @@ namespace zenroZo
             var resScope = ed.GetKeywords(kwScope);
             if (resScope.Status == PromptStatus.Cancel) { ed.WriteMessage("\nОтменено."); return; }
             // Enter means the Layer scope.
-            string scope = resScope.Status == PromptStatus.Keyword ? resScope.StringResult : "Слой";
+            string scope = resScope.Status == PromptStatus.OK ? resScope.StringResult : "Слой";
             if (string.Equals(scope, "Mark", StringComparison.OrdinalIgnoreCase)) scope = "Метка";
             else if (string.Equals(scope, "Layer", StringComparison.OrdinalIgnoreCase)) scope = "Слой";
             else if (string.Equals(scope, "All", StringComparison.OrdinalIgnoreCase)) scope = "ВсеМетки";

@@ -144,7 +144,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public double Dimscale { get; set; } = 1;
         public double Dimtxt { get; set; }
         public double Dimasz { get; set; }
-        public int Dimdec { get; set; }
+        private int? _dimdec;
+        // The override, else the dimension style's DIMDEC (as AutoCAD reports it).
+        public int Dimdec { get => _dimdec ?? (DimensionStyle.Obj as DimStyleTableRecord)?.Dimdec ?? 4; set => _dimdec = value; }
         public string Suffix { get; set; } = "";
         public string Prefix { get; set; } = "";
         public void SetDimstyleData(DimStyleTableRecord r) { Dimtxt = r.Dimtxt; Dimasz = r.Dimasz; Dimdec = r.Dimdec; Dimscale = r.Dimscale; TextStyleId = r.Dimtxsty; }

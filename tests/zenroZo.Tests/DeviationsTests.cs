@@ -1,0 +1,319 @@
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.Geometry;
+using Xunit;
+
+namespace zenroZo.Tests;
+
+/// <summary>Deviation schemes: DEVPTS, DEVPTS2, DEVELEV, VD_OTK and its leaders/editor, label
+/// formats, spreading, facade, fact dimensions, and the automatic run of the ОТКЛОНЕНИЯ kinds.</summary>
+public class DeviationsTests
+{
+    private static readonly Type Settings = typeof(DevptsCommands).Assembly.GetType("zenroZo.DeviationSettings");
+
+    private static object Get(string name) => Settings.GetField(name).GetValue(null);
+    private static void Set(string name, object value) => Settings.GetField(name).SetValue(null, value);
+
+    /// <summary>Runs with some settings changed and puts them back afterwards.</summary>
+    private static void With(Dictionary<string, object> values, Action run)
+    {
+        var old = values.Keys.ToDictionary(k => k, Get);
+        try
+        {
+            foreach (var kv in values) Set(kv.Key, kv.Value);
+            run();
+        }
+        finally
+        {
+            foreach (var kv in old) Set(kv.Key, kv.Value);
+        }
+    }
+
+    /// <summary>Block references of model space whose definition name starts with prefix.</summary>
+    private static List<BlockReference> Marks(string prefix) =>
+        HostRun.Entities().OfType<BlockReference>()
+            .Where(b => HostRun.Open<BlockTableRecord>(b.BlockTableRecord).Name.StartsWith(prefix)).ToList();
+
+    private static List<Entity> Content(BlockReference br)
+    {
+        var def = HostRun.Open<BlockTableRecord>(br.BlockTableRecord);
+        return def.Cast<ObjectId>().Select(id => HostRun.Open<Entity>(id)).ToList();
+    }
+
+    private static List<DBText> Texts(BlockReference br) => Content(br).OfType<DBText>().ToList();
+
+    private const string WallAndPoints =
+        "LAYER\nПроект\nPLINE\n0,0\n10,0\n10,10\n\nLAYER\nСъемка\n" +
+        "POINT\n5,0.012,100\nPOINT\n10.025,5,100\n";
+
+    [Fact]
+    public void DevptsDrawsOneMarkPerPointWithDeviationInMm()
+    {
+        var output = HostRun.Run(WallAndPoints + "DEVPTS\nнаЭкране\nALL\n\nнаЭкране\nALL\n\n");
+        Assert.Contains("[DEVPTS] Обработано точек: 2.", output);
+        var marks = Marks("DEVPTS_");
+        Assert.Equal(2, marks.Count);
+        Assert.All(marks, m => Assert.Equal("Откл_точек", m.Layer));
+        var byValue = marks.ToDictionary(m => Texts(m).Single().TextString, m => Texts(m).Single());
+        Assert.Equal(new[] { "12", "25" }, byValue.Keys.OrderBy(k => k));
+        // 25 mm exceeds the default 20 mm tolerance and is red; 12 mm stays ByLayer.
+        Assert.Equal(1, byValue["25"].ColorIndex);
+        Assert.Equal(256, byValue["12"].ColorIndex);
+    }
+
+    [Fact]
+    public void DevptsInCentimetresAndAtACornerDrawsTwoMarks()
+    {
+        With(new() { ["Units"] = "СМ" }, () =>
+            HostRun.Run(WallAndPoints.Replace("POINT\n10.025,5,100\n", "POINT\n9.97,0.04,100\n") +
+                        "DEVPTS\nнаЭкране\nALL\n\nнаЭкране\nALL\n\n"));
+        var values = Marks("DEVPTS_").Select(m => Texts(m).Single().TextString).OrderBy(v => v).ToList();
+        // 12 mm -> "1"; the corner point is 40 mm from the first side and 30 mm from the second.
+        Assert.Equal(new[] { "1", "3", "4" }, values);
+    }
+
+    [Fact]
+    public void Devpts2SplitsTheOffsetAlongAndAcrossTheAxis()
+    {
+        var output = HostRun.Run("LAYER\nОси\nLINE\n0,0\n20,0\n\nLAYER\nПроект\nCIRCLE\n5,5\n0.2\nCIRCLE\n10,5\n0.2\n" +
+            "LAYER\nСъемка\nPOINT\n5.012,4.995,100\nPOINT\n10.03,5.004,100\n" +
+            "DEVPTS2\n0,0\nнаЭкране\nALL\n\nнаЭкране\nALL\n\n");
+        Assert.Contains("[ОТКЛ2] Обработано точек: 2.", output);
+        var marks = Marks("DEVPTS2_");
+        Assert.Equal(2, marks.Count);
+        var sets = marks.Select(m => string.Join(",", Texts(m).Select(t => t.TextString))).OrderBy(s => s).ToList();
+        Assert.Equal(new[] { "12,5", "30,4" }, sets);
+        var over = marks.Single(m => Texts(m).Any(t => t.TextString == "30"));
+        Assert.Equal(1, Texts(over).Single(t => t.TextString == "30").ColorIndex);
+        Assert.Equal(256, Texts(over).Single(t => t.TextString == "4").ColorIndex);
+    }
+
+    private const string ElevPoints =
+        "LAYER\nСъемка\nPOINT\n1,1,100.012\nPOINT\n2,1,99.992\nPOINT\n3,1,100.0004\nPOINT\n4,1,99.985\n";
+
+    [Fact]
+    public void DevelevWritesSignedMillimetresAndCountsTolerances()
+    {
+        var output = HostRun.Run(ElevPoints + "DEVELEV\nнаЭкране\nALL\n\n100\n");
+        Assert.Contains("выше допуска: 1, ниже допуска: 1, в допуске: 2.", output);
+        var texts = HostRun.Entities().OfType<DBText>().OrderBy(t => t.Position.X).ToList();
+        Assert.Equal(new[] { "+12", "-8", "±0", "-15" }, texts.Select(t => t.TextString));
+        Assert.Equal(new short[] { 1, 256, 256, 1 }, texts.Select(t => (short)t.ColorIndex));
+        Assert.All(texts, t => Assert.Equal("Откл_высот", t.Layer));
+        Assert.Equal("ГОСТ (наклонный)", HostRun.Open<TextStyleTableRecord>(texts[0].TextStyleId).Name);
+        // The lower left corner of the label sits on the point.
+        Assert.Equal(new Point3d(1, 1, 0), texts[0].Position);
+    }
+
+    [Fact]
+    public void DevelevTakesTheDesignFromAPickedPointAndAsymmetricTolerances()
+    {
+        With(new() { ["ElevTolUpMm"] = 5.0, ["ElevTolDownMm"] = 30.0 }, () =>
+        {
+            var output = HostRun.Run(ElevPoints + "DEVELEV\nнаЭкране\nALL\n\nТочка\n7,7,100.002\n");
+            Assert.Contains("Проектная отметка по объекту: 100.002", output);
+            Assert.Contains("выше допуска: 1, ниже допуска: 0, в допуске: 3.", output);
+        });
+        var texts = HostRun.Entities().OfType<DBText>().OrderBy(t => t.Position.X).ToList();
+        Assert.Equal(new[] { "+10", "-10", "-2", "-17" }, texts.Select(t => t.TextString));
+    }
+
+    [Fact]
+    public void DeviationsKindsRunWithoutQuestionsFromTheChosenLayers()
+    {
+        // What ОТКЛОНЕНИЯ sets after its window: the layers, then the kind's command runs.
+        HostRun.Run(WallAndPoints + "LAYER\nЧужое\nPOINT\n5,0.5,100\n");
+        string output = null;
+        With(new()
+        {
+            ["Auto"] = true,
+            ["AutoProjLayers"] = new List<string> { "Проект" },
+            ["AutoPtLayers"] = new List<string> { "Съемка" }
+        }, () => output = HostRun.Run("DEVPTS\n", keep: true));
+        Assert.DoesNotContain("поСлою", output);
+        Assert.Contains("[DEVPTS] Обработано точек: 2.", output);
+    }
+
+    [Fact]
+    public void AutoRunTakesHandedPointsAndDesignElevation()
+    {
+        HostRun.Run(ElevPoints);
+        var ids = HostRun.Entities().OfType<DBPoint>().Take(2).Select(p => p.ObjectId).ToList();
+        string output = null;
+        With(new() { ["Auto"] = true, ["AutoPtIds"] = ids, ["AutoElev"] = 100.01 },
+            () => output = HostRun.Run("DEVELEV\n", keep: true));
+        Assert.DoesNotContain("Проектная отметка, м", output);
+        var texts = HostRun.Entities().OfType<DBText>().OrderBy(t => t.Position.X).Select(t => t.TextString);
+        Assert.Equal(new[] { "+2", "-18" }, texts);
+    }
+
+    private const string VdScene =
+        "LAYER\nПроект\nPLINE\n0,0\n10,0\n\nCIRCLE\n5,5\n0.2\nLAYER\nСъемка\n" +
+        "POINT\n2,0.01,1\nPOINT\n2,0.025,3\nPOINT\n6,-0.005,1\n" +
+        "POINT\n5.21,5,1\nPOINT\n5.01,5.2,1\nPOINT\n4.81,5,1.1\n";
+
+    [Fact]
+    public void VdOtkMarksWallPointsAndColumnBeltsWithLeaders()
+    {
+        var output = HostRun.Run(VdScene + "VD_OTK\nнаЭкране\nALL\n\nоЦентра\nнаЭкране\nALL\n\n");
+        Assert.Contains("[VD_OTK] Меток: 4, за допуском: 1.", output);
+        var marks = Marks("VDOTK_");
+        Assert.Equal(4, marks.Count);
+        Assert.All(marks, m => Assert.Equal("Откл_вертикальности", m.Layer));
+        // Wall: deviation over the arrow, elevation under it.
+        var wall = marks.Single(m => m.Position == new Point3d(2, 0.025, 0));
+        Assert.Equal(new[] { "25", "3.00" }, Texts(wall).Select(t => t.TextString));
+        Assert.Equal(1, Texts(wall)[0].ColorIndex);
+        // Column: the belt's fitted centre is 10 mm east of the design centre.
+        var column = marks.Single(m => m.Position.DistanceTo(new Point3d(5.01, 5, 0)) < 1e-9);
+        Assert.Equal(new[] { "10", "1.03", "0" }, Texts(column).Select(t => t.TextString));
+        var leaders = HostRun.Entities().OfType<Line>().Where(l => l.Layer == "Откл_вертикальности_Выноски").ToList();
+        Assert.Equal(4, leaders.Count);
+        var toColumn = leaders.Single(l => l.StartPoint == new Point3d(5, 5, 0));
+        Assert.Equal(column.Position, toColumn.EndPoint);
+    }
+
+    [Fact]
+    public void VdOtkLeadersFollowMovedMarksAndGoWithErasedOnes()
+    {
+        HostRun.Run(VdScene + "VD_OTK\nнаЭкране\nALL\n\nпоОкружности\nнаЭкране\nALL\n\n");
+        var marks = Marks("VDOTK_");
+        Assert.Equal(6, marks.Count);
+        using (var tr = HostRun.Db.TransactionManager.StartTransaction())
+        {
+            var m = (BlockReference)tr.GetObject(marks[0].ObjectId, OpenMode.ForWrite);
+            m.Position = new Point3d(20, 20, 0);
+            tr.Commit();
+        }
+        var output = HostRun.Run($"ERASE\n{marks[1].Handle}\n\nВЫНОСКИ_ВЕРТИКАЛЬНОСТИ\nВЫНОСКИ_ВЕРТИКАЛЬНОСТИ\n", keep: true);
+        Assert.Contains("Обновлено выносок: 1, удалено: 1.", output);
+        Assert.Contains("Обновлено выносок: 0, удалено: 0.", output);
+        var leaders = HostRun.Entities().OfType<Line>().Where(l => l.Layer == "Откл_вертикальности_Выноски").ToList();
+        Assert.Equal(5, leaders.Count);
+        Assert.Contains(leaders, l => l.EndPoint == new Point3d(20, 20, 0));
+    }
+
+    [Fact]
+    public void VdOtkStopsOnPointsWithoutHeightOrBeltsWithoutCircle()
+    {
+        var output = HostRun.Run(VdScene + "POINT\n3,0.01,0\nVD_OTK\nнаЭкране\nALL\n\n\nнаЭкране\nALL\n\n");
+        Assert.Contains("[VD_OTK] У 1 точек нет высоты (Z = 0): (3.000,0.010)", output);
+        Assert.Empty(Marks("VDOTK_"));
+
+        output = HostRun.Run(VdScene.Replace("POINT\n4.81,5,1.1\n", "POINT\n4.81,5,2\n") + "VD_OTK\nнаЭкране\nALL\n\n\nнаЭкране\nALL\n\n");
+        Assert.Contains("колонна (5.000,5.000), пояс Z≈1.00: 2 точ. (нужно не меньше 3)", output);
+        Assert.Contains("колонна (5.000,5.000), пояс Z≈2.00: 1 точ.", output);
+        Assert.Empty(Marks("VDOTK_"));
+    }
+
+    [Fact]
+    public void VdOtkPairModesDrawBottomAndTopCells()
+    {
+        const string pairs = "LAYER\nПроект\nPLINE\n0,0\n10,0\n\nLAYER\nСъемка\n" +
+            "POINT\n2,0.004,1\nPOINT\n2.1,-0.022,3\nPOINT\n7,0.01,1\n";
+        string output = null;
+        With(new() { ["VdMode"] = "НиВ" }, () =>
+            output = HostRun.Run(pairs + "VD_OTK\nнаЭкране\nALL\n\nнаЭкране\nALL\n\n"));
+        Assert.Contains("Точки без пары (1): (7.000,0.010) Z=1.000", output);
+        var pair = Marks("VDPAIR_").Single();
+        Assert.Equal(new Point3d(2, 0.004, 0), pair.Position);
+        Assert.Equal(new[] { "В", "22", "Н", "4" }, Texts(pair).Select(t => t.TextString));
+        Assert.Equal(1, Texts(pair)[1].ColorIndex);   // 22 > 20 mm at the top
+
+        With(new() { ["VdMode"] = "ВотН" }, () =>
+            HostRun.Run(pairs + "VD_OTK\nнаЭкране\nALL\n\nнаЭкране\nALL\n\n"));
+        pair = Marks("VDPAIR_").Single();
+        // Bottom 4 mm from the design; top 26 mm from the bottom, the other way.
+        Assert.Equal(new[] { "26", "Н", "4" }, Texts(pair).Select(t => t.TextString));
+        Assert.Equal(2, Content(pair).OfType<Line>().Count());   // the verticality sign
+    }
+
+    [Fact]
+    public void VdOtkEditorChangesNumbersToleranceAndLayerOfAMark()
+    {
+        HostRun.Run("LAYER\nОси\nLINE\n0,0\n20,0\n\nLAYER\nПроект\nCIRCLE\n5,5\n0.2\nLAYER\nСъемка\nPOINT\n5.012,4.995,100\n" +
+            "DEVPTS2\n0,0\nнаЭкране\nALL\n\nнаЭкране\nALL\n\n" + ElevPoints.Replace("LAYER\nСъемка\n", "") +
+            "DEVELEV\nнаЭкране\n30,30\n\n100\n");
+        var mark = Marks("DEVPTS2_").Single();
+        var text = HostRun.Entities().OfType<DBText>().Single();
+        var output = HostRun.Run($"РЕДАКТОР_ВЕРТИКАЛЬНОСТИ\n{mark.Handle}\n13\nДа\n\n\nПравка\n" +
+            $"{text.Handle}\n+11\n\n0.5\nНет\n\n", keep: true);
+        Assert.Contains("Изменено меток: 2.", output);
+        var texts = Texts(Marks("DEVPTS2_").Single());
+        Assert.Equal(new[] { "13", "5" }, texts.Select(t => t.TextString));
+        Assert.Equal(1, texts[0].ColorIndex);
+        Assert.All(Content(Marks("DEVPTS2_").Single()), e => Assert.Equal("Правка", e.Layer));
+        var edited = HostRun.Open<DBText>(text.ObjectId);
+        Assert.Equal(("+11", 0.5, (short)256), (edited.TextString, edited.Height, (short)edited.ColorIndex));
+    }
+
+    [Fact]
+    public void LabelFormatAppliesTheTypedFormatToAllMarks()
+    {
+        HostRun.Run("LAYER\nОси\nLINE\n0,0\n20,0\n\nLAYER\nПроект\nCIRCLE\n5,5\n0.2\nLAYER\nСъемка\nPOINT\n5.012,4.995,100\n" +
+            "DEVPTS2\n0,0\nнаЭкране\nALL\n\nнаЭкране\nALL\n\n");
+        try
+        {
+            var output = HostRun.Run("ФОРМАТ_ПОДПИСЕЙ\nОдноСтрокой\nВсеМетки\n", keep: true);
+            Assert.Contains("Формат: одна строка; область: ВсеМетки; изменено меток: 1", output);
+            // One line at the tip: left-aligned, or right-aligned where the arrow points left/down.
+            Assert.All(Texts(Marks("DEVPTS2_").Single()), t => Assert.NotEqual(TextHorizontalMode.TextCenter, t.HorizontalMode));
+            Assert.Equal(1, Get("ArrowLabelMode"));
+            HostRun.Run("DEVLBL2\n", keep: true);
+            Assert.All(Texts(Marks("DEVPTS2_").Single()), t => Assert.Equal(TextHorizontalMode.TextCenter, t.HorizontalMode));
+        }
+        finally
+        {
+            Set("ArrowLabelMode", 0);
+            Set("TwoLineLabels", true);
+        }
+    }
+
+    [Fact]
+    public void SpreadMovesMarksAwayFromTheBoltOnceAndRemembersIt()
+    {
+        HostRun.Run("LAYER\nОси\nLINE\n0,0\n20,0\n\nLAYER\nПроект\nCIRCLE\n5,5\n0.2\nLAYER\nСъемка\nPOINT\n5.012,4.995,100\n" +
+            "DEVPTS2\n0,0\nнаЭкране\nALL\n\nнаЭкране\nALL\n\n");
+        var output = HostRun.Run("РАЗДВИЖКА_ВСЕ\n", keep: true);
+        Assert.Contains("Меток анкерных болтов: 1", output);
+        var moved = Marks("DEVPTS2_").Single();
+        Assert.NotEqual(Point3d.Origin, moved.Position);
+        Assert.Equal("5.0000|5.0000", moved.GetXDataForApplication("ZENROZO_BOLT").AsArray()[1].Value);
+        // The mark keeps to the upper right of the lone bolt, 5 cm clear of it.
+        var box = Content(moved).Select(e => e.GeometricExtents).Aggregate((a, b) => { a.AddExtents(b); return a; });
+        Assert.True(box.MinPoint.X + moved.Position.X >= 5.05 && box.MinPoint.Y + moved.Position.Y >= 5.05);
+        HostRun.Run("ТЕСТКНОПКИ\n\n", keep: true);
+        Assert.Equal(moved.Position, Marks("DEVPTS2_").Single().Position);
+    }
+
+    [Fact]
+    public void FacadeSignsDeviationsFromTheObserverInTheWallPlane()
+    {
+        var output = HostRun.Run("LAYER\nСтена\nLINE\n0,0\n10,0\n\nLAYER\nСъемка\nPOINT\n2,0.012,101\nPOINT\n6,-0.004,104\n" +
+            "FACADE\n5,0\n5,-5\nнаЭкране\nALL\n\n\n");
+        Assert.Contains("Готово. Обработано точек: 2", output);
+        var texts = HostRun.Entities().OfType<DBText>().Where(t => t.Layer == "Отклонения_стены").ToList();
+        var plus = texts.Single(t => t.TextString == "+12");
+        var minus = texts.Single(t => t.TextString == "-4");
+        Assert.Equal((5, 1), ((int)plus.ColorIndex, (int)minus.ColorIndex));
+        // Placed along the wall at the point's own height.
+        Assert.Equal(2, plus.Position.X, 6);
+        Assert.True(plus.Position.Z > 101);
+        Assert.NotNull(HostRun.Record<UcsTableRecord>(HostRun.Db.UcsTableId, "ФАССТЕНА"));
+    }
+
+    [Fact]
+    public void FactDimensionsFromAxisNeedTheGeoStyle()
+    {
+        const string scene = "LAYER\nОси\nLINE\n0,0\n20,0\n\nLAYER\nПроект\nLINE\n0,5\n20,5\n\n" +
+            "LAYER\nСъемка\nPOINT\n3,5.012,10\nPOINT\n8,4.993,10\n";
+        var output = HostRun.Run(scene + "DEVDIM\nОсь\n");
+        Assert.Contains("В чертеже нет размерного стиля \"GEO 0.000\"", output);
+
+        HostRun.Run("ZENROZO\n" + scene + "DEVDIM\nОсь\n10,0\n10,5\nALL\n\n");
+        var dims = HostRun.Entities().OfType<AlignedDimension>().OrderBy(d => d.XLine1Point.X).ToList();
+        Assert.Equal(2, dims.Count);
+        Assert.Equal(new[] { "5.000\\X<>", "5.000\\X<>" }, dims.Select(d => d.DimensionText));
+        Assert.Equal(5.012, dims[0].Measurement, 9);
+        Assert.Equal("GEO 0.000", dims[0].DimensionStyleName);
+    }
+}

@@ -173,6 +173,25 @@ public class DeviationsTests
     }
 
     [Fact]
+    public void VdOtkOneLineFormatAndRedrawOfDrawnMarksInAnotherFormat()
+    {
+        With(new() { ["VdFormat"] = "ЧерезСлеш" }, () =>
+            HostRun.Run(VdScene + "VD_OTK\nнаЭкране\nALL\n\nоЦентра\nнаЭкране\nALL\n\n"));
+        var wall = Marks("VDOTK_").Single(m => m.Position == new Point3d(2, 0.025, 0));
+        Assert.Equal(new[] { "25/3.00м" }, Texts(wall).Select(t => t.TextString));
+
+        // What the settings window does after its format question: the drawn marks are redrawn.
+        var reformat = typeof(VdOtkCommands).GetMethod("Reformat", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic);
+        Assert.Equal(4, reformat.Invoke(null, new object[] { HostRun.Db, "ДвеСтроки" }));
+        wall = Marks("VDOTK_").Single(m => m.Position == new Point3d(2, 0.025, 0));
+        Assert.Equal(new[] { "25", "3.00" }, Texts(wall).Select(t => t.TextString));
+        Assert.All(Texts(wall), t => Assert.Equal(1, t.ColorIndex));
+        var column = Marks("VDOTK_").Single(m => m.Position.DistanceTo(new Point3d(5.01, 5, 0)) < 1e-9);
+        Assert.Equal(new[] { "10", "1.03", "0" }, Texts(column).Select(t => t.TextString));
+        Assert.Equal(2, Content(column).OfType<Polyline>().Count());
+    }
+
+    [Fact]
     public void VdOtkLeadersFollowMovedMarksAndGoWithErasedOnes()
     {
         HostRun.Run(VdScene + "VD_OTK\nнаЭкране\nALL\n\nпоОкружности\nнаЭкране\nALL\n\n");

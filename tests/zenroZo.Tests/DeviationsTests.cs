@@ -335,4 +335,29 @@ public class DeviationsTests
         Assert.Equal(5.012, dims[0].Measurement, 9);
         Assert.Equal("GEO 0.000", dims[0].DimensionStyleName);
     }
+
+    private const string PileScene =
+        "LAYER\nСваи_проект\nБЛОККРУГ\nСВАЯ\n10,10\n0.2\nБЛОККРУГ\nСВАЯ\n20,10\n0.2\nLAYER\n42_СВАИ\n" +
+        "ТОЧКАКОД\n10.212,10,100.012\n1\nSV1\nТОЧКАКОД\n10.012,10.2,100.008\n2\nSV1\nТОЧКАКОД\n9.812,10,100.010\n3\nSV1\n" +
+        "ТОЧКАКОД\n20.2,10.005,100.3\n4\nSW2\nТОЧКАКОД\n20,10.205,100.3\n5\nSW2\nТОЧКАКОД\n19.8,10.005,100.3\n6\nSW2\n" +
+        "ТОЧКАКОД\n30,30,100\n7\nSV3\n";
+
+    [Fact(Skip = "PileDeviationCommands stays out of the build until CodeDict (codes issue) lands")]
+    public void PiledevFitsEachPileAndSkipsProcessedPoints()
+    {
+        var output = HostRun.Run(PileScene + "PILEDEV\n10,10\n10.212,10\n");
+        Assert.Contains("SV1: точек 3, R=0.200 м, проект «СВАЯ» (окружность блока), X=12 мм, Y=0 мм", output);
+        Assert.Contains("в журнале кодов не задана проектная отметка SV1, ΔH не рассчитано", output);
+        Assert.Contains("SV3: найдено точек 1, нужны 3 или 4 - расчёт пропущен.", output);
+        Assert.Contains("Построено отклонений: 2; групп пропущено: 1.", output);
+        var fitted = HostRun.Entities().OfType<Circle>().Where(c => c.Layer == "Откл_окружности").ToList();
+        Assert.Equal(2, fitted.Count);
+        Assert.Contains(fitted, c => c.Center.DistanceTo(new Point3d(10.012, 10, 0)) < 1e-9);
+        Assert.Equal("н.с.", HostRun.Entities().OfType<DBText>().Single(t => t.Layer == "Откл_высот").TextString);
+        Assert.Equal(2, Marks("PILEDEV_").Count);
+
+        output = HostRun.Run("PILEDEV\n10,10\n10.212,10\n", keep: true);
+        Assert.Contains("Построено отклонений: 0; групп пропущено: 1.", output);
+        Assert.Contains("уже рассчитанных пропущено 6", output);
+    }
 }

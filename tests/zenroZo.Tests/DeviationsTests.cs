@@ -360,4 +360,33 @@ public class DeviationsTests
         Assert.Contains("Построено отклонений: 0; групп пропущено: 1.", output);
         Assert.Contains("уже рассчитанных пропущено 6", output);
     }
+
+    [Fact(Skip = "AsBuiltCommands stays out of the build until StampCommands and GostCheckCommands (documents issue) land")]
+    public void AsBuiltImportsTheSurveyFileOnCodeLayers()
+    {
+        var file = Path.Combine(Path.GetTempPath(), "zenrozo_asbuilt_" + Guid.NewGuid().ToString("N") + ".txt");
+        File.WriteAllText(file, "1 100.000 200.000 10.500 COL\n2;100.010;205.000;10.512;COL\nплохая строка\n3 101 206 9.9\n");
+        try
+        {
+            var type = typeof(DevptsCommands).Assembly.GetType("zenroZo.AsBuiltCommands");
+            var runAuto = type.GetMethod("RunAuto", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic);
+            HostRun.Run("");
+            var sw = new StringWriter();
+            Autodesk.AutoCAD.Hosting.Host.Out = sw;
+            runAuto.Invoke(null, new object[] { Autodesk.AutoCAD.Hosting.Host.Doc, file, false, 500, false });
+            var output = sw.ToString();
+            Assert.Contains("Пропущена строка (меньше 4 значений): плохая строка", output);
+            Assert.Contains("[ИМПОРТСХЕМА] Импортировано точек: 3 из", output);
+            // Rules live in the registry, which answers nothing here: no code is checked.
+            Assert.Contains("Ни один код не назначен на проверку.", output);
+            var pts = HostRun.Entities().OfType<DBPoint>().ToList();
+            Assert.Equal(new[] { "COL_ТЧК", "COL_ТЧК", "БЕЗКОД_ТЧК" }, pts.Select(p => p.Layer));
+            Assert.Equal(new Point3d(200, 100, 10.5), pts[0].Position);
+            var texts = HostRun.Entities().OfType<DBText>().Select(t => (t.Layer, t.TextString)).ToList();
+            Assert.Contains(("COL_ВЫС", " 10.512"), texts);
+            Assert.Contains(("COL_НОМ", "2 "), texts);
+            Assert.Contains(("COL_КОД", " COL"), texts);
+        }
+        finally { File.Delete(file); }
+    }
 }

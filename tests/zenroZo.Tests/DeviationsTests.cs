@@ -161,11 +161,11 @@ public class DeviationsTests
         Assert.All(marks, m => Assert.Equal("Откл_вертикальности", m.Layer));
         // Wall: deviation over the arrow, elevation under it.
         var wall = marks.Single(m => m.Position == new Point3d(2, 0.025, 0));
-        Assert.Equal(new[] { "25", "3.00" }, Texts(wall).Select(t => t.TextString));
+        Assert.Equal(new[] { "25", "3.00м" }, Texts(wall).Select(t => t.TextString));
         Assert.Equal(1, Texts(wall)[0].ColorIndex);
         // Column: the belt's fitted centre is 10 mm east of the design centre.
         var column = marks.Single(m => m.Position.DistanceTo(new Point3d(5.01, 5, 0)) < 1e-9);
-        Assert.Equal(new[] { "10", "1.03", "0" }, Texts(column).Select(t => t.TextString));
+        Assert.Equal(new[] { "10", "1.03м", "0" }, Texts(column).Select(t => t.TextString));
         var leaders = HostRun.Entities().OfType<Line>().Where(l => l.Layer == "Откл_вертикальности_Выноски").ToList();
         Assert.Equal(4, leaders.Count);
         var toColumn = leaders.Single(l => l.StartPoint == new Point3d(5, 5, 0));
@@ -184,10 +184,10 @@ public class DeviationsTests
         var reformat = typeof(VdOtkCommands).GetMethod("Reformat", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic);
         Assert.Equal(4, reformat.Invoke(null, new object[] { HostRun.Db, "ДвеСтроки" }));
         wall = Marks("VDOTK_").Single(m => m.Position == new Point3d(2, 0.025, 0));
-        Assert.Equal(new[] { "25", "3.00" }, Texts(wall).Select(t => t.TextString));
+        Assert.Equal(new[] { "25", "3.00м" }, Texts(wall).Select(t => t.TextString));
         Assert.All(Texts(wall), t => Assert.Equal(1, t.ColorIndex));
         var column = Marks("VDOTK_").Single(m => m.Position.DistanceTo(new Point3d(5.01, 5, 0)) < 1e-9);
-        Assert.Equal(new[] { "10", "1.03", "0" }, Texts(column).Select(t => t.TextString));
+        Assert.Equal(new[] { "10", "1.03м", "0" }, Texts(column).Select(t => t.TextString));
         Assert.Equal(2, Content(column).OfType<Polyline>().Count());
     }
 

@@ -134,6 +134,25 @@ public class DeviationsTests
     }
 
     [Fact]
+    public void DeviationsAxesAndVerticalityKindsAskOnlyTheBuildingAxis()
+    {
+        HostRun.Run("LAYER\nОси\nLINE\n0,-5\n20,-5\n\n" + VdScene);
+        var auto = new Dictionary<string, object>
+        {
+            ["Auto"] = true,
+            ["AutoProjLayers"] = new List<string> { "Проект" },
+            ["AutoPtLayers"] = new List<string> { "Съемка" }
+        };
+        string output = null;
+        With(auto, () => output = HostRun.Run("VD_OTK\n", keep: true));
+        Assert.DoesNotContain("Колонны считать", output);
+        Assert.Contains("[VD_OTK] Меток: 4, за допуском: 1.", output);
+        With(auto, () => output = HostRun.Run("DEVPTS2\n5,-5\n", keep: true));
+        Assert.Contains("Укажите ось здания", output);
+        Assert.Contains("[ОТКЛ2] Обработано точек: 6.", output);
+    }
+
+    [Fact]
     public void AutoRunTakesHandedPointsAndDesignElevation()
     {
         HostRun.Run(ElevPoints);
@@ -209,6 +228,24 @@ public class DeviationsTests
         var leaders = HostRun.Entities().OfType<Line>().Where(l => l.Layer == "Откл_вертикальности_Выноски").ToList();
         Assert.Equal(5, leaders.Count);
         Assert.Contains(leaders, l => l.EndPoint == new Point3d(20, 20, 0));
+    }
+
+    [Fact]
+    public void VdOtkStartRepointsLeadersOfOpenDrawingsSilently()
+    {
+        HostRun.Run(VdScene + "VD_OTK\nнаЭкране\nALL\n\nоЦентра\nнаЭкране\nALL\n\n");
+        var mark = Marks("VDOTK_")[0];
+        using (var tr = HostRun.Db.TransactionManager.StartTransaction())
+        {
+            ((BlockReference)tr.GetObject(mark.ObjectId, OpenMode.ForWrite)).Position = new Point3d(30, 30, 0);
+            tr.Commit();
+        }
+        VdOtkCommands.Initialize();
+        try
+        {
+            Assert.Contains(HostRun.Entities().OfType<Line>(), l => l.EndPoint == new Point3d(30, 30, 0));
+        }
+        finally { VdOtkCommands.Cleanup(); }
     }
 
     [Fact]

@@ -205,6 +205,8 @@ public class DeviationsTests
         wall = Marks("VDOTK_").Single(m => m.Position == new Point3d(2, 0.025, 0));
         Assert.Equal(new[] { "25", "3.00м" }, Texts(wall).Select(t => t.TextString));
         Assert.All(Texts(wall), t => Assert.Equal(1, t.ColorIndex));
+        // The mark's record follows its new layout (the GOST check compares the two).
+        Assert.Contains("(300 25|3.00м|#1)", HostRun.Run("LIST\n", keep: true));
         var column = Marks("VDOTK_").Single(m => m.Position.DistanceTo(new Point3d(5.01, 5, 0)) < 1e-9);
         Assert.Equal(new[] { "10", "1.03м", "0" }, Texts(column).Select(t => t.TextString));
         Assert.Equal(2, Content(column).OfType<Polyline>().Count());

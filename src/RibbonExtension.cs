@@ -401,7 +401,7 @@ namespace zenroZo
         /// <summary>
         /// Все кнопки всех панелей (без разделителей строк).
         /// </summary>
-        internal static IEnumerable<(string Panel, string Text, string Command, string Tooltip)> DescribeButtons()
+        internal static IEnumerable<(string Section, string Label, string Command, string Tooltip)> DescribeButtons()
         {
             // This lists every button, including disabled ones and ones the current profile hides.
             // DescribeMenuButtons applies those filters.
@@ -416,7 +416,7 @@ namespace zenroZo
         }
 
         /// <summary>Пункты верхнего меню - только включённые кнопки команд текущего профиля (кнопки сторонних библиотек - всегда, как в ленте).</summary>
-        internal static IEnumerable<(string Panel, string Text, string Command, string Tooltip)> DescribeMenuButtons()
+        internal static IEnumerable<(string Section, string Label, string Command, string Tooltip)> DescribeMenuButtons()
         {
             HashSet<string> enabledCommands = BuildProfile.LoadEnabledCommands();
             foreach (PanelSpec panel in AllPanels())

@@ -958,7 +958,7 @@ namespace zenroZo
                     Children = { _list, right }
                 };
 
-                AddButton("Закрыть", Close, primary: true, cancel: true);
+                AddButton("Закрыть", Close, isDefault: true, isCancel: true);
 
                 // Первый выбираемый пункт, не первый в списке: иначе при открытии был бы
                 // выделен заголовок раздела и правая панель осталась бы пустой.

@@ -23,7 +23,9 @@ namespace Autodesk.AutoCAD.Hosting
         private static Dictionary<string, Action> Natives()
         {
             if (_extraDone) return Native;
-            foreach (var m in typeof(Host).Assembly.GetTypes().SelectMany(t => t.GetMethods(System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic)))
+            Type[] types;
+            try { types = typeof(Host).Assembly.GetTypes(); } catch (System.Reflection.ReflectionTypeLoadException ex) { types = ex.Types.Where(t => t != null).ToArray(); }
+            foreach (var m in types.SelectMany(t => t.GetMethods(System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic)))
                 foreach (HostCommandAttribute a in m.GetCustomAttributes(typeof(HostCommandAttribute), false))
                     Native[a.Name] = () => m.Invoke(null, null);
             _extraDone = true;

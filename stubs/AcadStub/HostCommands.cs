@@ -347,6 +347,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         /// <summary>Extra text that LIST prints for entity types it has no case for.</summary>
         public static string DescribeExtra(this Entity e) => e switch
         {
+            Table t => t.Describe(),
             _ => "",
         };
     }

@@ -24,6 +24,9 @@ internal static class HostRun
             Host.Out = sw;
             if (!_loaded)
             {
+                // The plug-in installs its fonts into the user's local data folder: keep that under temp.
+                var data = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "zenroZo.Tests.data")).FullName;
+                Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
                 Host.Load(Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, "zenroZo.dll")));
                 _loaded = true;
             }

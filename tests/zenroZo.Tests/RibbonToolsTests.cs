@@ -56,3 +56,51 @@ public class RibbonToolsTests
         Assert.Empty(HostRun.Entities());
     }
 }
+
+public class RsizeTests
+{
+    [Fact]
+    public void RsizeLabelsRectanglesAndSquaresAvoidingObjects()
+    {
+        var output = HostRun.Run("LUPREC\n2\nPLINE\n0,0\n2,0\n2,1\n0,1\nЗамкнуть\n" +
+            "PLINE\n5,0\n6,1\n5,2\n4,1\n5,0\n\nPLINE\n8,0\n9,0\n8,1\nЗамкнуть\n" +
+            "LINE\n3,1.5\n3,2.2\n\nКОРОБКИ\nALL\n\n0.25\n");
+        Assert.Contains("Коробки: размеров проставлено 2, пропущено не прямоугольных 1.", output);
+        var leaders = HostRun.Entities().OfType<MLeader>().ToList();
+        Assert.Equal(2, leaders.Count);
+        var a = leaders.Single(l => l.GetFirstVertex(0) == new Point3d(1, 0.5, 0));
+        var b = leaders.Single(l => l.GetFirstVertex(0) == new Point3d(5, 1, 0));
+        Assert.Equal("2.00×1.00", a.MText.Contents);
+        Assert.Equal("1.41×1.41", b.MText.Contents);
+        // The up-right place of the first label is crossed by the line, so it goes up-left.
+        Assert.True(a.TextLocation.X < 0 && a.TextLocation.Y > 1);
+        Assert.True(b.TextLocation.X > 5 && b.TextLocation.Y > 2);
+    }
+
+    [Fact]
+    public void RsizeRectangleTestAndPlacementRules()
+    {
+        Polyline Pl(bool closed, params double[] xy)
+        {
+            var pl = new Polyline();
+            for (int i = 0; i < xy.Length / 2; i++) pl.AddVertexAt(i, new Point2d(xy[2 * i], xy[2 * i + 1]), 0, 0, 0);
+            pl.Closed = closed;
+            return pl;
+        }
+        Assert.NotNull(RsizeCommands.RectangleCorners(Pl(false, 0, 0, 3, 0, 3, 2, 0, 2, 0, 0)));
+        Assert.Null(RsizeCommands.RectangleCorners(Pl(false, 0, 0, 3, 0, 3, 2, 0, 2)));
+        Assert.Null(RsizeCommands.RectangleCorners(Pl(true, 0, 0, 3, 0, 3.2, 2, 0, 2)));
+        var bulged = Pl(true, 0, 0, 3, 0, 3, 2, 0, 2);
+        bulged.SetBulgeAt(1, 0.5);
+        Assert.Null(RsizeCommands.RectangleCorners(bulged));
+        // Vertical first side: the horizontal size is still written first.
+        Assert.Equal("3.000×2.000", RsizeCommands.SizeLabel(RsizeCommands.RectangleCorners(Pl(true, 0, 0, 0, 2, 3, 2, 3, 0)), 3));
+
+        // With every place taken the first one is kept and reported as not free.
+        var c = RsizeCommands.RectangleCorners(Pl(true, 0, 0, 1, 0, 1, 1, 0, 1));
+        var everything = new List<RsizeCommands.Box> { new(-100, -100, 100, 100) };
+        Assert.False(RsizeCommands.TryPlace(c, "1×1", 0.25, new(), everything, out var arrow, out var landing, out var right, out _));
+        Assert.True(right);
+        Assert.True(landing.X > arrow.X && landing.Y > arrow.Y);
+    }
+}

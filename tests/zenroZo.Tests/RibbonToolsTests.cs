@@ -104,3 +104,104 @@ public class RsizeTests
         Assert.True(landing.X > arrow.X && landing.Y > arrow.Y);
     }
 }
+
+public class ApartmentAreaTests
+{
+    private static string Room(string layer, params string[] pts) => $"LAYER\n{layer}\nPLINE\n{string.Join("\n", pts)}\nЗамкнуть\n";
+
+    private static string Plan =>
+        Room("1_1-кв.", "0,0", "6,0", "6,4", "0,4") +
+        Room("1_1-кв._Кухня", "6,0", "9,0", "9,4", "6,4") +
+        Room("1_1-кв._балкон", "0,-1.5", "6,-1.5", "6,0", "0,0") +
+        Room("1_2-кв.", "10,0", "14,0", "14,4", "10,4") +
+        Room("1_2-кв._лоджия", "10,4", "13,4", "13,5", "10,5") +
+        Room("МОП_1", "0,5", "9,5", "9,7", "0,7") +
+        Room("Прочее", "20,0", "21,0", "21,1");
+
+    private static List<string> Labels() => HostRun.Entities().OfType<MText>().Select(t => t.Contents).OrderBy(s => s, StringComparer.Ordinal).ToList();
+
+    private static Polyline Find(string layer) => HostRun.Entities().OfType<Polyline>().Single(p => p.Layer == layer);
+
+    [Fact]
+    public void ApartmentAreaSumsFlatsRoomsAndMop()
+    {
+        var output = HostRun.Run(Plan + "КВАРТИРОГРАФИЯ\nALL\n\n\n");
+        Assert.Contains("Квартирография: квартир 2, помещений 5, МОП 1.", output);
+        Assert.Contains("1_1-кв. помещений 3, площадь 39.00", output);
+        Assert.Contains("1_2-кв. помещений 2, площадь 18.00", output);
+        Assert.Contains("МОП: площадь 18.00", output);
+        Assert.Contains("Пропущено полилиний на слоях не по схеме: 1.", output);
+        Assert.DoesNotContain("перекрываются", output);
+        Assert.Equal(new[] { "1-я кв.\\P39.00", "2-я кв.\\P18.00", "Кухня\\P12.00", "МОП\\P18.00", "балкон\\P9.00", "лоджия\\P3.00" }, Labels());
+
+        var texts = HostRun.Entities().OfType<MText>().ToList();
+        var flat1 = texts.Single(t => t.Contents.StartsWith("1-я"));
+        Assert.Equal(new Point3d(3, 2, 0), flat1.Location);
+        Assert.Equal("1_1-кв.", flat1.Layer);
+        // The kitchen's label is inside its contour at the lower left.
+        var kitchen = texts.Single(t => t.Contents.StartsWith("Кухня"));
+        Assert.Equal(AttachmentPoint.TopLeft, kitchen.Attachment);
+        var e = kitchen.GeometricExtents;
+        Assert.True(e.MinPoint.X > 6 && e.MaxPoint.X < 9 && e.MinPoint.Y > 0 && e.MaxPoint.Y < 4);
+        Assert.True(e.MinPoint.X < 6.5 && e.MinPoint.Y < 0.5);
+    }
+
+    [Fact]
+    public void ApartmentAreaRecomputesOnChangeAndEraseAndWarnsOfOverlaps()
+    {
+        HostRun.Run(Plan + "APARTMENTAREA\nALL\n\n0.2\n");
+        void MoveKitchenEast(double x)
+        {
+            var db = HostRun.Db;
+            using var tr = db.TransactionManager.StartTransaction();
+            var pl = (Polyline)tr.GetObject(Find("1_1-кв._Кухня").ObjectId, OpenMode.ForWrite);
+            pl.SetPointAt(1, new Point2d(x, 0));
+            pl.SetPointAt(2, new Point2d(x, 4));
+            tr.Commit();
+        }
+        MoveKitchenEast(9.5);
+        var output = HostRun.Run("REGEN\n", keep: true);
+        Assert.Contains("Квартирография пересчитана: квартир 2, МОП 1.", output);
+        Assert.Contains("1-я кв.\\P41.00", Labels());
+        Assert.Contains("Кухня\\P14.00", Labels());
+        Assert.Equal(6, Labels().Count);
+
+        MoveKitchenEast(11);
+        output = HostRun.Run("REGEN\n", keep: true);
+        Assert.Contains("помещения перекрываются - «1_1-кв._Кухня»", output);
+        Assert.Contains("«1_2-кв.»", output);
+
+        var balcony = Find("1_1-кв._балкон").Handle;
+        output = HostRun.Run($"ERASE\n{balcony}\n\n", keep: true);
+        Assert.Contains("Квартирография пересчитана", output);
+        Assert.DoesNotContain(Labels(), l => l.StartsWith("балкон"));
+        Assert.Contains("1-я кв.\\P44.00", Labels());
+    }
+
+    [Fact]
+    public void ApartmentLayerSchemeAndOverlapRules()
+    {
+        var r = ApartmentAreaCommands.Classify("3_12-КВ._Лоджия");
+        Assert.Equal(("3_12-КВ.", "12", 2.0 / 3.0, false), (r.FlatKey, r.FlatNo, r.Factor, r.Mop));
+        Assert.Equal(1.0 / 3.0, ApartmentAreaCommands.Classify("1_1-кв._балкон").Factor);
+        Assert.Equal(("1_1-кв.", ""), (ApartmentAreaCommands.Classify("1_1-кв.").FlatKey, ApartmentAreaCommands.Classify("1_1-кв.").Name));
+        Assert.True(ApartmentAreaCommands.Classify("Этаж2_МОП").Mop);
+        Assert.Null(ApartmentAreaCommands.Classify("1_1-квартира"));
+
+        ApartmentAreaCommands.Room Sq(double x0, double y0, double x1, double y1) => new()
+        {
+            Ring = new() { new(x0, y0), new(x1, y0), new(x1, y1), new(x0, y1) },
+        };
+        var a = Sq(0, 0, 4, 4);
+        // Shared wall, shared corner, same square, one inside another, crossing.
+        Assert.Empty(ApartmentAreaCommands.FindOverlaps(new() { a, Sq(4, 0, 8, 4), Sq(-2, 4, 0, 6) }));
+        Assert.Single(ApartmentAreaCommands.FindOverlaps(new() { a, Sq(0, 0, 4, 4) }));
+        Assert.Single(ApartmentAreaCommands.FindOverlaps(new() { a, Sq(1, 1, 2, 2) }));
+        Assert.Single(ApartmentAreaCommands.FindOverlaps(new() { a, Sq(3, -1, 5, 5) }));
+
+        // An L-shaped room: its centroid is outside, the label point is not.
+        var l = new List<Point2d> { new(0, 0), new(10, 0), new(10, 1), new(1, 1), new(1, 10), new(0, 10) };
+        var c = ApartmentAreaCommands.CentreInside(l);
+        Assert.True(c.X > 0 && c.X < 1 && c.Y > 0 && c.Y < 10);
+    }
+}

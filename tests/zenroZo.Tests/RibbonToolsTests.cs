@@ -205,3 +205,90 @@ public class ApartmentAreaTests
         Assert.True(c.X > 0 && c.X < 1 && c.Y > 0 && c.Y < 10);
     }
 }
+
+public class ProfileSectionTests
+{
+    // Two triangles over the square 0..10 (the diagonal is lower than a plane would be), and the
+    // same square moved 20 to the east.
+    private static List<(Point3d A, Point3d B, Point3d C)> Faces(double dx) => new()
+    {
+        (new Point3d(dx, 0, 100), new Point3d(dx + 10, 0, 110), new Point3d(dx + 10, 10, 105)),
+        (new Point3d(dx, 0, 100), new Point3d(dx + 10, 10, 105), new Point3d(dx, 10, 110)),
+    };
+
+    /// <summary>Z of the first face holding the point (plan barycentric), null off the faces.</summary>
+    private static Func<Point2d, double?> Sampler(List<(Point3d A, Point3d B, Point3d C)> faces) => p =>
+    {
+        foreach (var (a, b, c) in faces)
+        {
+            double den = (b.Y - c.Y) * (a.X - c.X) + (c.X - b.X) * (a.Y - c.Y);
+            double u = ((b.Y - c.Y) * (p.X - c.X) + (c.X - b.X) * (p.Y - c.Y)) / den;
+            double v = ((c.Y - a.Y) * (p.X - c.X) + (a.X - c.X) * (p.Y - c.Y)) / den;
+            double w = 1 - u - v;
+            if (u >= -1e-9 && v >= -1e-9 && w >= -1e-9) return u * a.Z + v * b.Z + w * c.Z;
+        }
+        return null;
+    };
+
+    private static void Near(IEnumerable<(double, double)> expected, List<Point2d> run)
+    {
+        Assert.Equal(expected.Count(), run.Count);
+        foreach (var ((s, z), p) in expected.Zip(run)) { Assert.Equal(s, p.X, 9); Assert.Equal(z, p.Y, 9); }
+    }
+
+    [Fact]
+    public void SectionBreaksAtTriangleEdgesAndAtGaps()
+    {
+        var faces = Faces(0).Concat(Faces(20)).ToList();
+        var runs = ProfileCommands.Section(faces, new[] { new Point2d(-5, 5), new Point2d(35, 5) }, Sampler(faces));
+        Assert.Equal(2, runs.Count);
+        Near(new[] { (5.0, 105.0), (10.0, 102.5), (15.0, 107.5) }, runs[0]);
+        Near(new[] { (25.0, 105.0), (30.0, 102.5), (35.0, 107.5) }, runs[1]);
+
+        // A bent trace keeps its vertex and its stations run on along the bend.
+        var one = Faces(0);
+        runs = ProfileCommands.Section(one, new[] { new Point2d(0, 5), new Point2d(5, 5), new Point2d(5, 10) }, Sampler(one));
+        Near(new[] { (0.0, 105.0), (5.0, 102.5), (10.0, 107.5) }, runs.Single());
+
+        // A trace along a triangle edge, and one beside the surface.
+        runs = ProfileCommands.Section(one, new[] { new Point2d(0, 0), new Point2d(10, 10) }, Sampler(one));
+        Near(new[] { (0.0, 100.0), (Math.Sqrt(200), 105.0) }, runs.Single());
+        Assert.Empty(ProfileCommands.Section(one, new[] { new Point2d(0, 11), new Point2d(10, 11) }, Sampler(one)));
+    }
+
+    [Fact]
+    public void ProfileDrawingUsesScalesDatumAndLayers()
+    {
+        HostRun.Run("");
+        var db = HostRun.Db;
+        var lines = new List<ProfileCommands.ProfileLine>
+        {
+            new() { Name = "Рельеф", IsRelief = true, Runs = new() { new() { new(5, 105), new(10, 102.5), new(15, 107.5) } } },
+            new() { Name = "Проект", Runs = new() { new() { new(0, 104), new(20, 104) } } },
+        };
+        using (var tr = db.TransactionManager.StartTransaction())
+        {
+            var ms = (BlockTableRecord)tr.GetObject(db.CurrentSpaceId, OpenMode.ForWrite);
+            Assert.Equal(102, ProfileCommands.Draw(tr, db, ms, new Point3d(100, 0, 0), lines, 20, 2000, 200));
+            tr.Commit();
+        }
+        var plines = HostRun.Entities().OfType<Polyline>().ToList();
+        var relief = plines.Single(p => p.Layer == ProfileCommands.LayerRelief);
+        Assert.Equal(new[] { new Point2d(105, 30), new Point2d(110, 5), new Point2d(115, 55) },
+            Enumerable.Range(0, relief.NumberOfVertices).Select(i => relief.GetPoint2dAt(i)));
+        var design = plines.Single(p => p.Layer == ProfileCommands.LayerDesign);
+        Assert.Equal(new Point2d(120, 20), design.GetPoint2dAt(1));
+        var horizon = HostRun.Entities().OfType<Line>().Single();
+        Assert.Equal((new Point3d(100, 0, 0), new Point3d(120, 0, 0), ProfileCommands.LayerHorizon), (horizon.StartPoint, horizon.EndPoint, horizon.Layer));
+        var texts = HostRun.Entities().OfType<DBText>().ToList();
+        Assert.All(texts, t => Assert.Equal(ProfileCommands.LayerHorizon, t.Layer));
+        Assert.Contains(texts, t => t.TextString == "Условный горизонт 102.00 м");
+        Assert.Contains(texts, t => t.TextString == "Рельеф" && t.Position.X == 105);
+        Assert.Contains(texts, t => t.TextString == "Проект" && t.Position.X == 100);
+        Assert.Equal(5, texts.Single(t => t.TextString.StartsWith("Условный")).Height);
+        var thin = HostRun.Record<LayerTableRecord>(db.LayerTableId, ProfileCommands.LayerRelief);
+        var thick = HostRun.Record<LayerTableRecord>(db.LayerTableId, ProfileCommands.LayerDesign);
+        Assert.True(thick.LineWeight > thin.LineWeight);
+        Assert.Equal(1, thick.Color.ColorIndex);
+    }
+}

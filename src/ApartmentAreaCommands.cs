@@ -389,7 +389,7 @@ namespace zenroZo
             if (sender is Document doc) ProcessPending(doc);
         }
 
-        private static void OnIdle(object sender, EventArgs e)
+        private static void OnIdle(object? sender, EventArgs e)
         {
             Application.Idle -= OnIdle;
             _idleHooked = false;

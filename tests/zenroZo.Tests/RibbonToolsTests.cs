@@ -24,10 +24,11 @@ public class RibbonToolsTests
         Assert.Contains("Строка 1: нет чисел X Y", output);
         var poly = HostRun.Entities().OfType<Polyline3d>().Single();
         var pts = poly.Cast<ObjectId>().Select(id => HostRun.Open<PolylineVertex3d>(id).Position).ToList();
-        Assert.Equal(new[] { new Point3d(100, 200, 10), new Point3d(110, 200, 11), new Point3d(110, 210, 12) }, pts);
+        // X is north (the drawing's Y), Y is east (the drawing's X).
+        Assert.Equal(new[] { new Point3d(200, 100, 10), new Point3d(200, 110, 11), new Point3d(210, 110, 12) }, pts);
         var texts = HostRun.Entities().OfType<DBText>().OrderBy(t => t.Position.Y).ToList();
         Assert.Equal(new[] { "А1", "угол дома" }, texts.Select(t => t.TextString));
-        Assert.True(texts[1].Position.X > 110 && texts[1].Position.Y > 210);
+        Assert.True(texts[1].Position.X > 210 && texts[1].Position.Y > 110);
         Assert.Contains("3D-полилиния, вершин: 3, подписей: 2.", output);
     }
 
@@ -42,7 +43,7 @@ public class RibbonToolsTests
         HostRun.Run($"BYCOORD\n{path}\nЛиния\n");
         var lines = HostRun.Entities().OfType<Line>().ToList();
         Assert.Equal(2, lines.Count);
-        Assert.Equal(new Point3d(10, 5, 0), lines[1].EndPoint);
+        Assert.Equal(new Point3d(5, 10, 0), lines[1].EndPoint);
 
         HostRun.Run($"BYCOORD\n{path}\nЗамкнутая\n");
         var pl = HostRun.Entities().OfType<Polyline>().Single();

@@ -145,6 +145,10 @@ public class ApartmentAreaTests
         var e = kitchen.GeometricExtents;
         Assert.True(e.MinPoint.X > 6 && e.MaxPoint.X < 9 && e.MinPoint.Y > 0 && e.MaxPoint.Y < 4);
         Assert.True(e.MinPoint.X < 6.5 && e.MinPoint.Y < 0.5);
+
+        // A second run over the same polylines replaces the first one's labels.
+        HostRun.Run("КВПЛОЩ\nALL\n\n\n", keep: true);
+        Assert.Equal(6, Labels().Count);
     }
 
     [Fact]

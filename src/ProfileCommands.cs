@@ -86,7 +86,7 @@ namespace zenroZo
                     if (runs.Count == 0)
                         ed.WriteMessage($"\n  ! Линия разреза не проходит по поверхности «{name}».");
                     else if (runs.Count > 1)
-                        ed.WriteMessage($"\n  Линия «{name}» распалась на {runs.Count} участков: трасса выходит за границу поверхности или проходит над отверстием.");
+                        ed.WriteMessage($"\n  Линия «{name}» разорвана, участков: {runs.Count} - трасса выходит за границу поверхности или проходит над отверстием.");
                 }
                 if (lines.All(l => l.Runs.Count == 0)) { ed.WriteMessage("\nПрофиль не построен."); return; }
 

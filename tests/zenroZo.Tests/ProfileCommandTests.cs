@@ -45,7 +45,7 @@ public class ProfileCommandTests
         var output = HostRun.Run("PLINE\n-5,5\n35,5\n\nGEOPROFILE\n1\n-5,5\n1000\n100\n0,0\n", keep: true);
         Assert.Contains("Номер поверхности существующего рельефа (1-2): 1", output);
         Assert.Contains("Проектные поверхности не выбраны - профиль только по рельефу.", output);
-        Assert.Contains("Линия «A» распалась на 2 участков", output);
+        Assert.Contains("Линия «A» разорвана, участков: 2", output);
         Assert.Equal(2, HostRun.Entities().OfType<Polyline>().Count(p => p.Layer == ProfileCommands.LayerRelief));
     }
 }

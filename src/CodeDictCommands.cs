@@ -36,7 +36,7 @@ namespace zenroZo
                 "Указывается полный код без суффикса: GRV, FNC1, PILU2. " +
                 "Проектная отметка: число или формула (=FP-1.200); " +
                 "несколько отметок у кода — через «;» (-5.750; -6.100), расчёт идёт от ближайшей.",
-                dim: true));
+                secondary: true));
             // The panel's current entries are written on every press, and a failed write leaves
             // the window open for another try.
             win.AddButton("Сохранить", () =>

@@ -38,7 +38,7 @@ namespace zenroZo
             CodeDict.ResolveDesignFormulas(_list);
             MinWidth = 790;
 
-            _lb = GeoUi.List(_list.Select(e => e.ToString()), search: false, height: 330);
+            _lb = GeoUi.List(_list.Select(e => e.ToString()), multi: false, height: 330);
             _lb.MinWidth = 315;
             DockPanel.SetDock(_lb, Dock.Left);
             Children.Add(_lb);

@@ -29,7 +29,7 @@ namespace zenroZo
             string text = rec.ToText();
 
             using Transaction tr = db.TransactionManager.StartTransaction();
-            DBDictionary dict = ZenrozoStorage.Programs(tr, db, ensure: true);
+            DBDictionary dict = ZenrozoStorage.Programs(tr, db, create: true);
             // The old entry is removed from the dictionary before its Xrecord is erased, so SetAt
             // can reuse the key.
             if (dict.Contains(key))
@@ -64,7 +64,7 @@ namespace zenroZo
 
             using Transaction tr = db.TransactionManager.StartOpenCloseTransaction();
             // With ensure false, the dictionary may not exist and null comes back.
-            DBDictionary dict = ZenrozoStorage.Programs(tr, db, ensure: false);
+            DBDictionary dict = ZenrozoStorage.Programs(tr, db, create: false);
             if (dict == null) { return list; }
 
             foreach (DBDictionaryEntry entry in dict)

@@ -35,7 +35,7 @@ namespace zenroZo
 
             var requestBox = GeoUi.TextBox("", 520);
             var objectBox = GeoUi.TextBox(card.Obj, 320);
-            var status = GeoUi.Label("Отметьте работы слева или напишите запрос.", lightTone: true);
+            var status = GeoUi.Label("Отметьте работы слева или напишите запрос.", secondary: true);
             var grid = GeoUi.Grid();
             grid.Columns.Add(GeoUi.TextColumn("Код", "Code", 80, true));
             grid.Columns.Add(GeoUi.TextColumn("Кол-во", "Quantity", 60, true));
@@ -67,8 +67,8 @@ namespace zenroZo
 
             var tasksScroll = new ScrollViewer { Content = taskList,
                 VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Height = 470 };
-            var allBtn = GeoUi.Button("Все", width: 80);
-            var noneBtn = GeoUi.Button("Ничего", width: 80);
+            var allBtn = GeoUi.Button("Все", minWidth: 80);
+            var noneBtn = GeoUi.Button("Ничего", minWidth: 80);
             noneBtn.Margin = new System.Windows.Thickness(8, 0, 0, 0);
             var toolRow = GeoUi.Row(allBtn, noneBtn);
             toolRow.Margin = new System.Windows.Thickness(0, 8, 0, 0);
@@ -81,7 +81,7 @@ namespace zenroZo
 
             // Подбор по тексту — он просто отмечает галочки, ничего не теряя.
             var requestRow = new DockPanel { LastChildFill = true };
-            var findBtn = GeoUi.Button("Подобрать", width: 110);
+            var findBtn = GeoUi.Button("Подобрать", minWidth: 110);
             findBtn.Margin = new System.Windows.Thickness(8, 0, 0, 0);
             DockPanel.SetDock(findBtn, Dock.Right);
             requestRow.Children.Add(findBtn);

@@ -41,7 +41,7 @@ namespace zenroZo
                 .ToList();
             MinWidth = 700;
 
-            _lb = GeoUi.List(_list.Select(r => r.ToString()), search: false, height: 210);
+            _lb = GeoUi.List(_list.Select(r => r.ToString()), multi: false, height: 210);
             _lb.MinWidth = 285;
             DockPanel.SetDock(_lb, Dock.Left);
             Children.Add(_lb);

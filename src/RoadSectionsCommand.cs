@@ -59,7 +59,7 @@ public class RoadSectionsCommand
         {
             data = RoadSectionsReader.Read(file);
         }
-        catch (Exception ex)
+        catch (System.Exception ex)
         {
             // Any read failure ends the command before any point or scale is asked for.
             ed.WriteMessage("\nНе удалось прочитать XLS: " + ex.Message);
@@ -89,7 +89,7 @@ public class RoadSectionsCommand
                 "\nГотово: {0} поперечников, {1} точек, макс. отклонение {2:F0} мм.",
                 data.Sections.Count, data.PointCount, data.MaxAbsDeviationMm));
         }
-        catch (Exception ex)
+        catch (System.Exception ex)
         {
             ed.WriteMessage("\nОшибка рисования: " + ex.Message);
         }

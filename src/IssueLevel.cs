@@ -1,0 +1,8 @@
+namespace zenroZo;
+
+/// <summary>Уровень замечания проверки по кодам: ошибка или предупреждение.</summary>
+internal enum IssueLevel
+{
+    Error,
+    Warning
+}

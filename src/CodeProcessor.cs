@@ -236,6 +236,7 @@ internal static class CodeProcessor
             if (ln.Obj.Rect && !ln.Element) MakeRect(ln, AddIssue);
 
         BuildPairs(r, lib, existing, rules);
+        BuildPairsNear(r, lib, existing, rules);
         // замечания — по порядку строк файла
         r.Issues.Sort((a, b) => a.Line.CompareTo(b.Line));
         return r;

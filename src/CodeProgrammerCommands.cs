@@ -10,11 +10,12 @@ namespace zenroZo
     public class CodeProgrammerCommands
     {
         /// <summary>
-        /// All three command names run the same handler.
+        /// All four command names run the same handler.
         /// </summary>
         [CommandMethod("GEODESAI_CODEPROGRAM")]
         [CommandMethod("ПРОГРАММАТОРКОДОВ")]
         [CommandMethod("CODEPROGRAM")]
+        [CommandMethod("MELRADEX_CODEPROGRAM")]
         public void Run()
         {
             var doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;

@@ -494,7 +494,7 @@ internal static class CodeProcessor
             MakeRect(cl, issue);
             if (cps.Count > 4) cl.Closed = true;
             r.Lines.Add(cl);
-            AddCenterPoint(cps.Average(p => p.East), cps.Average(p => p.North));
+            AddCenterPoint(cl.Vertices.Average(p => p.East), cl.Vertices.Average(p => p.North));
         }
 
         // центральная точка элемента с кодом объекта

@@ -138,6 +138,13 @@ public class CodeImportCommands
             ed.WriteMessage("\n" + line);
         if (!build) { ed.WriteMessage("\nПроверка: чертёж не изменён."); return; }
         var (points, lines) = Draw(db, r, CodeAutomation.Read(db));
+        // The codes applied in the drawing go to the project card, where the code programmer
+        // compares them with the saved survey program.
+        ProjectCard card = ProjectCardStore.Read(db);
+        card.CodesUsed = string.Join(",", card.CodesUsed.Split(new[] { ',', ';', ' ' }, StringSplitOptions.RemoveEmptyEntries)
+            .Concat(r.Points.Where(p => p.Obj != null && p.Fc != null && !p.Pt.Synthetic).Select(p => p.Fc.Obj))
+            .Distinct(StringComparer.OrdinalIgnoreCase).OrderBy(c => c, StringComparer.OrdinalIgnoreCase));
+        ProjectCardStore.Write(db, card);
         ed.WriteMessage(string.Format(Inv, "\nПостроено: точек {0}, линий {1}.", points, lines));
     }
 

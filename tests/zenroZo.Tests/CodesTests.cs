@@ -253,6 +253,7 @@ public class CodesTests
         Assert.True(HostRun.Record<LayerTableRecord>(doc.Database.LayerTableId, "20_ПОС_ЗАБОР_НОМ").IsOff);
         Assert.False(HostRun.Record<LayerTableRecord>(doc.Database.LayerTableId, "20_ПОС_ЗАБОР").IsOff);
         Assert.Contains("Построено: точек 6, линий 2.", output);
+        Assert.Equal("FNC,KL,WLB", ProjectCardStore.Read(doc.Database).CodesUsed);
     }
 
     [Fact]
@@ -276,6 +277,8 @@ public class CodesTests
         Assert.Equal("0.004", pair.DZ);
         Assert.StartsWith("0.022", pair.DPlan);
         Assert.Contains("[чертёж]", pair.A);
+        // Only a build records the codes applied in the drawing.
+        Assert.Equal("STK", ProjectCardStore.Read(doc.Database).CodesUsed);
     }
 
     // ------------------------------------------------------------------ registry and parser

@@ -281,6 +281,59 @@ public class CodesTests
         Assert.Equal("STK", ProjectCardStore.Read(doc.Database).CodesUsed);
     }
 
+    [Fact]
+    public void ImportByCodesFollowsTheDrawingsAutomationAndSuffixRules()
+    {
+        HostRun.Run("");
+        var doc = Host.Doc;
+        CodeAutomation.Write(doc.Database, new[]
+        {
+            new CodeAutomationRule { Code = "fnc", Line = "SKIP" },
+            new CodeAutomationRule { Code = "*", Point = "HIDE", LayerState = "FREEZE" }
+        });
+        var rules = CodeRules.Defaults();
+        rules.AutoCloseDist = 3.0;
+        rules.AutoCloseWarnDist = 6.0;
+        CodeRules.Write(doc.Database, rules);
+        Host.Out = new StringWriter();
+        var pts = new List<FieldPoint>
+        {
+            P(1, 0, 0, "FNC1"), P(2, 0, 10, "FNC1K"),
+            P(3, 20, 0, "VK1"), P(4, 20, 10, "VK1"), P(5, 30, 10, "VK1"), P(6, 22, 0, "VK1"),
+            P(7, 40, 0, "CTRL1")
+        };
+        var (r, lib) = CodeImportCommands.Process(doc.Database, pts, "rules.txt");
+        CodeImportCommands.Finish(doc, r, lib, "", build: true);
+        var ents = HostRun.Entities();
+        // FNC: its line is skipped by the drawing's rule, its points keep the built-in rule.
+        Assert.DoesNotContain(ents, e => e is Polyline3d p && p.Layer == "20_ПОС_ЗАБОР");
+        Assert.Equal(2, ents.OfType<DBPoint>().Count(p => p.Layer == "20_ПОС_ЗАБОР"));
+        // VK: the 2 m gap is closed under the drawing's 3 m threshold.
+        Assert.True(ents.OfType<Polyline3d>().Single(p => p.Layer == "70_ЗЕМЛЯ_VK").Closed);
+        // CTRL has no own rule: "*" creates its point on a layer switched off, then freezes it.
+        var ctrl = HostRun.Record<LayerTableRecord>(doc.Database.LayerTableId, "02_ГРО");
+        Assert.True(ctrl.IsOff && ctrl.IsFrozen);
+        Assert.Single(ents.OfType<DBPoint>(), p => p.Layer == "02_ГРО");
+        Assert.Equal(new[] { "*", "FNC" }, CodeAutomation.Read(doc.Database).Rules.Select(x => x.Code));
+    }
+
+    [Fact]
+    public void UserCodeLibraryRoundTripsThroughItsCsv()
+    {
+        var lib = CodeLibrary.Parse(CodeLibrary.DefaultCsv, "");
+        Assert.Empty(lib.Warnings);
+        string csv = UserCodeLibraryStore.Serialize(lib.Lines.Values.Concat(lib.Points.Values));
+        var back = CodeLibrary.Parse(csv, "");
+        Assert.Equal((lib.Lines.Count, lib.Points.Count), (back.Lines.Count, back.Points.Count));
+        Assert.True(back.Find(CodeObjKind.Line, "SV").Round);
+        Assert.Equal(("CIRCLE_3PT", "POINTOBJ"), (back.Find(CodeObjKind.Line, "KL").Geom, back.Find(CodeObjKind.Line, "KL").Group));
+        // An old file without the shape column gets the shapes and the design codes added.
+        var old = CodeLibrary.Parse("Тип;Код объекта;Что снимаем;Слой\nТочка;PILU;Свая;42_СВАИ\n", "");
+        Assert.True(old.Find(CodeObjKind.Point, "PILU").Rect);
+        Assert.NotNull(old.Find(CodeObjKind.Line, "FNCV"));
+        Assert.NotNull(old.Find(CodeObjKind.Point, "RS"));
+    }
+
     // ------------------------------------------------------------------ registry and parser
 
     [Fact]

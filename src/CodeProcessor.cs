@@ -638,14 +638,14 @@ internal static class CodeProcessor
         foreach (var c in r.Points)
         {
             if (c.Obj == null || c.Fc == null || !c.Fc.NewStyle || c.Vertex) continue;
-            if (!byObj.TryGetValue(c.Obj.Code, out var gl)) byObj[c.Obj.Code] = gl = new();
+            if (!byObj.TryGetValue(c.Fc.Obj, out var gl)) byObj[c.Fc.Obj] = gl = new();
             gl.Add(Tuple.Create(c.Pt, true));
         }
         // точки из чертежа: те, что совпадают с точками файла, не считаем
         if (existing != null && existing.Count > 0)
         {
             var taken = new HashSet<string>(r.Points.Where(p => p.Obj != null)
-                .Select(p => p.Obj.Code + "|" + XyKeyC(p.Pt.East, p.Pt.North)), StringComparer.OrdinalIgnoreCase);
+                .Select(p => (p.Fc?.Obj ?? p.Obj.Code) + "|" + XyKeyC(p.Pt.East, p.Pt.North)), StringComparer.OrdinalIgnoreCase);
             foreach (var p in existing)
             {
                 if (string.IsNullOrWhiteSpace(p.Code)) continue;

@@ -58,6 +58,19 @@ public class CodesTests
     }
 
     [Fact]
+    public void RoadPlanFileWithoutPointsDrawsNothing()
+    {
+        string output = HostRun.Run("ROADPLANFILE\n" + Path.Combine(Path.GetTempPath(), "zenroZo_codes_none.txt") + "\n");
+        Assert.Contains("Не удалось прочитать файл", output);
+        Assert.Contains("В файле нет точек.", output);
+        // A file of unreadable lines reports them and stops before the insertion point.
+        output = HostRun.Run("ROADPLANFILE\n" + TempFile("bad.txt", "a;b\nx;y;z;w\n") + "\n");
+        Assert.Contains("меньше 4 значений", output);
+        Assert.DoesNotContain("Точка вставки плана", output);
+        Assert.Empty(HostRun.Entities());
+    }
+
+    [Fact]
     public void RoadPlanBuilderRules()
     {
         var reg = CodeRegistry.LoadEmbedded();
@@ -261,13 +274,14 @@ public class CodesTests
     {
         HostRun.Run("");
         var doc = Host.Doc;
-        var first = CodeImportCommands.Process(doc.Database, new List<FieldPoint> { P(1, 0, 0, "STK") }, "a.txt");
+        var first = CodeImportCommands.Process(doc.Database, new List<FieldPoint> { P(1, 0, 0, "STK1") }, "a.txt");
         CodeImportCommands.Finish(doc, first.Result, first.Library, "", build: true);
         int before = HostRun.Entities().Count;
         var sw = new StringWriter();
         Host.Out = sw;
         // The fact point of a second run pairs with the design point already in the drawing.
-        var second = CodeImportCommands.Process(doc.Database, new List<FieldPoint> { P(2, 0.01, 0.02, "ASB", 100.004) }, "b.txt");
+        // The design point repeated in the file is the one already drawn, so it is not counted twice.
+        var second = CodeImportCommands.Process(doc.Database, new List<FieldPoint> { P(1, 0, 0, "STK1"), P(2, 0.01, 0.02, "ASB1", 100.004) }, "b.txt");
         CodeImportCommands.Finish(doc, second.Result, second.Library, "Снято в БСВ", build: false);
         string output = sw.ToString();
         Assert.Equal(before, HostRun.Entities().Count);
@@ -276,9 +290,12 @@ public class CodesTests
         var pair = second.Result.Pairs.Single(p => p.Kind == "Разбивка: проект → факт");
         Assert.Equal("0.004", pair.DZ);
         Assert.StartsWith("0.022", pair.DPlan);
-        Assert.Contains("[чертёж]", pair.A);
+        Assert.Equal("проект: тчк 1, Z 100.000", pair.A);
         // Only a build records the codes applied in the drawing.
         Assert.Equal("STK", ProjectCardStore.Read(doc.Database).CodesUsed);
+        // A fact point with no design point near it is listed alone.
+        var third = CodeImportCommands.Process(doc.Database, new List<FieldPoint> { P(3, 5, 5, "ASB2") }, "c.txt");
+        Assert.Equal("—", third.Result.Pairs.Single().A);
     }
 
     [Fact]

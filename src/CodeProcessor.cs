@@ -60,6 +60,7 @@ internal static class CodeProcessor
                     continue;
                 }
                 fc = CodeImportV2.ToLegacy(parsedField);
+                foreach (var w in parsedField.Warnings) AddIssue(IssueLevel.Warning, p, w);
             }
             else
             {

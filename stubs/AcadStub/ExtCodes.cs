@@ -32,8 +32,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId TableStyle { get; set; }
         public Point3d Position { get; set; }
         public CellRange Cells { get; }
-        public int NumRows => _cells.GetLength(0);
-        public int NumColumns => _cells.GetLength(1);
+        private int NumRows => _cells.GetLength(0);
+        private int NumColumns => _cells.GetLength(1);
 
         public void SetSize(int rows, int columns)
         {

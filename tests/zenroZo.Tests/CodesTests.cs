@@ -452,6 +452,9 @@ public class CodesTests
         Assert.Equal((0.0, 3.0), (col.Vertices[3].East, col.Vertices[3].North));
         Assert.Single(r.Points, p => p.Pt.Synthetic && p.Pt.Num == "" && p.Obj.Code == "COL1" && p.Pt.East == 2 && p.Pt.North == 1.5);
         Assert.Contains(r.Issues, i => i.Text.Contains("круглый объект по двум точкам не строится"));
+        // The parser's warnings reach the report: a column without its number.
+        var w = CodeProcessor.Process(new List<FieldPoint> { P(1, 0, 0, "COL.C") }, lib, null, null, reg);
+        Assert.Equal("для COL нужен номер: COL1", w.Issues.Single().Text);
         Assert.Equal(IssueLevel.Warning, r.Issues.Single(i => i.Text.Contains("круглый")).Level);
     }
 

@@ -52,8 +52,8 @@ namespace zenroZo
         /// </summary>
         private const string SystemPrompt = "Ты - инженер-геодезист, помощник по исполнительной документации в строительстве (Российская Федерация). Пишешь на русском языке официально-деловым стилем. Используешь только факты из запроса. Никогда не придумываешь фамилии, организации, номера, даты, координаты, количество. Если сведений нет - не упоминаешь их. Отвечаешь строго JSON-объектом без пояснений.";
 
-        // реквизиты: ключ, название поля, Lines
-        internal static readonly (string Key, string Title, int Lines)[] Fields =
+        // реквизиты: ключ, название поля, вкладка окна (0 - объект и участники, 1 - работы и знаки)
+        internal static readonly (string Key, string Label, int Tab)[] Fields =
         {
             ("num", "№ акта", 0),
             ("date", "Дата акта", 0),
@@ -78,7 +78,7 @@ namespace zenroZo
         };
 
         // тексты пунктов (правятся вручную или пишутся кнопкой «ИИ»; пустой - по шаблону)
-        internal static readonly (string Key, string Title)[] Texts =
+        internal static readonly (string Key, string Label)[] Texts =
         {
             ("t_predyavleno", "Акт ГРО, п.1 - к освидетельствованию предъявлена:"),
             ("t_ustanovleno", "Акт ГРО, п.3 - при освидетельствовании установлено:"),
@@ -541,7 +541,7 @@ namespace zenroZo
             var p = new StringBuilder();
             p.AppendLine("Из заметок ниже извлеки сведения для акта геодезической разбивочной основы.");
             p.AppendLine("Верни JSON-объект ровно с этими ключами (значение - строка; если сведений нет - пустая строка \"\"):");
-            foreach (var f in Fields) p.AppendLine($"\"{f.Key}\": {f.Title}");
+            foreach (var f in Fields) p.AppendLine($"\"{f.Key}\": {f.Label}");
             p.AppendLine("Значения переписывай как в заметках (ФИО, должности, названия, даты), ничего не добавляй.");
             p.AppendLine();
             p.AppendLine("ЗАМЕТКИ:");
@@ -577,7 +577,7 @@ namespace zenroZo
             p.AppendLine("Нормативный документ, если нужен, - только СП 126.13330.2017 «Геодезические работы в строительстве».");
             p.AppendLine();
             p.AppendLine("ДАННЫЕ:");
-            foreach (var f in Fields) if (d[f.Key] != "") p.AppendLine($"{f.Title}: {d[f.Key]}");
+            foreach (var f in Fields) if (d[f.Key] != "") p.AppendLine($"{f.Label}: {d[f.Key]}");
             p.AppendLine($"Количество знаков: {d.Marks.Count}");
             if (d.Marks.Count > 0) p.AppendLine("Имена знаков: " + MarkNames(d));
             if (!string.IsNullOrWhiteSpace(d.Notes))

@@ -98,8 +98,8 @@ namespace zenroZo
                 data.Obj, data.Conclusion, data.Model, data.OllamaUrl, data.OutDir,
                 (model, obj) => { data.Model = model; data.Obj = obj; return AiConclusionAsync(data); },
                 obj => { data.Obj = obj; return TemplateConclusion(data); },
-                rbLabel: "Вывод:", genLabel: "Написать вывод (ИИ)",
-                saveLabel: "Сохранить заключение (Word)");
+                textLabel: "Вывод:", aiButton: "Написать вывод (ИИ)",
+                saveButton: "Сохранить заключение (Word)");
             bool ok = form.ShowModal();
             // The model choice is saved even when the dialog is cancelled.
             AiTextForm.SaveModel(form.Model);
@@ -122,7 +122,7 @@ namespace zenroZo
                 // then.
                 try { Process.Start("explorer.exe", "/select,\"" + path + "\""); } catch { }
             }
-            catch (Exception ex)
+            catch (System.Exception ex)
             {
                 ed.WriteMessage("\nЗаключение не сохранено: " + ex.Message);
                 GeoMessage.Warning("Заключение не сохранено:\n" + ex.Message);
@@ -173,7 +173,7 @@ namespace zenroZo
             var filter = new TypedValue(0, "INSERT,TEXT");
             if (mode == "поСлою")
             {
-                var layers = zenroZo.Ui.zenroZoDialogs.ChooseLayersDialog(db,
+                var layers = zenroZoDialogs.ChooseLayersDialog(db,
                     new[]
                     {
                         DeviationSettings.PtsLayer, DeviationSettings.CentersLayer,
@@ -334,12 +334,12 @@ namespace zenroZo
                         if (vals.Count == 0) continue;
                         // Left-baseline text is placed by Position; every other justification is
                         // placed by AlignmentPoint.
-                        var at = dbt.HorizontalMode == TextHorizontalMode.TextLeft && dbt.VerticalMode == TextVerticalMode.TextBase
+                        var textAt = dbt.HorizontalMode == TextHorizontalMode.TextLeft && dbt.VerticalMode == TextVerticalMode.TextBase
                             ? dbt.Position : dbt.AlignmentPoint;
                         res.Add(FromBase(tr, dbt, new Mark
                         {
                             Kind = Kind.Height, ValuesMm = vals, Text = dbt.TextString,
-                            Exceed = dbt.ColorIndex == 1, Point = NearestName(at)
+                            Exceed = dbt.ColorIndex == 1, Point = NearestName(textAt)
                         }));
                         continue;
                     }

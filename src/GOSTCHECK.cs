@@ -225,7 +225,7 @@ namespace zenroZo
                         var bd = (BlockTableRecord)tr.GetObject(br.BlockTableRecord, OpenMode.ForRead);
                         // Ordinal prefix match. The first matching insert in the space wins, and
                         // only its X scale is used.
-                        if (!bd.Name.StartsWith("MELRADEX_ФОРМА", StringComparison.Ordinal)) continue;
+                        if (!bd.Name.StartsWith("GEODESAI_ФОРМА", StringComparison.Ordinal)) continue;
                         Scale3d s = br.ScaleFactors;
                         return s.X;
                     }
@@ -376,6 +376,30 @@ namespace zenroZo
         }
 
         readonly List<GostIssue> _issues;
+
+        public GostResultForm(List<GostIssue> issues, int errors, int warnings) : base("Проверка ГОСТ: результат")
+        {
+            _issues = issues ?? new List<GostIssue>();
+            var rows = _issues.Select((i, n) => new Row { Severity = i.Severity, Category = i.Category, Text = i.Text, Index = n }).ToList();
+            var grid = zenroZo.Ui.GeoUi.Grid();
+            grid.IsReadOnly = true;
+            grid.Height = 420;
+            grid.Columns.Add(zenroZo.Ui.GeoUi.TextColumn("Важность", nameof(Row.Severity), 90, true));
+            grid.Columns.Add(zenroZo.Ui.GeoUi.TextColumn("Раздел", nameof(Row.Category), 150, true));
+            grid.Columns.Add(zenroZo.Ui.GeoUi.TextColumn("Замечание", nameof(Row.Text), 560, true));
+            grid.ItemsSource = rows;
+            // A picked row shows its object in the drawing; issues about the whole sheet have none.
+            grid.SelectionChanged += (s, e) =>
+            {
+                if (grid.SelectedItem is Row r && r.Index >= 0 && r.Index < _issues.Count && !_issues[r.Index].Id.IsNull)
+                    GostCheckCommands.ShowObject(_issues[r.Index].Id);
+            };
+            Body = zenroZo.Ui.GeoUi.Stack(
+                zenroZo.Ui.GeoUi.Label($"Ошибок: {errors}, замечаний: {warnings}, всего записей: {_issues.Count}. Строка с объектом показывает его на чертеже."),
+                grid);
+            AddButton("Сохранить...", Save);
+            AddButton("Закрыть", Close, true, true);
+        }
 
         void Save()
         {

@@ -89,7 +89,7 @@ namespace zenroZo
                 _grid.Columns.Add(GeoUi.TextColumn("Допуск", "Tol", 140));
                 _grid.Columns.Add(GeoUi.TextColumn("Нормативный документ", "Doc", 200));
             }
-            _grid.Columns.Add(GeoUi.TextColumn("Источник", "Source", 100, read: true));
+            _grid.Columns.Add(GeoUi.TextColumn("Источник", "Source", 100, readOnly: true));
             Children.Add(_grid);
         }
 

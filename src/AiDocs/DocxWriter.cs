@@ -35,6 +35,8 @@ public sealed class DocxWriter
     private readonly StringBuilder _body = new StringBuilder();
     // Word ends a document with a paragraph, so one is added at save when a table is last.
     private bool _tableLast;
+    // PNG pictures, stored as word/media/image{n}.png with relationship ids rId{n+1}.
+    private readonly List<byte[]> _images = new List<byte[]>();
 
     public void Paragraph(string text, bool bold = false, Align align = Align.Left, int size = 0,
         int after = 0, bool italic = false, int first = 0)
@@ -81,6 +83,25 @@ public sealed class DocxWriter
         _tableLast = true;
     }
 
+    /// <summary>A PNG picture in its own paragraph, widthMm × heightMm on the page.</summary>
+    public void Image(byte[] png, double widthMm, double heightMm, Align align = Align.Center)
+    {
+        _images.Add(png);
+        int n = _images.Count;
+        string cx = Math.Round(widthMm * 36000).ToString(CultureInfo.InvariantCulture);
+        string cy = Math.Round(heightMm * 36000).ToString(CultureInfo.InvariantCulture);
+        _body.Append("<w:p><w:pPr><w:jc w:val=\"").Append(align == Align.Center ? "center" : align == Align.Right ? "right" : "left")
+            .Append("\"/></w:pPr><w:r><w:drawing><wp:inline distT=\"0\" distB=\"0\" distL=\"0\" distR=\"0\"><wp:extent cx=\"").Append(cx)
+            .Append("\" cy=\"").Append(cy).Append("\"/><wp:docPr id=\"").Append(n).Append("\" name=\"Рисунок ").Append(n).Append("\"/>")
+            .Append("<a:graphic xmlns:a=\"http://schemas.openxmlformats.org/drawingml/2006/main\"><a:graphicData uri=\"http://schemas.openxmlformats.org/drawingml/2006/picture\">")
+            .Append("<pic:pic xmlns:pic=\"http://schemas.openxmlformats.org/drawingml/2006/picture\"><pic:nvPicPr><pic:cNvPr id=\"").Append(n)
+            .Append("\" name=\"image").Append(n).Append(".png\"/><pic:cNvPicPr/></pic:nvPicPr><pic:blipFill><a:blip r:embed=\"rId").Append(n + 1)
+            .Append("\"/><a:stretch><a:fillRect/></a:stretch></pic:blipFill><pic:spPr><a:xfrm><a:off x=\"0\" y=\"0\"/><a:ext cx=\"").Append(cx)
+            .Append("\" cy=\"").Append(cy).Append("\"/></a:xfrm><a:prstGeom prst=\"rect\"><a:avLst/></a:prstGeom></pic:spPr></pic:pic></a:graphicData></a:graphic>")
+            .Append("</wp:inline></w:drawing></w:r></w:p>");
+        _tableLast = false;
+    }
+
     public void Save(string path)
     {
         string body = _body.ToString() + (_tableLast ? "<w:p/>" : "");
@@ -89,6 +110,7 @@ public sealed class DocxWriter
             "<Types xmlns=\"http://schemas.openxmlformats.org/package/2006/content-types\">"
             + "<Default Extension=\"rels\" ContentType=\"application/vnd.openxmlformats-package.relationships+xml\"/>"
             + "<Default Extension=\"xml\" ContentType=\"application/xml\"/>"
+            + "<Default Extension=\"png\" ContentType=\"image/png\"/>"
             + "<Override PartName=\"/word/document.xml\" ContentType=\"application/vnd.openxmlformats-officedocument.wordprocessingml.document.main+xml\"/>"
             + "<Override PartName=\"/word/styles.xml\" ContentType=\"application/vnd.openxmlformats-officedocument.wordprocessingml.styles+xml\"/>"
             + "</Types>");
@@ -99,7 +121,13 @@ public sealed class DocxWriter
         Part(zip, "word/_rels/document.xml.rels",
             "<Relationships xmlns=\"http://schemas.openxmlformats.org/package/2006/relationships\">"
             + "<Relationship Id=\"rId1\" Type=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships/styles\" Target=\"styles.xml\"/>"
+            + string.Concat(_images.Select((_, i) => "<Relationship Id=\"rId" + (i + 2) + "\" Type=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships/image\" Target=\"media/image" + (i + 1) + ".png\"/>"))
             + "</Relationships>");
+        for (int i = 0; i < _images.Count; i++)
+        {
+            using var img = zip.CreateEntry("word/media/image" + (i + 1) + ".png").Open();
+            img.Write(_images[i], 0, _images[i].Length);
+        }
         // Defaults for every paragraph: Times New Roman 12 pt, Russian, single spacing, no space after.
         Part(zip, "word/styles.xml",
             "<w:styles xmlns:w=\"" + Ns + "\"><w:docDefaults><w:rPrDefault><w:rPr>"
@@ -109,7 +137,8 @@ public sealed class DocxWriter
             + "</w:pPr></w:pPrDefault></w:docDefaults></w:styles>");
         // A4 portrait, margins 20 mm top and bottom, 30 mm left, 15 mm right.
         Part(zip, "word/document.xml",
-            "<w:document xmlns:w=\"" + Ns + "\"><w:body>" + body
+            "<w:document xmlns:w=\"" + Ns + "\" xmlns:r=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships\""
+            + " xmlns:wp=\"http://schemas.openxmlformats.org/drawingml/2006/wordprocessingDrawing\"><w:body>" + body
             + "<w:sectPr><w:pgSz w:w=\"11906\" w:h=\"16838\"/>"
             + "<w:pgMar w:top=\"1134\" w:right=\"850\" w:bottom=\"1134\" w:left=\"1701\" w:header=\"709\" w:footer=\"709\" w:gutter=\"0\"/>"
             + "</w:sectPr></w:body></w:document>");

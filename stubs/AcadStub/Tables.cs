@@ -303,7 +303,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         Real = 40, TxtSize = 40, TxtStyleXScale = 41, ViewWidth = 41, LinetypeScale = 48, DashLength = 49, Angle = 50,
         Visibility = 60, LayerLinetype = 61, Color = 62, HasSubentities = 66, ViewportVisibility = 67, ViewportActive = 68, ViewportNumber = 69,
         Int16 = 70, Int32 = 90, ControlString = 102, SoftPointerId = 330, HardPointerId = 340, SoftOwnershipId = 350, HardOwnershipId = 360,
-        LineWeight = 370, PlotStyleNameType = 380, PlotStyleNameId = 390, ExtendedDataAsciiString = 1000, ExtendedDataRegAppName = 1001,
+        LineWeight = 370, PlotStyleNameType = 380, PlotStyleNameId = 390, XTextString = 300, ExtendedDataAsciiString = 1000, ExtendedDataRegAppName = 1001,
         ExtendedDataControlString = 1002, ExtendedDataLayerName = 1003, ExtendedDataBinaryChunk = 1004, ExtendedDataHandle = 1005,
         ExtendedDataXCoordinate = 1010, ExtendedDataWorldXCoordinate = 1011, ExtendedDataWorldXDisp = 1012, ExtendedDataWorldXDir = 1013,
         ExtendedDataReal = 1040, ExtendedDataDist = 1041, ExtendedDataScale = 1042, ExtendedDataInteger16 = 1070, ExtendedDataInteger32 = 1071,

@@ -347,6 +347,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         /// <summary>Extra text that LIST prints for entity types it has no case for.</summary>
         public static string DescribeExtra(this Entity e) => e switch
         {
+            Viewport v => $" №{v.Number} центр вида=({v.ViewCenter.X.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture)},{v.ViewCenter.Y.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture)}) масштаб={v.CustomScale.ToString("0.#####", System.Globalization.CultureInfo.InvariantCulture)}",
             _ => "",
         };
     }

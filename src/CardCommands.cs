@@ -53,6 +53,7 @@ public static class CardCommands
 
     [CommandMethod(CmdCard)]
     [CommandMethod("КАРТОЧКАПРОЕКТА")]
+    [CommandMethod("КАРТОЧКА")]
     public static void Run()
     {
         Document doc = Application.DocumentManager.MdiActiveDocument;

@@ -22,14 +22,6 @@ namespace zenroZo
     /// </summary>
     public static class SettlementCommands
     {
-        public const string HelpDescription = "Осадки: циклы съёмки марок (SDR33/TXT) сравниваются с нулевым циклом - осадки и скорость в CSV и Word-отчёте, данные циклов хранятся в чертеже";
-        public const string HelpCommands = "ОСАДКИ / SETTLE, ОСАДКИОТЧЕТ / SETTLEREPORT";
-
-        public static void PrintLoadMessage(Editor ed)
-        {
-            ed?.WriteMessage("\nЗагружено: " + HelpDescription + ". Команды: " + HelpCommands);
-        }
-
         /// <summary>Подсловарь циклов в ZENROZO_DATA; запись на цикл и запись DIR с папкой отчёта.</summary>
         internal const string DictName = "SETTLE";
         internal const string CsvName = "Осадки.csv";

@@ -302,14 +302,15 @@ public static class StampCommands
             if (v == "" && def.Tag.StartsWith("R") && def.Tag.EndsWith("_ROLE")
                 && int.TryParse(def.Tag.Substring(1, def.Tag.Length - 6), out int r) && r >= 1 && r <= DefaultRoles.Length)
                 v = DefaultRoles[r - 1];
-            if (v == "" && !def.Tag.EndsWith("_DATE") && !def.Tag.EndsWith("_ROLE") && def.Tag != "SCALE") empty++;
+            // Обязательные графы - те, что проверяет ПРОВЕРКАГОСТ.
+            if (v == "" && new[] { "SHIFR", "OBJ", "TITLE", "SHEET", "SHEETS", "ORG", "R1_NAME" }.Contains(def.Tag)) empty++;
             att.TextString = v;
             att.AdjustAlignment(db);
             br.AttributeCollection.AppendAttribute(att);
             tr.AddNewlyCreatedDBObject(att, true);
         }
         return (eskd ? "форма 1 ГОСТ 2.104" : "форма 3 ГОСТ Р 21.101")
-            + (empty > 0 ? $" (не заполнено граф: {empty} - заполните карточку проекта, КАРТОЧКАПРОЕКТА)" : "");
+            + (empty > 0 ? $" (не заполнено обязательных граф: {empty} - заполните карточку проекта, КАРТОЧКАПРОЕКТА)" : "");
     }
 
     /// <summary>

@@ -239,6 +239,76 @@ public class DocumentsTests : IDisposable
         Assert.DoesNotContain(texts, t => t.StartsWith("Нет основной надписи") || t.StartsWith("Не найдена рамка"));
     }
 
+    [Fact]
+    public void StampInModelAtScaleWithNotesAndTablesIsReadByTheGostCheck()
+    {
+        HostRun.Run("");
+        Card(("SHIFR", "7"), ("OBJ", "Мост"), ("ORG", "Орг"), ("R1_NAME", "Сидоров"), ("ZERO", "152,300"), ("BSV", "Балтийская система высот 1977 г."));
+        var db = HostRun.Db;
+        var spec = New("zenroZo.StampSpec");
+        Set(spec, "FormatName", "А4 книжный"); Set(spec, "InModel", true); Set(spec, "PaperScale", 0.5);
+        Set(spec, "SheetTitle", "План"); Set(spec, "NotesOn", true); Set(spec, "NotesFromCard", true);
+        Set(spec, "Notes", new List<string> { "Система координат МСК-50.", " " });
+        var row = New("zenroZo.SheetRow");
+        row.GetType().GetProperty("Text").SetValue(row, "Отклонение в плане");
+        row.GetType().GetProperty("Tol").SetValue(row, "±10");
+        var unused = New("zenroZo.SheetRow");
+        unused.GetType().GetProperty("Use").SetValue(unused, false);
+        var rows = (System.Collections.IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(row.GetType()));
+        rows.Add(row); rows.Add(unused);
+        Set(spec, "TolOn", true); Set(spec, "TolRows", rows);
+        string res;
+        using (var tr = db.TransactionManager.StartTransaction())
+        {
+            var ms = (BlockTableRecord)tr.GetObject(db.CurrentSpaceId, OpenMode.ForWrite);
+            res = (string)Call("zenroZo.StampCommands", "Place", tr, db, ms, new Point3d(1000, 2000, 0), spec);
+            tr.Commit();
+        }
+        Assert.Equal("А4 книжный, в модели 0.5 ед./мм, форма 3 ГОСТ Р 21.101, блоков текста над надписью: 2", res);
+        var ents = HostRun.Entities();
+        var stamp = ents.OfType<BlockReference>().Single(b => b.Name == "GEODESAI_ФОРМА3");
+        Assert.Equal((new Point3d(1102.5, 2002.5, 0), 0.5), (stamp.Position, stamp.ScaleFactors.X));
+        Assert.Contains(ents.OfType<Polyline>(), p => p.GeometricExtents.MaxPoint == new Point3d(1105, 2148.5, 0));
+        var texts = ents.OfType<DBText>().Select(t => t.TextString).ToList();
+        Assert.Equal(new[] { "1. Система координат МСК-50.", "2. За отметку 0,000 принята абсолютная отметка 152,300 (Балтийская система высот 1977 г.).", "Примечания:" },
+            texts.Where(t => t.StartsWith("1.") || t.StartsWith("2.") || t.StartsWith("Прим")).OrderBy(t => t));
+        Assert.Contains("Отклонение в плане", texts);
+        Assert.Contains("±10", texts);
+        Assert.Contains("Допускаемые отклонения", texts);
+        Assert.DoesNotContain(ents.OfType<BlockReference>(), b => b.Name == "GEODESAI_НАИМЕНОВАНИЕ_СХЕМЫ");
+
+        // The check finds the scale from the title block in the model and checks the sheet there.
+        var issues = ((System.Collections.IEnumerable)Call("zenroZo.GostCheckCommands", "RunAuto", Host.Doc, "")).Cast<object>()
+            .Select(i => (string)Get(i, "Text")).ToList();
+        Assert.DoesNotContain(issues, t => t.Contains("рамк") || t.Contains("основной надписи") || t.StartsWith("Не заполнена") || t.Contains("система координат"));
+        Assert.Contains("Не указана система высот (ГОСТ Р 51872, п. 5.10)", issues);
+    }
+
+    [Fact]
+    public void CardSaveKeepsOtherKeysAndWarnsOfExpiredInstruments()
+    {
+        HostRun.Run("");
+        var db = HostRun.Db;
+        Card(("TYPE", "ROAD"), ("OBJ", "старое"));
+        var values = new Dictionary<string, string> { ["OBJ"] = " Дорога ", ["R1_NAME"] = "Иванов" };
+        var equip = new List<zenroZo.EquipItem>
+        {
+            new() { Type = "тахеометр", Model = "X1", Serial = "9", CertNo = "С-1", ValidTo = "01.01.2020", InDocs = true },
+            new() { Type = "рейка", ValidTo = "01.01.2020", InDocs = false },
+        };
+        var sw = new StringWriter();
+        Host.Out = sw;
+        Call("zenroZo.CardCommands", "Save", db, zenroZo.CardStore.Read(db), values, equip, Host.Doc.Editor);
+        Assert.Contains("Карточка проекта сохранена в чертеже: заполнено полей 2 из 30, приборов 2.", sw.ToString());
+        Assert.Contains("ВНИМАНИЕ: поверка прибора просрочена - тахеометр X1 зав. № 9 (до 01.01.2020)", sw.ToString());
+        Assert.DoesNotContain("рейка", sw.ToString());
+        Assert.Equal(("ROAD", "Дорога", "Иванов", ""), (zenroZo.CardStore.Get(db, "TYPE"), zenroZo.CardStore.Get(db, "OBJ"),
+            zenroZo.CardStore.Get(db, "R1_NAME"), zenroZo.CardStore.Get(db, "SHIFR")));
+        var back = zenroZo.EquipStore.Read(db);
+        Assert.Equal(2, back.Count);
+        Assert.Equal("Тахеометр X1, зав. № 9, свидетельство о поверке № С-1, действительно до 01.01.2020", zenroZo.EquipStore.DocsText(back));
+    }
+
     // ----- AI documents, block marks -----
 
     private static void GroBlock(Transaction tr, string name, string num, Point3d at, string h)

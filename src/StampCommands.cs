@@ -95,6 +95,29 @@ public static class StampCommands
             return;
         }
 
+        // Надпись уже стоит в этом пространстве: её можно обновить из карточки, не ставя новую.
+        ObjectId existing = FindForm(db);
+        if (!existing.IsNull)
+        {
+            var ko = new PromptKeywordOptions("\nОсновная надпись уже есть на чертеже [Обновить/Новая] <Обновить>: ")
+            { AllowNone = true, AppendKeywordsToMessage = false };
+            ko.Keywords.Add("Обновить"); ko.Keywords.Add("Новая");
+            ko.Keywords.Default = "Обновить";
+            var kr = ed.GetKeywords(ko);
+            if (kr.Status == PromptStatus.Cancel) return;
+            if (kr.Status != PromptStatus.OK || kr.StringResult != "Новая")
+            {
+                using (doc.LockDocument())
+                using (Transaction tr = db.TransactionManager.StartTransaction())
+                {
+                    int n = Update(tr, db, existing);
+                    tr.Commit();
+                    ed.WriteMessage($"\nОсновная надпись обновлена из карточки проекта: граф {n}.");
+                }
+                return;
+            }
+        }
+
         var mem = StampMemory.Load();
         StampSpec spec = AskSpec(db, mem);
         if (spec == null) { ed.WriteMessage("\nОтменено."); return; }
@@ -124,6 +147,45 @@ public static class StampCommands
             tr.Commit();
             ed.WriteMessage("\nШтамп: " + res + ".");
         }
+    }
+
+    /// <summary>Первая основная надпись плагина в текущем пространстве (или Null).</summary>
+    private static ObjectId FindForm(Database db)
+    {
+        using var tr = db.TransactionManager.StartOpenCloseTransaction();
+        foreach (ObjectId id in (BlockTableRecord)tr.GetObject(db.CurrentSpaceId, OpenMode.ForRead))
+            if (tr.GetObject(id, OpenMode.ForRead) is BlockReference br
+                && ((BlockTableRecord)tr.GetObject(br.BlockTableRecord, OpenMode.ForRead)).Name.StartsWith("GEODESAI_ФОРМА", StringComparison.Ordinal))
+                return id;
+        return ObjectId.Null;
+    }
+
+    /// <summary>
+    /// Графы стоящей надписи - заново из карточки (лист, листов и масштаб остаются, наименование -
+    /// из карточки, если оно там есть); дополнительная графа и наименование схемы - через
+    /// StampAdditional.EnsureForMain. Возвращает число обновлённых граф.
+    /// </summary>
+    internal static int Update(Transaction tr, Database db, ObjectId formId)
+    {
+        var br = (BlockReference)tr.GetObject(formId, OpenMode.ForWrite);
+        var card = CardStore.Read(db) ?? CardStore.ReadOrLast(db) ?? new List<KeyValuePair<string, string>>();
+        string Card(string key) => card.LastOrDefault(kv => kv.Key == key).Value ?? "";
+        string title = "";
+        int n = 0;
+        foreach (ObjectId id in br.AttributeCollection)
+        {
+            if (tr.GetObject(id, OpenMode.ForWrite) is not AttributeReference att) continue;
+            if (att.Tag is "SHEET" or "SHEETS" or "SCALE") continue;
+            string v = Card(att.Tag);
+            if (att.Tag == "TITLE" && v == "") v = att.TextString;
+            if (v == "" && att.Tag.StartsWith("R") && att.Tag.EndsWith("_ROLE")
+                && int.TryParse(att.Tag.Substring(1, att.Tag.Length - 6), out int r) && r >= 1 && r <= DefaultRoles.Length)
+                v = DefaultRoles[r - 1];
+            if (att.Tag == "TITLE") title = v;
+            if (att.TextString != v) { att.TextString = v; att.AdjustAlignment(db); n++; }
+        }
+        StampAdditional.EnsureForMain(tr, db, br, title);
+        return n;
     }
 
     /// <summary>Окно параметров штампа (WPF); null - отмена.</summary>

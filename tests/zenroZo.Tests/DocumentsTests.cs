@@ -160,6 +160,23 @@ public class DocumentsTests : IDisposable
     }
 
     [Fact]
+    public void StampCommandUpdatesThePlacedTitleBlockFromTheCard()
+    {
+        HostRun.Run("");
+        Card(("SHIFR", "1"), ("OBJ", "Дом"), ("INV", "5"));
+        InsertSheet();
+        Card(("SHIFR", "1"), ("OBJ", "Дом 2"), ("INV", "6"), ("R1_ROLE", "Исп."));
+        var output = HostRun.Run("ШТАМП\n\n", keep: true);
+        Assert.Contains("Основная надпись уже есть на чертеже [Обновить/Новая] <Обновить>: ", output);
+        Assert.Contains("Основная надпись обновлена из карточки проекта: граф 2.", output);
+        var list = HostRun.Run("LIST\n", keep: true);
+        Assert.Contains("OBJ=\"Дом 2\"", list);
+        Assert.Contains("R1_ROLE=\"Исп.\"", list);
+        Assert.Contains("TITLE=\"Схема свай\"", list);
+        Assert.Contains("INV=\"6\"", list);
+    }
+
+    [Fact]
     public void GostAutoCheckPassesAFilledSheetAndFindsEditedAndShiftedMarks()
     {
         HostRun.Run("");

@@ -124,25 +124,23 @@ public static class StampCommands
         Remember(mem, spec);
         mem.Save();
 
-        // На листе рамка ставится от начала листа; в модели - от указанной точки.
-        Point3d corner = Point3d.Origin;
-        if (spec.InModel || !db.TileMode)
-        {
-            var po = new PromptPointOptions("\nЛевый нижний угол рамки <0,0>: ") { AllowNone = true };
-            var pr = ed.GetPoint(po);
-            if (pr.Status == PromptStatus.Cancel) return;
-            if (pr.Status == PromptStatus.OK) corner = pr.Value;
-        }
-        else
+        if (!spec.InModel && db.TileMode)
         {
             ed.WriteMessage("\nТекущее пространство - модель: перейдите на лист или выберите вставку в модель в масштабе.");
             return;
         }
+        // Левый нижний угол формата: указанная точка, по умолчанию начало координат.
+        Point3d corner = Point3d.Origin;
+        var pr = ed.GetPoint(new PromptPointOptions("\nЛевый нижний угол рамки <0,0>: ") { AllowNone = true });
+        if (pr.Status == PromptStatus.Cancel) return;
+        if (pr.Status == PromptStatus.OK) corner = pr.Value;
 
         using (doc.LockDocument())
         using (Transaction tr = db.TransactionManager.StartTransaction())
         {
-            var space = (BlockTableRecord)tr.GetObject(db.CurrentSpaceId, OpenMode.ForWrite);
+            // В модель - всегда в пространство модели, на лист - в текущий лист.
+            ObjectId spaceId = spec.InModel ? ((BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForRead))[BlockTableRecord.ModelSpace] : db.CurrentSpaceId;
+            var space = (BlockTableRecord)tr.GetObject(spaceId, OpenMode.ForWrite);
             string res = Place(tr, db, space, corner, spec);
             tr.Commit();
             ed.WriteMessage("\nШтамп: " + res + ".");

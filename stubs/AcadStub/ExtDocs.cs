@@ -48,21 +48,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal override string DxfName => "VIEWPORT";
     }
 
-    /// <summary>The drawing's layouts: the current one, lookup by name, new layouts.</summary>
+    /// <summary>The drawing's layouts: the current one, whether a name exists, new layouts.</summary>
     public partial class LayoutManager
     {
-        private LayoutManager() { }
-        public static LayoutManager Current { get; } = new LayoutManager();
-
         private static Database Db => ApplicationServices.Application.DocumentManager.MdiActiveDocument?.Database
             ?? throw new Runtime.Exception(Runtime.ErrorStatus.InvalidInput);
         private static DBDictionary Layouts(Database db) => (DBDictionary)db.LayoutDictionaryId.Obj;
-
-        public ObjectId GetLayoutId(string name)
-        {
-            var d = Layouts(Db);
-            return d.Contains(name) ? d.GetAt(name) : ObjectId.Null;
-        }
 
         public bool LayoutExists(string name) => Layouts(Db).Contains(name);
 

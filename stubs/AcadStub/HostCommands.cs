@@ -23,7 +23,9 @@ namespace Autodesk.AutoCAD.Hosting
         private static Dictionary<string, Action> Natives()
         {
             if (_extraDone) return Native;
-            foreach (var m in typeof(Host).Assembly.GetTypes().SelectMany(t => t.GetMethods(System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic)))
+            Type[] types;
+            try { types = typeof(Host).Assembly.GetTypes(); } catch (System.Reflection.ReflectionTypeLoadException ex) { types = ex.Types.Where(t => t != null).ToArray(); }
+            foreach (var m in types.SelectMany(t => t.GetMethods(System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic)))
                 foreach (HostCommandAttribute a in m.GetCustomAttributes(typeof(HostCommandAttribute), false))
                     Native[a.Name] = () => m.Invoke(null, null);
             _extraDone = true;
@@ -348,6 +350,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public static string DescribeExtra(this Entity e) => e switch
         {
             Viewport v => $" №{v.Number} центр вида=({v.ViewCenter.X.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture)},{v.ViewCenter.Y.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture)}) масштаб={v.CustomScale.ToString("0.#####", System.Globalization.CultureInfo.InvariantCulture)}",
+            Table t => t.Describe(),
             _ => "",
         };
     }

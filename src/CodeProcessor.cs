@@ -60,6 +60,7 @@ internal static class CodeProcessor
                     continue;
                 }
                 fc = CodeImportV2.ToLegacy(parsedField);
+                foreach (var w in parsedField.Warnings) AddIssue(IssueLevel.Warning, p, w);
             }
             else
             {
@@ -236,6 +237,7 @@ internal static class CodeProcessor
             if (ln.Obj.Rect && !ln.Element) MakeRect(ln, AddIssue);
 
         BuildPairs(r, lib, existing, rules);
+        BuildPairsNear(r, lib, existing, rules);
         // замечания — по порядку строк файла
         r.Issues.Sort((a, b) => a.Line.CompareTo(b.Line));
         return r;
@@ -493,7 +495,7 @@ internal static class CodeProcessor
             MakeRect(cl, issue);
             if (cps.Count > 4) cl.Closed = true;
             r.Lines.Add(cl);
-            AddCenterPoint(cps.Average(p => p.East), cps.Average(p => p.North));
+            AddCenterPoint(cl.Vertices.Average(p => p.East), cl.Vertices.Average(p => p.North));
         }
 
         // центральная точка элемента с кодом объекта
@@ -637,14 +639,14 @@ internal static class CodeProcessor
         foreach (var c in r.Points)
         {
             if (c.Obj == null || c.Fc == null || !c.Fc.NewStyle || c.Vertex) continue;
-            if (!byObj.TryGetValue(c.Obj.Code, out var gl)) byObj[c.Obj.Code] = gl = new();
+            if (!byObj.TryGetValue(c.Fc.Obj, out var gl)) byObj[c.Fc.Obj] = gl = new();
             gl.Add(Tuple.Create(c.Pt, true));
         }
         // точки из чертежа: те, что совпадают с точками файла, не считаем
         if (existing != null && existing.Count > 0)
         {
             var taken = new HashSet<string>(r.Points.Where(p => p.Obj != null)
-                .Select(p => p.Obj.Code + "|" + XyKeyC(p.Pt.East, p.Pt.North)), StringComparer.OrdinalIgnoreCase);
+                .Select(p => (p.Fc?.Obj ?? p.Obj.Code) + "|" + XyKeyC(p.Pt.East, p.Pt.North)), StringComparer.OrdinalIgnoreCase);
             foreach (var p in existing)
             {
                 if (string.IsNullOrWhiteSpace(p.Code)) continue;

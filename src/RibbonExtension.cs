@@ -325,7 +325,7 @@ namespace zenroZo
                 S("Карточка проекта", "MELRADEXCARD", "Общие данные для штампов СПДС и ЕСКД: стандарт, шифр, объект, здание, стадия, организация и подписи (роль, фамилия, дата). Хранится в самом чертеже. Команда: КАРТОЧКАПРОЕКТА, MELRADEXCARD", "card"),
                 S("Штамп ГОСТ", "MELRADEXSTAMP", "Рамка листа (А4–А0) и основная надпись по форме 3 ГОСТ Р 21.101 (СПДС) с заполнением из карточки проекта: шифр, объект, здание, стадия, организация, подписи. Вставка на лист или в модель в масштабе. Команда: ШТАМП, TITLEBLOCK", "stamp"),
                 ButtonSpec.Break,
-                S("Текстовый калькулятор", "MELRADEX_TXTCALC", "Цепочка до 10 операций над выбранными текстами (все на слое или указанные): + - * / и округление первого числа в тексте, смена слоя и стиля. Остальной текст (префиксы/суффиксы) сохраняется. Команда: MELRADEX_TXTCALC", "txtcalc")),
+                S("Текстовый калькулятор", "TEXTCALC", "Цепочка до 10 операций над выбранными текстами (все на слое или указанные): + - * / и округление первого числа в тексте, смена слоя и стиля. Остальной текст (префиксы/суффиксы) сохраняется. Команды: ТЕКСТКАЛЬК / TEXTCALC", "txtcalc")),
 
             new PanelSpec("Документы",
                 new ButtonSpec("Акты ГРО", "AIDOCS", "Комплект Word: акт освидетельствования ГРО, акт приёмки-передачи разбивочной основы (осей), ведомость координат и высот знаков, схема. Знаки берутся из точек чертежа; тексты пунктов может написать локальная модель. Команды: ИИДОКУМЕНТЫ / AIDOCS / MELRADEXDOCS", "ai_docs"),
@@ -401,7 +401,7 @@ namespace zenroZo
         /// <summary>
         /// Все кнопки всех панелей (без разделителей строк).
         /// </summary>
-        internal static IEnumerable<(string Panel, string Text, string Command, string Tooltip)> DescribeButtons()
+        internal static IEnumerable<(string Section, string Label, string Command, string Tooltip)> DescribeButtons()
         {
             // This lists every button, including disabled ones and ones the current profile hides.
             // DescribeMenuButtons applies those filters.
@@ -416,7 +416,7 @@ namespace zenroZo
         }
 
         /// <summary>Пункты верхнего меню - только включённые кнопки команд текущего профиля (кнопки сторонних библиотек - всегда, как в ленте).</summary>
-        internal static IEnumerable<(string Panel, string Text, string Command, string Tooltip)> DescribeMenuButtons()
+        internal static IEnumerable<(string Section, string Label, string Command, string Tooltip)> DescribeMenuButtons()
         {
             HashSet<string> enabledCommands = BuildProfile.LoadEnabledCommands();
             foreach (PanelSpec panel in AllPanels())

@@ -10,6 +10,23 @@ public class DeviationsTests
 {
     private static readonly Type Settings = typeof(DevptsCommands).Assembly.GetType("zenroZo.DeviationSettings");
 
+    /// <summary>Other tests change the shared settings: every test here starts from these.</summary>
+    public DeviationsTests()
+    {
+        foreach (var kv in new Dictionary<string, object>
+        {
+            ["Units"] = "ММ", ["LabelBehindArrow"] = false, ["LabelOffsetK"] = 0.75,
+            ["PtsLayer"] = "Откл_точек", ["PtsTxtH"] = 0.3, ["PtsTolMm"] = 20.0,
+            ["CentersLayer"] = "Откл_центров", ["CentersTxtH"] = 0.3, ["CentersTolMm"] = 20.0,
+            ["ElevLayer"] = "Откл_высот", ["ElevTxtH"] = 0.3, ["ElevTolUpMm"] = 10.0, ["ElevTolDownMm"] = 10.0,
+            ["VdLayer"] = "Откл_вертикальности", ["VdTxtH"] = 0.03, ["VdTolMm"] = 20.0, ["VdUpTolMm"] = 20.0,
+            ["VdOLayer"] = "Откл_вертикальности", ["VdOTxtH"] = 0.03, ["VdOTolLowMm"] = 20.0, ["VdOTolTiltMm"] = 20.0,
+            ["VdFormat"] = "ДвеСтроки", ["VdMode"] = "КакЕсть", ["VdSplitZ"] = double.NaN, ["VdPairDist"] = 0.5,
+            ["Auto"] = false, ["AutoProjLayers"] = null, ["AutoPtLayers"] = null, ["AutoPtIds"] = null, ["AutoElev"] = double.NaN,
+        })
+            Set(kv.Key, kv.Value);
+    }
+
     private static object Get(string name) => Settings.GetField(name).GetValue(null);
     private static void Set(string name, object value) => Settings.GetField(name).SetValue(null, value);
 
@@ -381,7 +398,7 @@ public class DeviationsTests
         "ТОЧКАКОД\n20.2,10.005,100.3\n4\nSW2\nТОЧКАКОД\n20,10.205,100.3\n5\nSW2\nТОЧКАКОД\n19.8,10.005,100.3\n6\nSW2\n" +
         "ТОЧКАКОД\n30,30,100\n7\nSV3\n";
 
-    [Fact(Skip = "PileDeviationCommands stays out of the build until CodeDict (codes issue) lands")]
+    [Fact]
     public void PiledevFitsEachPileAndSkipsProcessedPoints()
     {
         var output = HostRun.Run(PileScene + "PILEDEV\n10,10\n10.212,10\n");
@@ -400,7 +417,7 @@ public class DeviationsTests
         Assert.Contains("уже рассчитанных пропущено 6", output);
     }
 
-    [Fact(Skip = "AsBuiltCommands stays out of the build until StampCommands and GostCheckCommands (documents issue) land")]
+    [Fact]
     public void AsBuiltImportsTheSurveyFileOnCodeLayers()
     {
         var file = Path.Combine(Path.GetTempPath(), "zenrozo_asbuilt_" + Guid.NewGuid().ToString("N") + ".txt");

@@ -429,12 +429,15 @@ public class DeviationsTests
             HostRun.Run("");
             var sw = new StringWriter();
             Autodesk.AutoCAD.Hosting.Host.Out = sw;
-            runAuto.Invoke(null, new object[] { Autodesk.AutoCAD.Hosting.Host.Doc, file, false, 500, false });
+            runAuto.Invoke(null, new object[] { Autodesk.AutoCAD.Hosting.Host.Doc, file, true, 500, true });
             var output = sw.ToString();
             Assert.Contains("Пропущена строка (меньше 4 значений): плохая строка", output);
             Assert.Contains("[ИМПОРТСХЕМА] Импортировано точек: 3 из", output);
             // Rules live in the registry, which answers nothing here: no code is checked.
-            Assert.Contains("Ни один код не назначен на проверку.", output);
+            Assert.Contains("Ни один код не назначен на проверку. Точек без проверки: 3.", output);
+            // The sheet: the smallest format the scheme fits at 1:500, then the GOST check.
+            Assert.Contains("[ИМПОРТСХЕМА] Оформление: лист «Схема», А4 книжный, масштаб 1:500", output);
+            Assert.Contains("[ИМПОРТСХЕМА] Проверка ГОСТ: ошибок 0", output);
             var pts = HostRun.Entities().OfType<DBPoint>().ToList();
             Assert.Equal(new[] { "COL_ТЧК", "COL_ТЧК", "БЕЗКОД_ТЧК" }, pts.Select(p => p.Layer));
             Assert.Equal(new Point3d(200, 100, 10.5), pts[0].Position);

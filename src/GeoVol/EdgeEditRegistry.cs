@@ -1,6 +1,6 @@
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
-using DelaunayTriangulator;
+using static ZenroZo.GeoVol.DelaunayTriangulator;
 
 namespace ZenroZo.GeoVol;
 

@@ -5,7 +5,7 @@ using Autodesk.AutoCAD.ApplicationServices.Core;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
-using DelaunayTriangulator;
+using static ZenroZo.GeoVol.DelaunayTriangulator;
 using Application = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
 namespace ZenroZo.GeoVol

@@ -468,7 +468,7 @@ public partial class GeoVolCommands
     /// Читает вершины линии, полилинии или 3D-полилинии по хендлу.
     /// </summary>
     /// <returns>Список вершин; пустой, если объект не найден или не поддерживается.</returns>
-    private static List<Point3d> ReadCurveVertices(Transaction tr, Database db, string handleStr)
+    internal static List<Point3d> ReadCurveVertices(Transaction tr, Database db, string handleStr)
     {
         var points = new List<Point3d>();
         if (!TryHandleToId(db, handleStr, out ObjectId id) || id.IsErased) return points;
@@ -520,7 +520,7 @@ public partial class GeoVolCommands
     /// Проверяет, является ли линия замкнутой.
     /// </summary>
     /// <returns>true, если линия замкнута.</returns>
-    private static bool IsCurveClosed(Transaction tr, Database db, string handleStr)
+    internal static bool IsCurveClosed(Transaction tr, Database db, string handleStr)
     {
         if (!TryHandleToId(db, handleStr, out ObjectId id) || id.IsErased) return false;
 

@@ -223,7 +223,7 @@ internal static class EdgeEditRegistry
             if (pa is null || pb is null) { lost++; continue; }
             // Each edge works on the triangles produced by the previous one, so the stored order
             // affects the result.
-            result = BoundaryGeometry.ApplyWorkOrInner(points, result, new List<Point3d> { pa.Value, pb.Value }, extendToRoot: false, isInner: false);
+            result = BoundaryGeometry.ApplyWorkOrInner(points, result, new List<Point3d> { pa.Value, pb.Value }, closed: false, trimOutside: false);
             edgesApplied++;
         }
 

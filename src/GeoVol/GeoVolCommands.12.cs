@@ -287,7 +287,7 @@ public partial class GeoVolCommands
 				string layerName = "Поверхность_" + SurfaceBuilder.SanitizeLayerName(surfaceName);
 				SurfaceBuilder.EnsureLayer(transaction, database, layerName);
 				List<string> faceHandles = SurfaceBuilder.MakeFaces(transaction, modelSpace, pts, kept, layerName);
-				SurfaceRegistry.WriteSurfaceRecord(transaction, database, surfaceName, faceHandles, new List<string>());
+				SurfaceRegistry.WriteSurfaceRecord(transaction, database, surfaceName, faceHandles, new List<string>(), null);
 				transaction.Commit();
 				double minZ = pts.Min((Point3d p) => p.Z);
 				double maxZ = pts.Max((Point3d p) => p.Z);

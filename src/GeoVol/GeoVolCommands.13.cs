@@ -40,10 +40,10 @@ namespace ZenroZo.GeoVol
 
                 WriteLine("[GEOVOL] Рабочая отметка считается как (конечная − начальная): плюс — насыпь, минус — выемка.");
                 WriteLine("[GEOVOL] Укажите НАЧАЛЬНУЮ поверхность (исходный рельеф):");
-                string? first = PickTargetSurface(ed, db, surfaces, exclude: null, promptName: "Начальная");
+                string? first = PickTargetSurface(ed, db, surfaces, exclude: null, label: "Начальная");
                 if (first == null) return;
                 WriteLine("[GEOVOL] Укажите КОНЕЧНУЮ поверхность (проектный рельеф):");
-                string? second = PickTargetSurface(ed, db, surfaces, exclude: first, promptName: "Конечная");
+                string? second = PickTargetSurface(ed, db, surfaces, exclude: first, label: "Конечная");
                 if (second == null) return;
 
                 double step, xMin, yMin, xMax, yMax;

@@ -96,7 +96,7 @@ namespace ZenroZo.GeoVol
             List<string> createdHandles = new List<string>();
             string? faceBlock = null;
             if (TryBuildCompositeMesh(tr, db, handlesA, handlesB, cell, out List<Point3d> resultVertices, out List<double> resultTopZ, out List<double> resultBottomZ,
-                out List<DelaunayTriangulator.Triangle> resultTriangles, out string err, boundary: boundary))
+                out List<DelaunayTriangulator.Triangle> resultTriangles, out string err, domainLoopsWorld: boundary))
             {
                 var mid = new List<Point3d>(resultVertices.Count);
                 for (int i = 0; i < resultVertices.Count; i++)

@@ -538,7 +538,7 @@ namespace ZenroZo.GeoVol
 
             // Outward normals of the closed edge are computed once and reused by the
             // corridor-strip test below.
-            double[] edgeOutwardNormals = ComputeClosedLoopOutwardNormals(edge);
+            Vector2d[] edgeOutwardNormals = ComputeClosedLoopOutwardNormals(edge);
             List<string> otherFaces = SurfaceRegistry.GetSurfaceHandles(tr, db, otherName);
             if (!TryComputeDaylightPoints(tr, db, edge, otherFaces, ratio, 1.0, true,
                 out List<Point3d> daylightPoints, out _, out string? buildReason, interiorStep))

@@ -32,7 +32,6 @@ namespace ZenroZo.GeoVol
         private const string SlopeTickLayer = "ОТКОС_штрихи";
         private const bool AskCheckGridStep = false;
         internal const double ZeroSearchStep = 0.25;
-        private const double SimplifyTol = 0.02;
 
         #region GGRAN — Границы
 
@@ -597,13 +596,6 @@ namespace ZenroZo.GeoVol
             // visibility.
             SetAllTrianglesVisible(doc, false);
             return new TriangleVisibilityRestorer(doc);
-        }
-
-        private sealed class TriangleVisibilityRestorer : IDisposable
-        {
-            private readonly Document _doc;
-            public TriangleVisibilityRestorer(Document doc) { _doc = doc; }
-            public void Dispose() => GeoVolCommands.SetAllTrianglesVisible(_doc, true);
         }
 
         private static void SetAllTrianglesVisible(Document doc, bool visible)

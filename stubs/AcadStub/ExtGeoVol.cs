@@ -54,3 +54,169 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
     }
 }
+
+namespace Autodesk.AutoCAD.Windows
+{
+    [Flags]
+    public enum PaletteSetStyles
+    {
+        NameEditable = 1, ShowPropertiesMenu = 2, ShowAutoHideButton = 4, ShowCloseButton = 8,
+        Snappable = 16, ShowTabForSingle = 64, UsePaletteNameAsTitleForSingle = 128, NoTitleBar = 32768,
+    }
+
+    [Flags]
+    public enum DockSides { None = 0, Left = 4096, Right = 8192, Top = 16384, Bottom = 32768 }
+
+    /// <summary>AutoCAD's dockable palette window: here it only keeps its settings; nothing is shown.</summary>
+    public partial class PaletteSet : IDisposable
+    {
+        public PaletteSet(string name, Guid toolId) { Name = name; Id = toolId; }
+        public string Name { get; set; }
+        public Guid Id { get; }
+        public PaletteSetStyles Style { get; set; }
+        public System.Drawing.Size MinimumSize { get; set; }
+        public System.Drawing.Size Size { get; set; }
+        public System.Drawing.Point Location { get; set; }
+        public DockSides DockEnabled { get; set; }
+        public bool Visible { get; set; }
+        public int Count => _palettes.Count;
+        private readonly List<(string Name, object Content)> _palettes = new();
+        public void AddVisual(string name, System.Windows.Media.Visual control) => _palettes.Add((name, control));
+        public void Dispose() { Visible = false; _palettes.Clear(); }
+    }
+
+    public partial class Window
+    {
+        public void Focus() { }
+    }
+}
+
+namespace Autodesk.AutoCAD.DatabaseServices
+{
+    public partial class DBObject
+    {
+        /// <summary>True while UNDO restores the object; the stand-in's UNDO only marks groups, so never.</summary>
+        public bool IsUndoing => false;
+    }
+
+    public partial class Hatch
+    {
+        internal List<List<Point2d>> PointLoops = new();
+
+        /// <summary>A loop given by its vertices (bulges are kept as straight segments).</summary>
+        public void AppendLoop(HatchLoopTypes type, Point2dCollection vertices, DoubleCollection bulges)
+        {
+            AssertWrite();
+            PointLoops.Add(vertices.Cast<Point2d>().ToList());
+        }
+    }
+
+    public enum KnotParameterizationEnum { Chord = 0, SqrtChord = 1, Uniform = 2, Custom = 15 }
+
+    public partial class Spline
+    {
+        /// <summary>A spline through the fit points; a periodic one is closed back to its first point.</summary>
+        public Spline(Point3dCollection fitPoints, bool periodic, KnotParameterizationEnum knotParam, int degree, double fitTolerance)
+            : this(fitPoints, degree, fitTolerance)
+        {
+            if (periodic && Fit.Count > 0) Fit.Add(Fit[0]);
+        }
+    }
+
+    public enum CellAlignment
+    {
+        TopLeft = 1, TopCenter = 2, TopRight = 3, MiddleLeft = 4, MiddleCenter = 5, MiddleRight = 6,
+        BottomLeft = 7, BottomCenter = 8, BottomRight = 9,
+    }
+
+    public partial class CellRange
+    {
+        public int TopRow { get; }
+        public int LeftColumn { get; }
+        public int BottomRow { get; }
+        public int RightColumn { get; }
+        private CellRange(int top, int left, int bottom, int right) { TopRow = top; LeftColumn = left; BottomRow = bottom; RightColumn = right; }
+        public static CellRange Create(Table table, int topRow, int leftColumn, int bottomRow, int rightColumn)
+            => new CellRange(topRow, leftColumn, bottomRow, rightColumn);
+    }
+
+    public partial class Cell
+    {
+        public string TextString { get; set; } = "";
+        public double? TextHeight { get; set; }
+        public ObjectId TextStyleId { get; set; }
+        public CellAlignment? Alignment { get; set; }
+    }
+
+    public partial class Row
+    {
+        public string Style { get; set; } = "";
+        public double Height { get; set; } = 1;
+    }
+
+    public partial class Column
+    {
+        public double Width { get; set; } = 1;
+    }
+
+    /// <summary>Cells of a table by [row, column].</summary>
+    public partial class CellCollection
+    {
+        private readonly Table _t;
+        internal CellCollection(Table t) { _t = t; }
+        public Cell this[int row, int column] => _t.CellAt(row, column);
+    }
+
+    /// <summary>A table entity: rows, columns and cell texts at a position, rotated with the entity.</summary>
+    public partial class Table : BlockReference
+    {
+        internal List<List<Cell>> Grid = new();
+        internal List<Row> RowList = new();
+        internal List<Column> ColumnList = new();
+        internal Vector3d Dir = Vector3d.XAxis;
+
+        public Table() : base(Point3d.Origin, ObjectId.Null) { }
+        public ObjectId TableStyle { get; set; }
+        public int NumRows => RowList.Count;
+        public int NumColumns => ColumnList.Count;
+        public IReadOnlyList<Row> Rows => RowList;
+        public IReadOnlyList<Column> Columns => ColumnList;
+        public CellCollection Cells => new CellCollection(this);
+        public Vector3d Direction => Dir;
+
+        internal Cell CellAt(int r, int c)
+        {
+            if (r < 0 || r >= RowList.Count || c < 0 || c >= ColumnList.Count) throw new Runtime.Exception(Runtime.ErrorStatus.InvalidIndex);
+            return Grid[r][c];
+        }
+
+        public void SetSize(int rows, int columns)
+        {
+            RowList = Enumerable.Range(0, rows).Select(_ => new Row()).ToList();
+            ColumnList = Enumerable.Range(0, columns).Select(_ => new Column()).ToList();
+            Grid = Enumerable.Range(0, rows).Select(_ => Enumerable.Range(0, columns).Select(_ => new Cell()).ToList()).ToList();
+        }
+
+        public void UnmergeCells(CellRange range) { }
+        public void SetRowHeight(double height) { foreach (var r in RowList) r.Height = height; }
+        public void SetColumnWidth(double width) { foreach (var c in ColumnList) c.Width = width; }
+        public void GenerateLayout() { }
+        public double Height => RowList.Sum(r => r.Height);
+        public double Width => ColumnList.Sum(c => c.Width);
+
+        internal override List<Point3d> KeyPoints()
+        {
+            var down = Vector3d.ZAxis.CrossProduct(Dir).Negate();
+            return new List<Point3d> { Position, Position + Dir * Width, Position + Dir * Width + down * Height, Position + down * Height };
+        }
+        public override void TransformBy(Matrix3d m) { Position = Position.TransformBy(m); Dir = Dir.TransformBy(m).GetNormal(); }
+        internal override string DxfName => "ACAD_TABLE";
+        internal string Describe() => $" {NumRows}x{NumColumns} в {Position}: " +
+            string.Join(" | ", Grid.Select(r => string.Join(";", r.Select(c => c.TextString))));
+    }
+}
+
+// Namespaces the GeoVol files import without taking members from them yet.
+namespace Autodesk.AutoCAD.Internal { public static partial class Utils { } }
+namespace Autodesk.AutoCAD.DatabaseServices.Filters { public partial class SpatialFilter { } }
+namespace Autodesk.Windows { public static partial class ComponentManager { } }

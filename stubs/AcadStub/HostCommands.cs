@@ -300,6 +300,7 @@ namespace Autodesk.AutoCAD.Hosting
                 case AttributeReference ar: sb.Append($" {ar.Tag}=\"{ar.TextString}\""); break;
                 case DBText t: sb.Append($" {P(t.Position)} h={F(t.Height)} угол={F(t.Rotation * 180 / Math.PI)} стиль={t.TextStyleName} \"{t.TextString}\""); break;
                 case MText m: sb.Append($" {P(m.Location)} h={F(m.TextHeight)} \"{m.Contents}\""); break;
+                case Table tb: sb.Append(tb.Describe()); break;
                 case BlockReference br:
                     sb.Append($" блок={br.Name} {P(br.Position)} угол={F(br.Rotation * 180 / Math.PI)} масштаб={F(br.ScaleFactors.X)}");
                     foreach (var a in br.Atts.Where(x => !x.IsErased)) sb.Append($" {a.Tag}=\"{a.TextString}\"");

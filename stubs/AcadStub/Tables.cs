@@ -307,7 +307,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         ExtendedDataControlString = 1002, ExtendedDataLayerName = 1003, ExtendedDataBinaryChunk = 1004, ExtendedDataHandle = 1005,
         ExtendedDataXCoordinate = 1010, ExtendedDataWorldXCoordinate = 1011, ExtendedDataWorldXDisp = 1012, ExtendedDataWorldXDir = 1013,
         ExtendedDataReal = 1040, ExtendedDataDist = 1041, ExtendedDataScale = 1042, ExtendedDataInteger16 = 1070, ExtendedDataInteger32 = 1071,
-        Subclass = 100, Comment = 999, Int8 = 280, Bool = 290, ExtendedDataXDisp = 1012
+        Subclass = 100, Comment = 999, Int8 = 280, Bool = 290, ExtendedDataXDisp = 1012, XTextString = 300
     }
 
     public partial struct TypedValue : IEquatable<TypedValue>

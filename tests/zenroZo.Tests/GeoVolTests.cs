@@ -1,5 +1,6 @@
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
+using Autodesk.AutoCAD.Hosting;
 using Xunit;
 using ZenroZo.GeoVol;
 
@@ -7,6 +8,64 @@ namespace zenroZo.Tests;
 
 public class GeoVolTests
 {
+    // The palette (WPF) gives the surface name to many commands; their computing methods take it
+    // directly. This types the answers and calls the method on the current drawing.
+    private static string Call(Action method, string input)
+    {
+        var sw = new StringWriter();
+        Host.Out = sw;
+        Host.Queue(input.Replace("\r", ""));
+        method();
+        File.AppendAllText(Path.Combine(Path.GetTempPath(), "geovol_test.log"), sw.ToString());
+        return sw.ToString();
+    }
+
+    private static string Run(string script, bool keep = false)
+    {
+        var o = HostRun.Run(script, keep);
+        File.AppendAllText(Path.Combine(Path.GetTempPath(), "geovol_test.log"), o);
+        return o;
+    }
+
+    private const string FivePoints = "POINT\n0,0,10\nPOINT\n10,0,11\nPOINT\n10,10,12\nPOINT\n0,10,11\nPOINT\n5,5,15\n";
+
+    private static List<string> Faces(string surface)
+    {
+        using var tr = HostRun.Db.TransactionManager.StartTransaction();
+        var nod = (DBDictionary)tr.GetObject(HostRun.Db.NamedObjectsDictionaryId, OpenMode.ForRead);
+        var dict = (DBDictionary)tr.GetObject(nod.GetAt("GEOVOL_SURFACES"), OpenMode.ForRead);
+        var x = (Xrecord)tr.GetObject(dict.GetAt(surface), OpenMode.ForRead);
+        var f = x.Data.AsArray().First(t => t.TypeCode == 300).Value.ToString();
+        tr.Commit();
+        return f.Split(';', StringSplitOptions.RemoveEmptyEntries).ToList();
+    }
+
+    private static List<Face> LiveFaces(string surface)
+        => Faces(surface).Select(h => HostRun.Db.GetObjectId(false, new Handle(Convert.ToInt64(h, 16)), 0))
+            .Where(id => !id.IsErased).Select(id => HostRun.Open<Face>(id)).ToList();
+
+    // ---- jobs ----
+
+    [Fact]
+    public void BuildSurfaceFromPoints()
+    {
+        var o = Run(FivePoints + "GEOVOLBUILD\nРельеф\nALL\n\n");
+        Assert.Contains("Поверхность «Рельеф» построена: точек 5, треугольников 4.", o);
+        var faces = LiveFaces("Рельеф");
+        Assert.Equal(4, faces.Count);
+        Assert.All(faces, f => Assert.Equal("TIN_Рельеф", f.Layer));
+        Assert.All(faces, f => Assert.Equal(new Point3d(5, 5, 15), f.GetVertexAt(2)));
+    }
+
+    [Fact]
+    public void TestSceneAndVolume()
+    {
+        var o = Run("GEOVOLTESTSCENE\n");
+        Assert.Contains("«Тест_рельеф» 1250 граней", o);
+        o = Call(() => GeoVolCommands.CalculateVolumeInteractive(null), "Список\n1\nСписок\n1\n\n\n\n");
+        Assert.Contains("Объём", o);
+    }
+
     // ---- triangulator rules the surfaces rest on ----
 
     [Fact]

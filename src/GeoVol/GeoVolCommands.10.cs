@@ -87,7 +87,7 @@ namespace ZenroZo.GeoVol
             if (tickSpacing <= 0) return;
             double tickLength = AskPositive(ed, "\nДлина штриха, м <1>: ", 1.0);
             if (tickLength <= 0) return;
-            var sidePr = ed.GetKeywords("\nСторона штрихов [Слева/Справа] <Слева>: ", ["Слева Справа", "Слева"]);
+            var sidePr = ed.GetKeywords("\nСторона штрихов [Слева/Справа] <Слева>: ", ["Слева", "Справа"]);
             // Any answer other than OK with a "Справ…" keyword, including Enter or cancel, leaves
             // the ticks on the left.
             double sideSign = sidePr.Status == PromptStatus.OK && sidePr.StringResult.StartsWith("Справ", StringComparison.OrdinalIgnoreCase) ? -1 : 1;

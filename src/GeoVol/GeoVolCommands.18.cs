@@ -318,8 +318,6 @@ public partial class GeoVolCommands
                         SurfaceRegistry.SetAbsorbedParent(tr, db, m, targetName);
                     }
                     SurfaceRegistry.SetAbsorbedParent(tr, db, s, targetName);
-                    // The joined surface's own record keeps only its own faces.
-                    RebuildAnySurfaceOwn(tr, db, s);
                 }
                 SurfaceRegistry.AddMemberNames(tr, db, targetName, newMembers);
                 var (tris, pts) = RebuildAnySurface(tr, db, targetName);
@@ -346,7 +344,8 @@ public partial class GeoVolCommands
         foreach (string m in members)
         {
             if (!SurfaceRegistry.SurfaceExists(tr, db, m)) continue;
-            var (mt, mp) = RebuildAnySurfaceOwn(tr, db, m);
+            // The parent's rebuild erased the faces it listed, the parts' faces among them.
+            var (mt, mp) = RebuildAnySurfaceOwn(tr, db, m, restoreFaces: true);
             memberTris += mt ?? 0;
             memberPts += mp;
             foreach (string h in SurfaceRegistry.GetSurfaceHandles(tr, db, m))
@@ -428,8 +427,8 @@ public partial class GeoVolCommands
         string group = SurfaceRegistry.GetSurfaceGroupHandle(tr, db, name);
         RewriteSurfaceFaces(tr, db, name, faces, group);
         // The member list is replaced through the pass-through writers: clear then re-add.
-        var (lineA, lineB) = SurfaceRegistry.GetSurfaceLineHandles(tr, db, name);
         if (SurfaceRegistry.GetSurfaceMemberNames(tr, db, name).SequenceEqual(members)) return;
+        var (lineA, lineB) = SurfaceRegistry.GetSurfaceLineHandles(tr, db, name);
         string kind = SurfaceRegistry.GetSurfaceKind(tr, db, name);
         var (elev, ratio, side) = SurfaceRegistry.GetSlopeToElevationParams(tr, db, name);
         var (target, dRatio, dSide) = SurfaceRegistry.GetDaylightParams(tr, db, name);
@@ -459,8 +458,9 @@ public partial class GeoVolCommands
         return ReuniteWithMembers(tr, db, name, tris, pts);
     }
 
-    // The surface alone, without its parts.
-    private static (int? Triangles, int Points) RebuildAnySurfaceOwn(Transaction tr, Database db, string name)
+    // The surface alone, without its parts. restoreFaces brings back erased faces of a surface
+    // without source points (a part whose faces the parent's rebuild erased).
+    private static (int? Triangles, int Points) RebuildAnySurfaceOwn(Transaction tr, Database db, string name, bool restoreFaces = false)
     {
         string kind = SurfaceRegistry.GetSurfaceKind(tr, db, name);
         if (kind == SurfaceRegistry.KindLines)
@@ -477,13 +477,14 @@ public partial class GeoVolCommands
         List<string> handles = SurfaceRegistry.GetSurfaceSourcePointHandles(tr, db, name);
         if (handles.Count == 0)
         {
-            // Faces read from 3D faces, a file or LandXML: erased faces of a part come back.
+            // Faces read from 3D faces, a file or LandXML stay as they are.
             int live = 0;
             foreach (string h in SurfaceRegistry.GetSurfaceHandles(tr, db, name))
             {
                 if (!TryHandleToId(db, h, out ObjectId id)) continue;
                 if (id.IsErased)
                 {
+                    if (!restoreFaces) continue;
                     try { tr.GetObject(id, OpenMode.ForWrite, true).Erase(false); }
                     catch (Autodesk.AutoCAD.Runtime.Exception) { continue; }
                 }

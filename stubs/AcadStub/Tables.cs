@@ -194,6 +194,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             AssertWrite();
             if (string.IsNullOrEmpty(key)) throw new Runtime.Exception(Runtime.ErrorStatus.InvalidInput);
+            // "*" asks for an anonymous group: AutoCAD names it *A1, *A2, ...
+            if (key == "*" && value is Group) { int n = 1; while (Items.ContainsKey("*A" + n)) n++; key = "*A" + n; }
             if (Items.TryGetValue(key, out var old) && !old.IsErased && old.Obj != value)
             {
                 old.Obj.ErasedFlag = true;

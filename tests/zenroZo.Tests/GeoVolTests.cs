@@ -9,40 +9,86 @@ namespace zenroZo.Tests;
 public class GeoVolTests
 {
     // The palette (WPF) gives the surface name to many commands; their computing methods take it
-    // directly. This types the answers and calls the method on the current drawing.
+    // directly. This types the answers and calls the method on the current drawing. Each method
+    // ends by refreshing the palette, which is WPF and throws here: that throw is expected.
     private static string Call(Action method, string input)
     {
         var sw = new StringWriter();
         Host.Out = sw;
-        Host.Queue(input.Replace("\r", ""));
-        method();
-        File.AppendAllText(Path.Combine(Path.GetTempPath(), "geovol_test.log"), sw.ToString());
+        Host.Queue(input);
+        try { method(); }
+        catch (FileNotFoundException e) when (e.Message.Contains("PresentationFramework")) { sw.Write("\n(палитра WPF)"); }
         return sw.ToString();
     }
 
-    private static string Run(string script, bool keep = false)
+    private static string Run(string script, bool keep = false) => HostRun.Run(script, keep);
+
+    // 4 corners and a peak off the centre.
+    private const string FivePoints = "POINT\n0,0,10\nPOINT\n10,0,11\nPOINT\n10,10,12\nPOINT\n0,10,11\nPOINT\n4,6,15\n";
+
+    private static double Relief(double x, double y) => 100 + 0.05 * x + 0.02 * y;
+
+    // "Рельеф": 6x6 points at 10 m, z = Relief; "Проект": 6x6 points shifted 0.5 m, z = 101.5.
+    private static string TwoPointSurfaces()
     {
-        var o = HostRun.Run(script, keep);
-        File.AppendAllText(Path.Combine(Path.GetTempPath(), "geovol_test.log"), o);
-        return o;
+        var sb = new System.Text.StringBuilder();
+        var inv = System.Globalization.CultureInfo.InvariantCulture;
+        for (int i = 0; i < 6; i++)
+            for (int j = 0; j < 6; j++)
+                sb.Append(string.Format(inv, "POINT\n{0},{1},{2}\n", i * 10, j * 10, Relief(i * 10, j * 10)));
+        sb.Append("GEOVOLBUILD\nРельеф\nALL\n\n");
+        var picks = new System.Text.StringBuilder();
+        for (int i = 0; i < 6; i++)
+            for (int j = 0; j < 6; j++)
+            {
+                sb.Append(string.Format(inv, "POINT\n{0},{1},101.5\n", i * 10 + 0.5, j * 10 + 0.5));
+                picks.Append(string.Format(inv, "{0},{1}\n", i * 10 + 0.5, j * 10 + 0.5));
+            }
+        sb.Append("GEOVOLBUILD\nПроект\n").Append(picks).Append('\n');
+        return sb.ToString();
     }
 
-    private const string FivePoints = "POINT\n0,0,10\nPOINT\n10,0,11\nPOINT\n10,10,12\nPOINT\n0,10,11\nPOINT\n5,5,15\n";
-
-    private static List<string> Faces(string surface)
+    private static Xrecord Record(string dict, string key)
     {
         using var tr = HostRun.Db.TransactionManager.StartTransaction();
         var nod = (DBDictionary)tr.GetObject(HostRun.Db.NamedObjectsDictionaryId, OpenMode.ForRead);
-        var dict = (DBDictionary)tr.GetObject(nod.GetAt("GEOVOL_SURFACES"), OpenMode.ForRead);
-        var x = (Xrecord)tr.GetObject(dict.GetAt(surface), OpenMode.ForRead);
-        var f = x.Data.AsArray().First(t => t.TypeCode == 300).Value.ToString();
+        Xrecord x = null;
+        if (nod.Contains(dict))
+        {
+            var d = (DBDictionary)tr.GetObject(nod.GetAt(dict), OpenMode.ForRead);
+            if (d.Contains(key)) x = (Xrecord)tr.GetObject(d.GetAt(key), OpenMode.ForRead);
+        }
         tr.Commit();
-        return f.Split(';', StringSplitOptions.RemoveEmptyEntries).ToList();
+        return x;
     }
 
+    private static string Field(string surface, int code)
+        => Record("GEOVOL_SURFACES", surface)?.Data.AsArray().FirstOrDefault(t => t.TypeCode == code).Value as string;
+
+    private static ObjectId Id(string handle) => HostRun.Db.GetObjectId(false, new Handle(Convert.ToInt64(handle, 16)), 0);
+
+    // The faces listed in the record, or else the members of its group (as the registry reads them).
     private static List<Face> LiveFaces(string surface)
-        => Faces(surface).Select(h => HostRun.Db.GetObjectId(false, new Handle(Convert.ToInt64(h, 16)), 0))
-            .Where(id => !id.IsErased).Select(id => HostRun.Open<Face>(id)).ToList();
+    {
+        var ids = (Field(surface, 300) ?? "").Split(';', StringSplitOptions.RemoveEmptyEntries).Select(Id).ToList();
+        if (ids.Count == 0 && Field(surface, 304) is string g) ids = HostRun.Open<Group>(Id(g)).GetAllEntityIds().ToList();
+        return ids.Where(id => !id.IsErased).Select(id => HostRun.Open<Face>(id)).ToList();
+    }
+
+    private static string E(string a, string b) => string.CompareOrdinal(a, b) < 0 ? a + "|" + b : b + "|" + a;
+
+    private static HashSet<string> Edges(IEnumerable<Face> faces)
+    {
+        string K(Point3d p) => $"{p.X:0.###},{p.Y:0.###}";
+        var set = new HashSet<string>();
+        foreach (var f in faces)
+            for (short i = 0; i < 3; i++)
+            {
+                var a = K(f.GetVertexAt(i)); var b = K(f.GetVertexAt((short)((i + 1) % 3)));
+                set.Add(E(a, b));
+            }
+        return set;
+    }
 
     // ---- jobs ----
 
@@ -54,16 +100,316 @@ public class GeoVolTests
         var faces = LiveFaces("Рельеф");
         Assert.Equal(4, faces.Count);
         Assert.All(faces, f => Assert.Equal("TIN_Рельеф", f.Layer));
-        Assert.All(faces, f => Assert.Equal(new Point3d(5, 5, 15), f.GetVertexAt(2)));
+        Assert.Equal(5, Field("Рельеф", 301).Split(';', StringSplitOptions.RemoveEmptyEntries).Length);
+        Assert.NotNull(Field("Рельеф", 304));                           // the group the watcher and edits use
+        // the name is taken: nothing is built twice
+        o = Run("GEOVOLBUILD\nРельеф\n", keep: true);
+        Assert.Contains("уже существует", o);
+        Assert.Equal(4, HostRun.Entities().OfType<Face>().Count());
     }
 
     [Fact]
-    public void TestSceneAndVolume()
+    public void SourcePointEditsRebuildTheSurface()
+    {
+        Run(FivePoints + "GEOVOLBUILD\nА\nALL\n\nPOINT\n20,5,13\n");
+        var o = Call(() => GeoVolCommands.AddPointsInteractive("А"), "20,5\n\n");
+        Assert.Contains("добавлено точек: 1. Перестроена: точек 6, треугольников 5.", o);
+        o = Call(() => GeoVolCommands.MovePointInteractive("А"), "4,6\n5,5\n20\n");
+        Assert.Contains("перемещена в (5, 5, 20)", o);
+        Assert.Contains(LiveFaces("А").SelectMany(f => new[] { f.GetVertexAt(0), f.GetVertexAt(1), f.GetVertexAt(2) }), p => p == new Point3d(5, 5, 20));
+        o = Call(() => GeoVolCommands.DeletePointInteractive("А"), "20,5\n");
+        Assert.Contains("исключена из поверхности «А». Перестроена: точек 5, треугольников 4.", o);
+        Assert.Equal(6, HostRun.Entities().OfType<DBPoint>().Count());   // the point itself stays
+        // a surface without source points is refused
+        Run("GEOVOLTESTSCENE\n");
+        o = Call(() => GeoVolCommands.AddPointsInteractive("Тест_1_рельеф"), "\n");
+        Assert.Contains("построена не по точкам", o);
+    }
+
+    [Fact]
+    public void EdgeEditsFlipDeleteAndDraw()
+    {
+        Run(FivePoints + "GEOVOLBUILD\nА\nALL\n\n");
+        var before = Edges(LiveFaces("А"));
+        Assert.Contains(E("4,6", "10,0"), before);
+        var o = Call(() => GeoVolCommands.FlipEdgeInteractive("А"), "7,3\n");
+        Assert.Contains("правка записана", o);
+        var flipped = Edges(LiveFaces("А"));
+        Assert.DoesNotContain(E("4,6", "10,0"), flipped);
+        Assert.Contains(E("0,0", "10,10"), flipped);
+        Assert.Equal(4, LiveFaces("А").Count);
+        o = Call(() => GeoVolCommands.DeleteEdgeInteractive("А"), "15,2\n");
+        Assert.Contains("на краю сетки", o);
+        o = Call(() => GeoVolCommands.DrawEdgeInteractive("А"), "4,6\n10,0\n");
+        Assert.Contains("правка записана", o);
+        Assert.Contains(E("4,6", "10,0"), Edges(LiveFaces("А")));
+        o = Call(() => GeoVolCommands.DeleteEdgeInteractive("А"), "5,5\n");
+        Assert.Contains("перестроена", o);
+        Assert.True(LiveFaces("А").Count < 4);
+    }
+
+    [Fact]
+    public void RenameHideCopyMergeAndDeleteSurfaces()
+    {
+        Run(FivePoints + "GEOVOLBUILD\nА\nALL\n\n");
+        Call(() => GeoVolCommands.RenameSurfaceInteractive("А"), "Б\n");
+        Assert.Null(Record("GEOVOL_SURFACES", "А"));
+        Assert.Equal(4, LiveFaces("Б").Count);
+        var o = Call(() => GeoVolCommands.ToggleTrianglesInteractive("Б"), "");
+        Assert.Contains("треугольники скрыты (4)", o);
+        Assert.All(LiveFaces("Б"), f => Assert.False(f.Visible));
+        Call(() => GeoVolCommands.ToggleTrianglesInteractive("Б"), "");
+        o = Call(() => GeoVolCommands.CopySurfaceInteractive("Б"), "2\n");
+        Assert.True(o.Contains("«Б copy» создана как копия «Б» (смещение +2)"), o);
+        Assert.Contains("«Б copy» создана как копия «Б» (смещение +2)", o);
+        static IEnumerable<Point3d> Vs(List<Face> fs) => fs.SelectMany(f => new[] { f.GetVertexAt(0), f.GetVertexAt(1), f.GetVertexAt(2) }).Distinct().OrderBy(p => p.X).ThenBy(p => p.Y);
+        Assert.Equal(Vs(LiveFaces("Б")).Select(p => p + new Vector3d(0, 0, 2)), Vs(LiveFaces("Б copy")));
+        o = Call(() => GeoVolCommands.MergeSurfacesInteractive("Б"), "Список\n1\n*Cancel*\n");
+        Assert.Contains("К поверхности «Б» присоединены: Б copy. Итого точек 10, треугольников 8.", o);
+        Assert.Equal(8, LiveFaces("Б").Count);
+        Assert.Equal("Б", Field("Б copy", 309));
+        // the joined part follows its parent's rebuilds
+        Call(() => GeoVolCommands.MovePointInteractive("Б"), "4,6\n4,6\n16\n");
+        Assert.Equal(8, LiveFaces("Б").Count);
+        o = Call(() => GeoVolCommands.DeleteSurfaceInteractive("Б"), "");
+        Assert.Contains("удалена вместе с присоединёнными частями (1)", o);
+        Assert.Null(Record("GEOVOL_SURFACES", "Б copy"));
+        Assert.Empty(HostRun.Entities().OfType<Face>());
+    }
+
+    [Fact]
+    public void BoundariesCreateApplyAndDelete()
+    {
+        Run(FivePoints + "GEOVOLBUILD\nА\nALL\n\nPLINE\n2,2\n6,2\n6,5\n2,5\nЗамкнуть\n" +
+            "GEOVOLBOUNDCREATE\n\n\n2,2\nОтверстие\nНет\n");
+        var reg = Record("GEOVOL_BOUNDARIES", "Граница_1");
+        Assert.Equal("HOLE", reg.Data.AsArray()[1].Value);
+        var o = Call(() => GeoVolCommands.AddBoundaryInteractive("А"), "\n2,2\n");
+        Assert.Contains("Граница «Граница_1» применена к «А»", o);
+        Assert.Equal("Граница_1;", Field("А", 303));
+        foreach (var f in LiveFaces("А"))
+        {
+            double cx = (f.GetVertexAt(0).X + f.GetVertexAt(1).X + f.GetVertexAt(2).X) / 3, cy = (f.GetVertexAt(0).Y + f.GetVertexAt(1).Y + f.GetVertexAt(2).Y) / 3;
+            Assert.False(cx > 2 && cx < 6 && cy > 2 && cy < 5, "a face inside the hole");
+        }
+        // an unregistered curve is refused
+        Run("LINE\n20,20\n30,30\n\n", keep: true);
+        o = Call(() => GeoVolCommands.AddBoundaryInteractive("А"), "\n25,25\n");
+        Assert.Contains("не зарегистрирован как граница", o);
+        o = Call(() => GeoVolCommands.DeleteBoundaryInteractive("Граница_1"), "\n2,2\n\n");
+        Assert.Contains("Удалено границ: 1 (Граница_1)", o);
+        Assert.Null(Record("GEOVOL_BOUNDARIES", "Граница_1"));
+        Assert.Equal(4, LiveFaces("А").Count);
+    }
+
+    [Fact]
+    public void TestSceneVolumeAndMidSurface()
     {
         var o = Run("GEOVOLTESTSCENE\n");
-        Assert.Contains("«Тест_рельеф» 1250 граней", o);
-        o = Call(() => GeoVolCommands.CalculateVolumeInteractive(null), "Список\n1\nСписок\n1\n\n\n\n");
-        Assert.Contains("Объём", o);
+        Assert.Contains("«Тест_рельеф» 1250 граней, «Тест_проект» 1250 граней", o);
+        o = Call(() => GeoVolCommands.CalculateVolumeInteractive(null), "Список\n1\nСписок\n1\n");
+        var total = HostRun.Entities().OfType<MText>().Single(m => m.Layer == "OBEM_ИТОГО").Contents;
+        Assert.Contains("Выемка: площадь", total);
+        Assert.Contains("Насыпь: площадь", total);
+        // design − relief over 50 x 50: 7500 − 625 − 1250 − 6·∫exp(−r²/220) ≈ 1618 m³
+        var bal = double.Parse(System.Text.RegularExpressions.Regex.Match(total, @"Баланс \(насыпь − выемка\): ([-0-9.]+)").Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture);
+        Assert.InRange(bal, 1600, 1640);
+        Assert.Contains("Точный и проверочный расчёт сходятся", o);
+        o = Run("GEOVOLMIDSURFACE\n1\n1\nСредняя\n", keep: true);
+        Assert.Contains("«Средняя» построена", o);
+        var f0 = LiveFaces("Средняя")[0].GetVertexAt(0);
+        double relief = 100 + 6 * Math.Exp(-((f0.X - 25) * (f0.X - 25) + (f0.Y - 25) * (f0.Y - 25)) / 220) + 0.05 * f0.X;
+        double design = 103 + 0.04 * f0.X - 0.02 * f0.Y;
+        Assert.Equal((relief + design) / 2, f0.Z, 0);
+    }
+
+    [Fact]
+    public void CartogramZeroLineAndDelete()
+    {
+        Run(TwoPointSurfaces() + "PLINE\n10,10\n40,10\n40,40\n10,40\nЗамкнуть\n" +
+            "GEOVOLBOUNDCREATE\nГР\n\n10,10\nГраницаРабот\nДа\n2\n" +
+            "GEOVOLKARTOGRAMMA\nК1\nСписок\n2\nСписок\n1\n10\n\n0\n");
+        var o = Run("", keep: true);
+        // fill = ∫∫ max(0, 101.5 − relief) over the work boundary, cut the opposite
+        double fill = 0, cut = 0, h = 0.05;
+        for (double x = 10 + h / 2; x < 40; x += h)
+            for (double y = 10 + h / 2; y < 40; y += h)
+            {
+                double d = 101.5 - Relief(x, y);
+                if (d > 0) fill += d * h * h; else cut -= d * h * h;
+            }
+        var all = HostRun.Entities();
+        var summary = all.OfType<MText>().Single(m => m.Layer == "KARTOGRAMMA_К1_ИТОГО").Contents;
+        var inv = System.Globalization.CultureInfo.InvariantCulture;
+        double F(string label) => double.Parse(System.Text.RegularExpressions.Regex.Match(summary, label + @": ([0-9.]+)").Groups[1].Value, inv);
+        Assert.Equal(fill, F("Насыпь"), 0);
+        Assert.Equal(cut, F("Выемка"), 0);
+        Assert.Contains(all, e => e is Table && e.Layer == "KARTOGRAMMA_К1_ТАБЛИЦЫ");
+        Assert.Contains(all, e => e is MText m && m.Layer == "KARTOGRAMMA_К1_ОТМЕТКИ" && m.Contents == "101.50");
+        Assert.NotNull(Record("GEOVOL_CARTOGRAMS", "К1"));
+
+        o = Run("GEOVOLNULEVAYA\n2\n1\n", keep: true);
+        Assert.Contains("Линия нулевых работ «Рельеф» / «Проект»", o);
+        var zero = HostRun.Entities().OfType<Spline>().Single();
+        for (int i = 0; i < zero.NumFitPoints; i++)
+            Assert.Equal(101.5, Relief(zero.GetFitPointAt(i).X, zero.GetFitPointAt(i).Y), 1);
+
+        o = Call(() => GeoVolCommands.DeleteCartogramInteractive("К1"), "");
+        Assert.Contains("Картограмма «К1» удалена", o);
+        Assert.DoesNotContain(HostRun.Entities(), e => e.Layer.StartsWith("KARTOGRAMMA_К1_"));
+        Assert.Null(Record("GEOVOL_CARTOGRAMS", "К1"));
+    }
+
+    [Fact]
+    public void ContoursFromSurfacesAndFaces()
+    {
+        Run("GEOVOLTESTSCENE\n");
+        var o = Run("GEOVOLCONTOURSAUTO\n", keep: true);
+        Assert.Contains("рельеф «Тест_1_рельеф» (шаг 0.5, текст 0.3): уровней 14", o);
+        var lines = HostRun.Entities().OfType<Polyline>().Where(p => p.Layer == "Горизонтали_рельеф").ToList();
+        Assert.NotEmpty(lines);
+        Assert.All(lines, p => Assert.Equal(0, Math.IEEERemainder(p.Elevation, 0.5), 9));
+        // a contour lies on its level of the hill: 100 + 6·exp(−r²/220) + 0.05x
+        var top = lines.OrderByDescending(p => p.Elevation).First();
+        for (int i = 0; i < top.NumberOfVertices; i++)
+        {
+            var v = top.GetPoint2dAt(i);
+            double z = 100 + 6 * Math.Exp(-((v.X - 25) * (v.X - 25) + (v.Y - 25) * (v.Y - 25)) / 220) + 0.05 * v.X;
+            Assert.Equal(top.Elevation, z, 0);
+        }
+        Assert.Contains(HostRun.Entities(), e => e is DBText t && t.Layer == "Горизонтали_рельеф_подписи" && t.TextString == "107");
+        Assert.Contains(HostRun.Entities(), e => e is Line l && l.Layer == "Горизонтали_рельеф");      // slope ticks
+        o = Run("GEOVOLCONTOURS\nОдна\nСписок\n2\nПроект\n1\n", keep: true);
+        Assert.Contains("проект «Тест_2_проект» (шаг 1", o);
+        Assert.DoesNotContain(HostRun.Entities(), e => e.Layer == "Горизонтали_рельеф");
+        Assert.All(HostRun.Entities().OfType<Polyline>(), p => Assert.Equal("Горизонтали_проект", p.Layer));
+        o = Run("GEOVOLCONTOURSSET\n0.5\n0.4\nGEOVOLCONTOURSFROMFACES\nGEOVOLCOMPARECONTOURS\nГоризонтали_рельеф\n", keep: true);
+        Assert.Contains("шаг 0.5 м, высота подписи 0.4 м — запомнено", o);
+        Assert.Contains("Прочитано слоёв с гранями: 2", o);
+        Assert.Contains("Сравнение с «Горизонтали_рельеф»", o);
+    }
+
+    [Fact]
+    public void SurfacesFromFileAndFacesAndHoleFilling()
+    {
+        var path = Path.Combine(Path.GetTempPath(), "geovol_pts.txt");
+        File.WriteAllLines(path, Enumerable.Range(0, 25).Select(k => $"{k / 5 * 5} {k % 5 * 5} {50 + k / 5 * 0.5:0.0}"));
+        var o = Run($"GEOVOLSURFFROMTXT\n{path}\nФайл\n");
+        Assert.Contains("«Файл»: точек 25, граней 32", o);
+        Assert.Equal(32, LiveFaces("Файл").Count);
+        Assert.Empty(Field("Файл", 301));                                  // no source points
+
+        Run("GEOVOLTESTSCENE\n");
+        // erase two faces in the middle of the relief (row 10, column 10)
+        var hole = LiveFaces("Тест_1_рельеф").Where(f => f.GetVertexAt(0) is { X: 20, Y: 20 }).Select(f => f.Handle.ToString()).ToList();
+        Assert.Equal(2, hole.Count);
+        o = Run($"ERASE\n{hole[0]}\n{hole[1]}\n\nGEOVOLFILLHOLES\nСписок\n1\n", keep: true);
+        Assert.True(1250 == LiveFaces("Тест_1_рельеф").Count, o);
+        o = Run("GEOVOLSURFFROMFACES\n", keep: true);
+        Assert.Contains("Заведено поверхностей: 2 из слоёв 2", o);
+        var name = System.Text.RegularExpressions.Regex.Match(o, @"«(S\d_TIN_Тест_1_рельеф)»: граней 1250").Groups[1].Value;
+        Assert.True(1250 == LiveFaces(name).Count, o);
+    }
+
+    [Fact]
+    public void SlopeSurfaces()
+    {
+        var o = Run("3DPOLY\n0,0,10\n20,0,10\n20,20,10\n\n3DPOLY\n-5,-5,5\n25,-5,5\n25,25,5\n\n" +
+                    "GEOVOLBUILDSLOPE\nОткос\n\n\n10,0\n\n\n10,-5\n");
+        Assert.Contains("Поверхность «Откос» (откос) построена: точек 6, треугольников 4.", o);
+        o = Run("GEOVOLSLOPETOELEV\nДоОтметки\n\n\n10,0\n0\n\n10,5\n", keep: true);
+        Assert.Contains("«ДоОтметки» (откос до отметки 0) построена", o);
+        // 2:1 from z 10 to 0: 5 m inward, the corner along its bisector
+        var bottom = HostRun.Open<Polyline3d>(Id(Field("ДоОтметки", 307)));
+        var pts = bottom.Cast<ObjectId>().Select(id => HostRun.Open<PolylineVertex3d>(id).Position).ToList();
+        Assert.Equal(new Point3d(0, 5, 0), pts[0]);
+        Assert.Equal(20 - 5 / Math.Sqrt(2), pts[1].X, 6);
+        Assert.Equal(5 / Math.Sqrt(2), pts[1].Y, 6);
+        Assert.Equal(new Point3d(15, 20, 0), pts[2]);
+        Run("LAYER\nОТКОС\nLINE\n0,30\n20,30\n\n", keep: true);
+        o = Run("GEOVOLSLOPETICKS\n\n\n\nСправа\n", keep: true);
+        Assert.Contains("линий 1, штрихов 4 (шаг 5 м, длина 1 м, справа)", o);
+        Assert.All(HostRun.Entities().OfType<Line>().Where(l => l.Layer == "ОТКОС_штрихи"), l => Assert.True(l.EndPoint.Y < 30));
+    }
+
+    [Fact]
+    public void DaylightToGroundAndExtend()
+    {
+        Run("GEOVOLTESTSCENE\n3DPOLY\n10,10,108\n40,10,108\n\n");
+        var o = Run("GEOVOLDAYLIGHT\nДневной\n1\n\n\n20,10\n\n20,20\n", keep: true);
+        Assert.Contains("«Дневной» (откос до «Тест_1_рельеф») построена", o);
+        var bottom = HostRun.Open<Polyline3d>(Id(Field("Дневной", 307)));
+        var pts = bottom.Cast<ObjectId>().Select(id => HostRun.Open<PolylineVertex3d>(id).Position).ToList();
+        Assert.NotEmpty(pts);
+        foreach (var p in pts)
+        {
+            double ground = 100 + 6 * Math.Exp(-((p.X - 25) * (p.X - 25) + (p.Y - 25) * (p.Y - 25)) / 220) + 0.05 * p.X;
+            Assert.Equal(ground, p.Z, 1);                                   // on the ground
+            if (p.X > 10.01 && p.X < 39.99) Assert.Equal(2.0, (108 - p.Z) / (p.Y - 10), 1);   // 2:1 down from the crest
+        }
+        // a flat pad extended down to the ground
+        Run("POINT\n20,30,106\nPOINT\n30,30,106\nPOINT\n30,40,106\nPOINT\n20,40,106\nGEOVOLBUILD\nПлощадка\n20,30\n30,30\n30,40\n20,40\n\n", keep: true);
+        o = Call(() => GeoVolCommands.ExtendSurfaceToDaylightInteractive("Площадка"), "2\n\n\n");
+        Assert.Contains("Площадка", o);
+        Assert.True(LiveFaces("Площадка").Count > 2, o);
+    }
+
+    [Fact]
+    public void WatcherRebuildsAfterDirectEdits()
+    {
+        var app = new GeoVolExtensionApplication();
+        Run(FivePoints);
+        app.Initialize();
+        try
+        {
+            Run("GEOVOLBUILD\nА\nALL\n\n", keep: true);
+            var peak = HostRun.Entities().OfType<DBPoint>().Single(p => p.Position == new Point3d(4, 6, 15));
+            using (var tr = HostRun.Db.TransactionManager.StartTransaction())
+            {
+                ((DBPoint)tr.GetObject(peak.ObjectId, OpenMode.ForWrite)).Position = new Point3d(5, 5, 18);
+                tr.Commit();
+            }
+            var o = Run("REGEN\n", keep: true);
+            Assert.Contains("Поверхность «А» перестроена автоматически", o);
+            Assert.Contains(LiveFaces("А").SelectMany(f => new[] { f.GetVertexAt(0), f.GetVertexAt(1), f.GetVertexAt(2) }), p => p == new Point3d(5, 5, 18));
+            o = Run($"ERASE\n{peak.Handle}\n\n", keep: true);
+            Assert.Contains("точек 4, треугольников 2", o);
+            o = Run("GEOVOLUNLOAD\n", keep: true);
+            Run("ERASE\n0,0\n\n", keep: true);
+            Assert.Equal(2, LiveFaces("А").Count);                          // no longer watched
+        }
+        finally
+        {
+            // Cleanup ends by disposing the palette, which is WPF and throws here after the
+            // watcher is unhooked.
+            try { app.Terminate(); } catch (FileNotFoundException) { }
+        }
+    }
+
+    [Fact]
+    public void LandXmlWriteParseImport()
+    {
+        var t = typeof(zenroZo.LandXmlCommands);
+        var flags = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static;
+        var path = Path.Combine(Path.GetTempPath(), "geovol_test.xml");
+        var surf = ("Рельеф", new List<Point3d> { new(0, 0, 10), new(10, 0, 11), new(10, 10, 12), new(0, 10, 11) },
+                    new List<(int, int, int)> { (0, 1, 2), (0, 2, 3) });
+        t.GetMethod("WriteLandXml", flags).Invoke(null, new object[] { path, new List<(string, List<Point3d>, List<(int, int, int)>)> { surf } });
+        var args = new object[] { path, null };
+        var parsed = (System.Collections.IList)t.GetMethod("ParseLandXml", flags).Invoke(null, args);
+        Assert.Single(parsed);
+        var ps = parsed[0];
+        Assert.Equal("Рельеф", ps.GetType().GetField("Name").GetValue(ps));
+        Assert.Equal(surf.Item2, (List<Point3d>)ps.GetType().GetField("Points").GetValue(ps));
+        Run("");
+        var doc = Host.Doc;
+        var o = Call(() =>
+        {
+            try { t.GetMethod("ImportOne", flags).Invoke(null, new object[] { doc, doc.Database, doc.Editor, ps }); }
+            catch (System.Reflection.TargetInvocationException e) { throw e.InnerException; }
+        }, "\n");
+        Assert.Equal(2, LiveFaces("Рельеф").Count);
+        Assert.Equal(4, HostRun.Entities().OfType<DBPoint>().Count());
     }
 
     // ---- triangulator rules the surfaces rest on ----

@@ -532,17 +532,20 @@ public partial class GeoVolCommands
 
     // ------------------------------------------------------- геометрия откосов
 
-    /// <summary>Единичная нормаль отрезка в плане, слева по ходу a→b; нулевая для совпадающих точек.</summary>
+    /// <summary>
+    /// Единичная нормаль отрезка в плане, справа по ходу a→b (наружу у контура против часовой,
+    /// как OutwardSegmentNormal); нулевая для совпадающих точек.
+    /// </summary>
     private static Vector2d SegmentNormal(Point3d a, Point3d b)
     {
         var d = new Vector2d(b.X - a.X, b.Y - a.Y);
         if (d.Length < 1e-9) return new Vector2d(0, 0);
         d = d.GetNormal();
-        return new Vector2d(-d.Y, d.X);
+        return new Vector2d(d.Y, -d.X);
     }
 
     /// <summary>
-    /// +1, если указанная точка лежит со стороны нормалей (слева по ходу линии), иначе −1:
+    /// +1, если указанная точка лежит со стороны нормалей (справа по ходу линии), иначе −1:
     /// по ближайшему в плане отрезку линии (для одной вершины — по её нормали).
     /// </summary>
     private static double SignOfSide(List<Point3d> source, Vector2d[] normals, Point3d sidePoint, bool closed)

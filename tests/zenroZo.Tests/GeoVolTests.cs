@@ -344,14 +344,23 @@ public class GeoVolTests
         foreach (var p in pts)
         {
             double ground = 100 + 6 * Math.Exp(-((p.X - 25) * (p.X - 25) + (p.Y - 25) * (p.Y - 25)) / 220) + 0.05 * p.X;
-            Assert.Equal(ground, p.Z, 1);                                   // on the ground
+            Assert.InRange(p.Z - ground, -0.1, 0.1);                        // on the ground
             if (p.X > 10.01 && p.X < 39.99) Assert.Equal(2.0, (108 - p.Z) / (p.Y - 10), 1);   // 2:1 down from the crest
         }
         // a flat pad extended down to the ground
         Run("POINT\n20,30,106\nPOINT\n30,30,106\nPOINT\n30,40,106\nPOINT\n20,40,106\nGEOVOLBUILD\nПлощадка\n20,30\n30,30\n30,40\n20,40\n\n", keep: true);
         o = Call(() => GeoVolCommands.ExtendSurfaceToDaylightInteractive("Площадка"), "2\n\n\n");
         Assert.Contains("Площадка", o);
-        Assert.True(LiveFaces("Площадка").Count > 2, o);
+        Assert.Contains("«Площадка»: продлена/укорочена до «Тест_1_рельеф»", o);
+        // the new edge lies outside the pad, on the ground, 2:1 from the pad's rim
+        var outside = LiveFaces("Площадка").SelectMany(f => new[] { f.GetVertexAt(0), f.GetVertexAt(1), f.GetVertexAt(2) })
+            .Distinct().Where(p => p.X < 19.99 || p.X > 30.01 || p.Y < 29.99 || p.Y > 40.01).ToList();
+        Assert.NotEmpty(outside);
+        foreach (var p in outside)
+        {
+            double ground = 100 + 6 * Math.Exp(-((p.X - 25) * (p.X - 25) + (p.Y - 25) * (p.Y - 25)) / 220) + 0.05 * p.X;
+            Assert.InRange(p.Z - ground, -0.1, 0.1);
+        }
     }
 
     [Fact]

@@ -184,7 +184,10 @@ public class GeoVolTests
             "GEOVOLBOUNDCREATE\n\n\n2,2\nОтверстие\nНет\n");
         var reg = Record("GEOVOL_BOUNDARIES", "Граница_1");
         Assert.Equal("HOLE", reg.Data.AsArray()[1].Value);
-        var o = Call(() => GeoVolCommands.AddBoundaryInteractive("А"), "\n2,2\n");
+        Assert.Equal(HostRun.Entities().OfType<Polyline>().Single().Handle.ToString(), reg.Data.AsArray()[0].Value);
+        var o = Run("GEOVOLBOUNDCREATE\nГраница_1\n", keep: true);
+        Assert.Contains("Граница «Граница_1» уже существует", o);
+        o = Call(() => GeoVolCommands.AddBoundaryInteractive("А"), "\n2,2\n");
         Assert.Contains("Граница «Граница_1» применена к «А»", o);
         Assert.Equal("Граница_1;", Field("А", 303));
         foreach (var f in LiveFaces("А"))
@@ -258,6 +261,8 @@ public class GeoVolTests
         Assert.Contains("Картограмма «К1» удалена", o);
         Assert.DoesNotContain(HostRun.Entities(), e => e.Layer.StartsWith("KARTOGRAMMA_К1_"));
         Assert.Null(Record("GEOVOL_CARTOGRAMS", "К1"));
+        o = Call(() => GeoVolCommands.DeleteCartogramInteractive("К1"), "");
+        Assert.Contains("Картограмма «К1» не найдена в реестре", o);
     }
 
     [Fact]

@@ -8,13 +8,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         private BlockTableRecord Owner => (BlockTableRecord)OwnerIdValue.Obj;
 
-        public ObjectIdCollection GetFullDrawOrder(byte honorSortentsMask)
-        {
-            var c = new ObjectIdCollection();
-            foreach (var id in Owner.EntityIds) if (!id.IsErased) c.Add(id);
-            return c;
-        }
-
         /// <summary>Puts the entities first in the owner's list, in their draw order.</summary>
         public void MoveToBottom(ObjectIdCollection ids)
         {
@@ -24,17 +17,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             var set = new HashSet<ObjectId>(ids.Cast<ObjectId>());
             var moved = btr.EntityIds.Where(set.Contains).ToList();
             btr.EntityIds = moved.Concat(btr.EntityIds.Where(i => !set.Contains(i))).ToList();
-        }
-
-        /// <summary>Puts the entities last in the owner's list, in their draw order.</summary>
-        public void MoveToTop(ObjectIdCollection ids)
-        {
-            AssertWrite();
-            var btr = Owner;
-            Db.TransactionManager.TopTransaction?.Snap(btr);
-            var set = new HashSet<ObjectId>(ids.Cast<ObjectId>());
-            var moved = btr.EntityIds.Where(set.Contains).ToList();
-            btr.EntityIds = btr.EntityIds.Where(i => !set.Contains(i)).Concat(moved).ToList();
         }
     }
 
@@ -70,16 +52,15 @@ namespace Autodesk.AutoCAD.Windows
     /// <summary>AutoCAD's dockable palette window: here it only keeps its settings; nothing is shown.</summary>
     public partial class PaletteSet : IDisposable
     {
-        public PaletteSet(string name, Guid toolId) { Name = name; Id = toolId; }
-        public string Name { get; set; }
-        public Guid Id { get; }
+        public PaletteSet(string name, Guid toolId) { _name = name; _id = toolId; }
+        private readonly string _name;
+        private readonly Guid _id;
         public PaletteSetStyles Style { get; set; }
         public System.Drawing.Size MinimumSize { get; set; }
         public System.Drawing.Size Size { get; set; }
         public System.Drawing.Point Location { get; set; }
         public DockSides DockEnabled { get; set; }
         public bool Visible { get; set; }
-        public int Count => _palettes.Count;
         private readonly List<(string Name, object Content)> _palettes = new();
         public void AddVisual(string name, System.Windows.Media.Visual control) => _palettes.Add((name, control));
         public void Dispose() { Visible = false; _palettes.Clear(); }
@@ -131,13 +112,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public partial class CellRange
     {
-        public int TopRow { get; }
-        public int LeftColumn { get; }
-        public int BottomRow { get; }
-        public int RightColumn { get; }
-        private CellRange(int top, int left, int bottom, int right) { TopRow = top; LeftColumn = left; BottomRow = bottom; RightColumn = right; }
+        internal int TopRow, LeftColumn, BottomRow, RightColumn;
         public static CellRange Create(Table table, int topRow, int leftColumn, int bottomRow, int rightColumn)
-            => new CellRange(topRow, leftColumn, bottomRow, rightColumn);
+            => new CellRange { TopRow = topRow, LeftColumn = leftColumn, BottomRow = bottomRow, RightColumn = rightColumn };
     }
 
     public partial class Cell
@@ -177,12 +154,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public Table() : base(Point3d.Origin, ObjectId.Null) { }
         public ObjectId TableStyle { get; set; }
-        public int NumRows => RowList.Count;
-        public int NumColumns => ColumnList.Count;
+        internal int NumRows => RowList.Count;
+        internal int NumColumns => ColumnList.Count;
         public IReadOnlyList<Row> Rows => RowList;
         public IReadOnlyList<Column> Columns => ColumnList;
         public CellCollection Cells => new CellCollection(this);
-        public Vector3d Direction => Dir;
 
         internal Cell CellAt(int r, int c)
         {
@@ -201,8 +177,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public void SetRowHeight(double height) { foreach (var r in RowList) r.Height = height; }
         public void SetColumnWidth(double width) { foreach (var c in ColumnList) c.Width = width; }
         public void GenerateLayout() { }
-        public double Height => RowList.Sum(r => r.Height);
-        public double Width => ColumnList.Sum(c => c.Width);
+        internal double Height => RowList.Sum(r => r.Height);
+        internal double Width => ColumnList.Sum(c => c.Width);
 
         internal override List<Point3d> KeyPoints()
         {

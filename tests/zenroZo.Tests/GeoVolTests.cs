@@ -401,6 +401,17 @@ public class GeoVolTests
     }
 
     [Fact]
+    public void PaletteOpeningSendsFacesToBack()
+    {
+        // OpenPalette (WPF) puts the surfaces' faces under everything else before it shows.
+        Run(FivePoints + "GEOVOLBUILD\nА\nALL\n\nLINE\n0,0\n10,10\n\n");
+        typeof(GeoVolCommands).GetMethod("BackfillDrawOrder", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, null);
+        var order = HostRun.Entities();
+        Assert.All(order.Take(4), e => Assert.IsType<Face>(e));
+        Assert.IsType<Line>(order.Last());
+    }
+
+    [Fact]
     public void LandXmlWriteParseImport()
     {
         var t = typeof(zenroZo.LandXmlCommands);

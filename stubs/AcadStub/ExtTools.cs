@@ -79,6 +79,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         private readonly Table _t; private readonly int _i;
         internal Row(Table t, int i) { _t = t; _i = i; }
         public double Height { get => _t.Data.RowH[_i]; set => _t.Data.RowH[_i] = value; }
+        public string Style { get; set; } = "";
     }
 
     public partial class CellRange

@@ -75,13 +75,13 @@ namespace Autodesk.Windows
         public bool ShowText { get; set; } = true;
         public bool ShowImage { get; set; } = true;
         public RibbonItemSize Size { get; set; }
-        // Fields of WPF types would stop the class from loading where WPF is missing; the WPF types
-        // are named only in the accessors, which then fail when called.
+        // A field of a WPF type would stop the class from loading where WPF is missing: the WPF type
+        // is named only in the accessors, which then fail when called. The images are WPF bitmaps,
+        // held as objects.
         private int _orientation;
-        private object _image, _largeImage;
         public System.Windows.Controls.Orientation Orientation { get => (System.Windows.Controls.Orientation)_orientation; set => _orientation = (int)value; }
-        public System.Windows.Media.ImageSource Image { get => (System.Windows.Media.ImageSource)_image; set => _image = value; }
-        public System.Windows.Media.ImageSource LargeImage { get => (System.Windows.Media.ImageSource)_largeImage; set => _largeImage = value; }
+        public object Image { get; set; }
+        public object LargeImage { get; set; }
         public object CommandParameter { get; set; }
         public System.Windows.Input.ICommand CommandHandler { get; set; }
     }

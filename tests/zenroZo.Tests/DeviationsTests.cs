@@ -259,12 +259,10 @@ public class DeviationsTests
             ((BlockReference)tr.GetObject(mark.ObjectId, OpenMode.ForWrite)).Position = new Point3d(30, 30, 0);
             tr.Commit();
         }
+        // The start has hooked the documents already; a new start re-points the leaders.
+        VdOtkCommands.Cleanup();
         VdOtkCommands.Initialize();
-        try
-        {
-            Assert.Contains(HostRun.Entities().OfType<Line>(), l => l.EndPoint == new Point3d(30, 30, 0));
-        }
-        finally { VdOtkCommands.Cleanup(); }
+        Assert.Contains(HostRun.Entities().OfType<Line>(), l => l.EndPoint == new Point3d(30, 30, 0));
     }
 
     [Fact]

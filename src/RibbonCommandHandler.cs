@@ -24,9 +24,9 @@ namespace zenroZo
                 if (button.CommandParameter != null)
                 {
                     var doc = Application.DocumentManager.MdiActiveDocument;
-                    // The trailing newline ends the command string like Enter. The string is
+                    // The parameter's trailing space ends the command like Enter. The string is
                     // queued and runs only after this ribbon handler returns, with echo on.
-                    doc?.SendStringToExecute(button.CommandParameter.ToString() + "\n", true, false, true);
+                    doc?.SendStringToExecute(button.CommandParameter.ToString(), true, false, true);
                 }
             }
         }

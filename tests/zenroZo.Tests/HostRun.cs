@@ -15,21 +15,33 @@ internal static class HostRun
 
     public static Database Db => Host.Doc.Database;
 
-    /// <summary>Runs a script on a new drawing (unless keep) and returns what the host printed.</summary>
-    public static string Run(string script, bool keep = false)
+    /// <summary>What the plug-in's start (its ExtensionApplication's Initialize) printed.</summary>
+    public static string StartOutput { get; private set; }
+
+    /// <summary>Loads the plug-in and runs its start, as the host does; again after a Terminate.</summary>
+    public static void Start()
     {
         lock (Gate)
         {
             var sw = new StringWriter();
             Host.Out = sw;
-            if (!_loaded)
-            {
-                // The plug-in installs its fonts into the user's local data folder: keep that under temp.
-                var data = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "zenroZo.Tests.data")).FullName;
-                Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
-                Host.Load(Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, "zenroZo.dll")));
-                _loaded = true;
-            }
+            // The plug-in installs its fonts into the user's local data folder: keep that under temp.
+            var data = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "zenroZo.Tests.data")).FullName;
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
+            Host.Load(Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, "zenroZo.dll")));
+            StartOutput = sw.ToString();
+            _loaded = true;
+        }
+    }
+
+    /// <summary>Runs a script on a new drawing (unless keep) and returns what the host printed.</summary>
+    public static string Run(string script, bool keep = false)
+    {
+        lock (Gate)
+        {
+            if (!_loaded) Start();
+            var sw = new StringWriter();
+            Host.Out = sw;
             if (!keep) Host.NewDrawing();
             Host.Run(script);
             return sw.ToString();

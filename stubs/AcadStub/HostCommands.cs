@@ -351,7 +351,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public static string DescribeExtra(this Entity e) => e switch
         {
             Viewport v => $" №{v.Number} центр вида=({v.ViewCenter.X.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture)},{v.ViewCenter.Y.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture)}) масштаб={v.CustomScale.ToString("0.#####", System.Globalization.CultureInfo.InvariantCulture)}",
-            Table t => t.Describe(),
             _ => "",
         };
     }

@@ -89,12 +89,6 @@ public static class StampCommands
         if (doc == null) return;
         Editor ed = doc.Editor;
         Database db = doc.Database;
-        if (Autodesk.AutoCAD.PlottingServices.PlotFactory.ProcessPlotState != Autodesk.AutoCAD.PlottingServices.ProcessPlotState.NotPlotting)
-        {
-            ed.WriteMessage("\nИдёт печать - штамп не вставлен, повторите после печати.");
-            return;
-        }
-
         // Надпись уже стоит в этом пространстве: её можно обновить из карточки, не ставя новую.
         ObjectId existing = FindForm(db);
         if (!existing.IsNull)

@@ -1,5 +1,5 @@
 // Part of the AutoCAD stand-in (not AutoCAD): layouts and their paper space, viewports, the layout
-// manager and the plot state, as the documents, title block and GOST check of the plug-in use them.
+// manager, as the documents, title block and GOST check of the plug-in use them.
 using Autodesk.AutoCAD.Geometry;
 
 namespace Autodesk.AutoCAD.DatabaseServices
@@ -106,13 +106,5 @@ namespace Autodesk.AutoCAD.DatabaseServices
     }
 }
 
-namespace Autodesk.AutoCAD.PlottingServices
-{
-    public enum ProcessPlotState { NotPlotting = 0, ForegroundPlotting = 1, BackgroundPlotting = 2 }
-
-    public static partial class PlotFactory
-    {
-        /// <summary>The stand-in never plots.</summary>
-        public static ProcessPlotState ProcessPlotState => ProcessPlotState.NotPlotting;
-    }
-}
+// StampSpec.cs imports this namespace without taking members from it.
+namespace Autodesk.AutoCAD.PlottingServices { public static partial class PlotFactory { } }

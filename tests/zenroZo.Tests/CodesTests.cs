@@ -408,6 +408,14 @@ public class CodesTests
     // ------------------------------------------------------------------ processor rules (ZENROZOAUTOCLOSETST)
 
     [Fact]
+    public void AutoCloseAndFormulaSelfTestsPassFromTheHost()
+    {
+        var output = HostRun.Run("ZENROZOAUTOCLOSETST\nZENROZOFORMULATEST\n");
+        Assert.Contains("AUTOCLOSETST OK", output);
+        Assert.Contains("FORMULATEST OK", output);
+    }
+
+    [Fact]
     public void AutoCloseThresholdsAndEndings()
     {
         var lib = CodeLibrary.Parse(null, "");

@@ -145,7 +145,7 @@ public static class DevptsCommands
     /// 3.0.15. Выбор набора объектов: автоматически по настройкам, либо по слоям,
     /// рамкой на экране или по одному.
     /// </summary>
-    private static List<ObjectId> SelectSet(Editor ed, Database db, string promptMsg, string[] typeFilter)
+    internal static List<ObjectId> SelectSet(Editor ed, Database db, string promptMsg, string[] typeFilter)
     {
         if (DeviationSettings.TryAutoSelect(ed, typeFilter, out List<ObjectId> autoIds))
             return autoIds;

@@ -11,7 +11,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Point3d Position { get; set; }
         public Vector3d Normal { get; set; } = Vector3d.ZAxis;
         public double Thickness { get; set; }
-        public double EcsRotation { get; set; }
         internal override List<Point3d> KeyPoints() => new() { Position };
         public override void TransformBy(Matrix3d m) => Position = Position.TransformBy(m);
         internal override string DxfName => "POINT";
@@ -43,8 +42,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public TextHorizontalMode HorizontalMode { get; set; }
         public TextVerticalMode VerticalMode { get; set; }
         public bool IsDefaultAlignment => HorizontalMode == TextHorizontalMode.TextLeft && VerticalMode == TextVerticalMode.TextBase;
-        public bool IsMirroredInX { get; set; }
-        public bool IsMirroredInY { get; set; }
         public bool Annotative => false;
         public AttachmentPoint Justify
         {
@@ -89,7 +86,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             Position = Position.TransformBy(m); AlignmentPoint = AlignmentPoint.TransformBy(m);
             Rotation = Math.Atan2(x.Y, x.X);
         }
-        public void SetAttachmentMovingLocation(AttachmentPoint a) => Justify = a;
         internal override string DxfName => "TEXT";
     }
 
@@ -108,19 +104,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public FlowDirection FlowDirection { get; set; }
         public Vector3d Normal { get; set; } = Vector3d.ZAxis;
         public Vector3d Direction { get => new Vector3d(Math.Cos(Rotation), Math.Sin(Rotation), 0); set => Rotation = Math.Atan2(value.Y, value.X); }
-        public double LineSpaceDistance { get; set; }
-        public double LineSpacingFactor { get; set; } = 1;
         public LineSpacingStyle LineSpacingStyle { get; set; }
-        public bool BackgroundFill { get; set; }
-        public bool UseBackgroundColor { get; set; }
-        public double BackgroundScaleFactor { get; set; } = 1.5;
-        public Colors.Color BackgroundFillColor { get; set; }
-        public bool ShowBorders { get; set; }
         public double ActualHeight => Lines().Length * TextHeight * 1.667 - TextHeight * 0.667;
         public double ActualWidth => Lines().Max(l => l.Length) * TextHeight * 0.8;
         private string[] Lines() { var t = Text.Split('\n'); return t.Length == 0 ? new[] { "" } : t; }
-        public string ContentsRTF => Contents;
-        public void SetContentsRtf(string s) => Contents = s;
         internal static string PlainText(string s)
         {
             if (s == null) return "";
@@ -204,8 +191,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Scale3d ScaleFactors { get; set; } = new Scale3d(1);
         public Vector3d Normal { get; set; } = Vector3d.ZAxis;
         public ObjectId BlockTableRecord { get => BlockTableRecordValue; set => BlockTableRecordValue = value; }
-        public ObjectId DynamicBlockTableRecord => BlockTableRecordValue;
-        public ObjectId AnonymousBlockTableRecord => ObjectId.Null;
         public bool IsDynamicBlock => false;
         public string Name => (BlockTableRecordValue.Obj as BlockTableRecord)?.Name ?? "";
         public AttributeCollection AttributeCollection => new AttributeCollection(this);
@@ -214,9 +199,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             * Matrix3d.Displacement(-((BlockTableRecordValue.Obj as BlockTableRecord)?.Origin ?? Point3d.Origin).GetAsVector());
         private Matrix3d ScaleMatrix() => Matrix3d.AlignCoordinateSystem(Point3d.Origin, Vector3d.XAxis, Vector3d.YAxis, Vector3d.ZAxis,
             Point3d.Origin, Vector3d.XAxis * ScaleFactors.X, Vector3d.YAxis * ScaleFactors.Y, Vector3d.ZAxis * ScaleFactors.Z);
-        public DynamicBlockReferencePropertyCollection DynamicBlockReferencePropertyCollection => new();
-        public void ResetBlock() { }
-        public void RecordGraphicsModified2() { }
         internal IEnumerable<Entity> BlockEntities()
         {
             if (BlockTableRecordValue.Obj is not BlockTableRecord b) yield break;
@@ -248,12 +230,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             var m = BlockTransform;
             foreach (var e in BlockEntities()) set.Add(e.GetTransformedCopy(m));
         }
-        public void ExplodeToOwnerSpace()
-        {
-            var set = new DBObjectCollection(); Explode(set);
-            var owner = (BlockTableRecord)OwnerIdValue.Obj; var tr = Db.TransactionManager.TopTransaction;
-            foreach (Entity e in set) { owner.AppendEntity(e); tr?.NoteNew(e); }
-        }
         public override DBObject Clone()
         {
             var c = (BlockReference)base.Clone();
@@ -267,14 +243,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal override string DxfName => "INSERT";
     }
 
-    public partial class DynamicBlockReferencePropertyCollection : List<DynamicBlockReferenceProperty> { }
-    public partial class DynamicBlockReferenceProperty
-    {
-        public string PropertyName { get; set; } = "";
-        public object Value { get; set; }
-        public bool ReadOnly { get; set; }
-    }
-
     public partial class AttributeDefinition : DBText
     {
         public AttributeDefinition() { }
@@ -284,10 +252,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public string Prompt { get; set; } = "";
         public bool Constant { get; set; }
         public bool Invisible { get; set; }
-        public bool Verifiable { get; set; }
         public bool Preset { get; set; }
         public bool LockPositionInBlock { get; set; }
-        public bool IsMTextAttributeDefinition { get; set; }
         internal override string DxfName => "ATTDEF";
     }
 
@@ -297,9 +263,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public AttributeReference(Point3d position, string text, string tag, ObjectId style) { Position = position; TextString = text; Tag = tag; TextStyleId = style; }
         public string Tag { get; set; } = "";
         public bool Invisible { get; set; }
-        public bool IsConstant { get; set; }
         public bool LockPositionInBlock { get; set; }
-        public bool IsMTextAttribute { get; set; }
         public void SetAttributeFromBlock(AttributeDefinition def, Matrix3d blockTransform)
         {
             Tag = def.Tag; TextString = def.TextString; Height = def.Height * blockTransform.Scale; WidthFactor = def.WidthFactor;
@@ -321,9 +285,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         { P = new[] { p0, p1, p2, p3 }; Vis = new[] { v0, v1, v2, v3 }; }
         public Point3d GetVertexAt(short i) => i >= 0 && i < 4 ? P[i] : throw new Runtime.Exception(Runtime.ErrorStatus.InvalidIndex);
         public void SetVertexAt(short i, Point3d p) { if (i < 0 || i > 3) throw new Runtime.Exception(Runtime.ErrorStatus.InvalidIndex); P[i] = p; }
-        public bool IsEdgeVisibleAt(short i) => Vis[i];
-        public void MakeEdgeVisibleAt(short i) => Vis[i] = true;
-        public void MakeEdgeInvisibleAt(short i) => Vis[i] = false;
         internal override List<Point3d> KeyPoints() => P.ToList();
         internal override double PickDistance(Point3d p)
         {

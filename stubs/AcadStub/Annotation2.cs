@@ -45,16 +45,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return LeaderLines.Count - 1;
         }
         public void AddLastVertex(int leaderLineIndex, Point3d p) => LeaderLines[leaderLineIndex].Add(p);
-        public void AddFirstVertex(int leaderLineIndex, Point3d p) => LeaderLines[leaderLineIndex].Insert(0, p);
         public Point3d GetFirstVertex(int leaderLineIndex) => LeaderLines[leaderLineIndex][0];
-        public Point3d GetLastVertex(int leaderLineIndex) => LeaderLines[leaderLineIndex][^1];
-        public void SetFirstVertex(int leaderLineIndex, Point3d p) => LeaderLines[leaderLineIndex][0] = p;
-        public void SetLastVertex(int leaderLineIndex, Point3d p) => LeaderLines[leaderLineIndex][^1] = p;
-        public int VerticesCount(int leaderLineIndex) => LeaderLines[leaderLineIndex].Count;
         public void SetDogleg(int leaderIndex, Vector3d direction) => Doglegs[leaderIndex] = direction;
-        public void RemoveLeaderLine(int leaderLineIndex) => LeaderLines.RemoveAt(leaderLineIndex);
-        public List<int> GetLeaderLineIndexes() => Enumerable.Range(0, LeaderLines.Count).ToList();
-        public int LeaderLineCount => LeaderLines.Count;
 
         internal override List<Point3d> KeyPoints()
         {
@@ -90,12 +82,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         internal List<Point3d> Pts = new();
         public Leader() { }
-        public int NumVertices => Pts.Count;
         public bool AppendVertex(Point3d p) { Pts.Add(p); return true; }
-        public Point3d VertexAt(int i) => Pts[i];
         public void SetVertexAt(int i, Point3d p) => Pts[i] = p;
-        public bool HasArrowHead { get; set; } = true;
-        public ObjectId Annotation { get; set; }
         public ObjectId DimensionStyle { get; set; }
         internal override List<Seg> Segs()
         {
@@ -120,8 +108,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public double PatternAngle { get; set; }
         public double Elevation { get; set; }
         public Vector3d Normal { get; set; } = Vector3d.ZAxis;
-        public bool Associative { get; set; }
-        public int NumberOfLoops => Boundaries.Count;
         public void SetHatchPattern(HatchPatternType type, string name) { PatternType = type; PatternName = name; }
         public void AppendLoop(HatchLoopTypes type, ObjectIdCollection ids) { foreach (var id in ids) Boundaries.Add(id); }
         public void EvaluateHatch(bool underEstimateNumLines) { }
@@ -137,8 +123,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public string DimensionStyleName => (DimensionStyle.Obj as DimStyleTableRecord)?.Name ?? "";
         public string DimensionText { get; set; } = "";
         public Point3d TextPosition { get; set; }
-        public double TextRotation { get; set; }
-        public bool UsingDefaultTextPosition { get; set; } = true;
         public abstract double Measurement { get; }
         public ObjectId TextStyleId { get; set; }
         public double Dimscale { get; set; } = 1;
@@ -149,7 +133,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public int Dimdec { get => _dimdec ?? (DimensionStyle.Obj as DimStyleTableRecord)?.Dimdec ?? 4; set => _dimdec = value; }
         public string Suffix { get; set; } = "";
         public string Prefix { get; set; } = "";
-        public void SetDimstyleData(DimStyleTableRecord r) { Dimtxt = r.Dimtxt; Dimasz = r.Dimasz; Dimdec = r.Dimdec; Dimscale = r.Dimscale; TextStyleId = r.Dimtxsty; }
         internal override string DxfName => "DIMENSION";
     }
 

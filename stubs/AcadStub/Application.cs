@@ -143,10 +143,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
         public static bool? ShowModalWindow(System.Windows.Window window) => window.ShowDialog();
         public static bool? ShowModalWindow(IntPtr owner, System.Windows.Window window) => window.ShowDialog();
         public static void ShowModelessWindow(System.Windows.Window window) => window.Show();
-        public static System.Windows.Forms.DialogResult ShowModalDialog(System.Windows.Forms.Form form) => form.ShowDialog();
-        public static void ShowModelessDialog(System.Windows.Forms.Form form) => form.Show();
         public static void UpdateScreen() { }
-        public static void Quit() { }
         public static UserConfigurationManager UserConfigurationManager { get; } = new UserConfigurationManager();
     }
 
@@ -164,15 +161,11 @@ namespace Autodesk.AutoCAD.ApplicationServices
         private readonly List<Document> _docs = new();
         public Document MdiActiveDocument { get; set; }
         public int Count => _docs.Count;
-        public bool IsApplicationContext => false;
         public IEnumerator GetEnumerator() => _docs.ToList().GetEnumerator();
         public event DocumentCollectionEventHandler DocumentCreated;
         public event DocumentCollectionEventHandler DocumentActivated;
         public event DocumentCollectionEventHandler DocumentBecameCurrent;
         public event DocumentCollectionEventHandler DocumentToBeDestroyed;
-        public event DocumentCollectionEventHandler DocumentDestroyed { add { } remove { } }
-        public event DocumentCollectionEventHandler DocumentToBeActivated { add { } remove { } }
-        public event DocumentCollectionEventHandler DocumentLockModeChanged { add { } remove { } }
 
         /// <summary>Opens a new drawing and makes it current (the host's start and NEW).</summary>
         public Document Add(string template)
@@ -192,13 +185,8 @@ namespace Autodesk.AutoCAD.ApplicationServices
             if (MdiActiveDocument == doc) MdiActiveDocument = _docs.LastOrDefault();
         }
         internal void CloseAll() { foreach (var d in _docs.ToList()) Close(d); }
-        public Document GetDocument(Database db) => _docs.FirstOrDefault(d => d.Database == db);
-        public void ExecuteInApplicationContext(ExecuteInApplicationContextCallback cb, object data) => cb(data);
-        public Task ExecuteInCommandContextAsync(Func<object, Task> cb, object data) => cb(data);
     }
-    public delegate void ExecuteInApplicationContextCallback(object userData);
 
-    public enum DocumentLockMode { NotLocked = 0, Write = 4, ProtectedAutoWrite = 20, Read = 32, ExclusiveWrite = 64, AutoWrite = 8 }
 
     public partial class DocumentLock : IDisposable
     {
@@ -222,15 +210,10 @@ namespace Autodesk.AutoCAD.ApplicationServices
         public Database Database { get; }
         public Editor Editor { get; }
         public string Name { get; }
-        public bool IsActive => Application.DocumentManager.MdiActiveDocument == this;
         public bool IsReadOnly => false;
-        public bool IsNamedDrawing => false;
-        public Hashtable UserData { get; } = new Hashtable();
         public TransactionManager TransactionManager => Database.TransactionManager;
         public string CommandInProgress => Hosting.Host.CurrentCommand ?? "";
         public DocumentLock LockDocument() => new DocumentLock();
-        public DocumentLock LockDocument(DocumentLockMode mode, string globalCommandName, string localCommandName, bool promptIfFails) => new DocumentLock();
-        public DocumentLockMode LockMode() => DocumentLockMode.Write;
 
         public void SendStringToExecute(string command, bool activate, bool wrapUpInactiveDoc, bool echoCommand) => Hosting.Host.Queue(command);
 
@@ -238,14 +221,11 @@ namespace Autodesk.AutoCAD.ApplicationServices
         public event CommandEventHandler CommandEnded;
         public event CommandEventHandler CommandCancelled;
         public event CommandEventHandler CommandFailed;
-        public event EventHandler BeginDocumentClose { add { } remove { } }
-        public event EventHandler ImpliedSelectionChanged { add { } remove { } }
 
         internal void RaiseWillStart(string n) => CommandWillStart?.Invoke(this, new CommandEventArgs(n));
         internal void RaiseEnded(string n) => CommandEnded?.Invoke(this, new CommandEventArgs(n));
         internal void RaiseCancelled(string n) => CommandCancelled?.Invoke(this, new CommandEventArgs(n));
         internal void RaiseFailed(string n) => CommandFailed?.Invoke(this, new CommandEventArgs(n));
-        public void CloseAndDiscard() => Application.DocumentManager.Close(this);
     }
 }
 
@@ -262,13 +242,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     }
     public partial class HostApplicationServicesImpl
     {
-        public string FindFile(string fileName, Database db, FindFileHint hint)
-        {
-            if (File.Exists(fileName)) return fileName;
-            throw new Runtime.Exception(Runtime.ErrorStatus.FileNotFound);
-        }
         public string UserRegistryProductRootKey => @"Software\Autodesk\AutoCAD\R25.0\ACAD-8101:419";
-        public string MachineRegistryProductRootKey => @"Software\Autodesk\AutoCAD\R25.0\ACAD-8101:419";
     }
-    public enum FindFileHint { Default = 0, FontFile = 1, CompiledShapeFile = 2, TrueTypeFontFile = 3, LinetypeFile = 11 }
 }

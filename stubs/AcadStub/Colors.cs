@@ -19,10 +19,7 @@ namespace Autodesk.AutoCAD.Colors
         public bool IsByLayer => ColorMethod == ColorMethod.ByLayer;
         public bool IsByBlock => ColorMethod == ColorMethod.ByBlock;
         public bool IsByAci => ColorMethod == ColorMethod.ByAci;
-        public bool IsByColor => ColorMethod == ColorMethod.ByColor;
         public string ColorNameForDisplay => IsByLayer ? "ByLayer" : IsByBlock ? "ByBlock" : IsByAci ? ColorIndex.ToString() : $"{Red},{Green},{Blue}";
-        public string ColorName => ColorNameForDisplay;
-        public System.Drawing.Color ColorValue => System.Drawing.Color.FromArgb(Red, Green, Blue);
         public EntityColor EntityColor => new EntityColor(ColorMethod, ColorIndex);
         public static Color FromColorIndex(ColorMethod method, short index)
         {
@@ -35,7 +32,6 @@ namespace Autodesk.AutoCAD.Colors
             for (short i = 1; i < Aci.Length; i++) if (Aci[i] == (r, g, b)) return new Color(ColorMethod.ByColor, i, r, g, b);
             return new Color(ColorMethod.ByColor, 7, r, g, b);
         }
-        public static Color FromColor(System.Drawing.Color c) => FromRgb(c.R, c.G, c.B);
         public bool Equals(Color o) => o is not null && o.ColorMethod == ColorMethod && o.ColorIndex == ColorIndex && o.Red == Red && o.Green == Green && o.Blue == Blue;
         public override bool Equals(object obj) => obj is Color c && Equals(c);
         public override int GetHashCode() => HashCode.Combine(ColorMethod, ColorIndex, Red, Green, Blue);
@@ -58,7 +54,6 @@ namespace Autodesk.AutoCAD.Colors
         public Transparency(TransparencyMethod m) { Alpha = 255; TransparencyMethod = m; }
         public byte Alpha { get; }
         public TransparencyMethod TransparencyMethod { get; }
-        public bool IsByAlpha => TransparencyMethod == TransparencyMethod.ByAlpha;
         public bool IsByLayer => TransparencyMethod == TransparencyMethod.ByLayer;
     }
 }

@@ -91,8 +91,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public virtual double StartParam => ParamOf(0, 0);
         public virtual double EndParam { get { var s = Segs(); return s.Count == 0 ? 0 : ParamOf(s.Count - 1, 1); } }
         public virtual bool Closed { get => false; set { } }
-        public bool IsPeriodic => Closed;
-        public bool IsPlanar => true;
         public virtual double Area
         {
             get
@@ -128,20 +126,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             double d = 0; for (int k = 0; k < i; k++) d += s[k].Length;
             return d + s[i].Length * f;
         }
-        public double GetDistAtPoint(Point3d p) => GetDistanceAtParameter(GetParameterAtPoint(p));
-        public double GetParameterAtDistance(double dist)
-        {
-            var s = Segs();
-            if (dist < -1e-9 || dist > GetDistanceAtParameter(EndParam) + 1e-9) throw new Runtime.Exception(Runtime.ErrorStatus.InvalidInput);
-            for (int k = 0; k < s.Count; k++)
-            {
-                double l = s[k].Length;
-                if (dist <= l + 1e-12 || k == s.Count - 1) return ParamOf(k, l == 0 ? 0 : Math.Min(1, Math.Max(0, dist / l)));
-                dist -= l;
-            }
-            return EndParam;
-        }
-        public Point3d GetPointAtDist(double dist) => GetPointAtParameter(GetParameterAtDistance(dist));
         public Vector3d GetFirstDerivative(double param)
         {
             var s = Segs(); var (i, f) = SegOf(param);
@@ -150,7 +134,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return dp == 0 ? t : t / dp;
         }
         public Vector3d GetFirstDerivative(Point3d p) => GetFirstDerivative(GetParameterAtPoint(p));
-        public Vector3d GetSecondDerivative(double param) => new Vector3d(0, 0, 0);
 
         internal (int seg, double f, Point3d pt) Nearest(Point3d p, bool extend)
         {
@@ -191,7 +174,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return s.IsArc ? new Seg(a, b, new Point3d(s.C.X, s.C.Y, 0), s.R, s.A0, s.Sweep) : new Seg(a, b);
         }
         public virtual void ReverseCurve() => throw new Runtime.Exception(Runtime.ErrorStatus.NotApplicable);
-        public Plane GetPlane() => new Plane(StartPoint, Vector3d.ZAxis);
     }
 
     internal static partial class EntityCopy
@@ -211,7 +193,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal Point3d P0, P1;
         public override Point3d StartPoint { get => P0; set => P0 = value; }
         public override Point3d EndPoint { get => P1; set => P1 = value; }
-        public Vector3d Delta => P1 - P0;
         public double Length => P0.GetDistanceTo(P1);
         public double Angle { get { var a = Math.Atan2(P1.Y - P0.Y, P1.X - P0.X); return a < 0 ? a + 2 * Math.PI : a; } }
         public Vector3d Normal { get; set; } = Vector3d.ZAxis;
@@ -230,9 +211,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Circle(Point3d center, Vector3d normal, double radius) { Center = center; Normal = normal; Radius = radius; }
         public Point3d Center { get; set; }
         public double Radius { get; set; }
-        public double Diameter { get => 2 * Radius; set => Radius = value / 2; }
         public Vector3d Normal { get; set; } = Vector3d.ZAxis;
-        public double Circumference => 2 * Math.PI * Radius;
         public double Thickness { get; set; }
         public override bool Closed { get => true; set { } }
         internal override List<Seg> Segs()

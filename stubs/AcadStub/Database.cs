@@ -28,15 +28,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal ObjectId(DBObject o) { Obj = o; }
         public static ObjectId Null => default;
         public bool IsNull => Obj == null;
-        public bool IsValid => Obj != null && Obj.Database != null;
         public bool IsErased => Obj == null || Obj.IsErased;
-        public bool IsEffectivelyErased => IsErased;
-        public bool IsResident => IsValid;
-        public bool IsWellBehaved => IsValid;
         public Handle Handle => Obj?.Handle ?? default;
         public Database Database => Obj?.Database;
         public Runtime.RXClass ObjectClass => Obj == null ? null : Runtime.RXClass.GetClass(Obj.GetType());
-        public long OldIdPtr => Obj?.Handle.Value ?? 0;
         [Obsolete("Use a transaction")]
         public DBObject GetObject(OpenMode mode) => GetObject(mode, false);
         [Obsolete("Use a transaction")]
@@ -73,7 +68,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         public bool IsDisposed { get; private set; }
         public virtual void Dispose() { IsDisposed = true; }
-        public IntPtr UnmanagedObject => IntPtr.Zero;
     }
 
     public partial class ObjectEventArgs : EventArgs
@@ -107,13 +101,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Handle Handle => new Handle(HandleValue);
         public ObjectId OwnerId { get => OwnerIdValue; set => OwnerIdValue = value; }
         public bool IsErased => ErasedFlag;
-        public bool IsNewObject => Db == null;
         public bool IsWriteEnabled => Db == null || OpenedAs == OpenMode.ForWrite;
-        public bool IsReadEnabled => true;
-        public bool IsNotifyEnabled => false;
-        public bool IsModified => true;
-        public bool IsAProxy => false;
-        public ObjectId ExtensionDictionary => ExtDictValue;
 
         public event ObjectEventHandler Modified;
         public event ObjectErasedEventHandler Erased;
@@ -127,9 +115,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             OpenedAs = OpenMode.ForWrite;
             Db?.TransactionManager.TopTransaction?.Snap(this);
         }
-        public void DowngradeOpen() { OpenedAs = OpenMode.ForRead; }
-        public void UpgradeFromNotify() => UpgradeOpen();
-        public void DowngradeToNotify(bool wasWritable) { }
         public void Close() { }
         public void Cancel() { }
 
@@ -190,16 +175,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return g.TryGetValue(app, out var l) ? new ResultBuffer(l.ToArray()) : null;
         }
 
-        public void CreateExtensionDictionary()
-        {
-            if (!ExtDictValue.IsNull) return;
-            var d = new DBDictionary();
-            Db.AddObject(d, ObjectId);
-            ExtDictValue = d.ObjectId;
-            Db.TransactionManager.TopTransaction?.NoteNew(d);
-        }
 
-        public void ReleaseExtensionDictionary() { ExtDictValue = ObjectId.Null; }
 
         public virtual DBObject Clone()
         {
@@ -211,14 +187,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return c;
         }
 
-        public object DeepClone(DBObject owner, IdMapping map, bool primary) => Clone();
 
-        public void SwapIdWith(ObjectId other, bool swapXdata, bool swapExtDict)
-        {
-            var o = other.Obj;
-            (HandleValue, o.HandleValue) = (o.HandleValue, HandleValue);
-            Db.Reindex(this); Db.Reindex(o);
-        }
 
         internal virtual string DxfName => GetType().Name.ToUpperInvariant();
         internal virtual void OnAppended() { }
@@ -232,7 +201,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal readonly List<Transaction> Stack = new();
         internal TransactionManager(Database db) { Db = db; }
         public Transaction TopTransaction => Stack.Count == 0 ? null : Stack[^1];
-        public int NumberOfActiveTransactions => Stack.Count;
         public Transaction StartTransaction() { var t = new Transaction(this); Stack.Add(t); return t; }
         public Transaction StartOpenCloseTransaction() => new OpenCloseTransaction(this);
         public DBObject GetObject(ObjectId id, OpenMode mode) => GetObject(id, mode, false);
@@ -242,9 +210,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return tr.GetObject(id, mode, openErased);
         }
         public void AddNewlyCreatedDBObject(DBObject obj, bool add) => TopTransaction?.AddNewlyCreatedDBObject(obj, add);
-        public void QueueForGraphicsFlush() { }
-        public void FlushGraphics() { }
-        public void EnableGraphicsFlush(bool doIt) { }
     }
 
     internal sealed partial class DbTransactionManager : TransactionManager

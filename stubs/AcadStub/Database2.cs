@@ -23,8 +23,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             DimStyleTableId = AddObject(new DimStyleTable(), ObjectId.Null);
             RegAppTableId = AddObject(new RegAppTable(), ObjectId.Null);
             UcsTableId = AddObject(new UcsTable(), ObjectId.Null);
-            ViewTableId = AddObject(new ViewTable(), ObjectId.Null);
-            ViewportTableId = AddObject(new ViewportTable(), ObjectId.Null);
             NamedObjectsDictionaryId = AddObject(new DBDictionary(), ObjectId.Null);
             if (!buildDefaultDrawing) return;
 
@@ -178,8 +176,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId DimStyleTableId { get; }
         public ObjectId RegAppTableId { get; }
         public ObjectId UcsTableId { get; }
-        public ObjectId ViewTableId { get; }
-        public ObjectId ViewportTableId { get; }
         public ObjectId NamedObjectsDictionaryId { get; }
         public ObjectId GroupDictionaryId { get; }
         public ObjectId LayoutDictionaryId { get; }
@@ -188,7 +184,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId MLStyleDictionaryId { get; }
         public ObjectId PlotSettingsDictionaryId { get; }
         public ObjectId CurrentSpaceId { get; internal set; }
-        public ObjectId PaperSpaceVportId => ObjectId.Null;
 
         public ObjectId Clayer { get; set; }
         public ObjectId Textstyle { get; set; }
@@ -196,11 +191,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId Celtype { get; set; }
         public ObjectId MLeaderstyle { get; set; }
         public ObjectId Tablestyle { get; set; }
-        public ObjectId ByLayerLinetype => ((SymbolTable)LinetypeTableId.Obj).Items["ByLayer"];
-        public ObjectId ByBlockLinetype => ((SymbolTable)LinetypeTableId.Obj).Items["ByBlock"];
-        public ObjectId ContinuousLinetype => ((SymbolTable)LinetypeTableId.Obj).Items["Continuous"];
         public string Filename { get; set; } = "";
-        public string OriginalFileName => Filename;
         public bool TileMode { get => GetVar("TILEMODE", 1) == 1; set => Vars["TILEMODE"] = value ? 1 : 0; }
 
         private int GetVar(string n, int d) => Vars.TryGetValue(n, out var v) ? Convert.ToInt32(v) : d;
@@ -209,23 +200,14 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public int Pdmode { get => GetVar("PDMODE", 0); set => Vars["PDMODE"] = value; }
         public double Pdsize { get => GetVarD("PDSIZE", 0); set => Vars["PDSIZE"] = value; }
         public double Ltscale { get => GetVarD("LTSCALE", 1); set => Vars["LTSCALE"] = value; }
-        public double Celtscale { get => GetVarD("CELTSCALE", 1); set => Vars["CELTSCALE"] = value; }
         public double Textsize { get => GetVarD("TEXTSIZE", 2.5); set => Vars["TEXTSIZE"] = value; }
         public double Dimscale { get => GetVarD("DIMSCALE", 1); set => Vars["DIMSCALE"] = value; }
         public int Lunits { get => GetVar("LUNITS", 2); set => Vars["LUNITS"] = value; }
         public int Luprec { get => GetVar("LUPREC", 4); set => Vars["LUPREC"] = value; }
         public int Aunits { get => GetVar("AUNITS", 0); set => Vars["AUNITS"] = value; }
         public int Auprec { get => GetVar("AUPREC", 0); set => Vars["AUPREC"] = value; }
-        public double Angbase { get => GetVarD("ANGBASE", 0); set => Vars["ANGBASE"] = value; }
-        public bool Angdir { get => GetVar("ANGDIR", 0) == 1; set => Vars["ANGDIR"] = value ? 1 : 0; }
         public UnitsValue Insunits { get => (UnitsValue)GetVar("INSUNITS", 6); set => Vars["INSUNITS"] = (int)value; }
-        public bool LineWeightDisplay { get => GetVar("LWDISPLAY", 0) == 1; set => Vars["LWDISPLAY"] = value ? 1 : 0; }
         public bool Measurement { get; set; } = true;
-        public Point3d Ucsorg => Point3d.Origin;
-        public Vector3d Ucsxdir => Vector3d.XAxis;
-        public Vector3d Ucsydir => Vector3d.YAxis;
-        public Point3d Extmin => Extents().MinPoint;
-        public Point3d Extmax => Extents().MaxPoint;
 
         private Extents3d Extents()
         {
@@ -239,9 +221,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public event ObjectEventHandler ObjectAppended;
         public event ObjectEventHandler ObjectModified;
         public event ObjectErasedEventHandler ObjectErased;
-        public event ObjectEventHandler ObjectOpenedForModify { add { } remove { } }
-        public event EventHandler BeginSave { add { } remove { } }
-        public event EventHandler SaveComplete { add { } remove { } }
 
         public ObjectId GetObjectId(bool createIfNotFound, Handle handle, int identifier)
         {
@@ -288,8 +267,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public void SaveAs(string fileName, DwgVersion version) { Filename = fileName; }
         public void ReadDwgFile(string fileName, FileShare share, bool allowCPConversion, string password) { Filename = fileName; }
-        public void CloseInput(bool closeFile) { }
-        public Database Wblock() => new Database(true, true);
         public void Purge(ObjectIdCollection ids)
         {
             // Leaves in the collection only the ids that nothing else refers to.

@@ -87,7 +87,6 @@ namespace Autodesk.AutoCAD.EditorInput
         public Point3d BasePoint { get; set; }
         public bool UseBasePoint { get; set; }
         public bool UseDashedLine { get; set; }
-        public bool LimitsChecked { get; set; }
     }
 
     public partial class PromptCornerOptions : PromptOptions
@@ -123,7 +122,6 @@ namespace Autodesk.AutoCAD.EditorInput
         public Point3d BasePoint { get; set; }
         public bool UseBasePoint { get; set; }
         public bool UseDashedLine { get; set; }
-        public bool Only2d { get; set; }
     }
 
     public partial class PromptAngleOptions : PromptDoubleOptions
@@ -172,7 +170,6 @@ namespace Autodesk.AutoCAD.EditorInput
         public bool AllowObjectOnLockedLayer { get; set; }
         public void SetRejectMessage(string message) => Reject = message;
         public void AddAllowedClass(Type type, bool exactMatch) => Allowed.Add((type, exactMatch));
-        public void RemoveAllowedClass(Type type) => Allowed.RemoveAll(a => a.t == type);
         internal bool Accepts(Entity e) => Allowed.Count == 0 || Allowed.Any(a => a.exact ? e.GetType() == a.t : a.t.IsInstanceOfType(e));
     }
 
@@ -187,25 +184,10 @@ namespace Autodesk.AutoCAD.EditorInput
     public partial class PromptSelectionOptions
     {
         public string MessageForAdding { get; set; } = "Выберите объекты: ";
-        public string MessageForRemoval { get; set; } = "Удалите объекты: ";
         public bool SingleOnly { get; set; }
-        public bool SinglePickInSpace { get; set; }
-        public bool AllowDuplicates { get; set; }
         public bool RejectObjectsOnLockedLayers { get; set; }
-        public bool RejectObjectsFromNonCurrentSpace { get; set; }
-        public bool RejectPaperspaceViewport { get; set; }
-        public bool AllowSubSelections { get; set; }
-        public bool ForceSubSelections { get; set; }
         public KeywordCollection Keywords { get; } = new KeywordCollection();
-        public void SetKeywords(string keywords, string globalKeywords)
-        {
-            var g = globalKeywords.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-            int a = keywords.IndexOf('['), b = keywords.IndexOf(']');
-            var l = a >= 0 && b > a ? keywords.Substring(a + 1, b - a - 1).Split('/') : g;
-            for (int i = 0; i < g.Length; i++) Keywords.Add(g[i], i < l.Length ? l[i] : g[i]);
-        }
         public event SelectionTextInputEventHandler KeywordInput;
-        public event SelectionTextInputEventHandler UnknownInput { add { } remove { } }
         internal bool RaiseKeyword(string kw)
         {
             if (KeywordInput == null) return false;
@@ -218,7 +200,6 @@ namespace Autodesk.AutoCAD.EditorInput
     {
         internal SelectionTextInputEventArgs(string input) { Input = input; }
         public string Input { get; }
-        public void AddObjects(ObjectId[] ids) { Added.AddRange(ids); }
         internal readonly List<ObjectId> Added = new();
     }
     public delegate void SelectionTextInputEventHandler(object sender, SelectionTextInputEventArgs e);
@@ -243,7 +224,6 @@ namespace Autodesk.AutoCAD.EditorInput
     {
         internal PromptNestedEntityResult(PromptStatus s, string str, ObjectId id, Point3d p, ObjectId[] containers, Matrix3d xf) : base(s, str, id, p) { _c = containers; Transform = xf; }
         private readonly ObjectId[] _c;
-        public ObjectId[] GetContainers() => _c;
         public Matrix3d Transform { get; }
     }
     public partial class PromptSelectionResult : PromptResult
@@ -264,7 +244,6 @@ namespace Autodesk.AutoCAD.EditorInput
     {
         private readonly List<ObjectId> _ids;
         internal SelectionSet(IEnumerable<ObjectId> ids) { _ids = ids.Distinct().ToList(); }
-        public static SelectionSet FromObjectIds(ObjectId[] ids) => new SelectionSet(ids);
         public int Count => _ids.Count;
         public ObjectId[] GetObjectIds() => _ids.ToArray();
         public SelectedObject this[int i] => new SelectedObject(_ids[i]);
@@ -275,7 +254,6 @@ namespace Autodesk.AutoCAD.EditorInput
     {
         public SelectionFilter(TypedValue[] value) { Value = value ?? Array.Empty<TypedValue>(); }
         internal TypedValue[] Value { get; }
-        public TypedValue[] GetFilter() => Value;
 
         internal bool Accepts(Entity e)
         {
@@ -360,23 +338,14 @@ namespace Autodesk.AutoCAD.EditorInput
         internal Editor(Document doc) { _doc = doc; }
         public Document Document => _doc;
         public Matrix3d CurrentUserCoordinateSystem { get; set; } = Matrix3d.Identity;
-        public bool IsQuiescent => Host.CurrentCommand == null;
-        public bool IsDragging => false;
-        public bool UseCommandLineInterface => true;
 
         public void WriteMessage(string message) => Host.Write(message);
         public void WriteMessage(string message, params object[] parameter) => Host.Write(parameter == null || parameter.Length == 0 ? message : string.Format(message, parameter));
         public void Regen() { }
         public void UpdateScreen() { }
-        public void UpdateTiledViewportsFromDatabase() { }
-        public void UpdateTiledViewportsInDatabase() { }
-        public void PostCommandPrompt() { }
-        public void SwitchToModelSpace() { }
-        public void SwitchToPaperSpace() { }
         public ViewTableRecord GetCurrentView() => Host.View;
         public void SetCurrentView(ViewTableRecord v) => Host.View = v;
         public void Command(params object[] parameter) => Host.RunSynchronous(parameter);
-        public Task CommandAsync(params object[] parameter) { Host.RunSynchronous(parameter); return Task.CompletedTask; }
 
         // ----- prompts -----
         public PromptPointResult GetPoint(string message) => GetPoint(new PromptPointOptions(message));
@@ -550,11 +519,6 @@ namespace Autodesk.AutoCAD.EditorInput
             var ids = Host.AllLayoutEntities().Where(e => filter == null || filter.Accepts(e)).Select(e => e.ObjectId).ToList();
             return ids.Count == 0 ? new PromptSelectionResult(PromptStatus.Error, null) : new PromptSelectionResult(PromptStatus.OK, new SelectionSet(ids));
         }
-        public PromptSelectionResult SelectImplied()
-        {
-            var ids = _implied.Where(i => !i.IsErased).ToArray();
-            return ids.Length == 0 ? new PromptSelectionResult(PromptStatus.Error, null) : new PromptSelectionResult(PromptStatus.OK, new SelectionSet(ids));
-        }
         public void SetImpliedSelection(ObjectId[] ids) => _implied = ids ?? Array.Empty<ObjectId>();
         public void SetImpliedSelection(SelectionSet ss) => _implied = ss?.GetObjectIds() ?? Array.Empty<ObjectId>();
         internal void ClearImplied() => _implied = Array.Empty<ObjectId>();
@@ -590,12 +554,6 @@ namespace Autodesk.AutoCAD.EditorInput
                 for (int j = 0; j + 1 < path.Length; j++)
                     if (new LineSegment2d(new Point2d(k[i].X, k[i].Y), new Point2d(k[i + 1].X, k[i + 1].Y)).IntersectWith(new LineSegment2d(new Point2d(path[j].X, path[j].Y), new Point2d(path[j + 1].X, path[j + 1].Y))) != null) return true;
             return false;
-        }
-        public PromptSelectionResult SelectPrevious() => new PromptSelectionResult(PromptStatus.Error, null);
-        public PromptSelectionResult SelectLast()
-        {
-            var last = Host.SpaceEntities().LastOrDefault();
-            return last == null ? new PromptSelectionResult(PromptStatus.Error, null) : new PromptSelectionResult(PromptStatus.OK, new SelectionSet(new[] { last.ObjectId }));
         }
     }
 }

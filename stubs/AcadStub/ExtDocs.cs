@@ -15,11 +15,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Point2d ViewCenter { get; set; }
         public Point3d ViewTarget { get; set; }
         public Vector3d ViewDirection { get; set; } = Vector3d.ZAxis;
-        public double TwistAngle { get; set; }
         /// <summary>Paper units per model unit.</summary>
         public double CustomScale { get; set; } = 1;
-        /// <summary>Model height seen in the viewport (paper height over the scale).</summary>
-        public double ViewHeight { get => CustomScale > 0 ? Height / CustomScale : 0; set { if (value > 0) CustomScale = Height / value; } }
         public bool On { get; set; } = true;
         public bool Locked { get; set; }
         /// <summary>
@@ -57,7 +54,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public bool LayoutExists(string name) => Layouts(Db).Contains(name);
 
-        public int LayoutCount => Layouts(Db).Count;
 
         /// <summary>Name of the current layout: "Model" while TILEMODE is 1.</summary>
         public string CurrentLayout

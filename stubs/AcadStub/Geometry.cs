@@ -21,7 +21,6 @@ namespace Autodesk.AutoCAD.Geometry
         public Point2d Add(Vector2d v) => this + v;
         public Point2d Subtract(Vector2d v) => this - v;
         public Vector2d GetAsVector() => new Vector2d(X, Y);
-        public Point3d Convert3d() => new Point3d(X, Y, 0);
         public bool IsEqualTo(Point2d p) => IsEqualTo(p, Tolerance.Global);
         public bool IsEqualTo(Point2d p, Tolerance t) => GetDistanceTo(p) <= t.EqualPoint;
         public Point2d TransformBy(Matrix2d m) => m.Apply(this);
@@ -141,7 +140,6 @@ namespace Autodesk.AutoCAD.Geometry
         public Vector3d GetPerpendicularVector() => Math.Abs(X) < 1.0 / 64 && Math.Abs(Y) < 1.0 / 64 ? YAxis.CrossProduct(this) : ZAxis.CrossProduct(this);
         public bool IsZeroLength() => Length <= Tolerance.Global.EqualPoint;
         public bool IsParallelTo(Vector3d v) => CrossProduct(v).Length <= 1e-9 * Math.Max(1, Length * v.Length);
-        public bool IsPerpendicularTo(Vector3d v) => Math.Abs(DotProduct(v)) <= 1e-9 * Math.Max(1, Length * v.Length);
         public bool IsEqualTo(Vector3d v) => (this - v).Length <= 1e-10;
         public Vector3d TransformBy(Matrix3d m) => m.ApplyVector(this);
         public Vector3d RotateBy(double angle, Vector3d axis) => Matrix3d.Rotation(angle, axis, Point3d.Origin).ApplyVector(this);
@@ -194,7 +192,6 @@ namespace Autodesk.AutoCAD.Geometry
             for (int i = 0; i < 4; i++) for (int j = 0; j < 4; j++) { double s = 0; for (int k = 0; k < 4; k++) s += x[i * 4 + k] * y[k * 4 + j]; r[i * 4 + j] = s; }
             return new Matrix3d(r);
         }
-        public Matrix3d PreMultiplyBy(Matrix3d b) => b.PostMultiplyBy(this);
         public static Matrix3d Displacement(Vector3d v) => new Matrix3d(new double[] { 1, 0, 0, v.X, 0, 1, 0, v.Y, 0, 0, 1, v.Z, 0, 0, 0, 1 });
         public static Matrix3d Scaling(double s, Point3d c) => Displacement(c.GetAsVector()) * new Matrix3d(new double[] { s, 0, 0, 0, 0, s, 0, 0, 0, 0, s, 0, 0, 0, 0, 1 }) * Displacement(-c.GetAsVector());
         public static Matrix3d Rotation(double a, Vector3d axis, Point3d c)
@@ -205,14 +202,6 @@ namespace Autodesk.AutoCAD.Geometry
                 t*u.X*u.Y+sn*u.Z, t*u.Y*u.Y+cs, t*u.Y*u.Z-sn*u.X, 0,
                 t*u.X*u.Z-sn*u.Y, t*u.Y*u.Z+sn*u.X, t*u.Z*u.Z+cs, 0, 0, 0, 0, 1 });
             return Displacement(c.GetAsVector()) * r * Displacement(-c.GetAsVector());
-        }
-        public static Matrix3d Mirroring(Line3d line)
-        {
-            var d = line.Direction.GetNormal(); var p = line.StartPoint;
-            // Reflection across the vertical plane through the line (as used in plan).
-            var n = new Vector3d(-d.Y, d.X, 0).GetNormal();
-            var m = new Matrix3d(new double[] { 1 - 2 * n.X * n.X, -2 * n.X * n.Y, 0, 0, -2 * n.X * n.Y, 1 - 2 * n.Y * n.Y, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 });
-            return Displacement(p.GetAsVector()) * m * Displacement(-p.GetAsVector());
         }
         public static Matrix3d AlignCoordinateSystem(Point3d fromOrigin, Vector3d fromX, Vector3d fromY, Vector3d fromZ, Point3d toOrigin, Vector3d toX, Vector3d toY, Vector3d toZ)
         {
@@ -232,7 +221,6 @@ namespace Autodesk.AutoCAD.Geometry
         public static Matrix3d WorldToPlane(Plane plane) => PlaneToWorld(plane).Inverse();
         private static Matrix3d FromAxes(Point3d o, Vector3d x, Vector3d y, Vector3d z) =>
             new Matrix3d(new double[] { x.X, y.X, z.X, o.X, x.Y, y.Y, z.Y, o.Y, x.Z, y.Z, z.Z, o.Z, 0, 0, 0, 1 });
-        public Vector3d Translation => new Vector3d(M[3], M[7], M[11]);
         public CoordinateSystem3d CoordinateSystem3d => new CoordinateSystem3d(Apply(Point3d.Origin), ApplyVector(Vector3d.XAxis), ApplyVector(Vector3d.YAxis));
         public Matrix3d Inverse()
         {
@@ -276,7 +264,6 @@ namespace Autodesk.AutoCAD.Geometry
         public Point3d Origin { get; }
         public Vector3d Xaxis { get; }
         public Vector3d Yaxis { get; }
-        public Vector3d Zaxis => Xaxis.CrossProduct(Yaxis);
     }
 
     public partial class Entity3d { }
@@ -301,8 +288,6 @@ namespace Autodesk.AutoCAD.Geometry
         internal Vector3d YAxis { get; }
         internal Point2d ToLocal(Point3d p) { var v = p - PointOnPlane; return new Point2d(v.DotProduct(XAxis), v.DotProduct(YAxis)); }
         public double DistanceTo(Point3d p) => Math.Abs((p - PointOnPlane).DotProduct(Normal));
-        public double SignedDistanceTo(Point3d p) => (p - PointOnPlane).DotProduct(Normal);
-        public Point3d ClosestPointTo(Point3d p) => p - Normal * SignedDistanceTo(p);
         public Point3d[] IntersectWith(LinearEntity3d line)
         {
             double den = line.Direction.DotProduct(Normal);
@@ -318,20 +303,12 @@ namespace Autodesk.AutoCAD.Geometry
         public Point3d StartPoint { get; }
         public Point3d EndPoint { get; }
         public Vector3d Direction => (EndPoint - StartPoint).GetNormal();
-        public Point3d PointOnLine => StartPoint;
     }
 
     public partial class Line3d : LinearEntity3d
     {
         public Line3d(Point3d a, Point3d b) : base(a, b) { }
         public Line3d(Point3d a, Vector3d dir) : base(a, a + dir) { }
-    }
-
-    public partial class LineSegment3d : LinearEntity3d
-    {
-        public LineSegment3d(Point3d a, Point3d b) : base(a, b) { }
-        public double Length => StartPoint.GetDistanceTo(EndPoint);
-        public Point3d MidPoint => StartPoint + (EndPoint - StartPoint) * 0.5;
     }
 
     public partial class LineSegment2d
@@ -353,13 +330,6 @@ namespace Autodesk.AutoCAD.Geometry
         }
     }
 
-    public partial class CircularArc2d
-    {
-        public CircularArc2d(Point2d center, double radius) { Center = center; Radius = radius; }
-        public Point2d Center { get; }
-        public double Radius { get; }
-    }
-
     public partial class Point3dCollection : System.Collections.ObjectModel.Collection<Point3d>
     {
         public Point3dCollection() { }
@@ -379,5 +349,4 @@ namespace Autodesk.AutoCAD.Geometry
         public DoubleCollection(double[] v) { foreach (var d in v) Add(d); }
     }
 
-    public partial class IntegerCollection : System.Collections.ObjectModel.Collection<int> { }
 }

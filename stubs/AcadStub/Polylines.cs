@@ -20,11 +20,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public double Elevation { get; set; }
         public Vector3d Normal { get; set; } = Vector3d.ZAxis;
         public double Thickness { get; set; }
-        public bool Plinegen { get; set; }
         public double ConstantWidth { get => Vs.Count == 0 ? 0 : Vs[0].Sw; set { for (int i = 0; i < Vs.Count; i++) { var v = Vs[i]; v.Sw = v.Ew = value; Vs[i] = v; } } }
         public bool HasBulges => Vs.Any(v => v.Bulge != 0);
-        public bool HasWidth => Vs.Any(v => v.Sw != 0 || v.Ew != 0);
-        public bool IsOnlyLines => !HasBulges;
         public double Length => GetDistanceAtParameter(EndParam);
 
         public void AddVertexAt(int index, Point2d pt, double bulge, double startWidth, double endWidth)
@@ -40,7 +37,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public double GetBulgeAt(int i) { Check(i); return Vs[i].Bulge; }
         public void SetBulgeAt(int i, double b) { Check(i); var v = Vs[i]; v.Bulge = b; Vs[i] = v; }
         public double GetStartWidthAt(int i) { Check(i); return Vs[i].Sw; }
-        public double GetEndWidthAt(int i) { Check(i); return Vs[i].Ew; }
         public void SetStartWidthAt(int i, double w) { Check(i); var v = Vs[i]; v.Sw = w; Vs[i] = v; }
         public void SetEndWidthAt(int i, double w) { Check(i); var v = Vs[i]; v.Ew = w; Vs[i] = v; }
         public SegmentType GetSegmentType(int i)
@@ -51,13 +47,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             var b = Vs[(i + 1) % Vs.Count].P;
             if (Vs[i].P.GetDistanceTo(b) < 1e-12) return SegmentType.Coincident;
             return Vs[i].Bulge != 0 ? SegmentType.Arc : SegmentType.Line;
-        }
-        public LineSegment3d GetLineSegmentAt(int i) => new LineSegment3d(GetPoint3dAt(i), GetPoint3dAt((i + 1) % Vs.Count));
-        public LineSegment2d GetLineSegment2dAt(int i) => new LineSegment2d(GetPoint2dAt(i), GetPoint2dAt((i + 1) % Vs.Count));
-        public CircularArc2d GetArcSegment2dAt(int i)
-        {
-            var s = Seg.FromBulge(GetPoint3dAt(i), GetPoint3dAt((i + 1) % Vs.Count), Vs[i].Bulge);
-            return new CircularArc2d(new Point2d(s.C.X, s.C.Y), s.R);
         }
         public void Reset(bool reuse, int vertices) { if (!reuse) Vs.Clear(); else if (vertices < Vs.Count) Vs.RemoveRange(vertices, Vs.Count - vertices); }
 
@@ -92,7 +81,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             if (!_closed && n > 0) { var last = r[n - 1]; last.Bulge = 0; r[n - 1] = last; }
             Vs = r;
         }
-        public void ConvertFrom(Entity e, bool transferId) => throw new Runtime.Exception(Runtime.ErrorStatus.NotApplicable);
         internal override string DxfName => "LWPOLYLINE";
     }
 
@@ -182,8 +170,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal override double BulgeOf(PolylineVertex3d v) => 0;
         internal void AddPoint(Point3d p) => Vx.Add(new PolylineVertex3d(p));
         public ObjectId AppendVertex(PolylineVertex3d v) => AppendVertexCore(v);
-        public void ConvertToPolyType(Poly3dType t) => PolyType = t;
-        public void Straighten() => PolyType = Poly3dType.SimplePoly;
     }
 
     public partial class Polyline2d : VertexPolyline<Vertex2d>
@@ -201,7 +187,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal override Point3d PosOf(Vertex2d v) => new Point3d(v.Position.X, v.Position.Y, Elevation);
         internal override double BulgeOf(Vertex2d v) => v.Bulge;
         public ObjectId AppendVertex(Vertex2d v) => AppendVertexCore(v);
-        public Point3d VertexPosition(Vertex2d v) => PosOf(v);
     }
 
     public partial class Spline : Curve
@@ -214,7 +199,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public int NumControlPoints => Fit.Count;
         public Point3d GetFitPointAt(int i) => Fit[i];
         public Point3d GetControlPointAt(int i) => Fit[i];
-        public int Degree => 3;
         internal override List<Seg> Segs()
         {
             // Catmull-Rom through the fit points, 8 chords a span.
@@ -232,7 +216,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return l;
         }
         public override void TransformBy(Matrix3d m) { Fit = Fit.Select(p => p.TransformBy(m)).ToList(); }
-        public Curve ToPolyline() { var p = new Polyline3d(); foreach (var s in Segs()) { if (p.Vx.Count == 0) p.AddPoint(s.A); p.AddPoint(s.B); } return p.CopyPropsFrom(this); }
         internal override string DxfName => "SPLINE";
     }
 }

@@ -24,14 +24,6 @@ namespace Autodesk.AutoCAD.Runtime
         public string GroupName { get; }
         public string LocalizedNameId { get; }
         public CommandFlags Flags { get; }
-        public string HelpTopic { get; set; }
-    }
-
-    [AttributeUsage(AttributeTargets.Method, AllowMultiple = true)]
-    public sealed partial class LispFunctionAttribute : Attribute
-    {
-        public LispFunctionAttribute(string globalName) { GlobalName = globalName; }
-        public string GlobalName { get; }
     }
 
     [AttributeUsage(AttributeTargets.Assembly)]
@@ -72,7 +64,6 @@ namespace Autodesk.AutoCAD.Runtime
                 catch { return ""; }
             }
         }
-        public RXClass MyParent => _t.BaseType == null ? null : GetClass(_t.BaseType);
         public bool IsDerivedFrom(RXClass other) => other._t.IsAssignableFrom(_t);
         internal Type Type => _t;
         public override bool Equals(object obj) => obj is RXClass c && c._t == _t;

@@ -41,12 +41,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public double Dimasz { get => V<double>("DIMASZ"); set => S("DIMASZ", value); }
         public double Dimtxt { get => V<double>("DIMTXT"); set => S("DIMTXT", value); }
         public double Dimscale { get => V<double>("DIMSCALE"); set => S("DIMSCALE", value); }
-        public double Dimgap { get => V<double>("DIMGAP"); set => S("DIMGAP", value); }
-        public double Dimexe { get => V<double>("DIMEXE"); set => S("DIMEXE", value); }
-        public double Dimexo { get => V<double>("DIMEXO"); set => S("DIMEXO", value); }
         public int Dimdec { get => V<int>("DIMDEC"); set => S("DIMDEC", value); }
-        public int Dimtad { get => V<int>("DIMTAD"); set => S("DIMTAD", value); }
-        public int Dimzin { get => V<int>("DIMZIN"); set => S("DIMZIN", value); }
         public char Dimdsep { get => V<string>("DIMDSEP") is { Length: > 0 } s ? s[0] : '.'; set => S("DIMDSEP", value.ToString()); }
         public ObjectId Dimtxsty { get; set; }
     }
@@ -65,30 +60,14 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public double DoglegLength { get; set; } = 0.36;
         public bool EnableDogleg { get; set; } = true;
         public bool EnableLanding { get; set; } = true;
-        public bool EnableFrameText { get; set; }
         public double Scale { get; set; } = 1;
         public bool Annotative { get; set; }
         public ContentType ContentType { get; set; } = ContentType.MTextContent;
         public LeaderType LeaderLineType { get; set; } = LeaderType.StraightLeader;
-        public Colors.Color LeaderLineColor { get; set; } = Colors.Color.FromColorIndex(Colors.ColorMethod.ByBlock, 0);
-        public Colors.Color TextColor { get; set; } = Colors.Color.FromColorIndex(Colors.ColorMethod.ByBlock, 0);
-        public LineWeight LeaderLineWeight { get; set; } = LineWeight.ByBlock;
         public TextAttachmentType TextAttachmentType { get; set; } = TextAttachmentType.AttachmentMiddle;
         public TextAlignmentType TextAlignmentType { get; set; } = TextAlignmentType.LeftAlignment;
         public TextAngleType TextAngleType { get; set; } = TextAngleType.HorizontalAngle;
         public TextAttachmentDirection TextAttachmentDirection { get; set; } = TextAttachmentDirection.AttachmentHorizontal;
-        public bool TextAlignAlwaysLeft { get; set; }
-        public int MaxLeaderSegmentsPoints { get; set; } = 2;
-        public double BreakSize { get; set; } = 0.125;
-        public ObjectId PostMLeaderStyleToDb(Database db, string name)
-        {
-            var d = (DBDictionary)db.MLeaderStyleDictionaryId.Obj;
-            Name = name;
-            var id = d.Db.AddObject(this, d.ObjectId);
-            d.Items[name] = id;
-            db.TransactionManager.TopTransaction?.NoteNew(this);
-            return id;
-        }
         public void SetTextAttachmentType(TextAttachmentType t, LeaderDirectionType d) { if (d == LeaderDirectionType.LeftLeader) LeftAttachment = t; else RightAttachment = t; }
         public TextAttachmentType GetTextAttachmentType(LeaderDirectionType d) => d == LeaderDirectionType.LeftLeader ? LeftAttachment : RightAttachment;
         internal TextAttachmentType LeftAttachment = TextAttachmentType.AttachmentMiddle, RightAttachment = TextAttachmentType.AttachmentMiddle;

@@ -44,8 +44,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 _name = value;
             }
         }
-        public bool IsDependent => _name.Contains('|');
-        public bool IsResolved => true;
     }
 
     public sealed partial class BlockTable : SymbolTable { }
@@ -55,8 +53,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public sealed partial class DimStyleTable : SymbolTable { }
     public sealed partial class RegAppTable : SymbolTable { }
     public sealed partial class UcsTable : SymbolTable { }
-    public sealed partial class ViewTable : SymbolTable { }
-    public sealed partial class ViewportTable : SymbolTable { }
 
     public partial class BlockTableRecord : SymbolTableRecord, IEnumerable<ObjectId>
     {
@@ -79,31 +75,16 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public string Comments { get; set; } = "";
         public bool IsLayout => Name.StartsWith("*Model_Space", StringComparison.OrdinalIgnoreCase) || Name.StartsWith("*Paper_Space", StringComparison.OrdinalIgnoreCase);
         public bool IsAnonymous => Name.StartsWith("*") && !IsLayout;
-        public bool IsFromExternalReference => false;
-        public bool IsFromOverlayReference => false;
         public bool IsDynamicBlock => false;
-        public bool Explodable { get; set; } = true;
         public UnitsValue Units { get; set; } = UnitsValue.Undefined;
         public BlockScaling BlockScaling { get; set; } = BlockScaling.Any;
         public ObjectId LayoutId { get; set; }
-        public bool HasAttributeDefinitions => EntityIds.Any(i => !i.IsErased && i.Obj is AttributeDefinition);
         public ObjectIdCollection GetBlockReferenceIds(bool directOnly, bool forceValidity)
         {
             var c = new ObjectIdCollection();
             foreach (var o in Db.AllObjects)
                 if (o is BlockReference br && !br.ErasedFlag && br.BlockTableRecordValue == ObjectId) c.Add(o.ObjectId);
             return c;
-        }
-        public ObjectIdCollection GetAnonymousBlockIds() => new ObjectIdCollection();
-        public void UpdateAnonymousBlocks() { }
-        public void AssumeOwnershipOf(ObjectIdCollection ids)
-        {
-            foreach (var id in ids)
-            {
-                if (id.Obj.OwnerIdValue.Obj is BlockTableRecord old) old.EntityIds.Remove(id);
-                id.Obj.OwnerIdValue = ObjectId;
-                EntityIds.Add(id);
-            }
         }
     }
 
@@ -115,32 +96,22 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool IsOff { get; set; }
         public bool IsFrozen { get; set; }
         public bool IsLocked { get; set; }
-        public bool IsPlottable { get; set; } = true;
-        public bool IsHidden { get; set; }
-        public bool IsUsed => true;
         public ObjectId LinetypeObjectId { get; set; }
         public LineWeight LineWeight { get; set; } = LineWeight.ByLineWeightDefault;
         public Transparency Transparency { get; set; }
         public string Description { get; set; } = "";
         public ObjectId PlotStyleNameId { get; set; }
         public string PlotStyleName { get; set; } = "";
-        public bool ViewportVisibilityDefault { get; set; }
-        public void GenerateUsageData() { }
     }
 
     public partial class TextStyleTableRecord : SymbolTableRecord
     {
         public string FileName { get; set; } = "";
-        public string BigFontFileName { get; set; } = "";
         public FontDescriptor Font { get; set; } = new FontDescriptor("", false, false, 0, 0);
         public double TextSize { get; set; }
         public double XScale { get; set; } = 1;
         public double ObliquingAngle { get; set; }
-        public double PriorSize { get; set; } = 2.5;
-        public bool IsShapeFile { get; set; }
-        public bool IsVertical { get; set; }
         public bool Annotative { get; set; }
-        public int FlagBits { get; set; }
     }
 
     public partial class LinetypeTableRecord : SymbolTableRecord
@@ -148,11 +119,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal List<double> Dashes = new();
         public string AsciiDescription { get; set; } = "";
         public string Comments { get => AsciiDescription; set => AsciiDescription = value; }
-        public int NumDashes { get => Dashes.Count; set { while (Dashes.Count < value) Dashes.Add(0); while (Dashes.Count > value) Dashes.RemoveAt(Dashes.Count - 1); } }
-        public double PatternLength { get => Dashes.Sum(Math.Abs); set { } }
-        public double DashLengthAt(int i) => Dashes[i];
-        public void SetDashLengthAt(int i, double v) => Dashes[i] = v;
-        public bool IsScaledToFit { get; set; }
     }
 
     public partial class RegAppTableRecord : SymbolTableRecord { }
@@ -174,7 +140,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public double ViewTwist { get; set; }
     }
     public partial class ViewTableRecord : AbstractViewTableRecord { }
-    public partial class ViewportTableRecord : AbstractViewTableRecord { }
 
     public partial class DBDictionaryEntry
     {
@@ -218,15 +183,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             foreach (var k in Items.Where(kv => kv.Value == id).Select(kv => kv.Key).ToList()) Items.Remove(k);
         }
         public string NameAt(ObjectId id) => Items.FirstOrDefault(kv => kv.Value == id).Key;
-        public void SetName(string oldName, string newName)
-        {
-            AssertWrite();
-            var id = GetAt(oldName);
-            if (Contains(newName)) throw new Runtime.Exception(Runtime.ErrorStatus.DuplicateKey);
-            Items.Remove(oldName); Items[newName] = id;
-        }
         public int Count => Items.Count(kv => !kv.Value.IsErased);
-        public bool TreatElementsAsHard { get; set; }
         public IEnumerator<DBDictionaryEntry> GetEnumerator() =>
             Items.Where(kv => !kv.Value.IsErased).OrderBy(kv => kv.Key, StringComparer.OrdinalIgnoreCase)
                  .Select(kv => new DBDictionaryEntry(kv.Key, kv.Value)).ToList().GetEnumerator();
@@ -242,7 +199,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             get => _data == null ? null : new ResultBuffer(_data.AsArray());
             set => _data = value == null ? null : new ResultBuffer(value.AsArray());
         }
-        public bool XlateReferences { get; set; }
         public Xrecord() { }
     }
 
@@ -255,7 +211,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool TabSelected { get; set; }
         public Point2d PlotPaperSize { get; set; } = new Point2d(297, 210);
         public Extents2d Extents => new Extents2d(new Point2d(0, 0), PlotPaperSize);
-        public Point2d Limits => PlotPaperSize;
         public PlotRotation PlotRotation { get; set; }
         public void Initialize() { }
     }
@@ -284,14 +239,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public string Description { get; set; } = "";
         public bool Selectable { get; set; } = true;
         public bool IsAnonymous => Name.StartsWith("*");
-        public int NumEntities => Members.Count(i => !i.IsErased);
         public void Append(ObjectId id) { AssertWrite(); if (!Members.Contains(id)) Members.Add(id); }
         public void Append(ObjectIdCollection ids) { foreach (var i in ids) Append(i); }
         public void Remove(ObjectId id) { AssertWrite(); Members.Remove(id); }
         public void Clear() { AssertWrite(); Members.Clear(); }
         public bool Has(Entity e) => Members.Contains(e.ObjectId);
         public ObjectId[] GetAllEntityIds() => Members.Where(i => !i.IsErased).ToArray();
-        public void SetAnonymous() { }
     }
 
     public enum DxfCode
@@ -334,19 +287,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public TypedValue[] AsArray() => _items.ToArray();
         public IEnumerator<TypedValue> GetEnumerator() => _items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
-        public ResultBufferEnumerator GetEnumeratorRb() => new ResultBufferEnumerator(_items);
     }
 
-    public partial class ResultBufferEnumerator : IEnumerator<TypedValue>
-    {
-        private readonly List<TypedValue> _l; private int _i = -1;
-        internal ResultBufferEnumerator(List<TypedValue> l) { _l = l; }
-        public TypedValue Current => _l[_i];
-        object IEnumerator.Current => Current;
-        public bool MoveNext() => ++_i < _l.Count;
-        public void Reset() => _i = -1;
-        public void Dispose() { }
-    }
 }
 
 namespace Autodesk.AutoCAD.GraphicsInterface

@@ -75,7 +75,8 @@ namespace Autodesk.AutoCAD.EditorInput
             for (int i = 0; i < g.Length; i++) Keywords.Add(g[i], i < l.Length ? l[i] : g[i], i < l.Length ? l[i] : g[i]);
             AppendKeywordsToMessage = false;
         }
-        internal string FullMessage => AppendKeywordsToMessage && Keywords.Count > 0 ? Message.TrimEnd(' ', ':') + " " + Keywords.GetDisplayString(true) + ": " : Message;
+        // A message that already lists its keywords in brackets is shown as it is.
+        internal string FullMessage => AppendKeywordsToMessage && Keywords.Count > 0 && !Message.Contains('[') ? Message.TrimEnd(' ', ':') + " " + Keywords.GetDisplayString(true) + ": " : Message;
     }
 
     public partial class PromptPointOptions : PromptOptions

@@ -211,7 +211,7 @@ public static class DevptsCommands
     /// добавляя их во временное пространство. Возвращает итоговый набор и
     /// список временно созданных объектов для последующей очистки.
     /// </summary>
-    private static (List<ObjectId>, List<ObjectId>) ExplodeInserts(
+    internal static (List<ObjectId>, List<ObjectId>) ExplodeInserts(
         Transaction tr, BlockTableRecord ms, List<ObjectId> ids)
     {
         var current = new List<ObjectId>(ids);
@@ -272,7 +272,7 @@ public static class DevptsCommands
         return res;
     }
 
-    private static void CleanupTemp(Database db, List<ObjectId> tempExploded)
+    internal static void CleanupTemp(Database db, List<ObjectId> tempExploded)
     {
         if (tempExploded == null || tempExploded.Count == 0) return;
         using (Transaction tr = db.TransactionManager.StartTransaction())

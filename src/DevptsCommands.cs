@@ -668,8 +668,7 @@ public static class DevptsCommands
             // Drawing units are taken as metres: 0.0123 gives 12.3 mm.
             double distMm = dist * 1000.0;
             // The test is strictly greater, so a deviation equal to the tolerance is not flagged.
-            // Both corner marks reuse this flag, which comes from the nearest distance and not
-            // from their own side distances.
+            // Each corner mark is checked the same way with its own side distance.
             bool exceed = distMm > tolMm;
 
             var vertex = NearVertex(tr, entId, foot);
@@ -702,8 +701,9 @@ public static class DevptsCommands
                 // side gets the vertex itself as that side's foot.
                 Point3d footA = SegmentFoot(before, vertexPt, pt);
                 Point3d footB = SegmentFoot(vertexPt, after, pt);
-                InsertMark(tr, ms, entId, footA, pt, Dist2D(pt, footA) * 1000.0, unitMult, exceed, layer, txtH, textStyleId);
-                InsertMark(tr, ms, entId, footB, pt, Dist2D(pt, footB) * 1000.0, unitMult, exceed, layer, txtH, textStyleId);
+                double mmA = Dist2D(pt, footA) * 1000.0, mmB = Dist2D(pt, footB) * 1000.0;
+                InsertMark(tr, ms, entId, footA, pt, mmA, unitMult, mmA > tolMm, layer, txtH, textStyleId);
+                InsertMark(tr, ms, entId, footB, pt, mmB, unitMult, mmB > tolMm, layer, txtH, textStyleId);
             }
             else
             {

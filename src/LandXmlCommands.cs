@@ -395,6 +395,8 @@ namespace zenroZo
 
             var handles = new List<string>();
             List<string> faceHandles;
+            // The file's triangulation is drawn as it is: the surface watcher must not rebuild it.
+            using var suppress = SurfaceWatcher.Suppress();
             using (var tr = db.TransactionManager.StartTransaction())
             {
                 SurfaceBuilder.EnsureLayer(tr, db, gridLayer);

@@ -162,6 +162,7 @@ public partial class GeoVolCommands
             // Сегменты линии нулевых работ: на рёбрах каждого треугольника ищется нуль разности
             // (проектная − существующая); Z точки берётся с существующей поверхности.
             var zeroSegments = new List<(Point3d a, Point3d b)>();
+            var zeroEdges = new HashSet<(double, double, double, double)>();
             foreach (var tri in mergedTris)
             {
                 int[] vs = { tri.A, tri.B, tri.C };
@@ -173,8 +174,16 @@ public partial class GeoVolCommands
                     // vertex.
                     double Zi = gz2[vi] - gz1[vi];
                     double Zj = gz2[vj] - gz1[vj];
-                    // An edge with both ends at zero adds no point from this step.
-                    if (Math.Abs(Zi) < 1e-9 && Math.Abs(Zj) < 1e-9) continue;
+                    // An edge with both ends at zero is itself a piece of the zero line. Triangles
+                    // do not share vertex indices, so the edge is known by its ends' plan
+                    // coordinates and added once, however many triangles share it.
+                    if (Math.Abs(Zi) < 1e-9 && Math.Abs(Zj) < 1e-9)
+                    {
+                        Point3d p = mergedVertices[vi], q = mergedVertices[vj];
+                        if (zeroEdges.Add((p.X, p.Y).CompareTo((q.X, q.Y)) < 0 ? (p.X, p.Y, q.X, q.Y) : (q.X, q.Y, p.X, p.Y)))
+                            zeroSegments.Add((new Point3d(p.X, p.Y, gz1[vi]), new Point3d(q.X, q.Y, gz1[vj])));
+                        continue;
+                    }
                     if (Math.Abs(Zi) < 1e-9) { pts.Add(new Point3d(mergedVertices[vi].X, mergedVertices[vi].Y, gz1[vi])); continue; }
                     // Crossing edges need opposite signs at the two ends. Equal signs mean the
                     // surfaces do not swap order along this edge.

@@ -280,9 +280,12 @@ public partial class GeoVolCommands
                 // соседний горизонт на рельефе.
                 if (lineZ.HasValue && Math.Abs(t.A.Z + t.Dx * (x - t.A.X) + t.Dy * (y - t.A.Y) - lineZ.Value) > 0.5)
                     continue;
-                double tx = (x - t.A.X) / Math.Max(1e-6, Math.Abs(t.A.Z - t.B.Z));
-                double ty = (y - t.A.Y) / Math.Max(1e-6, Math.Abs(t.A.Z - t.C.Z));
-                if (tx < -stepGrid || ty < -stepGrid || tx + ty > 1 + stepGrid) continue;
+                // Barycentric coordinates of (x, y) in the face's plan; a point on an edge counts
+                // as inside.
+                double det = (t.B.X - t.A.X) * (t.C.Y - t.A.Y) - (t.C.X - t.A.X) * (t.B.Y - t.A.Y);
+                double tx = ((x - t.A.X) * (t.C.Y - t.A.Y) - (t.C.X - t.A.X) * (y - t.A.Y)) / det;
+                double ty = ((t.B.X - t.A.X) * (y - t.A.Y) - (x - t.A.X) * (t.B.Y - t.A.Y)) / det;
+                if (tx < -1e-9 || ty < -1e-9 || tx + ty > 1 + 1e-9) continue;
                 candidates.Add(t.A.Z + t.Dx * (x - t.A.X) + t.Dy * (y - t.A.Y));
             }
         }

@@ -531,9 +531,9 @@ namespace ZenroZo.GeoVol
         }
 
         /// <summary>
-        /// All fields are read from the old record before anything is written. The new record is
-        /// written before the old one is deleted, so the data is never held only in memory once the
-        /// call ends.
+        /// All fields are read from the old record before anything is written. The old record is
+        /// deleted before the new one is written: names are keys of a case-insensitive dictionary,
+        /// so a change of letter case alone would otherwise delete the new record.
         /// </summary>
         public static void RenameSurface(Transaction tr, Database db, string oldName, string newName)
         {
@@ -558,10 +558,10 @@ namespace ZenroZo.GeoVol
             var (topSrc, bottomSrc) = GetPerimeterSourceParams(tr, db, oldName);
             var edges = GetPinnedEdges(tr, db, oldName);
             var (volTopName, volBottomName) = GetVolumeSourceNames(tr, db, oldName);
+            DeleteSurface(tr, db, oldName);
             WriteSurfaceRecord(tr, db, newName, points, source, applied, group, mode, kind, lineA, lineB, members,
                 parent, elev, ratio, side, target, dRatio, dSide, extTarget, extRatio, extAuto, extPoints,
                 dStep, extStep, topSrc, bottomSrc, edges, volTopName, volBottomName);
-            DeleteSurface(tr, db, oldName);
             // Runs only after the registry entry has moved to the new name.
             EdgeEditRegistry.Rename(tr, db, oldName, newName);
         }

@@ -86,6 +86,12 @@ public class DeviationsTests
         var values = Marks("DEVPTS_").Select(m => Texts(m).Single().TextString).OrderBy(v => v).ToList();
         // 12 mm -> "1"; the corner point is 40 mm from the first side and 30 mm from the second.
         Assert.Equal(new[] { "1", "3", "4" }, values);
+
+        // Each corner mark is checked with its own distance: 25 mm is over 20 mm, 15 mm is not.
+        HostRun.Run(WallAndPoints.Replace("POINT\n10.025,5,100\n", "POINT\n9.985,0.025,100\n") +
+                    "DEVPTS\nнаЭкране\nALL\n\nнаЭкране\nALL\n\n");
+        var colours = Marks("DEVPTS_").Select(m => Texts(m).Single()).ToDictionary(t => t.TextString, t => t.ColorIndex);
+        Assert.Equal((1, 256), (colours["25"], colours["15"]));
     }
 
     [Fact]

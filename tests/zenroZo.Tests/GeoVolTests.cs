@@ -152,7 +152,11 @@ public class GeoVolTests
     public void RenameHideCopyMergeAndDeleteSurfaces()
     {
         Run(FivePoints + "GEOVOLBUILD\nА\nALL\n\n");
-        Call(() => GeoVolCommands.RenameSurfaceInteractive("А"), "Б\n");
+        Call(() => GeoVolCommands.RenameSurfaceInteractive("А"), "а\n");
+        using (var tr = HostRun.Db.TransactionManager.StartTransaction())
+            Assert.Equal(["а"], SurfaceRegistry.ListSurfaceNames(tr, HostRun.Db));
+        Assert.Equal(4, LiveFaces("а").Count);
+        Call(() => GeoVolCommands.RenameSurfaceInteractive("а"), "Б\n");
         Assert.Null(Record("GEOVOL_SURFACES", "А"));
         Assert.Equal(4, LiveFaces("Б").Count);
         var o = Call(() => GeoVolCommands.ToggleTrianglesInteractive("Б"), "");
@@ -266,6 +270,19 @@ public class GeoVolTests
     }
 
     [Fact]
+    public void ZeroLineAlongTriangleEdges()
+    {
+        // «В_наклон» − «А10» is zero exactly on the faces' common edges x = 10.
+        Run("POINT\n0,0,10\nPOINT\n20,0,10\nPOINT\n20,20,10\nPOINT\n0,20,10\nPOINT\n10,10,10\nGEOVOLBUILD\nА10\nALL\n\n" +
+            "POINT\n0,0,9\nPOINT\n20,0,11\nPOINT\n20,20,11\nPOINT\n0,20,9\nPOINT\n10,10,10\n");
+        var picks = string.Concat(HostRun.Entities().OfType<DBPoint>().Skip(5).Select(p => p.Handle + "\n"));
+        var o = Run("GEOVOLBUILD\nВ_наклон\n" + picks + "\nGEOVOLNULEVAYA\n1\n1\n", keep: true);
+        Assert.Contains("сплайнов 1 (замкнутых 0), длина 20.00 м", o);
+        var zero = HostRun.Entities().OfType<Spline>().Single();
+        Assert.All(Enumerable.Range(0, zero.NumFitPoints), i => Assert.Equal(10, zero.GetFitPointAt(i).X, 6));
+    }
+
+    [Fact]
     public void ContoursFromSurfacesAndFaces()
     {
         Run("GEOVOLTESTSCENE\n");
@@ -292,6 +309,19 @@ public class GeoVolTests
         Assert.Contains("шаг 0.5 м, высота подписи 0.4 м — запомнено", o);
         Assert.Contains("Прочитано слоёв с гранями: 2", o);
         Assert.Contains("Сравнение с «Горизонтали_рельеф»", o);
+    }
+
+    [Fact]
+    public void CompareContoursReadsFacesWithLevelEdges()
+    {
+        // A pyramid, peak 110 at (20,70), base 100; a square at 105 and a rectangle (no elevation).
+        var o = Run("3DFACE\n0,50,100\n40,50,100\n20,70,110\n\n3DFACE\n40,50,100\n40,90,100\n20,70,110\n\n" +
+                    "3DFACE\n40,90,100\n0,90,100\n20,70,110\n\n3DFACE\n0,90,100\n0,50,100\n20,70,110\n\nLAYER\nГОТ\n" +
+                    "PLINE\n10,60,105\n30,60\n30,80\n10,80\nЗамкнуть\nPLINE\n5,65,0\n35,65\n35,75\n5,75\nЗамкнуть\n" +
+                    "GEOVOLCOMPARECONTOURS\nГОТ\n");
+        Assert.Contains("проверено по TIN 2 (вне триангуляции 0)", o);
+        Assert.Contains("Худшая линия: разброс 5.00 м (102.50…107.50 м)", o);
+        Assert.StartsWith("0.000;105.00;105.00;", File.ReadAllLines(Path.Combine(Path.GetTempPath(), "contour_compare.csv"))[2]);
     }
 
     [Fact]
@@ -435,6 +465,15 @@ public class GeoVolTests
         }, "\n");
         Assert.Equal(2, LiveFaces("Рельеф").Count);
         Assert.Equal(4, HostRun.Entities().OfType<DBPoint>().Count());
+
+        // The file's own faces stay (an invisible one and one with an unknown point are left out).
+        File.WriteAllText(path, "<LandXML><Surfaces><Surface name=\"Квадрат\"><Definition><Pnts><P id=\"1\">0 0 10</P>" +
+            "<P id=\"2\">0 10 10</P><P id=\"3\">10 10 10</P><P id=\"4\">10 0 10</P><P id=\"5\">5 5 11</P></Pnts><Faces>" +
+            "<F>1 2 5</F><F>2 3 5</F><F>3 4 5</F><F i=\"1\">4 1 5</F><F>4 1 9</F></Faces></Definition></Surface></Surfaces></LandXML>");
+        ps = ((System.Collections.IList)t.GetMethod("ParseLandXml", flags).Invoke(null, new object[] { path, null }))[0];
+        o = Call(() => t.GetMethod("ImportOne", flags).Invoke(null, new object[] { doc, doc.Database, doc.Editor, ps }), "\n");
+        Run("REGEN\n", keep: true);
+        Assert.Equal(3, LiveFaces("Квадрат").Count);
     }
 
     // ---- triangulator rules the surfaces rest on ----

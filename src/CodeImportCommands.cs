@@ -78,27 +78,19 @@ public class CodeImportCommands
     public void PanelCommand() =>
         CodeControlPanel.Show(Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument);
 
+    /// <summary>
+    /// Файл реестра кодов v2 пользователя (CodeRegistry.UserPath): если его нет, записывается копия
+    /// встроенного; путь выводится, папка открывается в проводнике.
+    /// </summary>
     [CommandMethod("БИБЛИОТЕКАКОДОВ")]
     [CommandMethod("CODELIB")]
     public void LibraryCommand()
     {
-        var panel = new UserCodeLibraryPanel(ReadLibrary());
-        var win = new GeoWindow("Библиотека кодов") { Body = panel };
-        win.AddOkCancel(() =>
-        {
-            try { UserCodeLibraryStore.Save(panel.Objects); return true; }
-            catch (System.Exception ex) { GeoMessage.Error("Не удалось сохранить библиотеку: " + ex.Message); return false; }
-        }, "Сохранить", "Отмена");
-        win.ShowModal();
-    }
-
-    /// <summary>Библиотека пользователя из LibraryPath; файла нет - библиотека по умолчанию.</summary>
-    internal static CodeLibrary ReadLibrary()
-    {
-        string path = LibraryPath;
-        return File.Exists(path)
-            ? CodeLibrary.Parse(File.ReadAllText(path, System.Text.Encoding.UTF8), path)
-            : CodeLibrary.Parse(CodeLibrary.DefaultCsv, path);
+        Editor ed = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument?.Editor;
+        string path = CodeRegistry.UserPath;
+        if (!File.Exists(path) && !CodeRegistry.SaveEmbeddedCopy(path)) { ed?.WriteMessage("\nВстроенный реестр кодов не найден."); return; }
+        ed?.WriteMessage("\nРеестр кодов v2: " + path);
+        try { System.Diagnostics.Process.Start("explorer.exe", "\"" + Path.GetDirectoryName(path) + "\""); } catch { }
     }
 
     /// <summary>Точки файла съёмки; null - файл не прочитан (сообщение выведено).</summary>

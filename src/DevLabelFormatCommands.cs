@@ -308,7 +308,7 @@ namespace zenroZo
             string fraction = "";
             double h = 0.30;
             // 256 is ByLayer in the AutoCAD colour index.
-            short color = 256;
+            short color = 256, fracColor = 256;
             var keepArrow = xArrow;
             var oldTexts = new List<DBText>();
             DBText topText = null, bottomText = null;
@@ -335,10 +335,11 @@ namespace zenroZo
             {
                 value = topText.TextString;
                 fraction = bottomText.TextString;
-                // Two captions: the taller height wins and the colour comes from the value
-                // caption.
+                // Two captions: the taller height wins and each number keeps its caption's
+                // colour.
                 h = Math.Max(topText.Height, bottomText.Height);
                 color = (short)topText.ColorIndex;
+                fracColor = (short)bottomText.ColorIndex;
                 oldTexts.Add(topText);
                 oldTexts.Add(bottomText);
                 oldTexts.AddRange(extra);
@@ -355,7 +356,7 @@ namespace zenroZo
                 value = s.Substring(0, slash).Trim();
                 fraction = s.Substring(slash + 1).Trim();
                 h = one.Height;
-                color = (short)one.ColorIndex;
+                color = fracColor = (short)one.ColorIndex;
                 oldTexts.Add(one);
                 oldTexts.AddRange(extra);
             }
@@ -444,7 +445,7 @@ namespace zenroZo
                 }
                 // The X arrow (or the first arrow) gets the value; every other arrow gets the
                 // fraction.
-                AddText(tr, def, p, a == keepArrow ? value : fraction, textRot, h, color, textStyleId, hm,
+                AddText(tr, def, p, a == keepArrow ? value : fraction, textRot, h, a == keepArrow ? color : fracColor, textStyleId, hm,
                     mode == 3 ? TextVerticalMode.TextBase : TextVerticalMode.TextVerticalMid);
             }
             return true;

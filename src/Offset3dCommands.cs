@@ -223,12 +223,13 @@ public class Offset3dCommands
     }
 
     /// <summary>Знак стороны (+1 левая, -1 правая) и расстояние в плане от точки
-    /// указания до ближайшего сегмента. False, если сторона не определена.</summary>
+    /// указания до прямой ближайшего сегмента. False, если сторона не определена.</summary>
     private static bool SideAndDistance(List<Point3d> v, bool closed, Point3d pick,
         out double side, out double dist)
     {
         side = 0.0;
         dist = double.MaxValue;
+        double best = double.MaxValue;
         int n = v.Count;
         // A closed line has one extra segment, from the last vertex back to the first, through the
         // modulo index.
@@ -248,18 +249,22 @@ public class Offset3dCommands
             double t = Math.Max(0.0, Math.Min(1.0, ap.DotProduct(ab) / len2));
             Vector2d closest = a + ab * t;
             double d = (new Vector2d(pick.X, pick.Y) - closest).Length;
-            if (d < dist)
+            if (d < best)
             {
-                dist = d;
+                best = d;
                 // For a=(0,0), b=(1,0) and pick (0.5,2), the cross product is 1*2-0*0.5=2, giving
                 // +1 (left). Only a strictly nearer segment replaces the side, so on a tie the
                 // first segment wins.
-                side = Math.Sign(ab.X * ap.Y - ab.Y * ap.X); // знак z векторного произведения
+                double cross = ab.X * ap.Y - ab.Y * ap.X;
+                side = Math.Sign(cross); // знак z векторного произведения
+                // The distance is to the segment's line, so an offset by it passes through the
+                // pick even beyond the segment's end.
+                dist = Math.Abs(cross) / Math.Sqrt(len2);
             }
         }
         // Fails when every segment is degenerate, or when the pick is collinear with its nearest
         // segment.
-        return side != 0.0 && dist < double.MaxValue;
+        return side != 0.0 && best < double.MaxValue;
     }
 
     /// <summary>Смещение в плане на <paramref name="signedD"/> (+ влево). Углы -

@@ -281,11 +281,11 @@ namespace zenroZo
         private static void SetupDrawingUnits(Autodesk.AutoCAD.DatabaseServices.Database db)
         {
             // Aunits 1 selects degrees/minutes/seconds. Luprec 3 gives three decimals for lengths,
-            // for example 12.345.
+            // for example 12.345. Auprec 4 gives angles as 0d00'00".
             db.Insunits = UnitsValue.Meters;
             db.Aunits = 1;
             db.Luprec = 3;
-            db.Auprec = 0;
+            db.Auprec = 4;
         }
 
         /// <summary>

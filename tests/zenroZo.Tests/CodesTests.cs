@@ -335,6 +335,24 @@ public class CodesTests
     }
 
     [Fact]
+    public void CodeLibraryWritesTheUserRegistryThatImportReads()
+    {
+        string output = HostRun.Run("CODELIB\n");
+        string path = CodeRegistry.UserPath;
+        try
+        {
+            Assert.Contains("Реестр кодов v2: " + path, output);
+            Assert.Empty(CodeRegistry.LoadFile(path).Errors);
+            // An edit of the file changes the layer the import puts the fence on.
+            File.WriteAllText(path, File.ReadAllText(path).Replace("\"layer\": \"20_ПОС_ЗАБОР\"", "\"layer\": \"21_ЗАБОР\""));
+            var doc = Host.Doc;
+            var (_, lib) = CodeImportCommands.Process(doc.Database, CodeImportCommands.ReadPoints(doc.Editor, TempFile("coded.txt", CodedSurvey)), "");
+            Assert.Equal("21_ЗАБОР", lib.Find(CodeObjKind.Line, "FNC").Layer);
+        }
+        finally { File.Delete(path); }
+    }
+
+    [Fact]
     public void UserCodeLibraryRoundTripsThroughItsCsv()
     {
         var lib = CodeLibrary.Parse(CodeLibrary.DefaultCsv, "");

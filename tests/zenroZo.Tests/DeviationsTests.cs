@@ -348,12 +348,22 @@ public class DeviationsTests
     }
 
     [Fact]
+    public void RelaidLabelsKeepEachNumbersColour()
+    {
+        HostRun.Run("LAYER\nОси\nLINE\n0,0\n20,0\n\nLAYER\nПроект\nCIRCLE\n5,5\n0.2\nCIRCLE\n10,5\n0.2\nLAYER\nСъемка\n" +
+            "POINT\n5.022,5.001,100\nPOINT\n10.002,5.036,100\nDEVPTS2\n0,0\nнаЭкране\nALL\n\nнаЭкране\nALL\n\nDEVLBL2\n");
+        var red = Marks("DEVPTS2_").SelectMany(Texts).Where(t => t.ColorIndex == 1).Select(t => t.TextString).Order();
+        Assert.Equal(new[] { "22", "36" }, red);
+    }
+
+    [Fact]
     public void SpreadMovesMarksAwayFromTheBoltOnceAndRemembersIt()
     {
         HostRun.Run("LAYER\nОси\nLINE\n0,0\n20,0\n\nLAYER\nПроект\nCIRCLE\n5,5\n0.2\nLAYER\nСъемка\nPOINT\n5.012,4.995,100\n" +
             "DEVPTS2\n0,0\nнаЭкране\nALL\n\nнаЭкране\nALL\n\n");
         var output = HostRun.Run("РАЗДВИЖКА_ВСЕ\n", keep: true);
         Assert.Contains("Меток анкерных болтов: 1", output);
+        Assert.Contains("Правило: 0.4*длина стрелки наружу / (длина + 0.4*длина) против оси", output);
         var moved = Marks("DEVPTS2_").Single();
         Assert.NotEqual(Point3d.Origin, moved.Position);
         Assert.Equal("5.0000|5.0000", moved.GetXDataForApplication("ZENROZO_BOLT").AsArray()[1].Value);

@@ -20,7 +20,8 @@ public class DrawingSetupTests
     [Fact]
     public void Offset3dThroughPointAndLineToOtherSide()
     {
-        HostRun.Run("LINE\n0,0,5\n10,0,7\n\nOFFSET3D\nЧерез\n5,0\n4,3\n\n");
+        // The point lies beyond the line's end: the offset still passes through it.
+        HostRun.Run("LINE\n0,0,5\n10,0,7\n\nOFFSET3D\nЧерез\n5,0\n13,3\n\n");
         var lines = HostRun.Entities().OfType<Curve>().ToList();
         Assert.Equal(2, lines.Count);
         Assert.Equal(new Point3d(0, 3, 5), lines[1].StartPoint);
@@ -56,7 +57,7 @@ public class DrawingSetupTests
         Assert.Equal("GEO 0.00", Application.GetSystemVariable("DIMSTYLE"));
         Assert.Equal("zenroZo_Выноски", Application.GetSystemVariable("CMLEADERSTYLE"));
         Assert.Equal(UnitsValue.Meters, db.Insunits);
-        Assert.Equal((1, 3, 35, 0), (db.Aunits, db.Luprec, db.Pdmode, Convert.ToInt32(Application.GetSystemVariable("GRIDMODE"))));
+        Assert.Equal((1, 3, 4, 35, 0), (db.Aunits, db.Luprec, db.Auprec, db.Pdmode, Convert.ToInt32(Application.GetSystemVariable("GRIDMODE"))));
         var list = HostRun.Run("LIST\n", keep: true);
         Assert.Contains("GEO 0.00 (текущий)", list);
     }

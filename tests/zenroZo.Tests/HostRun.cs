@@ -28,6 +28,8 @@ internal static class HostRun
             // The plug-in installs its fonts into the user's local data folder: keep that under temp.
             var data = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "zenroZo.Tests.data")).FullName;
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
+            // ... and the user's code registry into its config folder.
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", data);
             Host.Load(Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, "zenroZo.dll")));
             StartOutput = sw.ToString();
             _loaded = true;

@@ -191,13 +191,13 @@ namespace Autodesk.AutoCAD.Hosting
             }
         }
 
-        /// <summary>Picks a menu item by its label path (Меню/Подменю/Пункт) and runs its macro.</summary>
+        /// <summary>Picks a menu item by its label path (Меню>Подменю>Пункт; no menu name holds '>') and runs its macro.</summary>
         [HostCommand("MENUPICK")]
         private static void MenuPickCmd()
         {
-            var r = Doc.Editor.GetString(new EditorInput.PromptStringOptions("Пункт меню (Меню/Подменю/Пункт): ") { AllowSpaces = true });
+            var r = Doc.Editor.GetString(new EditorInput.PromptStringOptions("Пункт меню (Меню>Подменю>Пункт): ") { AllowSpaces = true });
             if (r.Status != EditorInput.PromptStatus.OK) return;
-            var parts = r.StringResult.Split('/');
+            var parts = r.StringResult.Split('>');
             var menu = MenuApp.MenuBar.List.FirstOrDefault(m => m.Name == parts[0]);
             AcadPopupMenuItem item = null;
             for (int k = 1; menu != null && k < parts.Length; k++)

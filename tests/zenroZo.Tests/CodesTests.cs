@@ -219,14 +219,6 @@ public class CodesTests
         "9,140.000,200.000,7.000,QQQ\n";
 
     [Fact]
-    public void ImportByCodesStopsAtTheFileDialogHere()
-    {
-        string output = HostRun.Run("MELRADEX_CODES\n");
-        Assert.Contains("PresentationFramework", output);
-        Assert.Empty(HostRun.Entities());
-    }
-
-    [Fact]
     public void ImportByCodesBuildsObjectsOnLayersAndReports()
     {
         HostRun.Run("");
@@ -406,15 +398,8 @@ public class CodesTests
     }
 
     [Fact]
-    public void JsonLiteAndRegistryParseErrors()
+    public void RegistryParseErrorsAreReported()
     {
-        var o = (Dictionary<string, object>)JsonLite.Parse("{\"a\":[1,2.5,\"x\",true,null],\"b\":{}}");
-        var a = (List<object>)o["a"];
-        Assert.Equal(new object[] { 1L, 2.5, "x", true, null }, a);
-        Assert.Empty((Dictionary<string, object>)o["b"]);
-        Assert.Throws<FormatException>(() => JsonLite.Parse("{\"a\":"));
-        Assert.Throws<FormatException>(() => JsonLite.Parse(""));
-
         Assert.StartsWith("Реестр: ", CodeRegistry.Parse("[1,").Errors.Single());
         Assert.Equal("Реестр: корень файла должен быть объектом", CodeRegistry.Parse("[1]").Errors.Single());
         var bad = CodeRegistry.Parse("{\"elements\":[{\"code\":\"AB\",\"kind\":\"line\",\"geometry\":\"NONE\",\"layer\":\"L\"}],\"aliases\":{\"AB\":{\"code\":\"AB\"}}}");

@@ -50,9 +50,10 @@ public class StartTests
         var output = HostRun.Run("ALL\n\n2\n\n\n", keep: true);
         Assert.Contains("площадь: 1200.000", output);
 
-        var menu = HostRun.Run("3DPOLY\n0,0,10\n10,0,11\n\nMENUPICK\nzenroZo/Черчение/3D смещение\n2\n5,0\n5,-3\n\n");
+        var menu = HostRun.Run("3DPOLY\n0,0,10\n10,0,11\n\nMENUPICK\nzenroZo>Черчение>3D смещение\n2\n5,0\n5,-3\n\n");
         Assert.Equal(2, HostRun.Entities().OfType<Polyline3d>().Count());
         Assert.Contains("Команда: OFFSET3D", menu);
+        Assert.Contains("Команда: EXPSDR", HostRun.Run("MENUPICK\nzenroZo>Импорт / экспорт>Экспорт SDR33\n*Cancel*\n"));
     }
 
     [Fact]

@@ -45,7 +45,7 @@ public static class DevElevCommands
         zenroZoStyles.EnsureAll(db);
         DeviationSettings.EnsureLoaded();
 
-        List<ObjectId> points = SelectPoints(ed, db);
+        List<ObjectId> points = DevptsCommands.SelectSet(ed, db, "Выберите точки исполнительной съёмки (POINT)", new[] { "POINT" });
         if (points == null || points.Count == 0)
         {
             ed.WriteMessage("\nТочки не выбраны. Выход.");
@@ -73,11 +73,9 @@ public static class DevElevCommands
         int above = 0, below = 0, inside = 0;
         using (Transaction tr = db.TransactionManager.StartTransaction())
         {
-            EnsureLayer(tr, db, layer, LayerColorIndex);
+            DevptsCommands.EnsureLayer(tr, db, layer, LayerColorIndex);
             var space = (BlockTableRecord)tr.GetObject(db.CurrentSpaceId, OpenMode.ForWrite);
-            ObjectId style = ObjectId.Null;
-            var tst = (TextStyleTable)tr.GetObject(db.TextStyleTableId, OpenMode.ForRead);
-            if (tst.Has(zenroZoStyles.TextStyleNameOblique)) style = tst[zenroZoStyles.TextStyleNameOblique];
+            ObjectId style = DevptsCommands.GetTextStyleId(tr, db, zenroZoStyles.TextStyleNameOblique);
 
             ProjectData.PurgeMarks(tr, db);
 
@@ -125,54 +123,6 @@ public static class DevElevCommands
         return (v > 0 ? "+" : "-") + Math.Abs(v).ToString(cm ? "0.0" : "0", CultureInfo.InvariantCulture);
     }
 
-    private static List<ObjectId> SelectPoints(Editor ed, Database db)
-    {
-        var types = new[] { "POINT" };
-        if (DeviationSettings.TryAutoSelect(ed, types, out List<ObjectId> autoIds))
-            return autoIds;
-
-        const string msg = "Выберите точки исполнительной съёмки (POINT)";
-        var pko = new PromptKeywordOptions("\n" + msg + " [поСлою/наЭкране/поШтучно] <поСлою>: ");
-        pko.Keywords.Add("поСлою");
-        pko.Keywords.Add("наЭкране");
-        pko.Keywords.Add("поШтучно");
-        pko.Keywords.Default = "поСлою";
-        pko.AllowNone = true;
-        PromptResult kw = ed.GetKeywords(pko);
-        if (kw.Status == PromptStatus.Cancel) return null;
-        string mode = kw.Status == PromptStatus.OK && kw.StringResult != null ? kw.StringResult : "поСлою";
-
-        if (mode == "поСлою")
-        {
-            List<string> layers = zenroZoDialogs.ChooseLayersDialog(db, null, "Выбор слоёв");
-            if (layers == null || layers.Count == 0) return null;
-            PromptSelectionResult all = ed.SelectAll(new SelectionFilter(new[]
-            {
-                new TypedValue((int)DxfCode.Start, "POINT"),
-                new TypedValue((int)DxfCode.LayerName, string.Join(",", layers))
-            }));
-            return all.Status == PromptStatus.OK ? all.Value.GetObjectIds().ToList() : null;
-        }
-        if (mode == "наЭкране")
-        {
-            var pso = new PromptSelectionOptions { MessageForAdding = "\n" + msg + ": " };
-            PromptSelectionResult sel = ed.GetSelection(pso,
-                new SelectionFilter(new[] { new TypedValue((int)DxfCode.Start, "POINT") }));
-            return sel.Status == PromptStatus.OK ? sel.Value.GetObjectIds().ToList() : null;
-        }
-        var picked = new List<ObjectId>();
-        var peo = new PromptEntityOptions("\n" + msg + " (по одному, Enter - завершить): ");
-        peo.SetRejectMessage("\nНужна точка (POINT).");
-        peo.AddAllowedClass(typeof(DBPoint), true);
-        while (true)
-        {
-            PromptEntityResult per = ed.GetEntity(peo);
-            if (per.Status != PromptStatus.OK) break;
-            picked.Add(per.ObjectId);
-        }
-        return picked.Count > 0 ? picked : null;
-    }
-
     /// <summary>A number, or the keyword Точка and a picked point whose Z is taken.</summary>
     private static bool AskDesign(Editor ed, out double design)
     {
@@ -195,19 +145,5 @@ public static class DevElevCommands
         design = pr.Value.Z;
         ed.WriteMessage("\nПроектная отметка по объекту: " + design.ToString("0.000", CultureInfo.InvariantCulture));
         return true;
-    }
-
-    private static void EnsureLayer(Transaction tr, Database db, string name, short colorIndex)
-    {
-        var lt = (LayerTable)tr.GetObject(db.LayerTableId, OpenMode.ForRead);
-        if (lt.Has(name)) return;
-        lt.UpgradeOpen();
-        var ltr = new LayerTableRecord
-        {
-            Name = name,
-            Color = Color.FromColorIndex(Autodesk.AutoCAD.Colors.ColorMethod.ByAci, colorIndex)
-        };
-        lt.Add(ltr);
-        tr.AddNewlyCreatedDBObject(ltr, true);
     }
 }

@@ -716,14 +716,14 @@ public static class DevptsCommands
         }
     }
 
-    private static ObjectId GetTextStyleId(Transaction tr, Database db, string styleName)
+    internal static ObjectId GetTextStyleId(Transaction tr, Database db, string styleName)
     {
         var tst = (TextStyleTable)tr.GetObject(db.TextStyleTableId, OpenMode.ForRead);
         if (!tst.Has(styleName)) return ObjectId.Null;
         return tst[styleName];
     }
 
-    private static void EnsureLayer(Transaction tr, Database db, string name, short colorIndex)
+    internal static void EnsureLayer(Transaction tr, Database db, string name, short colorIndex)
     {
         var lt = (LayerTable)tr.GetObject(db.LayerTableId, OpenMode.ForRead);
         // An existing layer is left as it is; the colour applies only when the layer is created.

@@ -1177,7 +1177,7 @@ namespace zenroZo
             return angle;
         }
 
-        private static void EnsureRegApp(Transaction tr, Database db, string name)
+        internal static void EnsureRegApp(Transaction tr, Database db, string name)
         {
             var table = (RegAppTable)tr.GetObject(db.RegAppTableId, OpenMode.ForRead);
             if (table.Has(name)) return;

@@ -216,10 +216,7 @@ public partial class GeoVolCommands
                     tr.Commit();
                     return;
                 }
-                var handles = SurfaceRegistry.GetSurfaceSourcePointHandles(tr, db, surfaceName);
-                var applied = SurfaceRegistry.GetSurfaceAppliedBoundaries(tr, db, surfaceName);
-                var (tris, pts) = RebuildSurfaceGeometry(tr, db, surfaceName, handles, applied);
-                (tris, pts) = ReuniteWithMembers(tr, db, surfaceName, tris, pts);
+                var (tris, pts) = RebuildAnySurface(tr, db, surfaceName);
                 tr.Commit();
                 WriteLine($"[GEOVOL] Точка {handle} перемещена в ({Fmt3(to.X)}, {Fmt3(to.Y)}, {Fmt3(to.Z)}). " +
                           (tris.HasValue ? $"Поверхность «{surfaceName}» перестроена: точек {pts}, треугольников {tris}." : $"Сетку построить не удалось (точек {pts})."));

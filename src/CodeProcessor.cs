@@ -30,7 +30,7 @@ internal static class CodeProcessor
 
         // ---- элементы (объёмники) — накапливаются подряд идущими точками ----
         CodeLineItem curElem = null;          // текущий накапливаемый элемент
-        List<bool> curElemH = null;           // для точки: высотная ли
+        List<bool> curElemH = null;           // для точки: только высотная (H)
         List<FieldCode> curElemFc = null;     // разобранные коды точек
         CodeLineItem curNewLine = null;       // текущая линия нового стиля (с O/K)
         // объекты новой записи — по журнальному коду
@@ -97,7 +97,7 @@ internal static class CodeProcessor
                         curElemFc = new List<FieldCode>();
                     }
                     curElem.Vertices.Add(p);
-                    curElemH.Add(fc.Height);
+                    curElemH.Add(fc.HeightOnly);
                     curElemFc.Add(fc);
                     // O/K — последняя точка элемента — закрываем; следующий код откроет новый
                     if (fc.End == "O" || fc.End == "K") FinishElement();

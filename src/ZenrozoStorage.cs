@@ -72,11 +72,11 @@ internal static class ZenrozoStorage {
     /// автоматически переносит данные из legacy GEODESAI_CARD.
     /// </summary>
     public static DBDictionary Card(Transaction tr, Database db, bool create) {
-        DBDictionary neu = Sub(tr, db, CardName, create);
+        DBDictionary neu = Sub(tr, db, CardName, false);
 
-        // Once the new subdictionary exists it always wins, and the legacy root is no longer
-        // consulted.
-        if (neu is not null) return neu;   // уже в новом корне
+        // The subdictionary is looked up without creating it: once it exists it always wins and
+        // the legacy root is no longer consulted; a missing one is created below with the legacy entries.
+        if (neu is not null) return create ? Sub(tr, db, CardName, true) : neu;   // уже в новом корне
 
         // legacy-корень только читаем, не создаём
         DBDictionary legacy = LegacyRoot(tr, db, LegacyCardRoot, false);
@@ -98,8 +98,8 @@ internal static class ZenrozoStorage {
     /// root.
     /// </summary>
     public static DBDictionary Programs(Transaction tr, Database db, bool create) {
-        DBDictionary neu = Sub(tr, db, ProgramsName, create);
-        if (neu is not null) return neu;
+        DBDictionary neu = Sub(tr, db, ProgramsName, false);
+        if (neu is not null) return create ? Sub(tr, db, ProgramsName, true) : neu;
 
         DBDictionary legacy = LegacyRoot(tr, db, LegacyProgramsRoot, false);
         if (legacy is not null && !create) return legacy;

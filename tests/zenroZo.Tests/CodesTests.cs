@@ -467,6 +467,17 @@ public class CodesTests
         var w = CodeProcessor.Process(new List<FieldPoint> { P(1, 0, 0, "COL.C") }, lib, null, null, reg);
         Assert.Equal("для COL нужен номер: COL1", w.Issues.Single().Text);
         Assert.Equal(IssueLevel.Warning, r.Issues.Single(i => i.Text.Contains("круглый")).Level);
+        // OH / KH close an element and keep the point in its plan contour, as plain O / K do.
+        var h = CodeProcessor.Process(new List<FieldPoint>
+        {
+            P(1, 102, 200, "KL1"), P(2, 100, 202, "KL1"), P(3, 98, 200, "KL1OH"),
+            P(4, 0, 300, "TMP1"), P(5, 10, 300, "TMP1"), P(6, 10, 305, "TMP1KH")
+        }, lib, null, null, reg);
+        var kl = h.Lines.Single(l => l.IsCircle);
+        Assert.Equal((200.0, 100.0, 2.0), (Math.Round(kl.Cx, 9), Math.Round(kl.Cy, 9), Math.Round(kl.Cr, 9)));
+        var tmp = h.Lines.Single(l => !l.IsCircle);
+        Assert.Equal(new[] { (300.0, 0.0), (300.0, 10.0), (305.0, 10.0), (305.0, 0.0) }, tmp.Vertices.Select(v => (v.East, v.North)));
+        Assert.Single(h.Points, p => p.Pt.Synthetic && p.Obj.Code == "TMP1" && p.Pt.East == 302.5 && p.Pt.North == 5);
     }
 
     // ------------------------------------------------------------------ design formulas (ZENROZOFORMULATEST) and the journal

@@ -329,13 +329,8 @@ namespace zenroZo
                     {
                         // ось сравнения - преобладающая составляющая стрелки
                         bool horiz = Math.Abs(nx) > Math.Abs(ny)
-                            ? nx * bolt.X < 0.0
-                            : ny * bolt.Y < 0;
-                        // The test above compares the arrow sign with the sign of the bolt
-                        // coordinate, so it refers to the drawing axes X=0 and Y=0, not the group
-                        // center. Example: nx = -1, bolt.X = 5, len = 0.1, no label offset:
-                        // outside = -0.14 and shx grows by +0.14. With bolt.X = -5, outside = 0.04
-                        // and shx changes by -0.04.
+                            ? nx * (bolt.X - outp.X) < 0.0
+                            : ny * (bolt.Y - outp.Y) < 0;
                         double outside = gapF * len + optDist;
                         if (horiz) outside = -(len + gapF * len + optDist);       // к оси -- обратно
                         shx += nx * outside;

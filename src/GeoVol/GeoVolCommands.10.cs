@@ -421,7 +421,7 @@ namespace ZenroZo.GeoVol
             return result;
         }
 
-        // For each curve vertex: the unit offset directions (sideSign * normal) there. An endpoint of an open polyline, a vertex with a zero-length adjacent segment, or a vertex where the turn (cross product of the segment directions) is straight or has the sign of sideSign gets ONE entry = the miter normal. Any other vertex gets a FAN of directions sweeping from the previous segment normal to the next one, spaced by about `arcStepDegrees` (at least 1 and at most 36 steps).
+        // For each curve vertex: the unit offset directions (sideSign * normal) there. An endpoint of an open polyline, a vertex with a zero-length adjacent segment, or a vertex where the turn (cross product of the segment directions) is straight or has the sign opposite to sideSign (the concave side; normals point to the right of the line) gets ONE entry = the miter normal. Any other vertex (the convex side) gets a FAN of directions sweeping from the previous segment normal to the next one, spaced by about `arcStepDegrees` (at least 1 and at most 36 steps).
         internal static List<Vector2d[]> ComputeVertexOffsetFans(List<Point3d> source, double sideSign, bool closed = false, double arcStepDegrees = 15.0)
         {
             int n = source.Count;
@@ -457,7 +457,7 @@ namespace ZenroZo.GeoVol
                 dPrev = dPrev.GetNormal();
                 dNext = dNext.GetNormal();
                 double crossP = dPrev.X * dNext.Y - dPrev.Y * dNext.X;
-                if (crossP * sideSign >= -1e-9)
+                if (crossP * sideSign <= 1e-9)
                 {
                     Vector2d nSum = nPrev.Value + nNext.Value;
                     Vector2d miter = nSum.Length > 1e-9 ? nSum.GetNormal() : new Vector2d(0, 0);

@@ -423,8 +423,7 @@ public partial class GeoVolCommands
 
 	private static void ApplyVisibilityToEntities(Transaction tr, Database db, string mode, IEnumerable<string> faceHandles, IEnumerable<string> boundaryNames)
 	{
-		// Faces are shown only for ALL, and every other mode hides them. Boundaries are always
-		// made visible, even for HIDDEN.
+		// Faces are shown only for ALL, and every other mode hides them.
 		bool visible = mode == "ALL";
 		foreach (string faceHandle in faceHandles)
 		{
@@ -438,7 +437,7 @@ public partial class GeoVolCommands
 			string handle = BoundaryRegistry.GetHandle(tr, db, boundaryName);
 			if (handle != null && TryHandleToId(db, handle, out var id2) && !id2.IsErased && tr.GetObject(id2, OpenMode.ForWrite) is Entity entity2)
 			{
-				entity2.Visible = true;
+				entity2.Visible = mode != "HIDDEN";
 			}
 		}
 	}

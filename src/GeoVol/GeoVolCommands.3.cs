@@ -179,10 +179,11 @@ public partial class GeoVolCommands
 
                     // Между точек полилинии (центры сегментов) — ловит провалы,
                     // которые сетка по узлам пропустила бы между вершинами.
+                    // An open line ends at its last vertex; on a closed one the index wraps to the
+                    // first sample, so the closing chord is sampled too. A line of n vertices gives
+                    // at most 2n heights.
+                    if (i + 1 == samples.Count && ent is Curve { Closed: false }) break;
                     Point2d p2 = samples[(i + 1) % samples.Count];
-                    // For the last vertex the index wraps to the first sample, so the chord from
-                    // the end back to the start is also sampled. A line of n vertices gives at
-                    // most 2n heights.
                     double mx = (p.X + p2.X) * 0.5, my = (p.Y + p2.Y) * 0.5;
                     double? zm = FindTinZ(mx, my, lineZ, minX, minY, stepGrid, nx, ny, grid, tris);
                     if (zm.HasValue) zValues.Add(zm.Value);

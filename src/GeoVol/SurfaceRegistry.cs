@@ -57,12 +57,13 @@ namespace ZenroZo.GeoVol
             var extPoints = GetExtendDaylightPointHandles(tr, db, name);
             var (topSrc, bottomSrc) = GetPerimeterSourceParams(tr, db, name);
             var edges = GetPinnedEdges(tr, db, name);
+            var (volTopName, volBottomName) = GetVolumeSourceNames(tr, db, name);
             // The whole record is rebuilt because WriteSurfaceRecord deletes and recreates it.
             // Every field that should survive has to be read above and passed back here, with only
             // the visibility mode changed.
             WriteSurfaceRecord(tr, db, name, points, source, applied, group, mode, kind, lineA, lineB, members,
                 parent, elev, ratio, side, target, dRatio, dSide, extTarget, extRatio, extAuto, extPoints,
-                dStep, extStep, topSrc, bottomSrc, edges);
+                dStep, extStep, topSrc, bottomSrc, edges, volTopName, volBottomName);
         }
         /// <summary>
         /// Any unknown or null mode gets the label used for VisAll.
@@ -222,6 +223,7 @@ namespace ZenroZo.GeoVol
             var extPoints = GetExtendDaylightPointHandles(tr, db, name);
             var (topSrc, bottomSrc) = GetPerimeterSourceParams(tr, db, name);
             var edges = GetPinnedEdges(tr, db, name);
+            var (volTopName, volBottomName) = GetVolumeSourceNames(tr, db, name);
             // Edges are undirected. (A,B) and (B,A) count as the same pin, so neither orientation
             // is added twice.
             if (!edges.Exists(e => (e.a == handleA && e.b == handleB) || (e.a == handleB && e.b == handleA)))
@@ -229,7 +231,7 @@ namespace ZenroZo.GeoVol
             // Pass-through rewrite: all fields read above go back unchanged except the edge list.
             WriteSurfaceRecord(tr, db, name, points, source, applied, group, mode, kind, lineA, lineB, members,
                 parent, elev, ratio, side, target, dRatio, dSide, extTarget, extRatio, extAuto, extPoints,
-                dStep, extStep, topSrc, bottomSrc, edges);
+                dStep, extStep, topSrc, bottomSrc, edges, volTopName, volBottomName);
         }
 
         /// <summary>
@@ -307,10 +309,11 @@ namespace ZenroZo.GeoVol
             var extPoints = GetExtendDaylightPointHandles(tr, db, name);
             var (topSrc, bottomSrc) = GetPerimeterSourceParams(tr, db, name);
             var edges = GetPinnedEdges(tr, db, name);
+            var (volTopName, volBottomName) = GetVolumeSourceNames(tr, db, name);
             // Every stored field goes back unchanged except the merged member list.
             WriteSurfaceRecord(tr, db, name, points, source, applied, group, mode, kind, lineA, lineB, members,
                 parent, elev, ratio, side, target, dRatio, dSide, extTarget, extRatio, extAuto, extPoints,
-                dStep, extStep, topSrc, bottomSrc, edges);
+                dStep, extStep, topSrc, bottomSrc, edges, volTopName, volBottomName);
         }
 
         public static void SetAbsorbedParent(Transaction tr, Database db, string name, string parentName)
@@ -334,11 +337,12 @@ namespace ZenroZo.GeoVol
             var extPoints = GetExtendDaylightPointHandles(tr, db, name);
             var (topSrc, bottomSrc) = GetPerimeterSourceParams(tr, db, name);
             var edges = GetPinnedEdges(tr, db, name);
+            var (volTopName, volBottomName) = GetVolumeSourceNames(tr, db, name);
             // Only the parent changes. A null or empty parentName leaves field 309 out, which
             // clears the absorption.
             WriteSurfaceRecord(tr, db, name, points, source, applied, group, mode, kind, lineA, lineB, members,
                 parentName, elev, ratio, side, target, dRatio, dSide, extTarget, extRatio, extAuto, extPoints,
-                dStep, extStep, topSrc, bottomSrc, edges);
+                dStep, extStep, topSrc, bottomSrc, edges, volTopName, volBottomName);
         }
 
         /// <summary>

@@ -372,6 +372,21 @@ public class DeviationsTests
         Assert.True(box.MinPoint.X + moved.Position.X >= 5.05 && box.MinPoint.Y + moved.Position.Y >= 5.05);
         HostRun.Run("ТЕСТКНОПКИ\n\n", keep: true);
         Assert.Equal(moved.Position, Marks("DEVPTS2_").Single().Position);
+
+        // Four bolts round their centre: the same drawing moved by (100, 100) spreads the same way.
+        List<(double, double)> Shifts(double d)
+        {
+            string P(double x, double y) => FormattableString.Invariant($"{x + d},{y + d}");
+            HostRun.Run("LAYER\nОси\nLINE\n" + P(-10, -10) + "\n" + P(10, -10) + "\n\nLAYER\nПроект\n" +
+                string.Concat(new[] { (-1, -1), (1, -1), (-1, 1), (1, 1) }.Select(c => "CIRCLE\n" + P(0.15 * c.Item1, 0.15 * c.Item2) + "\n0.012\n")) +
+                "LAYER\nСъемка\n" + string.Concat(new[] { (-0.142, -0.145), (0.160, -0.156), (-0.156, 0.160), (0.138, 0.141) }.Select(c => "POINT\n" + P(c.Item1, c.Item2) + ",100\n")) +
+                "DEVPTS2\n" + P(0, -10) + "\nнаЭкране\nALL\n\nнаЭкране\nALL\n\nРАЗДВИЖКА_ВСЕ\n");
+            return Marks("DEVPTS2_").OrderBy(m => m.Position.Y).ThenBy(m => m.Position.X)
+                .Select(m => (Math.Round(m.Position.X, 6), Math.Round(m.Position.Y, 6))).ToList();
+        }
+        var near = Shifts(0);
+        Assert.Equal((1.47, 1.47), near[3]);
+        Assert.Equal(near, Shifts(100));
     }
 
     [Fact]

@@ -199,6 +199,11 @@ public class GeoVolTests
             double cx = (f.GetVertexAt(0).X + f.GetVertexAt(1).X + f.GetVertexAt(2).X) / 3, cy = (f.GetVertexAt(0).Y + f.GetVertexAt(1).Y + f.GetVertexAt(2).Y) / 3;
             Assert.False(cx > 2 && cx < 6 && cy > 2 && cy < 5, "a face inside the hole");
         }
+        // Hidden entirely: the faces and the applied boundary; shown again: both.
+        Call(() => GeoVolCommands.SetSurfaceQuickVisibility("А", false), "");
+        Assert.All(HostRun.Entities().Where(e => e is Face || e is Polyline), e => Assert.False(e.Visible));
+        Call(() => GeoVolCommands.SetSurfaceQuickVisibility("А", true), "");
+        Assert.All(HostRun.Entities(), e => Assert.True(e.Visible));
         // an unregistered curve is refused
         Run("LINE\n20,20\n30,30\n\n", keep: true);
         o = Call(() => GeoVolCommands.AddBoundaryInteractive("А"), "\n25,25\n");
@@ -228,6 +233,12 @@ public class GeoVolTests
         double relief = 100 + 6 * Math.Exp(-((f0.X - 25) * (f0.X - 25) + (f0.Y - 25) * (f0.Y - 25)) / 220) + 0.05 * f0.X;
         double design = 103 + 0.04 * f0.X - 0.02 * f0.Y;
         Assert.Equal((relief + design) / 2, f0.Z, 0);
+        // Hidden and shown again, it keeps its two sources and is rebuilt from them after an edit.
+        int count = LiveFaces("Средняя").Count;
+        Call(() => GeoVolCommands.SetSurfaceQuickVisibility("Средняя", false), "");
+        Call(() => GeoVolCommands.SetSurfaceQuickVisibility("Средняя", true), "");
+        o = Run($"ERASE\n{LiveFaces("Средняя")[0].Handle}\n\n", keep: true);
+        Assert.True(count == LiveFaces("Средняя").Count, o);
     }
 
     [Fact]
@@ -322,6 +333,9 @@ public class GeoVolTests
         Assert.Contains("проверено по TIN 2 (вне триангуляции 0)", o);
         Assert.Contains("Худшая линия: разброс 5.00 м (102.50…107.50 м)", o);
         Assert.StartsWith("0.000;105.00;105.00;", File.ReadAllLines(Path.Combine(Path.GetTempPath(), "contour_compare.csv"))[2]);
+        // An open line (no own elevation) is not sampled on the chord back to its start: the peak.
+        o = Run("LAYER\nОТКР\nPLINE\n10,60\n30,60\n30,80\n\nGEOVOLCOMPARECONTOURS\nОТКР\n", keep: true);
+        Assert.Contains("Худшая линия: разброс 0.00 м (105.00…105.00 м)", o);
     }
 
     [Fact]
@@ -373,8 +387,9 @@ public class GeoVolTests
         Run("GEOVOLTESTSCENE\n3DPOLY\n10,10,108\n40,10,108\n\n");
         var o = Run("GEOVOLDAYLIGHT\nДневной\n1\n\n\n20,10\n\n20,20\n", keep: true);
         Assert.Contains("«Дневной» (откос до «Тест_1_рельеф») построена", o);
-        var bottom = HostRun.Open<Polyline3d>(Id(Field("Дневной", 307)));
-        var pts = bottom.Cast<ObjectId>().Select(id => HostRun.Open<PolylineVertex3d>(id).Position).ToList();
+        List<Point3d> Toe(string surface) => HostRun.Open<Polyline3d>(Id(Field(surface, 307))).Cast<ObjectId>()
+            .Select(id => HostRun.Open<PolylineVertex3d>(id).Position).ToList();
+        var pts = Toe("Дневной");
         Assert.NotEmpty(pts);
         foreach (var p in pts)
         {
@@ -396,6 +411,13 @@ public class GeoVolTests
             double ground = 100 + 6 * Math.Exp(-((p.X - 25) * (p.X - 25) + (p.Y - 25) * (p.Y - 25)) / 220) + 0.05 * p.X;
             Assert.InRange(p.Z - ground, -0.1, 0.1);
         }
+        // 1:2 from a corner 6 m above flat ground: the toe rounds the convex side on an arc of 12 m
+        // at 15° steps, and meets the concave side in one corner point.
+        Run("POINT\n0,0,100\nPOINT\n100,0,100\nPOINT\n100,100,100\nPOINT\n0,100,100\nGEOVOLBUILD\nЗемля\n0,0\n100,0\n100,100\n0,100\n\n" +
+            "3DPOLY\n30,30,106\n70,30,106\n70,70,106\n\nGEOVOLDAYLIGHT\nВнешний\n1\n\n\n50,30\n1:2\n80,20\n" +
+            "GEOVOLDAYLIGHT\nВнутренний\n2\n\n\n50,30\n1:2\n50,50\n");
+        int OnArc(string surface) => Toe(surface).Count(p => Math.Abs(Math.Sqrt((p.X - 70) * (p.X - 70) + (p.Y - 30) * (p.Y - 30)) - 12) < 1e-3);
+        Assert.Equal((7, 1), (OnArc("Внешний"), OnArc("Внутренний")));
     }
 
     [Fact]

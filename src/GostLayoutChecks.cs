@@ -354,8 +354,8 @@ namespace zenroZo
         private static void CheckSystems(Scan s, List<GostIssue> issues)
         {
             var all = s.AllText.Where(t => t != null).ToList();
-            bool coord = all.Any(t => (ContainsIgnoreCase(t, "СК ") && ContainsIgnoreCase(t, "СК42")) || ContainsIgnoreCase(t, "МСК") || ContainsIgnoreCase(t, "Датум"));
-            bool height = all.Any(t => (ContainsIgnoreCase(t, "Балтийск") && ContainsIgnoreCase(t, "указана отн")) || ContainsIgnoreCase(t, "отн. уровня") || ContainsIgnoreCase(t, "уровня моря"));
+            bool coord = all.Any(t => ContainsIgnoreCase(t, "СК ") || ContainsIgnoreCase(t, "СК42") || ContainsIgnoreCase(t, "МСК") || ContainsIgnoreCase(t, "Датум"));
+            bool height = all.Any(t => ContainsIgnoreCase(t, "Балтийск") || ContainsIgnoreCase(t, "указана отн") || ContainsIgnoreCase(t, "отн. уровня") || ContainsIgnoreCase(t, "уровня моря"));
             if (!coord)
                 issues.Add(new GostIssue { Severity = "Замечание", Category = "Системы координат", Text = "Не указана система координат (ГОСТ Р 51872, п. 5.10)" });
             if (!height)

@@ -28,7 +28,7 @@ internal static class StampAdditional
         ["INV"]          = (0, 25),
         ["STORE_SIGN"]   = (25, 60),
         ["REPLACE_INV"]  = (60, 85),
-        ["AGR_ROLE"]     = (85, 125),
+        ["AGR_ROLE"]     = (85, 105),
         ["AGR_NAME"]     = (105, 125),
         ["AGR_DATE"]     = (140, 150),
     };
@@ -371,11 +371,7 @@ internal static class StampAdditional
             // «Согласовано» - на отметке 105 мм.
             if (row.label.Length > 0)
             {
-                // The reassigned middle is also used for the AGR_ROLE attribute below. Both label
-                // and value therefore sit at 105, the centre of the 85–125 range that
-                // LeftValueRows gives AGR_ROLE.
-                if (row.tag == "AGR_ROLE") middle = 105;
-                AddText(btr, tr, db, styleId, row.label, 2.5, middle, 2.5, false, null);
+                AddText(btr, tr, db, styleId, row.label, 2.5, row.tag == "AGR_ROLE" ? 105 : middle, 2.5, false, null);
             }
             // Атрибут значения - в правой колонке.
             if (row.tag.Length > 0)

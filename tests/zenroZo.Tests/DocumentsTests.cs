@@ -165,8 +165,17 @@ public class DocumentsTests : IDisposable
         HostRun.Run("");
         Card(("SHIFR", "1"), ("OBJ", "Дом"), ("INV", "5"));
         InsertSheet();
-        Card(("SHIFR", "1"), ("OBJ", "Дом 2"), ("INV", "6"), ("R1_ROLE", "Исп."));
+        Card(("SHIFR", "1"), ("OBJ", "Дом 2"), ("INV", "6"), ("R1_ROLE", "Исп."), ("AGR_ROLE", "Главный инженер"), ("AGR_NAME", "Иванов И.И."));
         var output = HostRun.Run("ШТАМП\n\n", keep: true);
+        // The approver's role is fitted into its own 85–105 cell of the side column (block at 5,5).
+        using (var tr = HostRun.Db.TransactionManager.StartTransaction())
+        {
+            var side = ((BlockTableRecord)tr.GetObject(HostRun.Db.CurrentSpaceId, OpenMode.ForRead)).Cast<ObjectId>()
+                .Select(id => tr.GetObject(id, OpenMode.ForRead)).OfType<BlockReference>().Single(b => b.Name == "GEODESAI_ДОП_ФОРМА3");
+            var role = side.AttributeCollection.Cast<ObjectId>().Select(id => (AttributeReference)tr.GetObject(id, OpenMode.ForRead)).Single(a => a.Tag == "AGR_ROLE");
+            Assert.Equal((0.6, 91.0, 109.0), (role.WidthFactor, role.GeometricExtents.MinPoint.Y, role.GeometricExtents.MaxPoint.Y));
+            tr.Commit();
+        }
         Assert.Contains("Основная надпись уже есть на чертеже [Обновить/Новая] <Обновить>: ", output);
         Assert.Contains("Основная надпись обновлена из карточки проекта: граф 2.", output);
         var list = HostRun.Run("LIST\n", keep: true);
@@ -297,8 +306,8 @@ public class DocumentsTests : IDisposable
         // The check finds the scale from the title block in the model and checks the sheet there.
         var issues = ((System.Collections.IEnumerable)Call("zenroZo.GostCheckCommands", "RunAuto", Host.Doc, "")).Cast<object>()
             .Select(i => (string)Get(i, "Text")).ToList();
-        Assert.DoesNotContain(issues, t => t.Contains("рамк") || t.Contains("основной надписи") || t.StartsWith("Не заполнена") || t.Contains("система координат"));
-        Assert.Contains("Не указана система высот (ГОСТ Р 51872, п. 5.10)", issues);
+        // The notes name both systems (МСК-50, Балтийская).
+        Assert.DoesNotContain(issues, t => t.Contains("рамк") || t.Contains("основной надписи") || t.StartsWith("Не заполнена") || t.Contains("Не указана система"));
     }
 
     [Fact]

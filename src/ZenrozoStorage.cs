@@ -76,7 +76,7 @@ internal static class ZenrozoStorage {
 
         // The subdictionary is looked up without creating it: once it exists it always wins and
         // the legacy root is no longer consulted; a missing one is created below with the legacy entries.
-        if (neu is not null) return create ? Sub(tr, db, CardName, true) : neu;   // уже в новом корне
+        if (neu is not null) { if (create) neu.UpgradeOpen(); return neu; }   // уже в новом корне
 
         // legacy-корень только читаем, не создаём
         DBDictionary legacy = LegacyRoot(tr, db, LegacyCardRoot, false);
@@ -99,7 +99,7 @@ internal static class ZenrozoStorage {
     /// </summary>
     public static DBDictionary Programs(Transaction tr, Database db, bool create) {
         DBDictionary neu = Sub(tr, db, ProgramsName, false);
-        if (neu is not null) return create ? Sub(tr, db, ProgramsName, true) : neu;
+        if (neu is not null) { if (create) neu.UpgradeOpen(); return neu; }
 
         DBDictionary legacy = LegacyRoot(tr, db, LegacyProgramsRoot, false);
         if (legacy is not null && !create) return legacy;

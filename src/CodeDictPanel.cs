@@ -149,7 +149,7 @@ namespace zenroZo
                                    "затем необязательный номер, без суффикса (GRV, FNC1, PILU2).");
                 return false;
             }
-            double? tol = CodeDict.P(_tol.Text);
+            double? tol = CodeDict.P((_tol.Text ?? "").Split(';')[0].Trim());
             if (_tol.Text.Trim() != "" && (tol == null || tol.Value < 0))
             {
                 GeoMessage.Warning("Допуск — положительное число в миллиметрах.");

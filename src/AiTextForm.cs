@@ -178,7 +178,7 @@ namespace zenroZo
                 _busy = false;
                 Cursor = null;
                 _aiBtn.IsEnabled = true;
-                if (t.IsFaulted)
+                if (t.IsFaulted || t.IsCanceled)
                 {
                     // GetBaseException unwraps the task's AggregateException. An
                     // HttpRequestException means Ollama could not be reached; any other error
@@ -186,7 +186,7 @@ namespace zenroZo
                     var x = t.Exception?.GetBaseException();
                     SetStatus("Ошибка ИИ: " + (x is HttpRequestException
                                   ? "Ollama не отвечает - запустите Ollama и повторите."
-                                  : x?.Message), true);
+                                  : x?.Message ?? "запрос отменён или превышено время ожидания."), true);
                     return;
                 }
                 _text.Text = t.Result;

@@ -142,7 +142,7 @@ namespace zenroZo
         private static string TolListText(CodeObject o)
         {
             var parts = new List<string>();
-            if (o.TolMm.HasValue) parts.Add(o.TolMm.Value.ToString("0.#", Inv));
+            parts.Add(o.TolMm.HasValue ? o.TolMm.Value.ToString("0.#", Inv) : "");
             if (o.Alts != null) foreach (var a in o.Alts) parts.Add(a.TolMm.HasValue ? a.TolMm.Value.ToString("0.#", Inv) : "");
             while (parts.Count > 1 && parts[parts.Count - 1] == "") parts.RemoveAt(parts.Count - 1);
             return string.Join(";", parts);
@@ -231,7 +231,7 @@ namespace zenroZo
                     if (!CodeDict.SetDesignText(row.Obj, row.Design, out string problem))
                     { GeoMessage.Warning(row.Code + ": " + problem); return false; }
                     // Negative tolerances are rejected; zero is accepted.
-                    if ((row.Tol ?? "").Trim() != "" && (tol == null || tol.Value < 0))
+                    if (tols[0] != "" && (tol == null || tol.Value < 0))
                     { GeoMessage.Warning(row.Code + ": допуск - положительное число, мм"); return false; }
                     row.Obj.TolMm = tol;
                     int altCount = row.Obj.Alts?.Count ?? 0;

@@ -37,6 +37,7 @@ namespace zenroZo.Codes
         public readonly Dictionary<string, CodeAlias> Aliases = new Dictionary<string, CodeAlias>(StringComparer.OrdinalIgnoreCase);
         public readonly List<CodePairDef> Pairs = new List<CodePairDef>();
         public readonly List<string> Errors = new List<string>();
+        private readonly List<string> _parseErrors = new List<string>();
 
         private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
 
@@ -311,6 +312,7 @@ namespace zenroZo.Codes
                 reg.Pairs.Add(p);
             }
 
+            reg._parseErrors.AddRange(reg.Errors);
             reg.Validate();
             return reg;
         }
@@ -319,6 +321,7 @@ namespace zenroZo.Codes
         public void Validate()
         {
             Errors.Clear();
+            Errors.AddRange(_parseErrors);
             HashSet<string> codes = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             HashSet<string> pairIds = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             // Pair ids are collected first so the element loop can check its pair references

@@ -402,6 +402,7 @@ public class CodesTests
     {
         Assert.StartsWith("Реестр: ", CodeRegistry.Parse("[1,").Errors.Single());
         Assert.Equal("Реестр: корень файла должен быть объектом", CodeRegistry.Parse("[1]").Errors.Single());
+        Assert.Contains("Реестр: элемент не объект", CodeRegistry.Parse("{\"elements\":[1]}").Errors);
         var bad = CodeRegistry.Parse("{\"elements\":[{\"code\":\"AB\",\"kind\":\"line\",\"geometry\":\"NONE\",\"layer\":\"L\"}],\"aliases\":{\"AB\":{\"code\":\"AB\"}}}");
         Assert.Contains("Реестр: AB - вид «line» не совпадает с геометрией NONE", bad.Errors);
         Assert.Contains("Реестр: алиас AB совпадает с кодом элемента", bad.Errors);

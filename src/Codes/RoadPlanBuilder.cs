@@ -225,8 +225,19 @@ internal static class RoadPlanBuilder
             }
             d -= seg;
         }
-        // A distance past the polyline end clamps to the last vertex. The closing segment of a
-        // closed line is never walked.
+        // The closing segment of a closed line is walked last, as Length counts it; a distance
+        // past its end clamps to the first vertex.
+        if (l.Closed && l.Vertices.Count > 2)
+        {
+            var a = l.Vertices[l.Vertices.Count - 1]; var b = l.Vertices[0];
+            double seg = Math.Sqrt(Sq(b.East - a.East) + Sq(b.North - a.North));
+            if (seg > 1e-9)
+            {
+                double f = Math.Min(1.0, d / seg);
+                return new RoadPoint2(a.East + (b.East - a.East) * f, a.North + (b.North - a.North) * f);
+            }
+        }
+        // A distance past the polyline end clamps to the last vertex.
         return ToPoint(l.Vertices[l.Vertices.Count - 1]);
     }
 

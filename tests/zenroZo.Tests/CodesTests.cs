@@ -88,6 +88,11 @@ public class CodesTests
         Assert.Equal(35.0, m.AxisLength, 9);
         Assert.Equal(new[] { 0.0, 20.0, 35.0 }, m.Pickets.Select(p => p.Station));
         Assert.Equal(new RoadPoint2(30, 5), m.Pickets[2].Position);
+        // A closed axis is walked over its closing segment too, back to the first vertex.
+        var ring = RoadPlanBuilder.Build(CodeProcessor.Process(new List<FieldPoint> { P(1, 0, 0, "RAX1"), P(2, 0, 10, "RAX1"), P(3, 10, 10, "RAX1O") }, lib, null, null, reg), 25, 0);
+        Assert.Equal(20 + Math.Sqrt(200), ring.AxisLength, 9);
+        Assert.Equal(10 - 5 / Math.Sqrt(2), ring.Pickets[1].Position.X, 9);
+        Assert.Equal(new RoadPoint2(0, 0), ring.Pickets[2].Position);
         Assert.Equal("GRN Газон", m.Spec[0].Name);
         Assert.Equal(100.0, m.Spec[0].Value, 9);
         Assert.Equal("м²", m.Spec[0].Unit);

@@ -131,12 +131,12 @@ namespace zenroZo
                     // reused on every run.
                     CreateOrUpdateUcs(tr, db, "ФАССТЕНА", start, localX, z);
 
-                    // Maps local (u, v) to start + u·localX + v·Z, where u is distance along the
-                    // wall and v is elevation. Labels are built in these coordinates and then
-                    // moved.
+                    // Maps local (u, v) to start at elevation 0 + u·localX + v·Z, where u is
+                    // distance along the wall and v is elevation. Labels are built in these
+                    // coordinates and then moved.
                     var toWorld = Matrix3d.AlignCoordinateSystem(
                         Point3d.Origin, Vector3d.XAxis, Vector3d.YAxis, Vector3d.ZAxis,
-                        start, localX, z, localY);
+                        new Point3d(start.X, start.Y, 0), localX, z, localY);
 
                     var layer = "Отклонения_стены";
                     EnsureLayer(tr, db, layer, 7);

@@ -392,16 +392,16 @@ public class DeviationsTests
     [Fact]
     public void FacadeSignsDeviationsFromTheObserverInTheWallPlane()
     {
-        var output = HostRun.Run("LAYER\nСтена\nLINE\n0,0\n10,0\n\nLAYER\nСъемка\nPOINT\n2,0.012,101\nPOINT\n6,-0.004,104\n" +
+        var output = HostRun.Run("LAYER\nСтена\nLINE\n0,0,50\n10,0,50\n\nLAYER\nСъемка\nPOINT\n2,0.012,101\nPOINT\n6,-0.004,104\n" +
             "FACADE\n5,0\n5,-5\nнаЭкране\nALL\n\n\n");
         Assert.Contains("Готово. Обработано точек: 2", output);
         var texts = HostRun.Entities().OfType<DBText>().Where(t => t.Layer == "Отклонения_стены").ToList();
         var plus = texts.Single(t => t.TextString == "+12");
         var minus = texts.Single(t => t.TextString == "-4");
         Assert.Equal((5, 1), ((int)plus.ColorIndex, (int)minus.ColorIndex));
-        // Placed along the wall at the point's own height.
+        // Placed along the wall at the point's own height, whatever the wall line's elevation.
         Assert.Equal(2, plus.Position.X, 6);
-        Assert.True(plus.Position.Z > 101);
+        Assert.InRange(plus.Position.Z, 101, 110);
         Assert.NotNull(HostRun.Record<UcsTableRecord>(HostRun.Db.UcsTableId, "ФАССТЕНА"));
     }
 

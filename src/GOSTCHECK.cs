@@ -129,7 +129,8 @@ namespace zenroZo
 
             if (!db.TileMode)
             {
-                paperSpace = db.CurrentSpaceId;
+                using (Transaction trL = db.TransactionManager.StartOpenCloseTransaction())
+                    paperSpace = ((BlockTable)trL.GetObject(db.BlockTableId, OpenMode.ForRead))[BlockTableRecord.PaperSpace];
                 try
                 {
                     using (Transaction trP = db.TransactionManager.StartOpenCloseTransaction())

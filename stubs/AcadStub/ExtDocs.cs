@@ -72,6 +72,14 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 foreach (var e in d) if (e.Value.Obj is Layout l) l.TabSelected = l == lay;
                 db.TileMode = lay.ModelType;
                 db.CurrentSpaceId = lay.BlockTableRecordId;
+                // As in the host, the current sheet's block is the one named *Paper_Space: switching sheets swaps the names.
+                var bt = (BlockTable)db.BlockTableId.Obj;
+                if (!lay.ModelType && bt[BlockTableRecord.PaperSpace] != lay.BlockTableRecordId)
+                {
+                    var was = (BlockTableRecord)bt[BlockTableRecord.PaperSpace].Obj;
+                    var now = (BlockTableRecord)lay.BlockTableRecordId.Obj;
+                    (was.Name, now.Name) = (now.Name, was.Name);
+                }
             }
         }
 

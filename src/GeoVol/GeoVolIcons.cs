@@ -72,7 +72,8 @@ internal static class GeoVolIcons
         if (bytes is not null)
         {
             using var ms = new System.IO.MemoryStream(bytes);
-            img = Image.FromStream(ms);
+            using var src = Image.FromStream(ms);
+            img = new Bitmap(src);
         }
         Cache[fileName] = img;
         return img;

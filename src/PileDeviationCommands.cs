@@ -1127,7 +1127,9 @@ namespace zenroZo
             height = Math.Max(height, text.Height);
             return new PlanLabelItem
             {
-                Id = text.ObjectId, Preferred = text.Position,
+                Id = text.ObjectId,
+                Preferred = text.HorizontalMode == TextHorizontalMode.TextLeft &&
+                            text.VerticalMode == TextVerticalMode.TextBase ? text.Position : text.AlignmentPoint,
                 Width = width, Height = height, TextHeight = text.Height
             };
         }
@@ -1147,7 +1149,8 @@ namespace zenroZo
             catch (GeometryException)
             {
                 // Without extents the rectangle is estimated around the text position.
-                return RectAt(ReadPlanLabel(text), text.Position);
+                PlanLabelItem item = ReadPlanLabel(text);
+                return RectAt(item, item.Preferred);
             }
         }
 

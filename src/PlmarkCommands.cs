@@ -1358,7 +1358,7 @@ namespace zenroZo
                             // Entries whose handle does not resolve, or does not open as a
                             // polyline, are collected. They are purged after the read transaction
                             // unless cleanDead is false.
-                            if (!TryId(db, key, out ObjectId polyId))
+                            if (!TryId(db, key, out ObjectId polyId) || polyId.IsErased)
                             {
                                 deadKeys.Add(entry.Key);
                                 continue;

@@ -127,6 +127,9 @@ public class ToolsTests
 
         HostRun.Run($"ERASE\n{pl.Handle}\n\n", keep: true);
         Assert.Empty(HostRun.Entities());
+        // The next load drops the erased polyline's stored record.
+        HostRun.Run("PLMARKREFRESH\n\n", keep: true);
+        Assert.False(Named<DBDictionary>("ZENROZO_PLMARK").Contains(pl.Handle.ToString()));
     }
 
     // ------------------------------------------------------------------ EXPSDR

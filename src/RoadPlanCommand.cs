@@ -40,7 +40,7 @@ namespace zenroZo
             Document doc = Autodesk.AutoCAD.ApplicationServices.Application.DocumentManager.MdiActiveDocument;
             if (doc == null) return;
             Editor ed = doc.Editor;
-            PromptResult pr = ed.GetString("\nПуть к съёмке (TXT/CSV/SDR): ");
+            PromptResult pr = ed.GetString(new PromptStringOptions("\nПуть к съёмке (TXT/CSV/SDR): ") { AllowSpaces = true });
             if (pr.Status != PromptStatus.OK) return;
             // Outer quotes are stripped so a pasted quoted path still works.
             RunWithFile(doc, ed, pr.StringResult.Trim().Trim('"'));

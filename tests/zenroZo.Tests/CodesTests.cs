@@ -40,7 +40,7 @@ public class CodesTests
     [Fact]
     public void RoadPlanFileDrawsAxisEdgesPicketsAndSpec()
     {
-        string file = TempFile("road.txt", RoadSurvey);
+        string file = TempFile("road plan.txt", RoadSurvey);
         string output = HostRun.Run($"ROADPLANFILE\n{file}\n0,0\n1\n20\n100\n");
         Assert.Contains("Готово: ось 50.0 м, пикетов 4, покрытий 1, точек водоотвода 1.", output);
         var ents = HostRun.Entities();

@@ -185,9 +185,9 @@ public class RoadSectionsCommand
         {
             RoadProfileLayout pl = RoadDrawing.LayoutProfile(data.Profile, hScale, vScale);
             double px = basePt.X;
-            // The profile sits one cell height plus GapY below the lowest grid row. For example,
-            // minDy = -44, cellH = 20 and GapY = 12 give py = base Y - 76.
-            double py = basePt.Y + minDy - cellH - GapY;
+            // The profile top sits GapY below the lowest grid row. For example,
+            // minDy = -44, pl.Height = 20 and GapY = 12 give py = base Y - 76.
+            double py = basePt.Y + minDy - GapY - pl.Height;
             DrawPolyline(tr, space, pl.Design, px, py, layDesign);
             DrawPolyline(tr, space, pl.Fact, px, py, layFact);
             DrawFrame(tr, space, px, py, pl.Width, pl.Height, layFrame);

@@ -11,7 +11,7 @@ namespace zenroZo
             // Needs at least two cycles; otherwise there is no chart.
             if (cycles == null || cycles.Count < 2) return null;
             var series = new Dictionary<string, List<System.Drawing.PointF>>();
-            var day0 = Parse(cycles[0].Date);
+            var day0 = cycles.Min(c => Parse(c.Date));
             foreach (var cy in cycles)
             {
                 double x = (Parse(cy.Date) - day0).TotalDays;
@@ -94,13 +94,14 @@ namespace zenroZo
                             for (int i = 1; i < pts.Count; i++) g.DrawLine(pen, SX(pts[i - 1].X), SY(pts[i - 1].Y), SX(pts[i].X), SY(pts[i].Y));
                             foreach (var p in pts) g.FillEllipse(new System.Drawing.SolidBrush(col), SX(p.X) - 6, SY(p.Y) - 6, 12, 12);
                         }
-                        g.FillRectangle(new System.Drawing.SolidBrush(col), R + 30, ly + 6, 26, 4);
-                        g.DrawString(kv.Key, font, new System.Drawing.SolidBrush(col), R + 66, ly);
+                        // Legend entries stop once the column is full; every mark is still plotted.
+                        if (ly <= B - 20)
+                        {
+                            g.FillRectangle(new System.Drawing.SolidBrush(col), R + 30, ly + 6, 26, 4);
+                            g.DrawString(kv.Key, font, new System.Drawing.SolidBrush(col), R + 66, ly);
+                        }
                         ly += 34;
                         ci++;
-                        // Breaking here also ends plotting, so marks beyond the legend's vertical
-                        // room get no line or dots at all.
-                        if (ly > B - 20) break;
                     }
                 }
                 using (var ms = new System.IO.MemoryStream())

@@ -171,9 +171,10 @@ namespace zenroZo
                     char nx = s[i + 1];
                     // These MText codes carry an argument ended by ';', so the whole code up to
                     // the ';' is skipped and digits inside it, such as a height or font value, are
-                    // not taken as the number. Any other backslash escape skips only two
-                    // characters.
+                    // not taken as the number. A Unicode escape \U+XXXX is skipped whole. Any
+                    // other backslash escape skips only two characters.
                     if ("ACcFfHhQqTtWwpS".IndexOf(nx) >= 0) { int e = s.IndexOf(';', i + 1); i = e >= 0 ? e + 1 : n; continue; }
+                    else if (nx == 'U' && At(i + 2) == '+') { i = Math.Min(n, i + 7); continue; }
                     else { i += 2; continue; }
                 }
                 if (!IsDigit(c)) { i++; continue; }

@@ -267,7 +267,7 @@ public class ToolsTests
         using (var tr = db.TransactionManager.StartTransaction())
         {
             var ms = (BlockTableRecord)tr.GetObject(db.CurrentSpaceId, OpenMode.ForWrite);
-            var mt = new MText { Contents = "{\\H2.5;Отметка} 10.5" };
+            var mt = new MText { Contents = "{\\H2.5;Отметка} \\U+2300 10.5" };
             ms.AppendEntity(mt); tr.AddNewlyCreatedDBObject(mt, true); mtId = mt.ObjectId;
             tr.Commit();
         }
@@ -275,7 +275,7 @@ public class ToolsTests
         var msg = Calc(texts.Select(t => t.ObjectId).Append(mtId).ToArray(), true, Op("-", 5, 0));
         // Zero without a sign, "+" before a positive result, none after a letter; the minus stays.
         Assert.Equal(new[] { "0.000", "-2.0", "A0", "-6,250", "без числа" }, texts.Select(t => HostRun.Open<DBText>(t.ObjectId).TextString));
-        Assert.Equal("{\\H2.5;Отметка} +5.5", HostRun.Open<MText>(mtId).Contents);
+        Assert.Equal("{\\H2.5;Отметка} \\U+2300 +5.5", HostRun.Open<MText>(mtId).Contents);
         Assert.Contains("Изменено: 5, не изменено (нет числа): 1", msg);
     }
 

@@ -426,13 +426,13 @@ namespace zenroZo
 			Task.Run(work).ContinueWith(t => SafeInvoke(() =>
 			{
 			SetBusy(false);
-			if (t.IsFaulted)
+			if (t.IsFaulted || t.IsCanceled)
 			{
 				// Task errors arrive wrapped in an AggregateException; the base exception gives
 				// the real cause.
 				Exception ex = t.Exception?.GetBaseException();
 				SetStatus("Ошибка ИИ: " + (ex is System.Net.Http.HttpRequestException
-					? "Ollama не отвечает - запустите Ollama и повторите." : ex?.Message), true);
+					? "Ollama не отвечает - запустите Ollama и повторите." : ex?.Message ?? "запрос отменён или превышено время ожидания."), true);
 				return;
 			}
 			done(t.Result);
@@ -499,11 +499,11 @@ namespace zenroZo
 			OllamaClient client = new OllamaClient(_data.OllamaUrl);
 			Task.Run(delegate { return client.ListModelsAsync(); }).ContinueWith(t => SafeInvoke(() =>
 			{
-				// t.Result is read only when the task did not fault. With no models, the current
-				// model text is left unchanged.
-				if (t.IsFaulted || t.Result.Count == 0)
+				// t.Result is read only when the task did not fault or get cancelled. With no models,
+				// the current model text is left unchanged.
+				if (t.IsFaulted || t.IsCanceled || t.Result.Count == 0)
 				{
-					SetStatus(t.IsFaulted
+					SetStatus(t.IsFaulted || t.IsCanceled
 						? "Ollama не отвечает - ИИ-кнопки не сработают, документы можно собрать по шаблону."
 						: "В Ollama нет ни одной модели (ollama pull gpt-oss:20b).", true);
 					return;

@@ -201,9 +201,9 @@ namespace zenroZo
             var client = new OllamaClient(_url);
             Task.Run(() => client.ListModelsAsync()).ContinueWith(t => SafeInvoke(() =>
             {
-                // IsFaulted is tested first because reading Result on a faulted task throws. An
-                // empty model list is handled the same as no connection.
-                if (t.IsFaulted || t.Result.Count == 0)
+                // IsFaulted and IsCanceled are tested first because reading Result on such a task
+                // throws. An empty model list is handled the same as no connection.
+                if (t.IsFaulted || t.IsCanceled || t.Result.Count == 0)
                 {
                     SetStatus("Ollama не отвечает - текст можно взять по шаблону.", true);
                     return;

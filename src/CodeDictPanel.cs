@@ -127,7 +127,7 @@ namespace zenroZo
             }
             // Допуск у основной отметки и у каждой дополнительной — через «;».
             var tols = new List<string>();
-            if (e.TolMm.HasValue) tols.Add(e.TolMm.Value.ToString("0.#", Inv));
+            tols.Add(e.TolMm.HasValue ? e.TolMm.Value.ToString("0.#", Inv) : "");
             if (e.Alts != null) foreach (var a in e.Alts)
                     tols.Add(a.TolMm.HasValue ? a.TolMm.Value.ToString("0.#", Inv) : "");
             while (tols.Count > 1 && tols[tols.Count - 1] == "") tols.RemoveAt(tols.Count - 1);
@@ -149,8 +149,9 @@ namespace zenroZo
                                    "затем необязательный номер, без суффикса (GRV, FNC1, PILU2).");
                 return false;
             }
-            double? tol = CodeDict.P((_tol.Text ?? "").Split(';')[0].Trim());
-            if (_tol.Text.Trim() != "" && (tol == null || tol.Value < 0))
+            string tol0 = (_tol.Text ?? "").Split(';')[0].Trim();
+            double? tol = CodeDict.P(tol0);
+            if (tol0 != "" && (tol == null || tol.Value < 0))
             {
                 GeoMessage.Warning("Допуск — положительное число в миллиметрах.");
                 return false;

@@ -46,7 +46,7 @@ public class RoadSectionsCommand
         if (doc is null) return;
         Editor ed = doc.Editor;
 
-        PromptResult pr = ed.GetString("\nПуть к XLSX: ");
+        PromptResult pr = ed.GetString(new PromptStringOptions("\nПуть к XLSX: ") { AllowSpaces = true });
         if (pr.Status != PromptStatus.OK) return;
         // A typed path may come with surrounding spaces or quotes, as when pasted from Explorer.
         RunWithFile(doc, ed, pr.StringResult.Trim().Trim('"'));

@@ -7,10 +7,7 @@ using Xunit;
 
 namespace zenroZo.Tests;
 
-/// <summary>
-/// CONCLUSION's computing part (issue 5). ConclusionCommands needs DeviationSettings (issue 6): this
-/// file is in the build once ConclusionCommands is.
-/// </summary>
+/// <summary>CONCLUSION's computing part.</summary>
 public class ConclusionTests : IDisposable
 {
     private static readonly Assembly Plugin = typeof(zenroZo.StampCommands).Assembly;

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace zenroZo.Tests;
 
-/// <summary>Documents, title block, settlements and the GOST check (issue 5).</summary>
+/// <summary>Documents, title block, settlements and the GOST check.</summary>
 public class DocumentsTests : IDisposable
 {
     private static readonly Assembly Plugin = typeof(zenroZo.StampCommands).Assembly;

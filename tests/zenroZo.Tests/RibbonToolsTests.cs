@@ -4,7 +4,7 @@ using Xunit;
 
 namespace zenroZo.Tests;
 
-/// <summary>The ribbon tools of issue 9: BYCOORD, RSIZE, APARTMENTAREA, GEOPROFILE.</summary>
+/// <summary>The ribbon tools BYCOORD, RSIZE, APARTMENTAREA, GEOPROFILE.</summary>
 public class RibbonToolsTests
 {
     private static string TempFile(string name, string text)

@@ -135,8 +135,8 @@ namespace zenroZo
                 {
                     using (Transaction trP = db.TransactionManager.StartOpenCloseTransaction())
                     {
-                        var pspMod = (BlockTableRecord)trP.GetObject(paperSpace, OpenMode.ForRead);
-                        foreach (ObjectId id in pspMod)
+                        var paperSpaceRecord = (BlockTableRecord)trP.GetObject(paperSpace, OpenMode.ForRead);
+                        foreach (ObjectId id in paperSpaceRecord)
                         {
                             Viewport vp = trP.GetObject(id, OpenMode.ForRead) as Viewport;
                             // Viewport number 1 is the layout's own paper viewport, not a view
@@ -227,8 +227,7 @@ namespace zenroZo
                         // Ordinal prefix match. The first matching insert in the space wins, and
                         // only its X scale is used.
                         if (!bd.Name.StartsWith("GEODESAI_ФОРМА", StringComparison.Ordinal)) continue;
-                        Scale3d s = br.ScaleFactors;
-                        return s.X;
+                        return br.ScaleFactors.X;
                     }
                 }
             }

@@ -162,7 +162,7 @@ namespace zenroZo
                 {
                     // Both projections are measured from the start of the first side, even for the
                     // second side.
-                    Point3d best = segs[0].P0;
+                    Point3d origin = segs[0].P0;
                     now = new List<double>();
                     foreach (var (q0, q1) in segs.Take(2))
                     {
@@ -171,7 +171,7 @@ namespace zenroZo
                         // A zero-length side gives NaN. Same then returns false, so the mark is
                         // reported as shifted.
                         now.Add(m < 1e-12 ? double.NaN
-                                          : Math.Abs((pt.Pos.X - best.X) * bx / m + (pt.Pos.Y - best.Y) * by / m) * 1000.0);
+                                          : Math.Abs((pt.Pos.X - origin.X) * bx / m + (pt.Pos.Y - origin.Y) * by / m) * 1000.0);
                     }
                 }
                 // Only one value exists when the block has a single side. That count must equal

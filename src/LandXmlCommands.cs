@@ -161,12 +161,12 @@ namespace zenroZo
         /// </summary>
         private static void WriteLandXml(string path, List<(string Name, List<Point3d> Pts, List<(int, int, int)> Tris)> surfaces)
         {
-            var stnd = new XmlWriterSettings
+            var settings = new XmlWriterSettings
             {
                 Indent = true, IndentChars = "  ",
                 Encoding = new UTF8Encoding(false)
             };
-            using (var w = XmlWriter.Create(path, stnd))
+            using (var w = XmlWriter.Create(path, settings))
             {
                 // A single clock reading feeds both date and time, so they cannot straddle
                 // midnight.
@@ -421,10 +421,10 @@ namespace zenroZo
             // регистр - отдельная транзакция
             using (var tr = db.TransactionManager.StartTransaction())
             {
-                string groupName = SurfaceRegistry.CreateSurfaceGroup(tr, db, name, faceHandles);
+                string groupHandle = SurfaceRegistry.CreateSurfaceGroup(tr, db, name, faceHandles);
                 // Face handles and point handles are stored separately, and null is passed for the
                 // remaining slot.
-                SurfaceRegistry.WriteSurfaceRecord(tr, db, name, faceHandles, handles, null, groupName);
+                SurfaceRegistry.WriteSurfaceRecord(tr, db, name, faceHandles, handles, null, groupHandle);
                 tr.Commit();
             }
 
@@ -458,7 +458,7 @@ namespace zenroZo
             {
                 // A name from the file that fails validation is replaced by "LandXML" before the
                 // clash check.
-                if (!SurfaceRegistry.ValidateSurfaceName(def, out string d0)) def = "LandXML";
+                if (!SurfaceRegistry.ValidateSurfaceName(def, out _)) def = "LandXML";
                 if (SurfaceRegistry.SurfaceExists(tr, db, def))
                 {
                     // The first free number starts at 2, e.g. with "Ground" taken, the offer is
@@ -478,9 +478,9 @@ namespace zenroZo
                 // An empty answer accepts the default. The default still passes through validation
                 // and the clash check.
                 string name = string.IsNullOrWhiteSpace(res.StringResult) ? def : res.StringResult.Trim();
-                if (!SurfaceRegistry.ValidateSurfaceName(name, out string d))
+                if (!SurfaceRegistry.ValidateSurfaceName(name, out string error))
                 {
-                    ed.WriteMessage("\nНедопустимое имя: " + d);
+                    ed.WriteMessage("\nНедопустимое имя: " + error);
                     continue;
                 }
                 // Each attempt checks existence in its own short transaction.

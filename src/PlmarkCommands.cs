@@ -42,7 +42,7 @@ namespace zenroZo
         /// Static across all open drawings, so lookups filter by id.Database. Keys are polyline
         /// ObjectIds, valid only in this session.
         /// </summary>
-        private static readonly Dictionary<ObjectId, MarkRecord> _db = new Dictionary<ObjectId, MarkRecord>();
+        private static readonly Dictionary<ObjectId, MarkRecord> _records = new Dictionary<ObjectId, MarkRecord>();
         private static readonly HashSet<ObjectId> _pendingRebuild = new HashSet<ObjectId>();
         /// <summary>
         /// Set while queued work runs, so our own erasing and drawing do not queue more work.
@@ -259,11 +259,11 @@ namespace zenroZo
                 }
 
                 // Re-marking a polyline that is already marked erases its old marks first. The
-                // erased objects are not keys in _db, so the erase handler ignores them.
-                if (_db.ContainsKey(polyId))
+                // erased objects are not keys in _records, so the erase handler ignores them.
+                if (_records.ContainsKey(polyId))
                 {
                     EraseGenerated(db, polyId);
-                    _db.Remove(polyId);
+                    _records.Remove(polyId);
                 }
 
                 var newGen = GenerateMarkup(db, polyId, height, style, title, prec, out var newPts,
@@ -277,7 +277,7 @@ namespace zenroZo
                     Generated = newGen,
                     LastPoints = newPts
                 };
-                _db[polyId] = rec;
+                _records[polyId] = rec;
                 PlmarkStore.Save(db, polyId, rec);
                 processed++;
             }
@@ -318,7 +318,7 @@ namespace zenroZo
         {
             _autoCounter = 0;
             _usedTitles.Clear();
-            foreach (var kv in _db)
+            foreach (var kv in _records)
             {
                 try
                 {
@@ -389,7 +389,7 @@ namespace zenroZo
             string layer = pl.Layer;
             bool closed = pl.Closed;
             // Closed gives the area and open gives the length, both in drawing units.
-            double discreteLength = closed ? pl.Area : pl.Length;
+            double areaOrLength = closed ? pl.Area : pl.Length;
 
             for (int i = 0; i < pl.NumberOfVertices; i++)
                 pts.Add(pl.GetPoint2dAt(i));
@@ -594,20 +594,19 @@ namespace zenroZo
                     return false;
                 }
 
-                int colIdx = vertNum;
                 // Number box width is 0.7 heights per digit, plus a quarter-height margin on every
                 // side.
-                double numW = height * 0.7 * colIdx.ToString().Length;
-                Point2d[] MakeNumBox(Point2d coc)
+                double numW = height * 0.7 * vertNum.ToString().Length;
+                Point2d[] MakeNumBox(Point2d center)
                 {
                     double numMargin = height * 0.25;
                     double halfW = numW / 2.0 + numMargin;
                     double halfH = height / 2.0 + numMargin;
                     return new Point2d[] {
-                        new Point2d(coc.X - halfW, coc.Y + halfH),
-                        new Point2d(coc.X + halfW, coc.Y + halfH),
-                        new Point2d(coc.X + halfW, coc.Y - halfH),
-                        new Point2d(coc.X - halfW, coc.Y - halfH)
+                        new Point2d(center.X - halfW, center.Y + halfH),
+                        new Point2d(center.X + halfW, center.Y + halfH),
+                        new Point2d(center.X + halfW, center.Y - halfH),
+                        new Point2d(center.X - halfW, center.Y - halfH)
                     };
                 }
                 bool NumBad(Point2d[] box)
@@ -642,14 +641,14 @@ namespace zenroZo
                         foreach (double deg in leaderAngles)
                         {
                             Vector2d placeDir = RotDir(dir, deg);
-                            bool rr = TextSideControllable && placeDir.X >= 0;
-                            Point2d le2 = ComputeLeaderEnd(placeDir, placeScale);
-                            Point2d[] lb2 = MakeTextBox(le2, rr);
+                            bool candRight = TextSideControllable && placeDir.X >= 0;
+                            Point2d candEnd = ComputeLeaderEnd(placeDir, placeScale);
+                            Point2d[] candBox = MakeTextBox(candEnd, candRight);
                             // For an open polyline the inside test treats the vertex list as
                             // closed.
-                            if (needInside && !BoxInsidePoly(lb2, pts)) continue;
-                            if (Intersects(le2, lb2)) continue;
-                            leaderRight = rr; leaderEnd = le2; leaderBox = lb2;
+                            if (needInside && !BoxInsidePoly(candBox, pts)) continue;
+                            if (Intersects(candEnd, candBox)) continue;
+                            leaderRight = candRight; leaderEnd = candEnd; leaderBox = candBox;
                             leaderFound = true;
                             break;
                         }
@@ -772,14 +771,14 @@ namespace zenroZo
                                          + ex.Message);
             }
 
-            double areaTop = tableInsertPt.Y;
-            double areaBottom = areaTop - tableActualH;
+            double tableTop = tableInsertPt.Y;
+            double tableBottom = tableTop - tableActualH;
 
             // Area or length uses the chosen precision; the message below always shows three
             // decimals.
-            string areaStr = (closed ? "Sуч=" : "L=") + discreteLength.ToString($"F{prec}") + (closed ? " м²" : " м");
+            string areaStr = (closed ? "Sуч=" : "L=") + areaOrLength.ToString($"F{prec}") + (closed ? " м²" : " м");
             Point3d areaPt = new Point3d(tableInsertPt.X,
-                                         areaBottom - height * 2.0,
+                                         tableBottom - height * 2.0,
                                          0.0);
             DBText areaText = new DBText
             {
@@ -795,7 +794,7 @@ namespace zenroZo
             tr.Commit();
 
             Document doc = Application.DocumentManager.MdiActiveDocument;
-            doc?.Editor.WriteMessage($"\n[PLMARK] Построено. Вершин: {n}, {(closed ? "площадь: " : "длина: ")}{discreteLength:F3}");
+            doc?.Editor.WriteMessage($"\n[PLMARK] Построено. Вершин: {n}, {(closed ? "площадь: " : "длина: ")}{areaOrLength:F3}");
 
             return generated;
         }
@@ -844,11 +843,11 @@ namespace zenroZo
         }
 
         /// <summary>
-        /// Ids already erased, or failing to open, are skipped; the record itself stays in _db.
+        /// Ids already erased, or failing to open, are skipped; the record itself stays in _records.
         /// </summary>
         private static void EraseGenerated(Database db, ObjectId polyId)
         {
-            if (!_db.TryGetValue(polyId, out MarkRecord rec)) return;
+            if (!_records.TryGetValue(polyId, out MarkRecord rec)) return;
             using (Transaction tr = db.TransactionManager.StartTransaction())
             {
                 foreach (ObjectId id in rec.Generated)
@@ -856,8 +855,7 @@ namespace zenroZo
                     if (id == ObjectId.Null || id.IsErased) continue;
                     try
                     {
-                        DBObject o = tr.GetObject(id, OpenMode.ForWrite);
-                        o.Erase();
+                        tr.GetObject(id, OpenMode.ForWrite).Erase();
                     }
                     catch { }
                 }
@@ -867,7 +865,7 @@ namespace zenroZo
 
         private static void RebuildOne(Database db, ObjectId polyId, bool force = false)
         {
-            if (!_db.TryGetValue(polyId, out MarkRecord rec))
+            if (!_records.TryGetValue(polyId, out MarkRecord rec))
             {
                 Application_WriteMessage("\n[PLMARK] Для этой полилинии разметки не найдено - ни в этом сеансе, ни в чертеже.");
                 return;
@@ -883,7 +881,7 @@ namespace zenroZo
                 {
                     tr.Commit();
                     EraseGenerated(db, polyId);
-                    _db.Remove(polyId);
+                    _records.Remove(polyId);
                     PlmarkStore.Remove(db, polyId);
                     return;
                 }
@@ -909,7 +907,7 @@ namespace zenroZo
                 Generated = newGen,
                 LastPoints = newPts2
             };
-            _db[polyId] = newRec;
+            _records[polyId] = newRec;
             PlmarkStore.Save(db, polyId, newRec);
         }
 
@@ -970,7 +968,7 @@ namespace zenroZo
             try
             {
                 if (_busy) return;
-                if (!_db.ContainsKey(e.DBObject.ObjectId)) return;
+                if (!_records.ContainsKey(e.DBObject.ObjectId)) return;
                 if (UndoInProgress(e.DBObject)) return;
 
                 _pendingRebuild.Add(e.DBObject.ObjectId);
@@ -986,7 +984,7 @@ namespace zenroZo
             try
             {
                 if (_busy) return;
-                if (!_db.ContainsKey(e.DBObject.ObjectId)) return;
+                if (!_records.ContainsKey(e.DBObject.ObjectId)) return;
                 if (UndoInProgress(e.DBObject)) return;
 
                 // An unerase (Erased false) is ignored. An erase cancels any queued rebuild of
@@ -1017,8 +1015,8 @@ namespace zenroZo
                 {
                     _pendingRebuild.Clear();
                     _pendingErase.Clear();
-                    foreach (var id in new List<ObjectId>(_db.Keys))
-                        if (id.Database == doc.Database) _db.Remove(id);
+                    foreach (var id in new List<ObjectId>(_records.Keys))
+                        if (id.Database == doc.Database) _records.Remove(id);
                     PlmarkStore.LoadAll(doc.Database, cleanDead: false);
                     return;
                 }
@@ -1067,7 +1065,7 @@ namespace zenroZo
                     {
                         if (id.Database != db) continue;
                         EraseGenerated(db, id);
-                        _db.Remove(id);
+                        _records.Remove(id);
                         _pendingErase.Remove(id);
                     }
 
@@ -1367,7 +1365,7 @@ namespace zenroZo
                             if (poly == null) { deadKeys.Add(entry.Key); continue; }
 
                             // A record already in memory wins over the stored one.
-                            if (_db.ContainsKey(polyId)) continue;
+                            if (_records.ContainsKey(polyId)) continue;
 
                             var gens = new List<ObjectId>();
                             foreach (string gs in genStrs)
@@ -1388,7 +1386,7 @@ namespace zenroZo
                                 Generated = gens,
                                 LastPoints = DedupePts(pts)
                             };
-                            _db[polyId] = rec;
+                            _records[polyId] = rec;
                             restored++;
                         }
                         tr.Commit();

@@ -301,8 +301,7 @@ internal static class BoundaryGeometry
             Point3d pj = poly[j];
             // The half-open test counts a vertex at the ray's height only once. It also guarantees
             // pi.Y != pj.Y for the division below.
-            bool condition = (pi.Y > p.Y) != (pj.Y > p.Y);
-            if (condition)
+            if ((pi.Y > p.Y) != (pj.Y > p.Y))
             {
                 double xIntersect = (pj.X - pi.X) * (p.Y - pi.Y) / (pj.Y - pi.Y) + pi.X;
                 if (p.X < xIntersect)
@@ -419,15 +418,15 @@ internal static class BoundaryGeometry
         List<DelaunayTriangulator.Triangle> triangles,
         int a, int b)
     {
-        int idx2 = -1;
+        int first = -1;
         for (int k = 0; k < triangles.Count; k++)
         {
             if (HasEdge(triangles[k], a, b))
             {
                 // The first two matches are returned. An edge with only one triangle gives null
                 // and cannot be flipped.
-                if (idx2 == -1) idx2 = k;
-                else return (idx2, k);
+                if (first == -1) first = k;
+                else return (first, k);
             }
         }
         return null;

@@ -65,7 +65,7 @@ internal static class EdgeEditRegistry
         {
             var existingId = root.GetAt(surfaceName);
             root.Remove(surfaceName);
-            ((DBObject)tr.GetObject(existingId, OpenMode.ForWrite)).Erase();
+            tr.GetObject(existingId, OpenMode.ForWrite).Erase();
         }
         if (edges.Count == 0 && removed.Count == 0) return;
 

@@ -425,8 +425,7 @@ namespace ZenroZo.GeoVol
             table.UnmergeCells(CellRange.Create(table, 0, 0, 0, TC - 1));
             for (int r = 0; r < R; r++)
             {
-                var c = table.Rows[r];
-                c.Style = "_DATA";
+                table.Rows[r].Style = "_DATA";
             }
             table.SetRowHeight(cellCol);
             table.SetColumnWidth(step);

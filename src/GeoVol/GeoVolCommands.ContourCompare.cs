@@ -111,7 +111,7 @@ public partial class GeoVolCommands
         // Реальный размер расхождения под каждой полилинией, а не проверка
         // попадания в Z: берётся разброс отметок TIN вдоль проектной линии.
         List<(double spread, double zlo, double zhi, ObjectId id, Point3d at)> results = new();
-        int outsideCount = 0;
+        int lineCount = 0;
         int noTinCount = 0;
 
         using (Transaction tr = db.TransactionManager.StartTransaction())
@@ -159,7 +159,7 @@ public partial class GeoVolCommands
                 if (samples.Count < 2) continue;
                 // Counts every line on the layer that has at least two samples, including those
                 // later rejected for lack of TIN heights.
-                outsideCount++;
+                lineCount++;
 
                 // Собственная отметка линии, если она задана.
                 double? lineZ = null;
@@ -244,7 +244,7 @@ public partial class GeoVolCommands
             }
             tr.Commit();
 
-            WriteLine($"[GEOVOL] Сравнение с «{contourLayer}»: линий на слое {outsideCount}, " +
+            WriteLine($"[GEOVOL] Сравнение с «{contourLayer}»: линий на слое {lineCount}, " +
                       $"проверено по TIN {results.Count} (вне триангуляции {noTinCount}).");
             WriteLine($"[GEOVOL] Разброс отметок НАШЕГО TIN вдоль проектных горизонталей: " +
                       $"медиана {medSpread.ToString("0.00", CultureInfo.InvariantCulture)} м, " +

@@ -27,10 +27,10 @@ public partial class GeoVolCommands
         Database db = doc.Database;
 
         List<string> names;
-        using (Transaction g = db.TransactionManager.StartTransaction())
+        using (Transaction tr0 = db.TransactionManager.StartTransaction())
         {
-            names = SurfaceRegistry.ListTopLevelSurfaceNames(g, db);
-            g.Commit();
+            names = SurfaceRegistry.ListTopLevelSurfaceNames(tr0, db);
+            tr0.Commit();
         }
         if (names.Count == 0) { WriteLine("[GEOVOL] Нет поверхностей."); return; }
 
@@ -87,14 +87,14 @@ public partial class GeoVolCommands
             EraseOldContours(tr, db);
             BlockTableRecord space = (BlockTableRecord)tr.GetObject(db.CurrentSpaceId, OpenMode.ForWrite);
             ObjectId styleId = GetOrCreateTextStyle(tr, db);
-            int[] c = { 0, 0, 0, 0 };
+            int[] totals = { 0, 0, 0, 0 };
             foreach (var (nm, design) in jobs)
             {
-                string res = DrawSurfaceContours(tr, db, space, styleId, nm, design, step, textHeight, true, c);
+                string res = DrawSurfaceContours(tr, db, space, styleId, nm, design, step, textHeight, true, totals);
                 WriteLine($"[GEOVOL] {(design ? "проект" : "рельеф")} «{nm}» (шаг {Fmt3(step)}, текст {textHeight.ToString("0.#", CultureInfo.InvariantCulture)}): {res}");
             }
             tr.Commit();
-            WriteLine($"[GEOVOL] Итого: уровней {c[0]}, линий {c[1]}, подписей {c[2]}, бергштрихов {c[3]}.");
+            WriteLine($"[GEOVOL] Итого: уровней {totals[0]}, линий {totals[1]}, подписей {totals[2]}, бергштрихов {totals[3]}.");
         }
     }
 
@@ -276,10 +276,10 @@ public partial class GeoVolCommands
         Database db = doc.Database;
 
         List<string> names;
-        using (Transaction g = db.TransactionManager.StartTransaction())
+        using (Transaction tr0 = db.TransactionManager.StartTransaction())
         {
-            names = SurfaceRegistry.ListTopLevelSurfaceNames(g, db);
-            g.Commit();
+            names = SurfaceRegistry.ListTopLevelSurfaceNames(tr0, db);
+            tr0.Commit();
         }
         string name = PickTargetSurface(ed, db, names, null, "Исходная", "В какой поверхности заполнить отверстия");
         if (name == null) return;

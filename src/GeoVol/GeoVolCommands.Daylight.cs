@@ -33,15 +33,15 @@ namespace ZenroZo.GeoVol
 
                 // The existence check runs in its own short transaction so that no transaction
                 // stays open during the offset prompt that follows.
-                using (Transaction trGetOffset = db.TransactionManager.StartTransaction())
+                using (Transaction trCheck = db.TransactionManager.StartTransaction())
                 {
-                    if (!SurfaceRegistry.SurfaceExists(trGetOffset, db, sourceName))
+                    if (!SurfaceRegistry.SurfaceExists(trCheck, db, sourceName))
                     {
                         WriteLine("[GEOVOL] Поверхность «" + sourceName + "» не найдена в реестре.");
-                        trGetOffset.Commit();
+                        trCheck.Commit();
                         return;
                     }
-                    trGetOffset.Commit();
+                    trCheck.Commit();
                 }
 
                 // Смещение — любое число (0 = точная копия), Enter принимается как 0.
@@ -125,29 +125,26 @@ namespace ZenroZo.GeoVol
 
                     // Границы применения исходной поверхности наследуются копией.
                     List<string> appliedBoundaries = SurfaceRegistry.GetSurfaceAppliedBoundaries(tr, db, sourceName);
-                    (int? issueId, int pointCount) built = RebuildSurfaceGeometry(
+                    (int? triangles, int pointCount) built = RebuildSurfaceGeometry(
                         tr,
                         db,
                         copyName,
                         memberPointHandles,
                         appliedBoundaries);
-                    // In the report, issueId is shown as the triangle count. Null means the mesh
-                    // could not be built.
-                    int? issueId = built.issueId;
+                    // Null means the mesh could not be built.
+                    int? triangles = built.triangles;
                     int pointCount = built.pointCount;
 
-                    (int? rIssueId, int rPointCount) = ReuniteWithMembers(tr, db, copyName, issueId, pointCount);
-                    issueId = rIssueId;
-                    pointCount = rPointCount;
+                    (triangles, pointCount) = ReuniteWithMembers(tr, db, copyName, triangles, pointCount);
 
                     tr.Commit();
                     // This is an exact comparison with 0.0, which is fine here because the value
                     // comes straight from the prompt or from the Enter default.
                     string offsetDesc = offset == 0.0 ? "без смещения" : "смещение " + (offset > 0 ? "+" : "") + offset.ToString(CultureInfo.InvariantCulture);
-                    if (issueId.HasValue)
+                    if (triangles.HasValue)
                     {
                         WriteLine("[GEOVOL] Поверхность «" + copyName + "» создана как копия «" + sourceName + "» (" + offsetDesc + "): "
-                            + "точек " + pointCount + ", треугольников " + issueId.Value + ".");
+                            + "точек " + pointCount + ", треугольников " + triangles.Value + ".");
                     }
                     else
                     {
@@ -328,12 +325,10 @@ namespace ZenroZo.GeoVol
                 // Отступ откоса от бровки не спрашивается.
                 double setback = 0.0;
 
-                // From here on, sourceName holds the crest curve's handle, not a surface name.
-                string sourceName = curveHandle;
                 using (SurfaceWatcher.Suppress())
                 using (Transaction tr = db.TransactionManager.StartTransaction())
                 {
-                    List<Point3d> alignmentVerts = ReadCurveVertices(tr, db, sourceName);
+                    List<Point3d> alignmentVerts = ReadCurveVertices(tr, db, curveHandle);
                     // At least two vertices are needed to get a direction and the vertex normals.
                     if (alignmentVerts.Count < 2)
                     {
@@ -341,23 +336,23 @@ namespace ZenroZo.GeoVol
                         tr.Commit();
                         return;
                     }
-                    bool closedAlignment = !string.IsNullOrEmpty(perimeterHandle) || IsCurveClosed(tr, db, sourceName);
+                    bool closedAlignment = !string.IsNullOrEmpty(perimeterHandle) || IsCurveClosed(tr, db, curveHandle);
                     Vector2d[] normals = ComputeVertexNormals(alignmentVerts, closedAlignment);
                     // The clicked point picks which side of the crest the slope is built on. It is
                     // read only as a sign that is later applied to the normals.
                     double sideSign = DetermineSideSign(alignmentVerts, normals, sidePoint, closedAlignment);
 
-                    (int? issueId, int pointCount) built = RebuildSlopeSurfaceGeometry(tr, db, name!, sourceName, "", null,
+                    (int? triangles, int pointCount) built = RebuildSlopeSurfaceGeometry(tr, db, name!, curveHandle, "", null,
                         (targetName!, ratio, sideSign, setback),
                         perimeterHandle, null);
-                    int? issueId = built.issueId;
+                    int? triangles = built.triangles;
                     int pointCount = built.pointCount;
 
                     tr.Commit();
-                    if (issueId.HasValue)
+                    if (triangles.HasValue)
                     {
                         WriteLine($"[GEOVOL] Поверхность «{name}» (откос до «{targetName}») построена: "
-                            + $"точек {pointCount}, треугольников {issueId.Value}.");
+                            + $"точек {pointCount}, треугольников {triangles.Value}.");
                     }
                     else
                     {
@@ -439,27 +434,25 @@ namespace ZenroZo.GeoVol
                 bool autoRebuild = (autoRebuildResult.Status == PromptStatus.None
                     ? "Да" : autoRebuildResult.StringResult) == "Да";
 
-                double avgElevation = 0.0;
+                double interiorStep = 0.0;
 
                 // Watcher suppression covers the whole write transaction, so the points and
                 // rebuilds made here are all done while it is held.
                 using (SurfaceWatcher.Suppress())
                 using (Transaction tr = db.TransactionManager.StartTransaction())
                 {
-                    (int? issueId, int pointCount) built = SyncExtendedDaylightPoints(tr, db, targetName!, otherName!, ratio, autoRebuild, avgElevation);
-                    int? issueId = built.issueId;
+                    (int? triangles, int pointCount) built = SyncExtendedDaylightPoints(tr, db, targetName!, otherName!, ratio, autoRebuild, interiorStep);
+                    int? triangles = built.triangles;
                     int pointCount = built.pointCount;
 
-                    (int? rIssueId, int rPointCount) = ReuniteWithMembers(tr, db, targetName!, issueId, pointCount);
-                    issueId = rIssueId;
-                    pointCount = rPointCount;
+                    (triangles, pointCount) = ReuniteWithMembers(tr, db, targetName!, triangles, pointCount);
 
                     tr.Commit();
-                    if (issueId.HasValue)
+                    if (triangles.HasValue)
                     {
                         WriteLine($"[GEOVOL] «{targetName}»: продлена/укорочена до «{otherName}» " +
                                   $"(автопересчёт при изменении цели: {(autoRebuild ? "включён" : "выключен")}) — " +
-                                  $"точек {pointCount}, треугольников {issueId.Value}.");
+                                  $"точек {pointCount}, треугольников {triangles.Value}.");
                     }
                     else
                     {
@@ -481,9 +474,9 @@ namespace ZenroZo.GeoVol
             string targetName, string otherName, double ratio, bool autoRebuild, double interiorStep = 0.0)
         {
             List<string> memberPointHandles = SurfaceRegistry.GetSurfaceSourcePointHandles(tr, db, targetName);
-            List<string> oldLoneHandles = SurfaceRegistry.GetExtendDaylightPointHandles(tr, db, targetName);
+            List<string> oldExtensionHandles = SurfaceRegistry.GetExtendDaylightPointHandles(tr, db, targetName);
             List<string> newMemberPointHandles = new List<string>(memberPointHandles);
-            foreach (string h in oldLoneHandles)
+            foreach (string h in oldExtensionHandles)
             {
                 // Old extension points are dropped from the member list so each sync starts from
                 // base points only. Without this, every rerun would keep the previous daylight
@@ -492,10 +485,10 @@ namespace ZenroZo.GeoVol
                 newMemberPointHandles.Remove(h);
             }
             List<string> newAppliedBoundaries = new List<string>(SurfaceRegistry.GetSurfaceAppliedBoundaries(tr, db, targetName));
-            string loneRoadName = "Авто_продление_" + targetName;
+            string extensionBoundaryName = "Авто_продление_" + targetName;
             // The previous extension boundary is taken out here and added back at the end under
             // the same name. Every early return therefore rebuilds without any extension boundary.
-            newAppliedBoundaries.Remove(loneRoadName);
+            newAppliedBoundaries.Remove(extensionBoundaryName);
 
             if (!SurfaceRegistry.SurfaceExists(tr, db, otherName))
             {
@@ -591,21 +584,21 @@ namespace ZenroZo.GeoVol
                 newPointHandles.Add(dbPt.Handle.ToString());
             }
 
-            List<string> loneRoadMembers = new List<string>(memberIdsToRebuild);
-            loneRoadMembers.AddRange(newPointHandles);
+            List<string> rebuildMembers = new List<string>(memberIdsToRebuild);
+            rebuildMembers.AddRange(newPointHandles);
 
             // The handle registered under the extension name from an earlier run is passed in when
             // there is one. The extension polyline is then synced against it and re-registered
             // under the same name, not duplicated.
-            string prevLoneHandle = BoundaryRegistry.GetHandle(tr, db, loneRoadName) ?? "";
-            string polyHandle = SyncPolyline3dPoints(tr, db, layerName, prevLoneHandle, daylightPoints, true);
-            BoundaryRegistry.Register(tr, db, loneRoadName, polyHandle, "WORK");
+            string prevExtensionHandle = BoundaryRegistry.GetHandle(tr, db, extensionBoundaryName) ?? "";
+            string polyHandle = SyncPolyline3dPoints(tr, db, layerName, prevExtensionHandle, daylightPoints, true);
+            BoundaryRegistry.Register(tr, db, extensionBoundaryName, polyHandle, "WORK");
 
-            var appliedBoundaries = new List<string>(newAppliedBoundaries) { loneRoadName };
+            var appliedBoundaries = new List<string>(newAppliedBoundaries) { extensionBoundaryName };
 
             // Only this path passes the freshly created point handles in the tuple. Every fallback
             // passes an empty list, so a failed or skipped extension records no extension points.
-            return RebuildSurfaceGeometry(tr, db, targetName, loneRoadMembers, appliedBoundaries,
+            return RebuildSurfaceGeometry(tr, db, targetName, rebuildMembers, appliedBoundaries,
                 (otherName, ratio, autoRebuild, newPointHandles, interiorStep));
         }
     }

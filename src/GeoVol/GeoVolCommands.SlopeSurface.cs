@@ -40,15 +40,13 @@ public partial class GeoVolCommands
                 if (exists) { WriteLine($"[GEOVOL] Поверхность «{name}» уже существует. Выберите другое имя или сначала удалите существующую."); return; }
             }
 
-            var (ah, topNew) = PickLineOrPerimeterSource(ed, db, doc, name, "\nУкажите ВЕРХНЮЮ линию откоса (бровка): ", null,
+            var (topHandle, topSource) = PickLineOrPerimeterSource(ed, db, doc, name, "\nУкажите ВЕРХНЮЮ линию откоса (бровка): ", null,
                 "\nВерхняя линия откоса (бровка) - взять [Линия/Поверхность] <Линия>: ", "Контур какой поверхности - верхняя линия откоса");
-            if (ah == null) return;
-            var (bh, botNew) = PickLineOrPerimeterSource(ed, db, doc, name, "\nУкажите НИЖНЮЮ линию откоса (подошва): ", null,
+            if (topHandle == null) return;
+            var (bottomHandle, bottomSource) = PickLineOrPerimeterSource(ed, db, doc, name, "\nУкажите НИЖНЮЮ линию откоса (подошва): ", null,
                 "\nНижняя линия откоса (подошва) - взять [Линия/Поверхность] <Линия>: ", "Контур какой поверхности - нижняя линия откоса");
-            if (bh == null) return;
-            string? newTopSrc = ah;
-            string? newBottomSrc = bh;
-            if (string.Equals(newTopSrc, newBottomSrc, StringComparison.Ordinal))
+            if (bottomHandle == null) return;
+            if (string.Equals(topHandle, bottomHandle, StringComparison.Ordinal))
             {
                 WriteLine("[GEOVOL] Ошибка: указана одна и та же линия дважды — нужны две разные линии.");
                 return;
@@ -56,9 +54,9 @@ public partial class GeoVolCommands
             // Each pick of a surface creates its own polyline, so picking the same surface twice
             // yields two different handles and passes the check above. This check catches that
             // case.
-            if (topNew != null && topNew == botNew)
+            if (topSource != null && topSource == bottomSource)
             {
-                WriteLine($"[GEOVOL] Ошибка: периметр поверхности «{topNew}» указан источником для ОБЕИХ линий — нужны два разных источника.");
+                WriteLine($"[GEOVOL] Ошибка: периметр поверхности «{topSource}» указан источником для ОБЕИХ линий — нужны два разных источника.");
                 return;
             }
 
@@ -67,7 +65,7 @@ public partial class GeoVolCommands
             using (SurfaceWatcher.Suppress())
             using (Transaction tr = db.TransactionManager.StartTransaction())
             {
-                var (count, pointsUsed) = RebuildSlopeSurfaceGeometry(tr, db, name, newTopSrc, newBottomSrc, default, null, topNew, botNew);
+                var (count, pointsUsed) = RebuildSlopeSurfaceGeometry(tr, db, name, topHandle, bottomHandle, default, null, topSource, bottomSource);
 
                 tr.Commit();
 
@@ -369,10 +367,10 @@ public partial class GeoVolCommands
         if (mode is "Периметр" or "Поверхность")
         {
             List<string> picks;
-            using (Transaction pm = db.TransactionManager.StartTransaction())
+            using (Transaction tr = db.TransactionManager.StartTransaction())
             {
-                picks = SurfaceRegistry.ListTopLevelSurfaceNames(pm, db);
-                pm.Commit();
+                picks = SurfaceRegistry.ListTopLevelSurfaceNames(tr, db);
+                tr.Commit();
             }
             string? src = PickTargetSurface(ed, db, picks, exclude, "Целевая", surfaceQuestion, true);
             if (src == null) return (null, null);
@@ -392,7 +390,7 @@ public partial class GeoVolCommands
         {
             // The braces end the using, so the triangles are restored right after the pick, before
             // any later prompt.
-            using var _hh = HideTrianglesForPicking(doc);  // скрытие треугольников на время выбора, чтобы выбор попадал в линию, а не в грань поверхности
+            using var pickHider = HideTrianglesForPicking(doc);  // скрытие треугольников на время выбора, чтобы выбор попадал в линию, а не в грань поверхности
             picked = PickSingleCurve(ed, db, pickMessage);
         }
         if (!picked.HasValue) { WriteLine("[GEOVOL] Отменено."); return (null, null); }
@@ -418,15 +416,15 @@ public partial class GeoVolCommands
             // Polyline) is not erased. A new 3D polyline is created next to it.
             if (tr.GetObject(entityId, OpenMode.ForWrite) is Polyline3d oldPoly)
             {
-                var newIds = new List<ObjectId>();
-                foreach (ObjectId vid in oldPoly) { newIds.Add(vid); }
+                var vertexIds = new List<ObjectId>();
+                foreach (ObjectId vid in oldPoly) { vertexIds.Add(vid); }
                 // The vertex count and the closed flag must both match to reuse the entity. A
                 // mismatch in either one recreates it.
-                if (newIds.Count == newPoints.Count && oldPoly.Closed == closed)
+                if (vertexIds.Count == newPoints.Count && oldPoly.Closed == closed)
                 {
-                    for (int i = 0; i < newIds.Count; i++)
+                    for (int i = 0; i < vertexIds.Count; i++)
                     {
-                        if (tr.GetObject(newIds[i], OpenMode.ForWrite) is PolylineVertex3d v) { v.Position = newPoints[i]; }
+                        if (tr.GetObject(vertexIds[i], OpenMode.ForWrite) is PolylineVertex3d v) { v.Position = newPoints[i]; }
                     }
                     return lineHandle;
                 }

@@ -263,13 +263,12 @@ namespace ZenroZo.GeoVol
 
             // бровка пересекает заданную отметку: откос строится отдельно для каждого участка
             {
-                string zBorderName = borderName;
                 using (var probeZ = db.TransactionManager.StartTransaction())
                 {
-                    var pts = ReadCurveVertices(probeZ, db, zBorderName);
+                    var pts = ReadCurveVertices(probeZ, db, borderName);
                     // A border taken from a surface (non-empty handle) is always treated as a
                     // closed ring; a curve is closed only if it is closed itself.
-                    bool closed = !string.IsNullOrEmpty(borderHandle) || IsCurveClosed(probeZ, db, zBorderName);
+                    bool closed = !string.IsNullOrEmpty(borderHandle) || IsCurveClosed(probeZ, db, borderName);
                     // The target elevation is constant, so every border vertex is compared with
                     // the same level. Two or more runs mean the border crosses it. Each run is
                     // then built on its own, with the ratio and side supplied per run by
@@ -283,7 +282,7 @@ namespace ZenroZo.GeoVol
                     if (zRuns.Count > 1)
                     {
                         BuildZeroSplitSlopes(ed, db, surfName, pts, closed, zRuns, zStraight,
-                            borderHandle != null ? zBorderName : null,
+                            borderHandle != null ? borderName : null,
                             (tr, runName, runHandle, r, side) =>
                                 RebuildSlopeSurfaceGeometry(tr, db, runName, runHandle, "",
                                     (targetElevation, r, side)));
@@ -302,13 +301,12 @@ namespace ZenroZo.GeoVol
             if (sideRes.Status != PromptStatus.OK) { WriteLine("[GEOVOL] Отменено."); return; }
             Point3d sidePoint = sideRes.Value;
 
-            var borderName2 = borderName;
             // Suppress is disposed after the transaction, so the watcher stays suppressed through
             // Commit as well.
             using (SurfaceWatcher.Suppress())
             using (var tr = db.TransactionManager.StartTransaction())
             {
-                var source = ReadCurveVertices(tr, db, borderName2);
+                var source = ReadCurveVertices(tr, db, borderName);
                 // A border needs at least one segment to offset from. The transaction is still
                 // committed before returning.
                 if (source.Count < 2)
@@ -316,11 +314,11 @@ namespace ZenroZo.GeoVol
                     WriteLine("[GEOVOL] Ошибка: у указанной линии меньше 2 вершин — нечего откладывать откос.");
                     tr.Commit(); return;
                 }
-                bool closed = !string.IsNullOrEmpty(borderHandle) || IsCurveClosed(tr, db, borderName2);
+                bool closed = !string.IsNullOrEmpty(borderHandle) || IsCurveClosed(tr, db, borderName);
                 var normals = ComputeVertexNormals(source, closed);
                 double sideSign = DetermineSideSign(source, normals, sidePoint, closed);
 
-                var (triangles, count) = RebuildSlopeSurfaceGeometry(tr, db, surfName, borderName2, "",
+                var (triangles, count) = RebuildSlopeSurfaceGeometry(tr, db, surfName, borderName, "",
                     (targetElevation, rVal, sideSign), null, borderHandle);
                 tr.Commit();
                 if (triangles.HasValue)

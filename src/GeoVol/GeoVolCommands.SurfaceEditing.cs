@@ -463,13 +463,11 @@ public partial class GeoVolCommands
         if (kind == SurfaceRegistry.KindLines)
         {
             var (a, b) = SurfaceRegistry.GetSurfaceLineHandles(tr, db, name);
-            var (count, used) = RebuildSlopeSurfaceGeometry(tr, db, name, a, b);
-            return (count, used);
+            return RebuildSlopeSurfaceGeometry(tr, db, name, a, b);
         }
         if (kind == SurfaceRegistry.KindVolumeMid)
         {
-            var (t, v) = RebuildMidSurfaceGeometry(tr, db, name);
-            return (t, v);
+            return RebuildMidSurfaceGeometry(tr, db, name);
         }
         List<string> handles = SurfaceRegistry.GetSurfaceSourcePointHandles(tr, db, name);
         if (handles.Count == 0)

@@ -78,7 +78,7 @@ public partial class GeoVolCommands
 
         int? triCount = null;
         var faceHandles = new List<string>();
-        string? groupName = null;
+        string? groupHandle = null;
         var appliedBoundariesEff = new List<string>();
         var pinnedEffective = new List<(string MinHandle, string MaxHandle)>();
         // The erase, the rebuild, the record write and the visibility pass all run in one
@@ -130,31 +130,31 @@ public partial class GeoVolCommands
                     // Применение границ в порядке записи: WORK/INNER — через ApplyWorkOrInner,
                     // HOLE — через ApplyHole. Объединяющей применяется только действующая WORK.
                     string? effectiveWork = ResolveEffectiveWorkBoundary(tr, db, appliedBoundaries, true);
-                    foreach (var handle in appliedBoundaries)
+                    foreach (var boundaryName in appliedBoundaries)
                     {
                         // An unregistered boundary is left out of appliedBoundariesEff and so
                         // removed from the surface record. A registered boundary whose source is
                         // missing stays recorded and is only skipped this time.
-                        if (!BoundaryRegistry.Exists(tr, db, handle))
+                        if (!BoundaryRegistry.Exists(tr, db, boundaryName))
                         {
-                            WriteLine($"[GEOVOL] Граница «{handle}» больше не зарегистрирована — снята с поверхности «{name}».");
+                            WriteLine($"[GEOVOL] Граница «{boundaryName}» больше не зарегистрирована — снята с поверхности «{name}».");
                             continue;
                         }
-                        appliedBoundariesEff.Add(handle);
-                        var liveGeo = BoundaryRegistry.GetLiveGeometry(tr, db, handle);
+                        appliedBoundariesEff.Add(boundaryName);
+                        var liveGeo = BoundaryRegistry.GetLiveGeometry(tr, db, boundaryName);
                         if (liveGeo == null)
                         {
-                            WriteLine($"[GEOVOL] Граница «{handle}»: объект-источник сейчас не найден/стёрт — " +
+                            WriteLine($"[GEOVOL] Граница «{boundaryName}»: объект-источник сейчас не найден/стёрт — " +
                                       $"пропущена при этой перестройке (запись о применении сохранена).");
                             continue;
                         }
-                        string boundaryType = BoundaryRegistry.GetType(tr, db, handle);
+                        string boundaryType = BoundaryRegistry.GetType(tr, db, boundaryName);
                         switch (boundaryType)
                         {
                             case "WORK":
                                 // Only the effective WORK boundary gets the true/true flags. Every
                                 // other WORK boundary is applied exactly like INNER.
-                                if (handle == effectiveWork)
+                                if (boundaryName == effectiveWork)
                                     tris = BoundaryGeometry.ApplyWorkOrInner(worldPoints, tris, liveGeo.Value.Item1, true, true);
                                 else
                                     tris = BoundaryGeometry.ApplyWorkOrInner(worldPoints, tris, liveGeo.Value.Item1, false, false);
@@ -170,7 +170,7 @@ public partial class GeoVolCommands
                                     worldPoints, tris, liveGeo.Value.Item1);
                                 break;
                             default:
-                                WriteLine($"[GEOVOL] Граница «{handle}»: неизвестный тип «{boundaryType}» — пропущена.");
+                                WriteLine($"[GEOVOL] Граница «{boundaryName}»: неизвестный тип «{boundaryType}» — пропущена.");
                                 break;
                         }
 
@@ -178,7 +178,7 @@ public partial class GeoVolCommands
                         // zero triangles, so no faces, group or layer are made.
                         if (tris.Count == 0)
                         {
-                            WriteLine($"[GEOVOL] После применения границы «{handle}» не осталось ни одного " +
+                            WriteLine($"[GEOVOL] После применения границы «{boundaryName}» не осталось ни одного " +
                                       $"треугольника — проверьте, что контур действительно охватывает точки поверхности.");
                             break;
                         }
@@ -208,7 +208,7 @@ public partial class GeoVolCommands
                         var space = (BlockTableRecord)tr.GetObject(db.CurrentSpaceId, OpenMode.ForWrite);
                         faceHandles = SurfaceBuilder.MakeFaces(tr, space, worldPoints, tris, tag);
                         triCount = tris.Count;
-                        groupName = SurfaceRegistry.CreateSurfaceGroup(tr, db, name, faceHandles);
+                        groupHandle = SurfaceRegistry.CreateSurfaceGroup(tr, db, name, faceHandles);
                     }
                 }
             }
@@ -218,7 +218,7 @@ public partial class GeoVolCommands
             SurfaceRegistry.WriteSurfaceRecord(
                 tr, db, name,
                 faceHandles, livePointHandles, appliedBoundariesEff,
-                groupName, visibilityMode,
+                groupHandle, visibilityMode,
                 null, null, null,
                 memberNames, absorbedParent,
                 null, null, null, null, null, null,
@@ -383,12 +383,12 @@ public partial class GeoVolCommands
             {
                 // A set, so a face listed under more than one surface is sent back once. Erased
                 // and unresolvable handles are skipped.
-                var handles = new HashSet<ObjectId>();
+                var faceIds = new HashSet<ObjectId>();
                 foreach (string name in SurfaceRegistry.ListTopLevelSurfaceNames(tr, db))
                     foreach (string h in SurfaceRegistry.GetSurfaceHandles(tr, db, name))
-                        if (TryHandleToId(db, h, out var id) && !id.IsErased) handles.Add(id);
-                if (handles.Count > 0)
-                    SurfaceBuilder.SendFacesToBack(tr, handles);
+                        if (TryHandleToId(db, h, out var id) && !id.IsErased) faceIds.Add(id);
+                if (faceIds.Count > 0)
+                    SurfaceBuilder.SendFacesToBack(tr, faceIds);
                 tr.Commit();
             }
         }
@@ -569,20 +569,20 @@ public partial class GeoVolCommands
             using (SurfaceWatcher.Suppress())
             using (var tr = db.TransactionManager.StartTransaction())
             {
-                string? groupName = SurfaceRegistry.CreateSurfaceGroup(tr, db, surfaceName, kv.Value);
+                string? groupHandle = SurfaceRegistry.CreateSurfaceGroup(tr, db, surfaceName, kv.Value);
                 // The record gets no face or point handles. The existing faces are tied to the
                 // surface only through the group.
                 SurfaceRegistry.WriteSurfaceRecord(
                     tr, db, surfaceName,
                     new List<string>(), new List<string>(), null,
-                    groupName, null,
+                    groupHandle, null,
                     null, null, null,
                     null, null,
                     null, null, null, null, null, null,
                     null, null, null, null, 0d, 0d,
                     null, null, null, null, null);
                 tr.Commit();
-                WriteLine($"[GEOVOL] «{surfaceName}»: граней {kv.Value.Count}, группа {groupName ?? "не создана"}, " +
+                WriteLine($"[GEOVOL] «{surfaceName}»: граней {kv.Value.Count}, группа {groupHandle ?? "не создана"}, " +
                           $"отметки {zMin[kv.Key].ToString("F2", CultureInfo.InvariantCulture)}…" +
                           $"{zMax[kv.Key].ToString("F2", CultureInfo.InvariantCulture)} м.");
             }

@@ -26,8 +26,8 @@ public partial class GeoVolCommands
 		Database database = mdiActiveDocument.Database;
 		Stopwatch stopwatch = Stopwatch.StartNew();
 		// Layer names group case-insensitively, matching how the drawing treats layer names.
-		Dictionary<string, List<ContourTri>> dictionary = new Dictionary<string, List<ContourTri>>(StringComparer.OrdinalIgnoreCase);
-		HashSet<string> hashSet = new HashSet<string>(StringComparer.Ordinal);
+		Dictionary<string, List<ContourTri>> facesByLayer = new Dictionary<string, List<ContourTri>>(StringComparer.OrdinalIgnoreCase);
+		HashSet<string> seenFaceKeys = new HashSet<string>(StringComparer.Ordinal);
 		int duplicates = 0;
 		using (Transaction transaction = database.TransactionManager.StartTransaction())
 		{
@@ -57,7 +57,7 @@ public partial class GeoVolCommands
 					// Duplicates are counted only among faces that pass the area test. A repeated
 					// face would make every contour through it draw twice.
 					string key = TriKey(contourTri);
-					if (!hashSet.Add(key))
+					if (!seenFaceKeys.Add(key))
 					{
 						duplicates++;
 						continue;
@@ -74,9 +74,9 @@ public partial class GeoVolCommands
 					contourTri.Dx = (abZ * acY - acZ * abY) / area2;
 					contourTri.Dy = (abX * acZ - acX * abZ) / area2;
 					string layer = face.Layer ?? "0";
-					if (!dictionary.TryGetValue(layer, out var value))
+					if (!facesByLayer.TryGetValue(layer, out var value))
 					{
-						value = (dictionary[layer] = new List<ContourTri>());
+						value = (facesByLayer[layer] = new List<ContourTri>());
 					}
 					value.Add(contourTri);
 				}
@@ -89,12 +89,12 @@ public partial class GeoVolCommands
 		{
 			WriteLine($"[GEOVOL] Дублей граней отброшено: {duplicates} (иначе каждая горизонталь рисовалась бы дважды).");
 		}
-		if (dictionary.Count == 0)
+		if (facesByLayer.Count == 0)
 		{
 			WriteLine("[GEOVOL] В чертеже нет 3D-граней.");
 			return;
 		}
-		WriteLine($"[GEOVOL] Прочитано слоёв с гранями: {dictionary.Count} " + "(" + string.Join(", ", dictionary.OrderByDescending((KeyValuePair<string, List<ContourTri>> k) => k.Value.Count).Take(3).Select((KeyValuePair<string, List<ContourTri>> k) => k.Key + " " + k.Value.Count)) + $"), {stopwatch.Elapsed.TotalSeconds:0.0} с.");
+		WriteLine($"[GEOVOL] Прочитано слоёв с гранями: {facesByLayer.Count} " + "(" + string.Join(", ", facesByLayer.OrderByDescending((KeyValuePair<string, List<ContourTri>> k) => k.Value.Count).Take(3).Select((KeyValuePair<string, List<ContourTri>> k) => k.Key + " " + k.Value.Count)) + $"), {stopwatch.Elapsed.TotalSeconds:0.0} с.");
 		using (Transaction drawTransaction = database.TransactionManager.StartTransaction())
 		{
 			EnsureContourLayer(drawTransaction, database, "Горизонтали_рельеф", ContourColorRelief, LineWeight.LineWeight025);
@@ -110,7 +110,7 @@ public partial class GeoVolCommands
 			int layerIndex = 0;
 			// Only the two layers with the most faces are drawn. The largest is treated as relief
 			// and the second as design, and any further layers are ignored.
-			foreach (KeyValuePair<string, List<ContourTri>> layerGroup in dictionary.OrderByDescending((KeyValuePair<string, List<ContourTri>> k) => k.Value.Count).Take(2))
+			foreach (KeyValuePair<string, List<ContourTri>> layerGroup in facesByLayer.OrderByDescending((KeyValuePair<string, List<ContourTri>> k) => k.Value.Count).Take(2))
 			{
 				layerIndex++;
 				bool isDesign = layerIndex > 1;
@@ -156,29 +156,29 @@ public partial class GeoVolCommands
 		}
 		Editor editor = mdiActiveDocument.Editor;
 		Database database = mdiActiveDocument.Database;
-		PromptResult promptResult = editor.GetString(new PromptStringOptions("\nФайл точек «X Y Z» или «СЛОЙ X Y Z»: ")
+		PromptResult pathPrompt = editor.GetString(new PromptStringOptions("\nФайл точек «X Y Z» или «СЛОЙ X Y Z»: ")
 		{
 			AllowSpaces = true
 		});
-		if (promptResult.Status != PromptStatus.OK)
+		if (pathPrompt.Status != PromptStatus.OK)
 		{
 			return;
 		}
 		// This accepts a path pasted with surrounding quotes.
-		string path = promptResult.StringResult.Trim().Trim('"');
+		string path = pathPrompt.StringResult.Trim().Trim('"');
 		if (!File.Exists(path))
 		{
 			WriteLine("[GEOVOL] Файл не найден: " + path);
 			return;
 		}
 		string defaultName = Path.GetFileNameWithoutExtension(path);
-		PromptResult promptResult2 = editor.GetString(new PromptStringOptions("\nИмя поверхности (для формата X Y Z) <" + defaultName + ">: ")
+		PromptResult namePrompt = editor.GetString(new PromptStringOptions("\nИмя поверхности (для формата X Y Z) <" + defaultName + ">: ")
 		{
 			AllowSpaces = true
 		});
-		string name = ((promptResult2.Status == PromptStatus.OK && !string.IsNullOrWhiteSpace(promptResult2.StringResult)) ? promptResult2.StringResult.Trim() : defaultName);
-		Dictionary<string, List<Point3d>> dictionary = new Dictionary<string, List<Point3d>>(StringComparer.OrdinalIgnoreCase);
-		List<Point3d> list = new List<Point3d>();
+		string name = ((namePrompt.Status == PromptStatus.OK && !string.IsNullOrWhiteSpace(namePrompt.StringResult)) ? namePrompt.StringResult.Trim() : defaultName);
+		Dictionary<string, List<Point3d>> pointsByLayer = new Dictionary<string, List<Point3d>>(StringComparer.OrdinalIgnoreCase);
+		List<Point3d> plainPoints = new List<Point3d>();
 		bool hasLayers = false;
 		int skippedLines = 0;
 		foreach (string line in File.ReadLines(path))
@@ -194,18 +194,18 @@ public partial class GeoVolCommands
 			// The four-field layer form is tried first, so "1 100 200 50" makes "1" a layer name.
 			// Once any line has a layer, plain X Y Z lines are never built and are not counted as
 			// skipped.
-			if (parts.Length >= 4 && double.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out var result) && double.TryParse(parts[2], NumberStyles.Float, CultureInfo.InvariantCulture, out var result2) && double.TryParse(parts[3], NumberStyles.Float, CultureInfo.InvariantCulture, out var result3))
+			if (parts.Length >= 4 && double.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out var x) && double.TryParse(parts[2], NumberStyles.Float, CultureInfo.InvariantCulture, out var y) && double.TryParse(parts[3], NumberStyles.Float, CultureInfo.InvariantCulture, out var z))
 			{
 				hasLayers = true;
-				if (!dictionary.TryGetValue(parts[0], out var value))
+				if (!pointsByLayer.TryGetValue(parts[0], out var value))
 				{
-					dictionary[parts[0]] = value = new List<Point3d>();
+					pointsByLayer[parts[0]] = value = new List<Point3d>();
 				}
-				value.Add(new Point3d(result, result2, result3));
+				value.Add(new Point3d(x, y, z));
 			}
-			else if (parts.Length >= 3 && double.TryParse(parts[0], NumberStyles.Float, CultureInfo.InvariantCulture, out result) && double.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out result2) && double.TryParse(parts[2], NumberStyles.Float, CultureInfo.InvariantCulture, out result3))
+			else if (parts.Length >= 3 && double.TryParse(parts[0], NumberStyles.Float, CultureInfo.InvariantCulture, out x) && double.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out y) && double.TryParse(parts[2], NumberStyles.Float, CultureInfo.InvariantCulture, out z))
 			{
-				list.Add(new Point3d(result, result2, result3));
+				plainPoints.Add(new Point3d(x, y, z));
 			}
 			else
 			{
@@ -215,14 +215,14 @@ public partial class GeoVolCommands
 		List<(string, List<Point3d>)> groups = new List<(string, List<Point3d>)>();
 		if (hasLayers)
 		{
-			foreach (KeyValuePair<string, List<Point3d>> entry in dictionary.OrderByDescending((KeyValuePair<string, List<Point3d>> k) => k.Value.Count))
+			foreach (KeyValuePair<string, List<Point3d>> entry in pointsByLayer.OrderByDescending((KeyValuePair<string, List<Point3d>> k) => k.Value.Count))
 			{
 				groups.Add((entry.Key, entry.Value));
 			}
 		}
 		else
 		{
-			groups.Add((name, list));
+			groups.Add((name, plainPoints));
 		}
 		if (groups.Count == 0)
 		{
@@ -234,7 +234,7 @@ public partial class GeoVolCommands
 		foreach (var group in groups)
 		{
 			groupIndex++;
-			HashSet<string> hashSet = new HashSet<string>();
+			HashSet<string> seenXY = new HashSet<string>();
 			List<Point3d> pts = new List<Point3d>();
 			foreach (Point3d point in group.Item2)
 			{
@@ -242,7 +242,7 @@ public partial class GeoVolCommands
 				// the same plan position with different heights would otherwise reach the
 				// triangulator.
 				string key = point.X.ToString("0.0000", CultureInfo.InvariantCulture) + "|" + point.Y.ToString("0.0000", CultureInfo.InvariantCulture);
-				if (hashSet.Add(key))
+				if (seenXY.Add(key))
 				{
 					pts.Add(point);
 				}
@@ -379,8 +379,7 @@ public partial class GeoVolCommands
 			// The regen runs after the commit so the changed visibility shows on screen.
 			mdiActiveDocument.Editor.Regen();
 		}
-		string label = SurfaceRegistry.VisibilityModeLabel(newMode);
-		WriteLine($"[GEOVOL] Поверхность «{name}»: видимость — {label}.");
+		WriteLine($"[GEOVOL] Поверхность «{name}»: видимость — {SurfaceRegistry.VisibilityModeLabel(newMode)}.");
 		RefreshSurfaceList();
 	}
 

@@ -382,46 +382,46 @@ namespace ZenroZo.GeoVol
                                                  List<List<Point2d>>? domainLoopsWorld = null)
         {
             var centroid = new Point2d((a.X + b.X + c.X) / 3.0, (a.Y + b.Y + c.Y) / 3.0);
-            var mPick = new Point2d((a.X + b.X) / 2.0, (a.Y + b.Y) / 2.0);
-            var mScan = new Point2d((b.X + c.X) / 2.0, (b.Y + c.Y) / 2.0);
-            var mLine = new Point2d((c.X + a.X) / 2.0, (c.Y + a.Y) / 2.0);
-            bool iC = TryValidateNode(tr, db, facesA, facesB, domainLoopsWorld, centroid, out _, out _);
-            bool iPick = TryValidateNode(tr, db, facesA, facesB, domainLoopsWorld, mPick, out _, out _);
-            bool iScan = TryValidateNode(tr, db, facesA, facesB, domainLoopsWorld, mScan, out _, out _);
-            bool iLine = TryValidateNode(tr, db, facesA, facesB, domainLoopsWorld, mLine, out _, out _);
+            var midAB = new Point2d((a.X + b.X) / 2.0, (a.Y + b.Y) / 2.0);
+            var midBC = new Point2d((b.X + c.X) / 2.0, (b.Y + c.Y) / 2.0);
+            var midCA = new Point2d((c.X + a.X) / 2.0, (c.Y + a.Y) / 2.0);
+            bool inCentroid = TryValidateNode(tr, db, facesA, facesB, domainLoopsWorld, centroid, out _, out _);
+            bool inAB = TryValidateNode(tr, db, facesA, facesB, domainLoopsWorld, midAB, out _, out _);
+            bool inBC = TryValidateNode(tr, db, facesA, facesB, domainLoopsWorld, midBC, out _, out _);
+            bool inCA = TryValidateNode(tr, db, facesA, facesB, domainLoopsWorld, midCA, out _, out _);
             bool iA = TryValidateNode(tr, db, facesA, facesB, domainLoopsWorld, new Point2d(a.X, a.Y), out double za, out double zb);
-            bool iB = TryValidateNode(tr, db, facesA, facesB, domainLoopsWorld, new Point2d(b.X, b.Y), out double zbx, out double zby);
-            bool iCp = TryValidateNode(tr, db, facesA, facesB, domainLoopsWorld, new Point2d(c.X, c.Y), out double zcx, out double zcy);
+            bool iB = TryValidateNode(tr, db, facesA, facesB, domainLoopsWorld, new Point2d(b.X, b.Y), out double zaAtB, out double zbAtB);
+            bool inC = TryValidateNode(tr, db, facesA, facesB, domainLoopsWorld, new Point2d(c.X, c.Y), out double zaAtC, out double zbAtC);
             // When all seven samples agree, inside or outside, the triangle is taken as wholly
             // inside or wholly outside the common area.
-            bool allInShape = (iC == iPick && iPick == iScan && iScan == iLine
-                              && iLine == iA && iA == iB && iB == iCp);
+            bool allAgree = (inCentroid == inAB && inAB == inBC && inBC == inCA
+                              && inCA == iA && iA == iB && iB == inC);
 
             double maxEdge = Math.Max(a.DistanceTo(b), Math.Max(b.DistanceTo(c), c.DistanceTo(a)));
             // Recursion stops when depth is spent, when the longest edge is at or below minEdge,
             // or when all seven samples agree. A depth of 6 allows at most 4^6 = 4096 pieces per
             // base triangle.
-            if (depth <= 0 || maxEdge <= minEdge || allInShape)
+            if (depth <= 0 || maxEdge <= minEdge || allAgree)
             {
                 // Only the centroid and the corners decide whether a leaf is kept; edge midpoints
                 // only drive subdivision.
-                if (!iC) return; // центр вне общей области
-                if (!iA || !iB || !iCp) return; // вершина вне общей области
+                if (!inCentroid) return; // центр вне общей области
+                if (!iA || !iB || !inC) return; // вершина вне общей области
                 int ia = pts.Count; pts.Add(a); zA.Add(za); zB.Add(zb);
                 // Vertices are appended per triangle without sharing, so every kept triangle adds
                 // three new points. Here zA gets the first surface's elevation at b and zB the
                 // second's, keeping both lists aligned with pts by index.
-                int ib = pts.Count; pts.Add(b); zA.Add(zbx); zB.Add(zby);
-                int ic = pts.Count; pts.Add(c); zA.Add(zcx); zB.Add(zcy);
+                int ib = pts.Count; pts.Add(b); zA.Add(zaAtB); zB.Add(zbAtB);
+                int ic = pts.Count; pts.Add(c); zA.Add(zaAtC); zB.Add(zbAtC);
                 outTris.Add(new DelaunayTriangulator.Triangle(ia, ib, ic));
                 return;
             }
 
             // Midpoints get Z 0. Elevations are re-sampled from both surfaces, so a point's own Z
             // never enters the volume.
-            var mAB = new Point3d(mPick.X, mPick.Y, 0);
-            var mBC = new Point3d(mScan.X, mScan.Y, 0);
-            var mCA = new Point3d(mLine.X, mLine.Y, 0);
+            var mAB = new Point3d(midAB.X, midAB.Y, 0);
+            var mBC = new Point3d(midBC.X, midBC.Y, 0);
+            var mCA = new Point3d(midCA.X, midCA.Y, 0);
             RefineBridgeTriangle(tr, db, facesA, facesB, a, mAB, mCA, depth - 1, minEdge, pts, zA, zB, outTris, domainLoopsWorld);
             RefineBridgeTriangle(tr, db, facesA, facesB, mAB, b, mBC, depth - 1, minEdge, pts, zA, zB, outTris, domainLoopsWorld);
             RefineBridgeTriangle(tr, db, facesA, facesB, mCA, mBC, c, depth - 1, minEdge, pts, zA, zB, outTris, domainLoopsWorld);

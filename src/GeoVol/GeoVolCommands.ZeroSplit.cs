@@ -94,7 +94,7 @@ namespace ZenroZo.GeoVol
             int? tri = null;
             int verts = 0;
             List<string> createdHandles = new List<string>();
-            string? faceBlock = null;
+            string? groupHandle = null;
             if (TryBuildCompositeMesh(tr, db, handlesA, handlesB, cell, out List<Point3d> resultVertices, out List<double> resultTopZ, out List<double> resultBottomZ,
                 out List<DelaunayTriangulator.Triangle> resultTriangles, out string err, domainLoopsWorld: boundary))
             {
@@ -107,7 +107,7 @@ namespace ZenroZo.GeoVol
                 createdHandles = SurfaceBuilder.MakeFaces(tr, space, mid, resultTriangles, layer);
                 tri = resultTriangles.Count;
                 verts = mid.Count;
-                faceBlock = SurfaceRegistry.CreateSurfaceGroup(tr, db, name, createdHandles);
+                groupHandle = SurfaceRegistry.CreateSurfaceGroup(tr, db, name, createdHandles);
             }
             else
             {
@@ -115,8 +115,8 @@ namespace ZenroZo.GeoVol
             }
 
             // The record is written even when the mesh fails. It then has no face handles and a
-            // null face block, and the method returns (null, 0).
-            SurfaceRegistry.WriteSurfaceRecord(tr, db, name, createdHandles, new List<string>(), new List<string>(), faceBlock,
+            // null group handle, and the method returns (null, 0).
+            SurfaceRegistry.WriteSurfaceRecord(tr, db, name, createdHandles, new List<string>(), new List<string>(), groupHandle,
                 visibility, "VOLUMEMID", null, null, previousMembers, absorbedParent,
                 null, null, null, null, null, null, null, null, null, null, 0.0, 0.0, null, null, null, sourceA, sourceB);
             ApplyVisibilityToEntities(tr, db, visibility, createdHandles, new List<string>());
@@ -413,12 +413,12 @@ namespace ZenroZo.GeoVol
             if (cutCount > 0 && cutSlope is null) return;
 
             // One side click for all runs, so every part of the same line gets its slope on the same side.
-            PromptPointResult pndSide = ed.GetPoint(new PromptPointOptions("\nУкажите сторону, в которую строится откос (клик сбоку от линии): "));
-            if (pndSide.Status != Autodesk.AutoCAD.EditorInput.PromptStatus.OK) { WriteLine("[GEOVOL] Отменено."); return; }
+            PromptPointResult sideRes = ed.GetPoint(new PromptPointOptions("\nУкажите сторону, в которую строится откос (клик сбоку от линии): "));
+            if (sideRes.Status != Autodesk.AutoCAD.EditorInput.PromptStatus.OK) { WriteLine("[GEOVOL] Отменено."); return; }
             var sideVN = ComputeVertexNormals(source, closed);
             // The side is worked out once against the whole source line, so all parts put their
             // slope on the same side.
-            double sideSign = DetermineSideSign(source, sideVN, pndSide.Value, closed);
+            double sideSign = DetermineSideSign(source, sideVN, sideRes.Value, closed);
 
             using (SurfaceWatcher.Suppress())
             using (Transaction tr = db.TransactionManager.StartTransaction())

@@ -238,7 +238,7 @@ public partial class GeoVolCommands
                 }
             }
 
-            double toMatchZeroPolyline = 0;
+            double zeroLineLength = 0;
             int splineCount = 0;
             foreach (var run in zeroRuns)
             {
@@ -263,7 +263,7 @@ public partial class GeoVolCommands
                 // The reported length is summed in plan over the unsimplified chain points, not
                 // over the spline.
                 for (int i = 1; i < run.Pts.Count; i++)
-                    toMatchZeroPolyline += new Point2d(run.Pts[i].X, run.Pts[i].Y)
+                    zeroLineLength += new Point2d(run.Pts[i].X, run.Pts[i].Y)
                         .GetDistanceTo(new Point2d(run.Pts[i - 1].X, run.Pts[i - 1].Y));
                 splineCount++;
             }
@@ -271,7 +271,7 @@ public partial class GeoVolCommands
             tr.Commit();
 
             WriteLine($"[GEOVOL] Линия нулевых работ «{existingName}» / «{designName}»: сплайнов {splineCount} " +
-                      $"(замкнутых {zeroRuns.Count(r => r.Closed)}), длина {toMatchZeroPolyline:0.00} м, слой {zeroLayer}. " +
+                      $"(замкнутых {zeroRuns.Count(r => r.Closed)}), длина {zeroLineLength:0.00} м, слой {zeroLayer}. " +
                       $"Шаг сетки {gridStep:0.##} м.");
         }
 

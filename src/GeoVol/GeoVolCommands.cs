@@ -284,9 +284,7 @@ namespace ZenroZo.GeoVol
             var (tris, pts) = RebuildSurfaceGeometry(tr, db, surfaceName, handles, applied);
             // Reuniting must follow the rebuild and takes its counts; its result replaces them. A
             // null triangle count means no mesh was built.
-            var (tris2, pts2) = ReuniteWithMembers(tr, db, surfaceName, tris, pts);
-            tris = tris2;
-            pts = pts2;
+            (tris, pts) = ReuniteWithMembers(tr, db, surfaceName, tris, pts);
             // A null triangle count means the mesh could not be built; the reason is written by
             // the rebuild step.
             if (tris.HasValue)
@@ -363,9 +361,7 @@ namespace ZenroZo.GeoVol
 
                     var handles = SurfaceRegistry.GetSurfaceSourcePointHandles(tr, db, surfaceName);
                     var (tris, pts) = RebuildSurfaceGeometry(tr, db, surfaceName, handles, applied);
-                    var (tris2, pts2) = ReuniteWithMembers(tr, db, surfaceName, tris, pts);
-                    tris = tris2;
-                    pts = pts2;
+                    (tris, pts) = ReuniteWithMembers(tr, db, surfaceName, tris, pts);
                     // Commit happens before the messages, so the applied list and the rebuilt mesh
                     // are saved even when no mesh could be built.
                     tr.Commit();
@@ -541,7 +537,7 @@ namespace ZenroZo.GeoVol
         private static void DeleteBoundariesAndRebuild(Transaction tr, Database db, List<string> namesToDelete)
         {
             var allSurfaces = SurfaceRegistry.ListSurfaceNames(tr, db);
-            var surfacesPerBoundary = new Dictionary<string, List<string>>();
+            var remainingBoundariesBySurface = new Dictionary<string, List<string>>();
             // The keys are surface names and the values are their remaining boundary lists. Only
             // surfaces that actually lost a boundary are rebuilt.
             foreach (var s in allSurfaces)
@@ -552,7 +548,7 @@ namespace ZenroZo.GeoVol
                 {
                     if (bs.Remove(bn)) changed = true;
                 }
-                if (changed) surfacesPerBoundary[s] = bs;
+                if (changed) remainingBoundariesBySurface[s] = bs;
             }
 
             // Registry entries are removed before the rebuilds, which already use lists without
@@ -562,7 +558,7 @@ namespace ZenroZo.GeoVol
                 BoundaryRegistry.Delete(tr, db, bn);
             }
 
-            foreach (var kv in surfacesPerBoundary)
+            foreach (var kv in remainingBoundariesBySurface)
             {
                 var handles = SurfaceRegistry.GetSurfaceSourcePointHandles(tr, db, kv.Key);
                 var (trisRB, ptsRB) = RebuildSurfaceGeometry(tr, db, kv.Key, handles, kv.Value);
@@ -580,7 +576,7 @@ namespace ZenroZo.GeoVol
             }
 
             // The count includes boundaries that were registered but applied to no surface.
-            WriteLine($"[GEOVOL] Удалено границ: {namesToDelete.Count} ({string.Join(", ", namesToDelete)}). Затронуто поверхностей: {surfacesPerBoundary.Count}.");
+            WriteLine($"[GEOVOL] Удалено границ: {namesToDelete.Count} ({string.Join(", ", namesToDelete)}). Затронуто поверхностей: {remainingBoundariesBySurface.Count}.");
         }
 
         /// <summary>

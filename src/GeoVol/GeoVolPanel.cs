@@ -259,10 +259,10 @@ public class GeoVolPanel : System.Windows.Controls.UserControl
             if (_stepIndex < CurrentScenario()!.Steps.Count - 1) _stepIndex++;
             ShowStep();
         }, 70);
-        foreach (var apiB in new[] { _stepRun, _stepBack, _stepNext })
+        foreach (var btn in new[] { _stepRun, _stepBack, _stepNext })
         {
-            apiB.Margin = new System.Windows.Thickness(0, 0, 4, 4);
-            buttons.Children.Add(apiB);
+            btn.Margin = new System.Windows.Thickness(0, 0, 4, 4);
+            buttons.Children.Add(btn);
         }
         _stepRun.Style = zenroZo.Ui.GeoTheme.PrimaryButtonStyle;
         panel.Children.Add(buttons);

@@ -497,9 +497,9 @@ namespace ZenroZo.GeoVol
         {
             if (GetSurfaceKind(tr, db, name) != KindLines) return;
             var (elevation, ratio, sideSign) = GetSlopeToElevationParams(tr, db, name);
-            var (dayTarget, dayRatio, dayInterior) = GetDaylightParams(tr, db, name);
+            var (dayTarget, dayRatio, daySideSign) = GetDaylightParams(tr, db, name);
             if (!(elevation.HasValue && ratio.HasValue && sideSign.HasValue ||
-                  (!string.IsNullOrEmpty(dayTarget) && dayRatio.HasValue && dayInterior.HasValue))) return;
+                  (!string.IsNullOrEmpty(dayTarget) && dayRatio.HasValue && daySideSign.HasValue))) return;
             var (_, handleB) = GetSurfaceLineHandles(tr, db, name);
             if (string.IsNullOrEmpty(handleB)) return;
             if (!TryGetIdByHandle(db, handleB, out var objectId) || objectId.IsErased) return;

@@ -367,9 +367,9 @@ namespace ZenroZo.GeoVol
                     return true;
             }
             // Either line handle may be null; a missing line is skipped.
-            var (xStr, yStr) = SurfaceRegistry.GetSurfaceLineHandles(tr, db, name);
-            if (xStr != null && LineIntersectsDirtySet(tr, db, xStr, dirty)) return true;
-            if (yStr != null && LineIntersectsDirtySet(tr, db, yStr, dirty)) return true;
+            var (lineA, lineB) = SurfaceRegistry.GetSurfaceLineHandles(tr, db, name);
+            if (lineA != null && LineIntersectsDirtySet(tr, db, lineA, dirty)) return true;
+            if (lineB != null && LineIntersectsDirtySet(tr, db, lineB, dirty)) return true;
             return false;
         }
 

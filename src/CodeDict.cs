@@ -196,11 +196,11 @@ namespace zenroZo
                 }
                 tr.Commit();
             }
-            var merged = list.OrderBy(e => e.Code, StringComparer.OrdinalIgnoreCase).ToList();
+            var sorted = list.OrderBy(e => e.Code, StringComparer.OrdinalIgnoreCase).ToList();
             // Read always returns entries with formulas already resolved, sorted by code ignoring
             // case.
-            ResolveDesignFormulas(merged);
-            return merged;
+            ResolveDesignFormulas(sorted);
+            return sorted;
         }
 
         /// <summary>Перезаписывает словарь. Если формулы не разрешаются - исключение, ничего не пишет.</summary>

@@ -165,10 +165,10 @@ namespace zenroZo
             e.Code = code;
             e.Name = _name.Text.Trim();
             // Callers pass a fresh entry, so values set before a failed check are thrown away.
-            string e1;
-            if (!CodeDict.SetDesignText(e, _z.Text, out e1))
+            string problem;
+            if (!CodeDict.SetDesignText(e, _z.Text, out problem))
             {
-                GeoMessage.Warning(e1);
+                GeoMessage.Warning(problem);
                 return false;
             }
             e.TolMm = tol;

@@ -56,7 +56,7 @@ namespace zenroZo
             // Closing takes precedence over end, and end over arc. A code flagged both Close and
             // End gets "O".
             var end = p.Close ? "O" : (p.End ? "K" : (p.Arc ? "D" : ""));
-            var fc = new FieldCode
+            return new FieldCode
             {
                 NewStyle = true,
                 Obj = p.Element.Code,
@@ -69,7 +69,6 @@ namespace zenroZo
                 PlanOnly = p.PlanOnly,
                 Aux = p.Aux,
             };
-            return fc;
         }
 
         /// <summary>

@@ -283,9 +283,9 @@ internal static class CodeProcessor
             if (ln.Vertices.Count < 3) return;
             var first = ln.Vertices[0];
             var last = ln.Vertices[^1];
-            double dE = last.North - first.North;
-            double dX = last.East - first.East;
-            double dist = Math.Sqrt(dE * dE + dX * dX);
+            double dN = last.North - first.North;
+            double dE = last.East - first.East;
+            double dist = Math.Sqrt(dN * dN + dE * dE);
             if (dist <= closeD)
             {
                 ln.Closed = true;
@@ -599,9 +599,9 @@ internal static class CodeProcessor
                 var pa = groupA[0].Pt; var pb = groupB[0].Pt;
                 pair.A = aName + ": тчк " + pa.Num + ", Z " + pa.ZStr;
                 pair.B = bName + ": тчк " + pb.Num + ", Z " + pb.ZStr;
-                double de = pb.North - pa.North, dx = pb.East - pa.East, dz = pb.Z - pa.Z;
-                double d = Math.Sqrt(de * de + dx * dx);
-                pair.DPlan = plan ? F(d) + " (ΔX " + F(de) + ", ΔY " + F(dx) + ")" : F(d);
+                double dn = pb.North - pa.North, dx = pb.East - pa.East, dz = pb.Z - pa.Z;
+                double d = Math.Sqrt(dn * dn + dx * dx);
+                pair.DPlan = plan ? F(d) + " (ΔX " + F(dn) + ", ΔY " + F(dx) + ")" : F(d);
                 pair.DZ = F(dz);
                 pair.Note = zNote;
                 r.Pairs.Add(pair);
@@ -772,8 +772,8 @@ internal static class CodeProcessor
         sb.AppendLine();
         sb.AppendLine("Замечания");
         sb.AppendLine("Уровень;Строка файла;Точка;Код;Что не так;X (север);Y (восток);Z");
-        foreach (var is_ in r.Issues)
-            sb.AppendLine(string.Join(";", Q(is_.LevelText), is_.Line, Q(is_.Num), Q(is_.Code), Q(is_.Text), is_.X, is_.Y, Q(is_.Z)));
+        foreach (var issue in r.Issues)
+            sb.AppendLine(string.Join(";", Q(issue.LevelText), issue.Line, Q(issue.Num), Q(issue.Code), Q(issue.Text), issue.X, issue.Y, Q(issue.Z)));
         foreach (var fpLine in r.FileProblems) sb.AppendLine("Ошибка;;;;" + Q(fpLine));
         foreach (var w in lib.Warnings) sb.AppendLine("Внимание;;;;" + Q(w));
         sb.AppendLine();

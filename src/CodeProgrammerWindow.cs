@@ -258,10 +258,10 @@ namespace zenroZo
                 if (doc == null) return;
                 var req = (requestBox.Text ?? "").Trim();
                 if (req.Length == 0) { GeoMessage.Warning("Напишите, что будете снимать. Например: «сваи и плита»."); return; }
-                var by = CodeProgrammer.Recommend(req, registry);
-                if (by.Codes.Count == 0)
+                var recommended = CodeProgrammer.Recommend(req, registry);
+                if (recommended.Codes.Count == 0)
                 {
-                    GeoMessage.Warning("Не понял запрос.\n" + string.Join("\n", by.Warnings.ToArray())
+                    GeoMessage.Warning("Не понял запрос.\n" + string.Join("\n", recommended.Warnings.ToArray())
                         + "\n\nПримеры: «сваи и плита», «разбивка осей», «стены подвала», «котлован».");
                     return;
                 }
@@ -269,10 +269,10 @@ namespace zenroZo
                 // unrecognised request returns early and leaves the current ticks and volumes
                 // untouched.
                 quantities.Clear();
-                foreach (var kv in by.Quantities) quantities[kv.Key] = kv.Value;
+                foreach (var kv in recommended.Quantities) quantities[kv.Key] = kv.Value;
                 foreach (var kv in checks)
                 {
-                    var on = by.Tasks.Contains(kv.Key);
+                    var on = recommended.Tasks.Contains(kv.Key);
                     if (kv.Value.IsChecked != on) kv.Value.IsChecked = on;
                 }
                 rebuild();

@@ -73,9 +73,9 @@ namespace zenroZo
 
             // A missing threshold is shown as its default, 0.5 m or 2.0 m. If the box is left
             // untouched, saving writes that default instead of null.
-            _autoClose = GeoUi.TextBox((rules.AutoCloseDist ?? 0.5)
+            _autoClose = GeoUi.TextBox((rules.AutoCloseDist ?? CodeRules.DefaultAutoCloseDist)
                 .ToString("0.###", Inv), 90);
-            _autoCloseNear = GeoUi.TextBox((rules.AutoCloseWarnDist ?? 2.0)
+            _autoCloseNear = GeoUi.TextBox((rules.AutoCloseWarnDist ?? CodeRules.DefaultAutoCloseWarnDist)
                 .ToString("0.###", Inv), 90);
             var closeForm = new GeoForm(245);
             closeForm.Add("Замыкать линию, концы ближе, м", _autoClose);
@@ -96,8 +96,8 @@ namespace zenroZo
             DeltaMode = _delta.SelectedIndex == 1 ? "DESIGN_MINUS_FACT" : "FACT_MINUS_DESIGN",
             EarthNegative = _negative.Text.Trim(),
             EarthPositive = _positive.Text.Trim(),
-            AutoCloseDist = ParseDist(_autoClose.Text, 0.5),
-            AutoCloseWarnDist = ParseDist(_autoCloseNear.Text, 2.0)
+            AutoCloseDist = ParseDist(_autoClose.Text, CodeRules.DefaultAutoCloseDist),
+            AutoCloseWarnDist = ParseDist(_autoCloseNear.Text, CodeRules.DefaultAutoCloseWarnDist)
         };
 
         // Порог в метрах: пусто = выключено; неверное число = прежнее значение по умолчанию.

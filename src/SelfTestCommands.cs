@@ -200,7 +200,7 @@ namespace zenroZo
             unregistered = new List<string>();
             foreach (Assembly asm in ZenrozoAssemblies())
             {
-                string short0 = asm.GetName().Name ?? "";
+                string asmName = asm.GetName().Name ?? "";
                 var registered = new HashSet<Type>(asm
                     .GetCustomAttributes(typeof(CommandClassAttribute), false)
                     .Cast<CommandClassAttribute>().Select(a => a.Type));
@@ -232,7 +232,7 @@ namespace zenroZo
                             {
                                 if (!IntentionallyUnregistered.Contains(t.Name))
                                     unregistered.Add(
-                                        $"{cm.GlobalName} ({short0}:{t.Name}) - класса нет в " +
+                                        $"{cm.GlobalName} ({asmName}:{t.Name}) - класса нет в " +
                                         "[assembly: CommandClass], AutoCAD её не увидит");
                                 // Commands from unregistered classes never enter the map. They are
                                 // not counted as duplicates, and a ribbon button that points at
@@ -241,7 +241,7 @@ namespace zenroZo
                             }
                             if (!map.TryGetValue(cm.GlobalName, out var owners))
                                 map[cm.GlobalName] = owners = new List<string>();
-                            owners.Add($"{short0}:{t.Name}.{m.Name}");
+                            owners.Add($"{asmName}:{t.Name}.{m.Name}");
                         }
                     }
                 }

@@ -65,11 +65,11 @@ public static class StorageTestCommand
                 new[] { new ProgramLine { Code = "PIL", Quantity = "2", Name = "Свая" },
                         new ProgramLine { Code = "WLB", Quantity = "1", Name = "Стена подвала" } },
                 "Новый объект", "T-1", "zenroZo", DateTime.Today);
-            string program = CodeProgramStore.Save(db, prog);
+            string programKey = CodeProgramStore.Save(db, prog);
 
             ProjectCard card = ProjectCardStore.Read(db);
             var progs = CodeProgramStore.All(db);
-            ed.WriteMessage($"\nCARD_OBJ={card.Obj}; TYPE={card.Type}; PROGRAMS={progs.Count}; KEY={program}");
+            ed.WriteMessage($"\nCARD_OBJ={card.Obj}; TYPE={card.Type}; PROGRAMS={progs.Count}; KEY={programKey}");
 
             // ---- показать корень zenroZo ----
             using (Transaction tr = db.TransactionManager.StartOpenCloseTransaction())

@@ -172,7 +172,7 @@ namespace zenroZo
                 // so a code may contain spaces.
                 var mtail = Regex.Match(Sub(ln, 53), @"^\s*(\S+)\s*(.*)$");
                 string sz = mtail.Success ? mtail.Groups[1].Value : "";
-                string grp = mtail.Success ? mtail.Groups[2].Value.Trim() : "";
+                string code = mtail.Success ? mtail.Groups[2].Value.Trim() : "";
                 // If the fixed-width fields fail to parse, the record is tried again as
                 // whitespace-separated tokens. The line is reported only when both attempts fail.
                 if (id == "" || !TryNum(sx, out double north1) || !TryNum(sy, out double east1) || !TryNum(sz, out double z1))
@@ -182,12 +182,12 @@ namespace zenroZo
                     // Tokens after the four-character key are read as id, north, east and height.
                     // Any remaining code words are joined again with single spaces.
                     if (tk.Length >= 4 && TryNum(tk[1], out north1) && TryNum(tk[2], out east1) && TryNum(tk[3], out z1))
-                    { id = tk[0]; sz = tk[3]; grp = tk.Length > 4 ? string.Join(" ", tk.Skip(4)) : ""; }
+                    { id = tk[0]; sz = tk[3]; code = tk.Length > 4 ? string.Join(" ", tk.Skip(4)) : ""; }
                     else { bad.Add($"Строка {i + 1}: не распознана запись SDR - «{ln.TrimEnd()}»"); continue; }
                 }
                 // DateFromHeader marks points that took the 00NM header date because no dated 13NM
                 // note came before them.
-                pts.Add(new FieldPoint { LineNo = i + 1, Num = id, North = north1, East = east1, Z = z1, ZStr = sz, Code = grp, Date = date != "" ? date : hdrDate, DateFromHeader = date == "" && hdrDate != "" });
+                pts.Add(new FieldPoint { LineNo = i + 1, Num = id, North = north1, East = east1, Z = z1, ZStr = sz, Code = code, Date = date != "" ? date : hdrDate, DateFromHeader = date == "" && hdrDate != "" });
             }
             return pts;
         }

@@ -74,8 +74,8 @@ namespace zenroZo
             // ("SKIP", true) gives false.
             return action == "SHOW" || action == "HIDE" || (action != "SKIP" && common);
         }
-        private static CodeAutomationRule R(string code, string num, string z, string cod, string pt, string line)
-        { return new CodeAutomationRule { Code = code, Number = num, Elevation = z, CodeLabel = cod, Point = pt, Line = line }; }
+        private static CodeAutomationRule R(string code, string num, string z, string codeLabel, string pt, string line)
+        { return new CodeAutomationRule { Code = code, Number = num, Elevation = z, CodeLabel = codeLabel, Point = pt, Line = line }; }
         /// <summary>
         /// Keys are compared case-insensitively, so "rs" and "RS" find the same rule.
         /// </summary>

@@ -93,7 +93,7 @@ namespace zenroZo
                 EnsureLayer(tr, db, LayerName, LayerColorIndex);
                 // Marks go into the current space, which may be a paper layout rather than model
                 // space.
-                BlockTableRecord modelSpace = (BlockTableRecord)tr.GetObject(db.CurrentSpaceId, OpenMode.ForWrite);
+                BlockTableRecord space = (BlockTableRecord)tr.GetObject(db.CurrentSpaceId, OpenMode.ForWrite);
                 ObjectId textStyleId = GetTextStyleId(tr, db, "ГОСТ");
 
                 ProjectData.PurgeMarks(tr, db);   // предыдущие метки очищаем
@@ -120,7 +120,7 @@ namespace zenroZo
                     // along and -0.005 across, which become 12 mm and 5 mm after the ×1000 below.
                     double d1M = diff.DotProduct(axisDir);
                     double d2M = diff.DotProduct(normalDir);
-                    InsertTwoMarks(tr, modelSpace, nearest, axisDir, normalDir, d1M, d2M, _lastTolMm,
+                    InsertTwoMarks(tr, space, nearest, axisDir, normalDir, d1M, d2M, _lastTolMm,
                                    unitMult, LayerName, _lastTxtH, textStyleId, ProjectData.PointName(tr, db, surveyed));
                     processed++;
                 }
@@ -239,7 +239,7 @@ namespace zenroZo
 
         private static List<ObjectId> SelectSet(Editor ed, Database db, string promptMsg, string[] typeFilter)
         {
-            if (DeviationSettings.TryAutoSelect(ed, typeFilter, out var _auto)) return _auto;
+            if (DeviationSettings.TryAutoSelect(ed, typeFilter, out var autoIds)) return autoIds;
             PromptKeywordOptions pko = new PromptKeywordOptions($"\n{promptMsg} [поСлою/наЭкране/поШтучно] <поСлою>: ");
             pko.Keywords.Add("поСлою");
             pko.Keywords.Add("наЭкране");
@@ -315,7 +315,7 @@ namespace zenroZo
             tr.AddNewlyCreatedDBObject(markDef, true);
             return markDef;
         }
-        private static ObjectId EndMark(Transaction tr, BlockTableRecord modelSpace, BlockTableRecord markDef, string layer)
+        private static ObjectId EndMark(Transaction tr, BlockTableRecord space, BlockTableRecord markDef, string layer)
         {
             bool any = false;
             // An empty definition is erased rather than inserted, and ObjectId.Null is returned.
@@ -328,7 +328,7 @@ namespace zenroZo
             // The reference sits at the origin with no rotation because L2W already placed every
             // arrow and label in world coordinates around the element centre.
             BlockReference br = new BlockReference(Point3d.Origin, markDef.ObjectId) { Layer = layer };
-            modelSpace.AppendEntity(br);
+            space.AppendEntity(br);
             tr.AddNewlyCreatedDBObject(br, true);
             return br.ObjectId;
         }
@@ -368,8 +368,8 @@ namespace zenroZo
             }
             // Arrows pointing into (90°, 270°] get their text turned by 180° so it never reads
             // upside down. Example: ang = π gives anno = 0.
-            bool keepText = ang > Math.PI / 2 + 1e-6 && ang <= 3 * Math.PI / 2 + 1e-6;
-            double anno = keepText ? NormalizeAngle(ang + Math.PI) : ang;
+            bool flipText = ang > Math.PI / 2 + 1e-6 && ang <= 3 * Math.PI / 2 + 1e-6;
+            double anno = flipText ? NormalizeAngle(ang + Math.PI) : ang;
             double arrowLen = 2.0 * txtH;
             double textSlot = 1.5 * txtH;
             // With txtH 0.3: arrowLen 0.6, textSlot 0.45, halfSlot ≈ 0.0794, so the head is ≈
@@ -383,7 +383,7 @@ namespace zenroZo
             // With the label beside the arrow, the sideways offset flips sign together with the
             // 180° text turn.
             Point3d textPos = behind ? L2W(arrowLen + textSlot + k * txtH, 0)
-                : (keepText ? L2W(arrowLen + 0.5 * textSlot, -k * txtH) : L2W(arrowLen + 0.5 * textSlot, k * txtH));
+                : (flipText ? L2W(arrowLen + 0.5 * textSlot, -k * txtH) : L2W(arrowLen + 0.5 * textSlot, k * txtH));
             // незамкнутая полилиния: линия + наконечник через ширину сегмента
             using (Polyline pl = new Polyline())
             {
@@ -418,7 +418,7 @@ namespace zenroZo
                 // Alignment modes and AlignmentPoint are set after the text is appended. For
                 // non-left modes the text is placed by AlignmentPoint, so it gets the same point
                 // as Position.
-                txtEnt.HorizontalMode = keepText ? TextHorizontalMode.TextRight : TextHorizontalMode.TextLeft;
+                txtEnt.HorizontalMode = flipText ? TextHorizontalMode.TextRight : TextHorizontalMode.TextLeft;
                 txtEnt.VerticalMode = TextVerticalMode.TextVerticalMid;
             }
             else

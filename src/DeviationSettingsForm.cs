@@ -13,9 +13,9 @@ namespace zenroZo
         readonly ComboBox _units;
         readonly RadioButton _rbSide, _rbBehind;
         readonly TextBox _offsetK;
-        readonly ComboBox _lPts, _lCenters, _lElev, _lVd;
-        readonly TextBox _hPts, _hCenters, _hElev, _hVd;
-        readonly TextBox _tPts, _tCenters, _tElevUp, _tElevDown, _tVd, _tVdUp;
+        readonly ComboBox _lPts, _lCenters, _lVdO, _lVd;
+        readonly TextBox _hPts, _hCenters, _hVdO, _hVd;
+        readonly TextBox _tPts, _tCenters, _tVdOLow, _tVdOTilt, _tVd, _tVdUp;
         readonly RadioButton _rbTwoLines, _rbSlash;
         readonly RadioButton _rbModeAsIs, _rbModeNV, _rbModeVN;
         readonly TextBox _splitZ, _pairDist;
@@ -96,14 +96,14 @@ namespace zenroZo
             // The next five fields hold the bottom and verticality tolerances of the "top from
             // bottom" row, which saves to VdOTolLowMm and VdOTolTiltMm. The height row uses the
             // _lHe, _hHe and _tHe* fields instead.
-            _tElevUp = V(DeviationSettings.VdOTolLowMm, 52);    // Допуск внизу
-            _tElevDown = V(DeviationSettings.VdOTolTiltMm, 52); // Допуск на вертикальность
-            U("Вертикальность (верх от низа)", DeviationSettings.VdOLayer, DeviationSettings.VdOTxtH, out _lElev, out _hElev, _tElevUp, _tElevDown);
+            _tVdOLow = V(DeviationSettings.VdOTolLowMm, 52);    // Допуск внизу
+            _tVdOTilt = V(DeviationSettings.VdOTolTiltMm, 52); // Допуск на вертикальность
+            U("Вертикальность (верх от низа)", DeviationSettings.VdOLayer, DeviationSettings.VdOTxtH, out _lVdO, out _hVdO, _tVdOLow, _tVdOTilt);
             _tVd = V(DeviationSettings.VdTolMm, 52);            // Допуск внизу
             _tVdUp = V(DeviationSettings.VdUpTolMm, 52);        // Допуск вверху
             U("Вертикальность (верх/низ)", DeviationSettings.VdLayer, DeviationSettings.VdTxtH, out _lVd, out _hVd, _tVd, _tVdUp);
-            _tElevUp.ToolTip = "Допуск по отклонению внизу, мм";
-            _tElevDown.ToolTip = "Допуск на вертикальность (верх от низа), мм";
+            _tVdOLow.ToolTip = "Допуск по отклонению внизу, мм";
+            _tVdOTilt.ToolTip = "Допуск на вертикальность (верх от низа), мм";
             _tVd.ToolTip = "Допуск внизу, мм";
             _tVdUp.ToolTip = "Допуск вверху, мм";
             body.Children.Add(GeoUi.Group("Допуски", tol));
@@ -197,13 +197,13 @@ namespace zenroZo
             _lHe.IsEnabled = _hHe.IsEnabled = _tHeUp.IsEnabled = _tHeDown.IsEnabled = kind == 3;
             _lPts.IsEnabled = _hPts.IsEnabled = _tPts.IsEnabled = kind == 0;
             _lCenters.IsEnabled = _hCenters.IsEnabled = _tCenters.IsEnabled = kind == 1;
-            // "nv" is true in the top-from-bottom mode. That mode uses the VdO row, while the
+            // "vn" is true in the top-from-bottom mode. That mode uses the VdO row, while the
             // top/bottom row is used otherwise.
-            bool nv = _rbModeVN.IsChecked == true;
-            _lVd.IsEnabled = _hVd.IsEnabled = _tVd.IsEnabled = kind == 2 && !nv;
+            bool vn = _rbModeVN.IsChecked == true;
+            _lVd.IsEnabled = _hVd.IsEnabled = _tVd.IsEnabled = kind == 2 && !vn;
             // A top tolerance only applies when both the bottom and top deviations are shown.
             _tVdUp.IsEnabled = kind == 2 && _rbModeNV.IsChecked == true;
-            _lElev.IsEnabled = _hElev.IsEnabled = _tElevUp.IsEnabled = _tElevDown.IsEnabled = kind == 2 && nv;
+            _lVdO.IsEnabled = _hVdO.IsEnabled = _tVdOLow.IsEnabled = _tVdOTilt.IsEnabled = kind == 2 && vn;
             _gVdBox.IsEnabled = kind == 2;
             // The split height and pair radius only matter in the two modes that pair a bottom
             // point with a top point.
@@ -282,10 +282,10 @@ namespace zenroZo
                 || !Num(_tHeUp, "Высота: допуск вверх", out double heUp)
                 || !Num(_tHeDown, "Высота: допуск вниз", out double heDown)) return false;
 
-            if (!Layer(_lElev, "Вертикальность (верх от низа)", out string lelev)
-                || !Num(_hElev, "Вертикальность (верх от низа): высота текста", out double helev)
-                || !Num(_tElevUp, "Вертикальность (верх от низа): допуск внизу", out double televUp)
-                || !Num(_tElevDown, "Вертикальность (верх от низа): допуск на вертикальность", out double televDown)) return false;
+            if (!Layer(_lVdO, "Вертикальность (верх от низа)", out string lvdo)
+                || !Num(_hVdO, "Вертикальность (верх от низа): высота текста", out double hvdo)
+                || !Num(_tVdOLow, "Вертикальность (верх от низа): допуск внизу", out double tvdoLow)
+                || !Num(_tVdOTilt, "Вертикальность (верх от низа): допуск на вертикальность", out double tvdoTilt)) return false;
 
             if (!Layer(_lVd, "Вертикальность (верх/низ)", out string lvd)
                 || !Num(_hVd, "Вертикальность (верх/низ): высота текста", out double hvd)
@@ -312,8 +312,8 @@ namespace zenroZo
             DeviationSettings.PtsLayer = lpts; DeviationSettings.PtsTxtH = hpts; DeviationSettings.PtsTolMm = tpts;
             DeviationSettings.CentersLayer = lctr; DeviationSettings.CentersTxtH = hctr; DeviationSettings.CentersTolMm = tctr;
             DeviationSettings.ElevLayer = lhe; DeviationSettings.ElevTxtH = hhe; DeviationSettings.ElevTolUpMm = heUp; DeviationSettings.ElevTolDownMm = heDown;
-            DeviationSettings.VdOLayer = lelev; DeviationSettings.VdOTxtH = helev;
-            DeviationSettings.VdOTolLowMm = televUp; DeviationSettings.VdOTolTiltMm = televDown; // модель: низ / на вертикальность
+            DeviationSettings.VdOLayer = lvdo; DeviationSettings.VdOTxtH = hvdo;
+            DeviationSettings.VdOTolLowMm = tvdoLow; DeviationSettings.VdOTolTiltMm = tvdoTilt; // модель: низ / на вертикальность
             DeviationSettings.VdLayer = lvd; DeviationSettings.VdTxtH = hvd;
             DeviationSettings.VdTolMm = tvd; DeviationSettings.VdUpTolMm = tvdUp; // две строки: низ / верх
             DeviationSettings.VdFormat = _rbSlash.IsChecked == true ? "ЧерезСлеш" : "ДвеСтроки";

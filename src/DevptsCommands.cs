@@ -225,7 +225,7 @@ public static class DevptsCommands
             var next = new List<ObjectId>();
             foreach (ObjectId id in current)
             {
-                var br = tr.GetObject(id, OpenMode.ForRead) as Entity as BlockReference;
+                var br = tr.GetObject(id, OpenMode.ForRead) as BlockReference;
                 if (br != null)
                 {
                     again = true;

@@ -123,8 +123,8 @@ namespace zenroZo
                     // Z is dropped everywhere, so all spans are plan distances.
                     Point3d p = Flat(dbp.Position);
                     Point3d foot = FootOnAxis(axis, p);           // основание перпендикуляра на ось
-                    Point3d presA = Flat(proj.GetClosestPointTo(p, false)); // проектная линия
-                    double proj_m = presA.DistanceTo(FootOnAxis(axis, presA));
+                    Point3d projPt = Flat(proj.GetClosestPointTo(p, false)); // проектная линия
+                    double proj_m = projPt.DistanceTo(FootOnAxis(axis, projPt));
 
                     AlignedDimension d = AddDim(tr, db, space, foot, p, styleId);
                     // \X splits the text at the dimension line: the design offset goes above and

@@ -557,10 +557,10 @@ namespace zenroZo
                 // On equal Order the candidate met later wins.
                 if (cand.Order >= units[hit].Order)
                 {
-                    superseded.AddRange(units[hit].Points.Select(p => p));
+                    superseded.AddRange(units[hit].Points);
                     units[hit] = cand;
                 }
-                else superseded.AddRange(cand.Points.Select(p => p));
+                else superseded.AddRange(cand.Points);
             }
             var existing = points.Where(p => p.Group != "").ToList();
             int nextGroup = 1;
@@ -1043,8 +1043,7 @@ namespace zenroZo
         internal static void RelayoutAfterEdit(Transaction tr, Database db, ObjectId markId)
         {
             var space = (BlockTableRecord)tr.GetObject(db.CurrentSpaceId, OpenMode.ForRead);
-            int unresolved;
-            AutoPlacePlanLabels(tr, space, new List<ObjectId> { markId }, out unresolved);
+            AutoPlacePlanLabels(tr, space, new List<ObjectId> { markId }, out _);
         }
 
         private static int AutoPlacePlanLabels(Transaction tr, BlockTableRecord space,

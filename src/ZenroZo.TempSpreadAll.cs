@@ -208,7 +208,7 @@ namespace zenroZo
                 }
 
                 // 3) центр группы болтов: среднее окружностей в радиусе 1.2 м от каждого болта
-                var anchorToOut = new Dictionary<Point3d, Point3d>();
+                var groupCenterOfBolt = new Dictionary<Point3d, Point3d>();
                 foreach (Point3d ta in circles)
                 {
                     int cnt = 0;
@@ -223,7 +223,7 @@ namespace zenroZo
                     // cnt is always at least 1, because each bolt counts itself. Example: circles
                     // (0,0), (1,0), (3,0) give centers (0.5,0), (0.5,0) and (3,0). A lone bolt is
                     // its own center.
-                    anchorToOut[ta] = cnt > 0 ? new Point3d(sx / cnt, sy / cnt, 0) : ta;
+                    groupCenterOfBolt[ta] = cnt > 0 ? new Point3d(sx / cnt, sy / cnt, 0) : ta;
                 }
 
                 // 4) блоки-метки: стрелки, сдвиг по правилу (0.4 × длина стрелки)
@@ -235,7 +235,7 @@ namespace zenroZo
                     var bdef = (BlockTableRecord)tr.GetObject(blk.BlockTableRecord, OpenMode.ForRead);
                     Point3d p = blk.Position;
                     Extents3d ext = new Extents3d();
-                    bool first = false;
+                    bool hasExtents = false;
                     Point3d anchor = Point3d.Origin;
                     bool gotAnchor = false;
                     var polys = new List<(double nx, double ny, double len)>();
@@ -274,7 +274,7 @@ namespace zenroZo
                         try
                         {
                             Extents3d ex = ent.GeometricExtents;
-                            if (!first) { ext = ex; first = true; }
+                            if (!hasExtents) { ext = ex; hasExtents = true; }
                             else ext.AddExtents(ex);
                         }
                         catch { }
@@ -282,13 +282,12 @@ namespace zenroZo
 
                     // A mark needs visible extents, an arrow start and at least one arrow of
                     // non-zero length. Otherwise it is neither moved nor counted.
-                    if (!first || !gotAnchor || polys.Count == 0) { Log("блок без стрелок пропущен"); continue; }
+                    if (!hasExtents || !gotAnchor || polys.Count == 0) { Log("блок без стрелок пропущен"); continue; }
 
                     // расчётный болт: ближайшая окружность к началу стрелки,
                     // либо сохранённый в XDATA при предыдущей раскладке
-                    Point3d blockAnchor = anchor;
-                    Point3d blockBolt = Nearest(circles, blockAnchor);
-                    ResultBuffer prev = ((DBObject)blk).GetXDataForApplication(BoltXApp);
+                    Point3d blockBolt = Nearest(circles, anchor);
+                    ResultBuffer prev = blk.GetXDataForApplication(BoltXApp);
                     if (prev != null)
                     {
                         string s = prev.AsArray().Where(v => v.TypeCode == 1000)
@@ -307,14 +306,14 @@ namespace zenroZo
                     // Nearest always returns an element of circles, so the bolt is always a key
                     // here. A stored bolt is snapped to the nearest current circle for the same
                     // reason.
-                    Point3d outp = anchorToOut[bolt];
+                    Point3d groupCenter = groupCenterOfBolt[bolt];
 
                     // Сторона болта относительно центра группы - по ней блок
                     // отводится от центра по X и по Y.
-                    int dirX = bolt.X >= outp.X ? 1 : -1;
+                    int dirX = bolt.X >= groupCenter.X ? 1 : -1;
                     // A bolt exactly at its group center, such as a lone bolt, gets +1 on both
                     // axes, so its mark is kept to the right of and above it.
-                    int dirY = bolt.Y >= outp.Y ? 1 : -1;
+                    int dirY = bolt.Y >= groupCenter.Y ? 1 : -1;
 
                     // Сдвиг по каждой стрелке: 0.4 × длина (+ отступ подписи) наружу;
                     // стрелка, смотрящая к оси, - в обратную сторону ещё на свою длину.
@@ -329,8 +328,8 @@ namespace zenroZo
                     {
                         // ось сравнения - преобладающая составляющая стрелки
                         bool horiz = Math.Abs(nx) > Math.Abs(ny)
-                            ? nx * (bolt.X - outp.X) < 0.0
-                            : ny * (bolt.Y - outp.Y) < 0;
+                            ? nx * (bolt.X - groupCenter.X) < 0.0
+                            : ny * (bolt.Y - groupCenter.Y) < 0;
                         double outside = gapF * len + optDist;
                         if (horiz) outside = -(len + gapF * len + optDist);       // к оси -- обратно
                         shx += nx * outside;
@@ -341,38 +340,38 @@ namespace zenroZo
                     // The offset is applied to the insertion point so that the arrow start lands
                     // on bolt + shift. It is measured from the bolt, not from the mark's current
                     // position, so running the command again on a mark gives the same placement.
-                    Point3d boltNew = new Point3d(anchorNew.X - anchor.X, anchorNew.Y - anchor.Y, 0);
+                    Point3d offset = new Point3d(anchorNew.X - anchor.X, anchorNew.Y - anchor.Y, 0);
 
                     // не ближе 5 см к центру группы болтов по каждой оси (с запасом 2 см)
-                    Extents3d box = Shift(ext, new Point3d(p.X + boltNew.X, p.Y + boltNew.Y, 0));
+                    Extents3d box = Shift(ext, new Point3d(p.X + offset.X, p.Y + offset.Y, 0));
                     // Example: dirX > 0, center X = 10, box min X = 10.01. Then fixX = 0.04, and
                     // with the 0.02 margin the mark moves 0.06, leaving its left edge at 10.07.
                     double fixX = 0, fixY = 0;
                     if (dirX > 0)
                     {
-                        if (box.MinPoint.X < outp.X + 0.05) fixX = outp.X + 0.05 - box.MinPoint.X;
+                        if (box.MinPoint.X < groupCenter.X + 0.05) fixX = groupCenter.X + 0.05 - box.MinPoint.X;
                     }
                     else
                     {
-                        if (box.MaxPoint.X > outp.X - 0.05) fixX = outp.X - 0.05 - box.MaxPoint.X;
+                        if (box.MaxPoint.X > groupCenter.X - 0.05) fixX = groupCenter.X - 0.05 - box.MaxPoint.X;
                     }
                     if (dirY > 0)
                     {
-                        if (box.MinPoint.Y < outp.Y + 0.05) fixY = outp.Y + 0.05 - box.MinPoint.Y;
+                        if (box.MinPoint.Y < groupCenter.Y + 0.05) fixY = groupCenter.Y + 0.05 - box.MinPoint.Y;
                     }
                     else
                     {
-                        if (box.MaxPoint.Y > outp.Y - 0.05) fixY = outp.Y - 0.05 - box.MaxPoint.Y;
+                        if (box.MaxPoint.Y > groupCenter.Y - 0.05) fixY = groupCenter.Y - 0.05 - box.MaxPoint.Y;
                     }
                     // The 2 cm margin is added only on an axis that needed a correction.
                     if (Math.Abs(fixX) > 1e-9)
-                        boltNew = new Point3d(boltNew.X + fixX + (fixX > 0 ? 0.02 : -0.02), boltNew.Y, 0);
+                        offset = new Point3d(offset.X + fixX + (fixX > 0 ? 0.02 : -0.02), offset.Y, 0);
                     if (Math.Abs(fixY) > 1e-9)
-                        boltNew = new Point3d(boltNew.X, boltNew.Y + fixY + (fixY > 0 ? 0.02 : -0.02), 0);
+                        offset = new Point3d(offset.X, offset.Y + fixY + (fixY > 0 ? 0.02 : -0.02), 0);
 
                     var blkW = (BlockReference)tr.GetObject(id, OpenMode.ForWrite);
                     {
-                        blkW.Position = new Point3d(p.X + boltNew.X, p.Y + boltNew.Y, 0);
+                        blkW.Position = new Point3d(p.X + offset.X, p.Y + offset.Y, 0);
                         // The original bolt is stored, not the moved anchor. After the move the
                         // arrow start may be nearer another circle, so a rerun reads this value
                         // instead of searching again. It is written as "x|y" with four decimals in
@@ -387,10 +386,10 @@ namespace zenroZo
                     items[bolt] = new Item
                     {
                         Id = id, Pos = p, Ext = ext, Anchor = anchor, Bolt = blockBolt, Tips = tipsAll,
-                        Shift = boltNew,
-                        Box = Shift(ext, new Point3d(p.X + boltNew.X, p.Y + boltNew.Y, 0))
+                        Shift = offset,
+                        Box = Shift(ext, new Point3d(p.X + offset.X, p.Y + offset.Y, 0))
                     };
-                    Log("болт (" + bolt.X.ToString("0.###") + "," + bolt.Y.ToString("0.###") + "): сдвиг (" + boltNew.X.ToString("0.###") + "," + boltNew.Y.ToString("0.###") + ")");
+                    Log("болт (" + bolt.X.ToString("0.###") + "," + bolt.Y.ToString("0.###") + "): сдвиг (" + offset.X.ToString("0.###") + "," + offset.Y.ToString("0.###") + ")");
                 }
 
                 // 5) надписи высот - к своему блоку; высотные тексты переносятся вместе с блоком
@@ -408,21 +407,21 @@ namespace zenroZo
                     // this run. Labels of unselected or skipped marks stay where they are.
                     if (items.TryGetValue(anchor, out Item it))
                     {
-                        Point3d lineStart;
+                        Point3d target;
                         // The target is the midpoint of the first two arrow tips, taken before the
                         // shift, or the arrow start when there is only one arrow. The mark's shift
                         // is added next, so the label lands between the moved arrows.
                         if (it.Tips != null && it.Tips.Count >= 2)
                         {
-                            lineStart = new Point3d((it.Tips[0].X + it.Tips[1].X) / 2,
+                            target = new Point3d((it.Tips[0].X + it.Tips[1].X) / 2,
                                                      (it.Tips[0].Y + it.Tips[1].Y) / 2, 0);
                         }
                         else
                         {
-                            lineStart = new Point3d(it.Anchor.X, it.Anchor.Y, 0);
+                            target = new Point3d(it.Anchor.X, it.Anchor.Y, 0);
                         }
                         // перенос вместе со своим блоком: та же сдвижка, что и у блока
-                        lineStart = new Point3d(lineStart.X + it.Shift.X, lineStart.Y + it.Shift.Y, 0);
+                        target = new Point3d(target.X + it.Shift.X, target.Y + it.Shift.Y, 0);
                         double tx = (labelExt.MinPoint.X + labelExt.MaxPoint.X) / 2,
                                ty = (labelExt.MinPoint.Y + labelExt.MaxPoint.Y) / 2;
                         Point3d tc = new Point3d(tx, ty, 0);
@@ -430,8 +429,8 @@ namespace zenroZo
                         DBText dbt = (DBText)tr.GetObject(id, OpenMode.ForWrite);
                         // The label's extents center, not its insertion point, is moved onto the
                         // target, so its justification does not change where it ends up.
-                        double shift_x = lineStart.X - tc.X;
-                        double shift_y = lineStart.Y - tc.Y;
+                        double shift_x = target.X - tc.X;
+                        double shift_y = target.Y - tc.Y;
                         Point3d alignPt = Point3d.Origin;
                         // For any justification other than BaseLeft, AutoCAD places the text by
                         // AlignmentPoint, so both points get the same delta.

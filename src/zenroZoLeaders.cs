@@ -35,8 +35,7 @@ namespace zenroZo
                 {
                     // If the style cannot be ensured, the leader keeps the database's default
                     // multileader style.
-                    var styleId = zenroZoStyles.EnsureMLeaderStyle(tr, ms.Database, "zenroZo_Выноски", txtH, "ГОСТ");
-                    ml.MLeaderStyle = styleId;
+                    ml.MLeaderStyle = zenroZoStyles.EnsureMLeaderStyle(tr, ms.Database, "zenroZo_Выноски", txtH, "ГОСТ");
                 }
                 catch { }
 
@@ -47,7 +46,7 @@ namespace zenroZo
 
                 // Unit vector 90° counter-clockwise from the text baseline. At rotation 0 it is
                 // (0, 1), so with txtH 2.5 the text sits 0.875 above its base point.
-                var dogDir = new Point3d(
+                var textUp = new Point3d(
                     -System.Math.Sin(textRotation),
                     System.Math.Cos(textRotation),
                     0);
@@ -62,8 +61,8 @@ namespace zenroZo
                     mt.TextHeight = txtH;
                     mt.Rotation = textRotation;
                     mt.Location = new Point3d(
-                        textBasePt.X + dogDir.X * txtH * 0.35,
-                        textBasePt.Y + dogDir.Y * txtH * 0.35,
+                        textBasePt.X + textUp.X * txtH * 0.35,
+                        textBasePt.Y + textUp.Y * txtH * 0.35,
                         0);
                     mt.Attachment = AttachmentPoint.TopLeft;
                     ml.MText = mt;
@@ -192,8 +191,7 @@ namespace zenroZo
                             btr.AppendEntity(hatch);
                             tr.AddNewlyCreatedDBObject(hatch, true);
                             hatch.SetHatchPattern(HatchPatternType.PreDefined, "SOLID");
-                            var ids = new ObjectIdCollection { circle.ObjectId };
-                            hatch.AppendLoop(HatchLoopTypes.Default, ids);
+                            hatch.AppendLoop(HatchLoopTypes.Default, new ObjectIdCollection { circle.ObjectId });
                             hatch.EvaluateHatch(true);
                         }
                     }

@@ -107,8 +107,7 @@ internal static class GeometryTransformer
         try
         {
             var ext = ent.GeometricExtents;
-            Point3d center = ext.MinPoint;
-            return center.Z;
+            return ext.MinPoint.Z;
         }
         catch { return 0; }
     }

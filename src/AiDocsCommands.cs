@@ -161,11 +161,11 @@ namespace zenroZo
                 SaveData(d);
                 if (res != DialogResult.Retry) break;
                 // A null or empty result keeps the previous mark table untouched.
-                var blockMarks = PickMarks(ed, db, d["zakrep"]);
-                if (blockMarks != null && blockMarks.Count > 0)
+                var pickedMarks = PickMarks(ed, db, d["zakrep"]);
+                if (pickedMarks != null && pickedMarks.Count > 0)
                 {
-                    d.Marks = blockMarks;
-                    ed.WriteMessage("\nЗнаков взято из чертежа: " + blockMarks.Count + ".");
+                    d.Marks = pickedMarks;
+                    ed.WriteMessage("\nЗнаков взято из чертежа: " + pickedMarks.Count + ".");
                 }
                 d.Tab = 1;
             }
@@ -220,10 +220,10 @@ namespace zenroZo
             try
             {
                 var equip = EquipStore.Read(db);
-                string asBuilt = EquipStore.DocsText(equip);
+                string equipText = EquipStore.DocsText(equip);
                 // A non-empty instrument list from the drawing always overrides the stored
                 // "pribory" value.
-                if (asBuilt != "") d["pribory"] = asBuilt;
+                if (equipText != "") d["pribory"] = equipText;
                 var ed0 = Application.DocumentManager.MdiActiveDocument?.Editor;
                 // Instruments with expired verification are only warned about. They still go into
                 // the documents.
@@ -774,11 +774,11 @@ namespace zenroZo
             w.Paragraph("рассмотрели представленную документацию на геодезическую разбивочную основу для строительства и произвели осмотр закреплённых на местности знаков этой основы.",
                 false, DocxWriter.Align.Both, 0, 6, first: 10);
             w.Paragraph(new[] { new DocxWriter.Run("1. К освидетельствованию предъявлена геодезическая разбивочная основа: ", true), new DocxWriter.Run(T("t_predyavleno")) }, DocxWriter.Align.Both, 4);
-            string sign = $"Система координат: {Blank(d["sk"])}; система высот: {Blank(d["sv"])}.";
+            string systemsText = $"Система координат: {Blank(d["sk"])}; система высот: {Blank(d["sv"])}.";
             // The instruments sentence is added only when the field is filled. Coordinate and
             // height systems always print, with a blank line for empty values.
-            if (d["pribory"] != "") sign += " Измерения выполнены: " + d["pribory"] + ".";
-            w.Paragraph(new[] { new DocxWriter.Run("2. Геодезическая разбивочная основа выполнена по: ", true), new DocxWriter.Run(Blank(d["osnovanie"]) + ". " + sign) }, DocxWriter.Align.Both, 4);
+            if (d["pribory"] != "") systemsText += " Измерения выполнены: " + d["pribory"] + ".";
+            w.Paragraph(new[] { new DocxWriter.Run("2. Геодезическая разбивочная основа выполнена по: ", true), new DocxWriter.Run(Blank(d["osnovanie"]) + ". " + systemsText) }, DocxWriter.Align.Both, 4);
             w.Paragraph(new[] { new DocxWriter.Run("3. При освидетельствовании установлено: ", true), new DocxWriter.Run(T("t_ustanovleno")) }, DocxWriter.Align.Both, 4);
             w.Paragraph(new[] { new DocxWriter.Run("4. Даты: ", true), new DocxWriter.Run($"начала работ - {Blank(d["date_start"])}, окончания работ - {Blank(d["date_end"])}.") }, DocxWriter.Align.Both, 6);
             w.Paragraph("Приложения:", true, DocxWriter.Align.Left, 0, 2);
@@ -825,8 +825,8 @@ namespace zenroZo
         {
             w.Paragraph("Приложение 1", false, DocxWriter.Align.Right, 0, 0, italic: true);
             // The caption includes the act number and date only when they are filled.
-            string num = "к акту" + (d["num"] != "" ? " № " + d["num"] : "") + (d["date"] != "" ? " от " + d["date"] : "");
-            w.Paragraph(num, false, DocxWriter.Align.Right, 0, 8, italic: true);
+            string caption = "к акту" + (d["num"] != "" ? " № " + d["num"] : "") + (d["date"] != "" ? " от " + d["date"] : "");
+            w.Paragraph(caption, false, DocxWriter.Align.Right, 0, 8, italic: true);
             w.Paragraph("ВЕДОМОСТЬ", true, DocxWriter.Align.Center, 14, 0);
             w.Paragraph("координат и высот знаков геодезической разбивочной основы", true, DocxWriter.Align.Center, 0, 8);
             Line(w, "Объект:", d["obj"], 3);

@@ -31,8 +31,8 @@ namespace zenroZo
 		}
 
 		private readonly AiDocsCommands.Data _data;
-		private readonly Dictionary<string, TextBox> _f = new Dictionary<string, TextBox>();
-		private readonly Dictionary<string, TextBox> _t = new Dictionary<string, TextBox>();
+		private readonly Dictionary<string, TextBox> _fieldBoxes = new Dictionary<string, TextBox>();
+		private readonly Dictionary<string, TextBox> _textBoxes = new Dictionary<string, TextBox>();
 		private readonly System.Collections.ObjectModel.ObservableCollection<MarkRow> _marks =
 			new System.Collections.ObjectModel.ObservableCollection<MarkRow>();
 		/// <summary>
@@ -204,7 +204,7 @@ namespace zenroZo
 			foreach (var fd in AiDocsCommands.Fields.Where(x => x.Tab == tab))
 			{
 				TextBox box = GeoUi.TextBox(_data[fd.Key]);
-				_f[fd.Key] = box;
+				_fieldBoxes[fd.Key] = box;
 				form.Add(fd.Label, box);
 			}
 
@@ -249,7 +249,7 @@ namespace zenroZo
 				Collect(d);
 				foreach (var tx in AiDocsCommands.Texts)
 				{
-					_t[tx.Key].Text = AiDocsCommands.TemplateText(d, tx.Key);
+					_textBoxes[tx.Key].Text = AiDocsCommands.TemplateText(d, tx.Key);
 				}
 			}, 96);
 			tmpl.Margin = new Thickness(8, 0, 0, 0);
@@ -262,7 +262,7 @@ namespace zenroZo
 				lbl.Margin = new Thickness(0, 6, 0, 0);
 				panel.Children.Add(lbl);
 				TextBox box = GeoUi.MultilineTextBox(_data[tx.Key], 52);
-				_t[tx.Key] = box;
+				_textBoxes[tx.Key] = box;
 				panel.Children.Add(box);
 			}
 			return new TabItem
@@ -288,11 +288,11 @@ namespace zenroZo
 			// Commits a row still being edited in the grid; otherwise its pending cell values
 			// would be missed.
 			_grid.CommitEdit(DataGridEditingUnit.Row, true);
-			foreach (var kv in _f)
+			foreach (var kv in _fieldBoxes)
 			{
 				d[kv.Key] = kv.Value.Text.Trim();
 			}
-			foreach (var kv in _t)
+			foreach (var kv in _textBoxes)
 			{
 				d[kv.Key] = kv.Value.Text.Trim();
 			}
@@ -363,7 +363,7 @@ namespace zenroZo
 					// Emptiness is checked when the answer arrives, not when it was requested.
 					// Fields the user filled while waiting are kept, and keys without a field box
 					// are ignored.
-					if (_f.TryGetValue(kv.Key, out box) && box.Text.Trim() == "")
+					if (_fieldBoxes.TryGetValue(kv.Key, out box) && box.Text.Trim() == "")
 					{
 						box.Text = kv.Value;
 						added++;
@@ -391,7 +391,7 @@ namespace zenroZo
 					TextBox box;
 					// Every text the model returned replaces the box content, including hand
 					// edits.
-					if (_t.TryGetValue(kv.Key, out box))
+					if (_textBoxes.TryGetValue(kv.Key, out box))
 					{
 						box.Text = kv.Value;
 					}

@@ -347,10 +347,10 @@ namespace zenroZo
                 .OrderBy(r => r.Code, StringComparer.OrdinalIgnoreCase).ToList();
 
             // 4) импорт точек на свои слои с подписями
-            double devFactOrNo = scaleDen / 1000.0;
+            double unitsPerSheetMm = scaleDen / 1000.0;
             // With decoration on, the labels are 2.5 sheet units at 1:scaleDen, for example 2.5 *
             // 500 / 1000 = 1.25 drawing units. Otherwise the fixed TxtHt of 0.25 is used.
-            double txt = decorate ? 2.5 * devFactOrNo : TxtHt;   // 2.5 мм на листе
+            double txt = decorate ? 2.5 * unitsPerSheetMm : TxtHt;   // 2.5 мм на листе
             Dictionary<string, List<ObjectId>> ptsByCode;
             using (doc.LockDocument())
                 ptsByCode = DrawPoints(db, pts, txt);
@@ -478,7 +478,7 @@ namespace zenroZo
         /// </summary>
         private static void DecorateSheet(Document doc, Database db, Editor ed, List<SurveyPoint> pts, double scaleDen)
         {
-            double devFact = scaleDen / 1000.0;
+            double unitsPerSheetMm = scaleDen / 1000.0;
             // 8 drawing units of margin are added on every side of the points.
             double minX = pts.Min(p => p.East) - 8;
             double maxX = pts.Max(p => p.East) + 8;
@@ -492,8 +492,8 @@ namespace zenroZo
             {
                 // The usable plan is the format size less 25 by 70, times scaleDen / 1000. For
                 // example, 420 x 297 at 1:500 gives 197.5 x 113.5 drawing units.
-                double planW = (f.Value.Item1 - 25) * devFact;
-                double planH = (f.Value.Item2 - 70) * devFact;
+                double planW = (f.Value.Item1 - 25) * unitsPerSheetMm;
+                double planH = (f.Value.Item2 - 70) * unitsPerSheetMm;
                 if (planW >= (maxX - minX) && planH >= (maxY - minY))
                 {
                     StampFormat = f.Key;

@@ -454,8 +454,8 @@ namespace zenroZo
             {
                 // The share within tolerance is rounded to whole percent: 7 of 9 prints "78%". An
                 // empty group gives 0 instead of dividing by zero.
-                double pt = st.Count == 0 ? 0 : 100.0 * (st.Count - st.ExceedCount) / st.Count;
-                sb.Append($"{KindTitle(st.Kind)}: меток {st.Count}, в допуске {st.Count - st.ExceedCount} ({pt:0}%), " +
+                double pct = st.Count == 0 ? 0 : 100.0 * (st.Count - st.ExceedCount) / st.Count;
+                sb.Append($"{KindTitle(st.Kind)}: меток {st.Count}, в допуске {st.Count - st.ExceedCount} ({pct:0}%), " +
                           $"превышений {st.ExceedCount}, допуск {st.TolText} мм");
                 var w = st.MaxMark;
                 if (w != null)
@@ -544,12 +544,12 @@ namespace zenroZo
                 w.Table(rows, new double[] { 15, 30, 40, 40, 40 }, true, true,
                     new[] { DocxWriter.Align.Center, DocxWriter.Align.Center, DocxWriter.Align.Center,
                             DocxWriter.Align.Center, DocxWriter.Align.Center });
-                double pt = st.Count == 0 ? 0 : 100.0 * (st.Count - st.ExceedCount) / st.Count;
-                string itog = $"Итого: {st.Count}, в допуске {st.Count - st.ExceedCount} ({pt:0}%), " +
+                double pct = st.Count == 0 ? 0 : 100.0 * (st.Count - st.ExceedCount) / st.Count;
+                string itog = $"Итого: {st.Count}, в допуске {st.Count - st.ExceedCount} ({pct:0}%), " +
                               $"превышений {st.ExceedCount}.";
-                var w2 = st.MaxMark;
-                if (w2 != null) itog += " Наибольшее отклонение " + Mm(w2.ValuesMm.Max(v => Math.Abs(v))) + " мм" +
-                                        (w2.Point != "" ? " (точка " + w2.Point + ")." : ".");
+                var maxMark = st.MaxMark;
+                if (maxMark != null) itog += " Наибольшее отклонение " + Mm(maxMark.ValuesMm.Max(v => Math.Abs(v))) + " мм" +
+                                        (maxMark.Point != "" ? " (точка " + maxMark.Point + ")." : ".");
                 w.Paragraph(itog, false, DocxWriter.Align.Left, 0, 8);
             }
             w.Paragraph("Вывод", true, DocxWriter.Align.Left, 0, 3);

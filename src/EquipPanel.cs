@@ -132,9 +132,9 @@ namespace zenroZo
                         r.ValidTo, r.Owner, r.Note }.Any(v => !string.IsNullOrWhiteSpace(v)))
                     .Select(r => new EquipItem
                     {
-                        InDocs = r.InDocs, Type = uv(r.Type), Model = uv(r.Model), Serial = uv(r.Serial),
-                        Accuracy = uv(r.Accuracy), CertNo = uv(r.CertNo), CheckDate = uv(r.CheckDate),
-                        ValidTo = uv(r.ValidTo), Owner = uv(r.Owner), Note = uv(r.Note)
+                        InDocs = r.InDocs, Type = TrimOrEmpty(r.Type), Model = TrimOrEmpty(r.Model), Serial = TrimOrEmpty(r.Serial),
+                        Accuracy = TrimOrEmpty(r.Accuracy), CertNo = TrimOrEmpty(r.CertNo), CheckDate = TrimOrEmpty(r.CheckDate),
+                        ValidTo = TrimOrEmpty(r.ValidTo), Owner = TrimOrEmpty(r.Owner), Note = TrimOrEmpty(r.Note)
                     }).ToList();
             }
             set
@@ -152,6 +152,6 @@ namespace zenroZo
         /// <summary>
         /// Turns null into an empty string and trims.
         /// </summary>
-        internal static string uv(string v) => (v ?? "").Trim();
+        internal static string TrimOrEmpty(string v) => (v ?? "").Trim();
     }
 }

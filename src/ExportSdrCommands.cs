@@ -46,7 +46,7 @@ namespace zenroZo
 
         // Номер точки - счётчик на сессию: продолжается со следующего номера
         // после каждого успешного экспорта, чтобы номера не повторялись.
-        private static int _lastStartNum = 1;
+        private static int _nextStartNum = 1;
 
         // Транслитерация для имён слоёв/заданий (ГОСТ 7.79-2000, система Б).
         private static readonly Dictionary<char, string> TranslitMap = BuildTranslit();
@@ -85,8 +85,8 @@ namespace zenroZo
             }
 
             // 2. Начальный номер точек - запоминается на всю сессию.
-            _lastStartNum = GetIntDefault(ed, $"\nНачальный номер точек <{_lastStartNum}>: ",
-                _lastStartNum);
+            _nextStartNum = GetIntDefault(ed, $"\nНачальный номер точек <{_nextStartNum}>: ",
+                _nextStartNum);
 
             // 3. Имя задания - транслитерация имени чертежа, можно поправить.
             string jobDefault = Translit(SafeDrawingName(doc));
@@ -173,7 +173,7 @@ namespace zenroZo
 
             // 7. Запись файла: заголовок + [номер, северо-южная, восточно-западная, высота, код].
             //    Отметки берутся без пересчёта.
-            int nextNum = _lastStartNum;
+            int nextNum = _nextStartNum;
             int tooWide = 0;
             var sb = new StringBuilder();
             WriteHeader(sb, job);
@@ -204,10 +204,10 @@ namespace zenroZo
 
             // The counter moves on only after the file is written. If the save dialog is cancelled
             // or the write fails, the same numbers are offered again next time.
-            _lastStartNum = nextNum;
+            _nextStartNum = nextNum;
 
             ed.WriteMessage(
-                $"\n[EXPSDR] Записано точек: {allVerts.Count} (номера {_lastStartNum - allVerts.Count}..{nextNum - 1}) " +
+                $"\n[EXPSDR] Записано точек: {allVerts.Count} (номера {_nextStartNum - allVerts.Count}..{nextNum - 1}) " +
                 $"из полилиний: {polyCount}.");
             if (skipped > 0)
                 ed.WriteMessage($"\n[EXPSDR] Пропущено объектов без вершин: {skipped}.");

@@ -126,18 +126,18 @@ namespace zenroZo
             double minX = double.MaxValue, minY = double.MaxValue;
             // Collects the smallest east and north over everything drawn, so that the plan's
             // lower-left corner lands on the picked point.
-            Action<CodeLineItem> mm = l =>
+            Action<CodeLineItem> extendMin = l =>
             {
                 if (l == null) return;
                 foreach (FieldPoint v in l.Vertices) { minX = Math.Min(minX, v.East); minY = Math.Min(minY, v.North); }
             };
-            mm(model.Axis);
-            foreach (CodeLineItem l in model.Edges) mm(l);
-            foreach (CodeLineItem l in model.Brows) mm(l);
-            foreach (CodeLineItem l in model.Sidewalks) mm(l);
-            foreach (CodeLineItem l in model.Lots) mm(l);
-            foreach (CodeLineItem l in model.Markings) mm(l);
-            foreach (CodeLineItem l in model.Coverage) mm(l);
+            extendMin(model.Axis);
+            foreach (CodeLineItem l in model.Edges) extendMin(l);
+            foreach (CodeLineItem l in model.Brows) extendMin(l);
+            foreach (CodeLineItem l in model.Sidewalks) extendMin(l);
+            foreach (CodeLineItem l in model.Lots) extendMin(l);
+            foreach (CodeLineItem l in model.Markings) extendMin(l);
+            foreach (CodeLineItem l in model.Coverage) extendMin(l);
             foreach (CodePointItem p in model.Inlets) { minX = Math.Min(minX, p.Pt.East); minY = Math.Min(minY, p.Pt.North); }
             // Only an empty model leaves the sentinel. A zero origin keeps X and Y finite.
             if (minX == double.MaxValue) { minX = 0; minY = 0; }

@@ -178,7 +178,7 @@ namespace zenroZo
                     else { i += 2; continue; }
                 }
                 if (!IsDigit(c)) { i++; continue; }
-                int start = i; string intPart = null; int dec = 0;
+                int start = i; string sep = null; int dec = 0;
                 char sign = '\0';
                 // A sign counts only if it sits right before the digit and is not itself preceded
                 // by a letter or digit. "-1,250" gets Sign '-', while in "A-5" the '-' stays part
@@ -193,13 +193,13 @@ namespace zenroZo
                 // 0 and Sep null, while "1,250" gives Sep "," and Dec 3.
                 if ((At(i) == '.' || At(i) == ',') && IsDigit(At(i + 1)))
                 {
-                    intPart = At(i).ToString();
+                    sep = At(i).ToString();
                     i++;
                     while (IsDigit(At(i))) { i++; dec++; }
                 }
                 return new NumInfo { Start = start, Length = i - start,
                     Text = s.Substring(sign == 0 ? start : start + 1, i - start - (sign != 0 ? 1 : 0)),
-                    Sign = sign, Sep = intPart, Dec = dec };
+                    Sign = sign, Sep = sep, Dec = dec };
             }
             return null;
         }
@@ -247,7 +247,7 @@ namespace zenroZo
             readonly Wpf.Button _pick, _pickLay, _plus;
             readonly Wpf.TextBlock _cnt, _error, _layInfo, _plusInfo;
             bool _layFromCode;
-            readonly Wpf.Grid _g2;
+            readonly Wpf.Grid _opsGrid;
             readonly Wpf.ComboBox _count;
             readonly List<Wpf.ComboBox> _op = new List<Wpf.ComboBox>(), _name = new List<Wpf.ComboBox>();
             readonly List<Wpf.TextBox> _val = new List<Wpf.TextBox>(), _com = new List<Wpf.TextBox>();
@@ -330,14 +330,14 @@ namespace zenroZo
                 _plus.Click += (s, e) => { _st.Plus = !_st.Plus; PlusUi(); };
 
                 // таблица со столбцами фиксированной ширины
-                _g2 = new Wpf.Grid();
-                _g2.Margin = new AppWin.Thickness(0, 6, 0, 0);
+                _opsGrid = new Wpf.Grid();
+                _opsGrid.Margin = new AppWin.Thickness(0, 6, 0, 0);
                 double[] colW = { 30, 180, 110, 240, 230 };
-                foreach (var w in colW) _g2.ColumnDefinitions.Add(new Wpf.ColumnDefinition { Width = new AppWin.GridLength(w) });
+                foreach (var w in colW) _opsGrid.ColumnDefinitions.Add(new Wpf.ColumnDefinition { Width = new AppWin.GridLength(w) });
                 // The table scrolls once it is taller than the work area minus 430 pixels, and
                 // never shrinks below 180.
                 double maxH = Math.Max(180, AppWin.SystemParameters.WorkArea.Height - 430);
-                tBody.Children.Add(new Wpf.ScrollViewer { Content = _g2, MaxHeight = maxH,
+                tBody.Children.Add(new Wpf.ScrollViewer { Content = _opsGrid, MaxHeight = maxH,
                     VerticalScrollBarVisibility = Wpf.ScrollBarVisibility.Auto });
                 root.Children.Add(GeoUi.Group("Операции (выполняются сверху вниз, пустые строки пропускаются)", tBody));
                 BuildRows();
@@ -379,16 +379,16 @@ namespace zenroZo
                 // Ensure only grows the lists, so lowering the count hides rows without losing
                 // their values.
                 _st.Ensure(_st.Count);
-                _g2.Children.Clear(); _g2.RowDefinitions.Clear();
+                _opsGrid.Children.Clear(); _opsGrid.RowDefinitions.Clear();
                 _op.Clear(); _val.Clear(); _name.Clear(); _com.Clear();
 
                 void Cell(AppWin.UIElement el, int r, int k)
                 {
                     Wpf.Grid.SetRow(el, r); Wpf.Grid.SetColumn(el, k);
-                    _g2.Children.Add(el);
+                    _opsGrid.Children.Add(el);
                 }
 
-                _g2.RowDefinitions.Add(new Wpf.RowDefinition { Height = AppWin.GridLength.Auto });
+                _opsGrid.RowDefinitions.Add(new Wpf.RowDefinition { Height = AppWin.GridLength.Auto });
                 string[] heads = { "№", "Действие", "Значение", "Слой / стиль", "Комментарий" };
                 for (int k = 0; k < heads.Length; k++) Cell(GeoUi.Label(heads[k], true), 0, k);
 
@@ -397,7 +397,7 @@ namespace zenroZo
                     // A per-iteration copy for the handlers below. They must address their own row
                     // after the loop ends.
                     int row = i;
-                    _g2.RowDefinitions.Add(new Wpf.RowDefinition { Height = AppWin.GridLength.Auto });
+                    _opsGrid.RowDefinitions.Add(new Wpf.RowDefinition { Height = AppWin.GridLength.Auto });
                     var opC = GeoUi.Combo(OpNames, null, false, double.NaN);
                     var valT = GeoUi.TextBox(_st.Val[i], double.NaN);
                     var nameC = GeoUi.Combo(new string[0], null, false, double.NaN);
@@ -549,8 +549,8 @@ namespace zenroZo
                     string ctab = (string)Application.GetSystemVariable("CTAB");
                     // Only the current tab's block is searched: model space, or the layout's paper
                     // space when a layout tab is active.
-                    ObjectId layIdL = LayoutManager.Current.GetLayoutId(ctab);
-                    Layout lay = (Layout)tr.GetObject(layIdL, OpenMode.ForRead);
+                    ObjectId layoutId = LayoutManager.Current.GetLayoutId(ctab);
+                    Layout lay = (Layout)tr.GetObject(layoutId, OpenMode.ForRead);
                     var ms = (BlockTableRecord)tr.GetObject(lay.BlockTableRecordId, OpenMode.ForRead);
                     foreach (ObjectId id in ms)
                     {

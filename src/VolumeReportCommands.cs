@@ -166,12 +166,12 @@ namespace zenroZo
                     // Singleline, "." does not cross a line break, so every ".*?" pattern below
                     // must match within one line.
                     string t = (mt.Text ?? "").Replace("\r\n", "\n");
-                    bool isOtk = layer.Equals("OBEM_ИТОГО", StringComparison.OrdinalIgnoreCase);
+                    bool isVolumeTotal = layer.Equals("OBEM_ИТОГО", StringComparison.OrdinalIgnoreCase);
                     // A cartogram totals layer must both start with KARTOGRAMMA_ and end with
                     // _ИТОГО, compared case-insensitively.
                     bool isCart = layer.StartsWith("KARTOGRAMMA_", StringComparison.OrdinalIgnoreCase)
                                   && layer.EndsWith("_ИТОГО", StringComparison.OrdinalIgnoreCase);
-                    if (!isOtk && !isCart) continue;
+                    if (!isVolumeTotal && !isCart) continue;
 
                     // Надёжнее - запись из базы чертежа; старые надписи без записи - парсинг строк
                     ProjectData.VolumeRec rec = ProjectData.TryGetVolume(tr, mt);
@@ -200,7 +200,7 @@ namespace zenroZo
                         // Only records from the drawing base are counted here.
                         list.Add(cc); LastFromBase++;
                     }
-                    else if (isOtk)
+                    else if (isVolumeTotal)
                     {
                         // не занесено в базу чертежа
                         var c = new Calc { Kind = "Расчёт объёма" };

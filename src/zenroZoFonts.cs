@@ -138,14 +138,14 @@ namespace zenroZo
                 Directory.CreateDirectory(userFontsDir);
 
                 var destPath = Path.Combine(userFontsDir, fileName);
-                var wasCopied = false;
+                var changed = false;
                 // Only the file length is compared. A file already present with the same size is
                 // kept as it is.
                 if (!File.Exists(destPath) ||
                     new FileInfo(destPath).Length != new FileInfo(srcPath).Length)
                 {
                     File.Copy(srcPath, destPath, overwrite: true);
-                    wasCopied = true;
+                    changed = true;
                 }
 
                 using (var key = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows NT\CurrentVersion\Fonts"))
@@ -158,14 +158,14 @@ namespace zenroZo
                         key?.SetValue(valueName, destPath, Microsoft.Win32.RegistryValueKind.String);
                         // A changed registry value also counts as a new installation. That
                         // triggers WM_FONTCHANGE and the restart hint.
-                        wasCopied = true;
+                        changed = true;
                     }
                 }
 
                 // Подключаем шрифт и в текущем процессе.
                 AddFontResourceEx(destPath, 0, IntPtr.Zero);
 
-                if (wasCopied)
+                if (changed)
                     NewlyInstalledForUser = true;
                 // The font was loaded above with flag 0, not FR_PRIVATE, and is not tracked, so
                 // Uninstall leaves it loaded.

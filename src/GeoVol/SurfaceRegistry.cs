@@ -507,15 +507,17 @@ namespace ZenroZo.GeoVol
         }
 
         /// <summary>
-        /// The group object is erased, then every face handle that still resolves.
+        /// The face handles are read first, so faces known only through the group are found; then
+        /// the group object is erased, then every face handle that still resolves.
         /// </summary>
         public static void EraseSurfaceEntities(Transaction tr, Database db, string name)
         {
+            var faceHandles = GetSurfaceHandles(tr, db, name);
             var group = GetSurfaceGroupHandle(tr, db, name);
             if (group != null && TryGetIdByHandle(db, group, out var groupId) && !groupId.IsErased)
                 tr.GetObject(groupId, OpenMode.ForWrite).Erase();
 
-            foreach (var handle in GetSurfaceHandles(tr, db, name))
+            foreach (var handle in faceHandles)
             {
                 if (!TryGetIdByHandle(db, handle, out var objectId) || objectId.IsErased) continue;
                 tr.GetObject(objectId, OpenMode.ForWrite).Erase();

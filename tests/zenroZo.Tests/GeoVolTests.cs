@@ -179,6 +179,16 @@ public class GeoVolTests
         Assert.Contains("удалена вместе с присоединёнными частями (1)", o);
         Assert.Null(Record("GEOVOL_SURFACES", "Б copy"));
         Assert.Empty(HostRun.Entities().OfType<Face>());
+        // a surface whose faces are known only through its group loses them too
+        Run(FivePoints + "GEOVOLBUILD\nВ\nALL\n\n");
+        using (var tr = HostRun.Db.TransactionManager.StartTransaction())
+        {
+            SurfaceRegistry.WriteSurfaceRecord(tr, HostRun.Db, "В", new List<string>(), new List<string>(), null,
+                SurfaceRegistry.GetSurfaceGroupHandle(tr, HostRun.Db, "В"));
+            tr.Commit();
+        }
+        Call(() => GeoVolCommands.DeleteSurfaceInteractive("В"), "");
+        Assert.Empty(HostRun.Entities().OfType<Face>());
     }
 
     [Fact]

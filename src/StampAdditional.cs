@@ -490,7 +490,8 @@ internal static class StampAdditional
         else
         {
             br.UpgradeOpen();
-            br.Position = position;
+            // TransformBy moves the attribute references together with the reference.
+            br.TransformBy(Matrix3d.Displacement(br.Position.GetVectorTo(position)));
         }
 
         foreach (ObjectId attId in br.AttributeCollection)

@@ -165,6 +165,14 @@ public class DocumentsTests : IDisposable
         HostRun.Run("");
         Card(("SHIFR", "1"), ("OBJ", "Дом"), ("INV", "5"));
         InsertSheet();
+        // The main viewport is moved 10 up, so the scheme's title must follow it with its text.
+        using (var tr = HostRun.Db.TransactionManager.StartTransaction())
+        {
+            var vp = ((BlockTableRecord)tr.GetObject(HostRun.Db.CurrentSpaceId, OpenMode.ForRead)).Cast<ObjectId>()
+                .Select(id => tr.GetObject(id, OpenMode.ForWrite)).OfType<Viewport>().Single(v => v.Number == 2);
+            vp.CenterPoint += new Vector3d(0, 10, 0);
+            tr.Commit();
+        }
         Card(("SHIFR", "1"), ("OBJ", "Дом 2"), ("INV", "6"), ("R1_ROLE", "Исп."), ("AGR_ROLE", "Главный инженер"), ("AGR_NAME", "Иванов И.И."));
         var output = HostRun.Run("ШТАМП\n\n", keep: true);
         // The approver's role is fitted into its own 85–105 cell of the side column (block at 5,5).
@@ -174,6 +182,10 @@ public class DocumentsTests : IDisposable
                 .Select(id => tr.GetObject(id, OpenMode.ForRead)).OfType<BlockReference>().Single(b => b.Name == "GEODESAI_ДОП_ФОРМА3");
             var role = side.AttributeCollection.Cast<ObjectId>().Select(id => (AttributeReference)tr.GetObject(id, OpenMode.ForRead)).Single(a => a.Tag == "AGR_ROLE");
             Assert.Equal((0.6, 91.0, 109.0), (role.WidthFactor, role.GeometricExtents.MinPoint.Y, role.GeometricExtents.MaxPoint.Y));
+            var title = ((BlockTableRecord)tr.GetObject(HostRun.Db.CurrentSpaceId, OpenMode.ForRead)).Cast<ObjectId>()
+                .Select(id => tr.GetObject(id, OpenMode.ForRead)).OfType<BlockReference>().Single(b => b.Name == "GEODESAI_НАИМЕНОВАНИЕ_СХЕМЫ");
+            var titleText = (AttributeReference)tr.GetObject(title.AttributeCollection[0], OpenMode.ForRead);
+            Assert.Equal((new Point3d(217.5, 297, 0), new Point3d(217.5, 297, 0)), (title.Position, titleText.AlignmentPoint));
             tr.Commit();
         }
         Assert.Contains("Основная надпись уже есть на чертеже [Обновить/Новая] <Обновить>: ", output);

@@ -50,6 +50,7 @@ namespace zenroZo
             form.Add("Рассчитано, м", _zValue);
             form.Add("Допуск, ± мм (через ; к отметкам)", _tol);
             form.Add("Тип геометрии", _geom);
+            form.Add("Группа (необязательно)", _group);
             form.Add("Слой (необязательно)", _layer);
             var add = GeoUi.Button("Добавить", AddEntry, 96);
             var upd = GeoUi.Button("Обновить", UpdateEntry, 96);

@@ -416,7 +416,7 @@ namespace ZenroZo.GeoVol
             if (showCut)  rowList.Add(false);
             int R = rowList.Count;
 
-            double leftColWidth = Math.Max(step * ZeroSearchStep, ZeroSearchStep);
+            double leftColWidth = Math.Max(step * 0.25, 0.25);
             double rightColWidth = Math.Max(step * 0.6, 0.6);
             double cellCol = Math.Max(step * 0.2, 0.35);
             var table = new Table();
